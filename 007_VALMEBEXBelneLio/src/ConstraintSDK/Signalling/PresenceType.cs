@@ -1,0 +1,8 @@
+namespace VALMEBEX.BelneLio.Signalling
+{
+    internal enum PresenceType
+    {
+        Subscribe = 1,
+        Unsubscribe
+    }
+}

@@ -1,0 +1,9 @@
+namespace VALMEBEX.BelneLio
+{
+    internal enum FailureSource
+    {
+        None = 1,
+        Network,
+        Message
+    }
+}

@@ -1,0 +1,8 @@
+namespace VALMEBEX.BelneLio.Diagnostics {
+	public interface IDiagnosticsProvider {
+		string ComponentName {
+			get;
+		}
+		DiagnosticsData GetDiagnostics();
+	}
+}

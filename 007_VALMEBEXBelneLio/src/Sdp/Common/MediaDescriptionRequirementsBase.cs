@@ -1,0 +1,7 @@
+namespace VALMEBEX.BelneLio
+{
+    internal abstract class MediaDescriptionRequirementsBase
+    {
+        public string MediaStreamIdentifier { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+namespace VALMEBEX.BelneLio
+{
+    internal class RenegotiateRequest
+    {
+        public ConnectionConfig RequestedConfig
+        {
+            get;
+            set;
+        }
+
+        public Promise<object> FulfillmentPromise
+        {
+            get;
+            set;
+        }
+    }
+}

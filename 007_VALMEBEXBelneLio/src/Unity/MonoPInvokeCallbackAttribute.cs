@@ -1,0 +1,11 @@
+using System;
+
+namespace VALMEBEX.BelneLio.Unity
+{
+    public class MonoPInvokeCallbackAttribute : Attribute
+    {
+        public MonoPInvokeCallbackAttribute(Type type)
+        {
+        }
+    }
+}

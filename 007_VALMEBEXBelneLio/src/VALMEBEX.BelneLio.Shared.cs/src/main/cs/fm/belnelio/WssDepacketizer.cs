@@ -1,0 +1,10 @@
+namespace VALMEBEX.BelneLio
+{
+    internal class WssDepacketizer
+    {
+        public WssPacket ProcessBytes(byte[] bytes)
+        {
+            return WssPacket.Parse(DataBuffer.FromBytes(bytes));
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace VALMEBEX.BelneLio {
+
+	public enum FecMaskType {
+		Random = 1,
+		Bursty = 2
+	}
+
+}

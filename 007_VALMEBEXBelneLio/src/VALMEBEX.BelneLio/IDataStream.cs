@@ -1,0 +1,10 @@
+namespace VALMEBEX.BelneLio {
+
+	public interface IDataStream<TDataChannel> : IStream {
+
+		TDataChannel[] Channels { get; }
+
+		DataStreamInfo Info { get; }
+
+	}
+}

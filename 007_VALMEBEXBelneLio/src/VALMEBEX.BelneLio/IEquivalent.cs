@@ -1,0 +1,6 @@
+namespace VALMEBEX.BelneLio {
+
+	public interface IEquivalent<T> {
+		bool IsEquivalent(T instance);
+	}
+}

@@ -1,0 +1,9 @@
+namespace VALMEBEX.BelneLio {
+
+	internal interface IMediaStreamMediaDescriptionRequirementsBase {
+
+		bool LocalMuted { get;set;}
+
+	}
+
+}

@@ -1,0 +1,10 @@
+namespace VALMEBEX.BelneLio {
+
+	public interface IPromise {
+
+		bool Reject(System.Exception exception);
+
+		bool CastAndResolve(object result);
+
+	}
+}

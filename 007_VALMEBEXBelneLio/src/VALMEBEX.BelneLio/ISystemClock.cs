@@ -1,0 +1,7 @@
+namespace VALMEBEX.BelneLio {
+
+	public interface ISystemClock {
+
+		long GetTimestamp();
+	}
+}

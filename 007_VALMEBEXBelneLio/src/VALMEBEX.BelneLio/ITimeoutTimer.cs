@@ -1,0 +1,10 @@
+namespace VALMEBEX.BelneLio {
+
+	public interface ITimeoutTimer {
+
+		void Start(int timeout);
+
+		bool Stop();
+
+	}
+}

@@ -1,0 +1,9 @@
+namespace VALMEBEX.BelneLio.Signalling {
+	internal abstract class ClientArgs {
+
+		public Client Client {
+			get;
+			set;
+		}
+	}
+}

@@ -1,0 +1,14 @@
+namespace VALMEBEX.BelneLio.Signalling {
+	internal class ClientRequest : Dynamic {
+
+		public Message Message {
+			get;
+			set;
+		}
+
+		public Action1<ClientResponse> Callback {
+			get;
+			set;
+		}
+	}
+}

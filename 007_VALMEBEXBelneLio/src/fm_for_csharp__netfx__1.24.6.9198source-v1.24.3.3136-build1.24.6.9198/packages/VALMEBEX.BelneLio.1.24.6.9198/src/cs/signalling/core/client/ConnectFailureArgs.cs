@@ -1,0 +1,4 @@
+namespace VALMEBEX.BelneLio.Signalling {
+	internal class ConnectFailureArgs : FailureArgs {
+	}
+}

@@ -1,0 +1,9 @@
+namespace VALMEBEX.BelneLio.Signalling {
+	internal class DeferredStreamState {
+
+		public bool ReceivedMessages {
+			get;
+			set;
+		}
+	}
+}

@@ -1,0 +1,33 @@
+namespace VALMEBEX.BelneLio.Vp8
+{
+	public class Format : VideoFormat
+	{
+		public Format()
+			: base(VideoFormat.Vp8Name)
+		{ }
+
+		public Format(int clockRate)
+			: base(VideoFormat.Vp8Name, clockRate)
+		{ }
+
+		protected override VideoFormat CreateInstance()
+		{
+			return new Format();
+		}
+
+		public override int MinBitrate
+		{
+			get
+			{
+				return 100;
+			}
+		}
+		public override int MaxBitrate
+		{
+			get
+			{
+				return 100000;
+			}
+		}
+	}
+}

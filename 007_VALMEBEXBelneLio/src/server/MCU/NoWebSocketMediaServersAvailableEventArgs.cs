@@ -1,0 +1,10 @@
+namespace VALMEBEX.BelneLio {
+	public class NoWebSocketMediaServersAvailableEventArgs {
+
+		public int Backoff { get; private set; }
+
+		public NoWebSocketMediaServersAvailableEventArgs(int backoff) {
+			Backoff = backoff;
+		}
+	}
+}

@@ -1,0 +1,8 @@
+namespace VALMEBEX.BelneLio.Vpx
+{
+	public enum Codec
+	{
+		Vp8 = 1,
+		Vp9 = 2
+	}
+}
