@@ -30,7 +30,7 @@ namespace VALMEBEX.BelneLio
         }
 
         public RotatingFileLogProvider(string logDirectory, int daysToKeep)
-            : this(Log.DefaultLogLevel, logDirectory, daysToKeep)
+            : this(VALMEBEX.BelneLio.Log.DefaultLogLevel, logDirectory, daysToKeep)
         { }
 
         public RotatingFileLogProvider(string logDirectory)

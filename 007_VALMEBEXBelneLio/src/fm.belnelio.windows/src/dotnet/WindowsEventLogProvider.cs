@@ -19,7 +19,7 @@ namespace VALMEBEX.BelneLio
         /// <summary>
         /// Creates a new instance.
         /// </summary>
-        public WindowsEventLogProvider() : this (Log.DefaultLogLevel)
+        public WindowsEventLogProvider() : this (VALMEBEX.BelneLio.Log.DefaultLogLevel)
         {
 
         }
