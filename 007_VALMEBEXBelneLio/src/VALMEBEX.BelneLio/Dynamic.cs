@@ -56,13 +56,5 @@ namespace VALMEBEX.BelneLio
 				_dynamicProperties[key] = value;
 			}
 		}
-
-		public bool UnsetDynamicValue(string key)
-		{
-			lock (_dynamicLock)
-			{
-				return _dynamicProperties != null && key != null && _dynamicProperties.Remove(key);
-			}
-		}
 	}
 }

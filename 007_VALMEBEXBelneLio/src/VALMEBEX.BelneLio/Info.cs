@@ -3,22 +3,24 @@ using System.Collections.Generic;
 namespace VALMEBEX.BelneLio
 {
 	/// <summary>
-	/// Base of the *Info classes: an identifier and the JSON property hooks the subclasses extend.
+	/// Base of the *Info classes: a <see cref="Report"/> (JSON property hooks, Process* helpers) with an identifier.
 	/// </summary>
-	public abstract class Info
+	public abstract class Info : Report
 	{
 		public string Id { get; set; }
 
-		protected virtual void SerializeProperties(Dictionary<string, string> jsonObject)
+		protected override void SerializeProperties(Dictionary<string, string> jsonObject)
 		{
+			base.SerializeProperties(jsonObject);
 			if (Id != null)
 			{
 				jsonObject["id"] = JsonSerializer.SerializeString(Id);
 			}
 		}
 
-		protected virtual void DeserializeProperties(string key, string valueJson)
+		protected override void DeserializeProperties(string key, string valueJson)
 		{
+			base.DeserializeProperties(key, valueJson);
 			if (key == "id")
 			{
 				Id = JsonSerializer.DeserializeString(valueJson);

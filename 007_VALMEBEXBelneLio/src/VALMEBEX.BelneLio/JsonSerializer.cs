@@ -193,11 +193,6 @@ namespace VALMEBEX.BelneLio
 			return SerializeArray(valueJsons, SerializeRaw);
 		}
 
-		public static string[] DeserializeRawArray(string arrayJson)
-		{
-			return DeserializeArray(arrayJson, DeserializeRaw);
-		}
-
 		public static string SerializeStringArray(string[] values)
 		{
 			return SerializeArray(values, SerializeString);

@@ -18,11 +18,6 @@ namespace VALMEBEX.BelneLio
 			set { LogConfiguration.DefaultLogLevel = value; }
 		}
 
-		public static LogProvider[] Providers
-		{
-			get { return LogConfiguration.LogProviders; }
-		}
-
 		public static void RegisterProvider(LogProvider provider)
 		{
 			LogConfiguration.AddProvider(provider);
@@ -31,11 +26,6 @@ namespace VALMEBEX.BelneLio
 		public static bool UnregisterProvider(LogProvider provider)
 		{
 			return LogConfiguration.RemoveProvider(provider);
-		}
-
-		public static void ClearProviders()
-		{
-			LogConfiguration.RemoveProviders();
 		}
 
 		public static ILog GetLogger(Type type)

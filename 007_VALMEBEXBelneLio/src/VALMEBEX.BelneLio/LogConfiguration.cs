@@ -56,14 +56,6 @@ namespace VALMEBEX.BelneLio
 			}
 		}
 
-		public static void RemoveProviders()
-		{
-			lock (_lock)
-			{
-				_logProviders = new LogProvider[0];
-			}
-		}
-
 		public static LogLevel GetTagLogLevel(string tag)
 		{
 			if (tag != null)
@@ -85,14 +77,6 @@ namespace VALMEBEX.BelneLio
 			lock (_lock)
 			{
 				_tagLogLevels[tag] = level;
-			}
-		}
-
-		public static void ClearTagLogLevel(string tag)
-		{
-			lock (_lock)
-			{
-				_tagLogLevels.Remove(tag);
 			}
 		}
 	}
