@@ -108,13 +108,6 @@ namespace VALMEBEX.BelneLio
 			return true;
 		}
 
-		public static byte[] ToBytes1(bool value, int bitOffset)
-		{
-			var buffer = new byte[1];
-			WriteBits((value ? 1L : 0L), 1, bitOffset, buffer, 0);
-			return buffer;
-		}
-
 		public static byte[] ToBytes1(bool value, int bitOffset, byte[] buffer, int offset)
 		{
 			return WriteBits((value ? 1L : 0L), 1, bitOffset, buffer, offset) ? buffer : null;
@@ -131,13 +124,6 @@ namespace VALMEBEX.BelneLio
 			var result = TryReadBits(buffer, offset, bitOffset, 1, out v);
 			value = (v != 0);
 			return result;
-		}
-
-		public static byte[] ToBytes2(int value, int bitOffset)
-		{
-			var buffer = new byte[1];
-			WriteBits(value, 2, bitOffset, buffer, 0);
-			return buffer;
 		}
 
 		public static byte[] ToBytes2(int value, int bitOffset, byte[] buffer, int offset)
@@ -158,13 +144,6 @@ namespace VALMEBEX.BelneLio
 			return result;
 		}
 
-		public static byte[] ToBytes3(int value, int bitOffset)
-		{
-			var buffer = new byte[1];
-			WriteBits(value, 3, bitOffset, buffer, 0);
-			return buffer;
-		}
-
 		public static byte[] ToBytes3(int value, int bitOffset, byte[] buffer, int offset)
 		{
 			return WriteBits(value, 3, bitOffset, buffer, offset) ? buffer : null;
@@ -181,13 +160,6 @@ namespace VALMEBEX.BelneLio
 			var result = TryReadBits(buffer, offset, bitOffset, 3, out v);
 			value = (int)v;
 			return result;
-		}
-
-		public static byte[] ToBytes4(int value, int bitOffset)
-		{
-			var buffer = new byte[1];
-			WriteBits(value, 4, bitOffset, buffer, 0);
-			return buffer;
 		}
 
 		public static byte[] ToBytes4(int value, int bitOffset, byte[] buffer, int offset)
@@ -208,13 +180,6 @@ namespace VALMEBEX.BelneLio
 			return result;
 		}
 
-		public static byte[] ToBytes5(int value, int bitOffset)
-		{
-			var buffer = new byte[1];
-			WriteBits(value, 5, bitOffset, buffer, 0);
-			return buffer;
-		}
-
 		public static byte[] ToBytes5(int value, int bitOffset, byte[] buffer, int offset)
 		{
 			return WriteBits(value, 5, bitOffset, buffer, offset) ? buffer : null;
@@ -233,13 +198,6 @@ namespace VALMEBEX.BelneLio
 			return result;
 		}
 
-		public static byte[] ToBytes6(int value, int bitOffset)
-		{
-			var buffer = new byte[1];
-			WriteBits(value, 6, bitOffset, buffer, 0);
-			return buffer;
-		}
-
 		public static byte[] ToBytes6(int value, int bitOffset, byte[] buffer, int offset)
 		{
 			return WriteBits(value, 6, bitOffset, buffer, offset) ? buffer : null;
@@ -256,13 +214,6 @@ namespace VALMEBEX.BelneLio
 			var result = TryReadBits(buffer, offset, bitOffset, 6, out v);
 			value = (int)v;
 			return result;
-		}
-
-		public static byte[] ToBytes7(int value, int bitOffset)
-		{
-			var buffer = new byte[1];
-			WriteBits(value, 7, bitOffset, buffer, 0);
-			return buffer;
 		}
 
 		public static byte[] ToBytes7(int value, int bitOffset, byte[] buffer, int offset)
@@ -306,13 +257,6 @@ namespace VALMEBEX.BelneLio
 			return result;
 		}
 
-		public static byte[] ToBytes9(int value, int bitOffset, bool littleEndian)
-		{
-			var buffer = new byte[ByteCount(9, bitOffset)];
-			WriteBits(value, 9, bitOffset, buffer, 0);
-			return buffer;
-		}
-
 		/// <remarks>Unaligned fields are written most significant bit first whatever littleEndian says, as FromBytes9 reads them.</remarks>
 		public static byte[] ToBytes9(int value, int bitOffset, bool littleEndian, byte[] buffer, int offset)
 		{
@@ -330,13 +274,6 @@ namespace VALMEBEX.BelneLio
 			var result = TryReadBits(buffer, offset, bitOffset, 9, out v);
 			value = (int)v;
 			return result;
-		}
-
-		public static byte[] ToBytes10(int value, int bitOffset, bool littleEndian)
-		{
-			var buffer = new byte[ByteCount(10, bitOffset)];
-			WriteBits(value, 10, bitOffset, buffer, 0);
-			return buffer;
 		}
 
 		/// <remarks>Unaligned fields are written most significant bit first whatever littleEndian says, as FromBytes10 reads them.</remarks>
@@ -358,13 +295,6 @@ namespace VALMEBEX.BelneLio
 			return result;
 		}
 
-		public static byte[] ToBytes11(int value, int bitOffset, bool littleEndian)
-		{
-			var buffer = new byte[ByteCount(11, bitOffset)];
-			WriteBits(value, 11, bitOffset, buffer, 0);
-			return buffer;
-		}
-
 		/// <remarks>Unaligned fields are written most significant bit first whatever littleEndian says, as FromBytes11 reads them.</remarks>
 		public static byte[] ToBytes11(int value, int bitOffset, bool littleEndian, byte[] buffer, int offset)
 		{
@@ -382,13 +312,6 @@ namespace VALMEBEX.BelneLio
 			var result = TryReadBits(buffer, offset, bitOffset, 11, out v);
 			value = (int)v;
 			return result;
-		}
-
-		public static byte[] ToBytes12(int value, int bitOffset, bool littleEndian)
-		{
-			var buffer = new byte[ByteCount(12, bitOffset)];
-			WriteBits(value, 12, bitOffset, buffer, 0);
-			return buffer;
 		}
 
 		/// <remarks>Unaligned fields are written most significant bit first whatever littleEndian says, as FromBytes12 reads them.</remarks>
@@ -410,13 +333,6 @@ namespace VALMEBEX.BelneLio
 			return result;
 		}
 
-		public static byte[] ToBytes13(int value, int bitOffset, bool littleEndian)
-		{
-			var buffer = new byte[ByteCount(13, bitOffset)];
-			WriteBits(value, 13, bitOffset, buffer, 0);
-			return buffer;
-		}
-
 		/// <remarks>Unaligned fields are written most significant bit first whatever littleEndian says, as FromBytes13 reads them.</remarks>
 		public static byte[] ToBytes13(int value, int bitOffset, bool littleEndian, byte[] buffer, int offset)
 		{
@@ -434,13 +350,6 @@ namespace VALMEBEX.BelneLio
 			var result = TryReadBits(buffer, offset, bitOffset, 13, out v);
 			value = (int)v;
 			return result;
-		}
-
-		public static byte[] ToBytes14(int value, int bitOffset, bool littleEndian)
-		{
-			var buffer = new byte[ByteCount(14, bitOffset)];
-			WriteBits(value, 14, bitOffset, buffer, 0);
-			return buffer;
 		}
 
 		/// <remarks>Unaligned fields are written most significant bit first whatever littleEndian says, as FromBytes14 reads them.</remarks>
@@ -462,13 +371,6 @@ namespace VALMEBEX.BelneLio
 			return result;
 		}
 
-		public static byte[] ToBytes15(int value, int bitOffset, bool littleEndian)
-		{
-			var buffer = new byte[ByteCount(15, bitOffset)];
-			WriteBits(value, 15, bitOffset, buffer, 0);
-			return buffer;
-		}
-
 		/// <remarks>Unaligned fields are written most significant bit first whatever littleEndian says, as FromBytes15 reads them.</remarks>
 		public static byte[] ToBytes15(int value, int bitOffset, bool littleEndian, byte[] buffer, int offset)
 		{
@@ -486,13 +388,6 @@ namespace VALMEBEX.BelneLio
 			var result = TryReadBits(buffer, offset, bitOffset, 15, out v);
 			value = (int)v;
 			return result;
-		}
-
-		public static byte[] ToBytes17(int value, int bitOffset, bool littleEndian)
-		{
-			var buffer = new byte[ByteCount(17, bitOffset)];
-			WriteBits(value, 17, bitOffset, buffer, 0);
-			return buffer;
 		}
 
 		/// <remarks>Unaligned fields are written most significant bit first whatever littleEndian says, as FromBytes17 reads them.</remarks>
@@ -514,13 +409,6 @@ namespace VALMEBEX.BelneLio
 			return result;
 		}
 
-		public static byte[] ToBytes18(int value, int bitOffset, bool littleEndian)
-		{
-			var buffer = new byte[ByteCount(18, bitOffset)];
-			WriteBits(value, 18, bitOffset, buffer, 0);
-			return buffer;
-		}
-
 		/// <remarks>Unaligned fields are written most significant bit first whatever littleEndian says, as FromBytes18 reads them.</remarks>
 		public static byte[] ToBytes18(int value, int bitOffset, bool littleEndian, byte[] buffer, int offset)
 		{
@@ -538,13 +426,6 @@ namespace VALMEBEX.BelneLio
 			var result = TryReadBits(buffer, offset, bitOffset, 18, out v);
 			value = (int)v;
 			return result;
-		}
-
-		public static byte[] ToBytes19(int value, int bitOffset, bool littleEndian)
-		{
-			var buffer = new byte[ByteCount(19, bitOffset)];
-			WriteBits(value, 19, bitOffset, buffer, 0);
-			return buffer;
 		}
 
 		/// <remarks>Unaligned fields are written most significant bit first whatever littleEndian says, as FromBytes19 reads them.</remarks>
@@ -566,13 +447,6 @@ namespace VALMEBEX.BelneLio
 			return result;
 		}
 
-		public static byte[] ToBytes20(int value, int bitOffset, bool littleEndian)
-		{
-			var buffer = new byte[ByteCount(20, bitOffset)];
-			WriteBits(value, 20, bitOffset, buffer, 0);
-			return buffer;
-		}
-
 		/// <remarks>Unaligned fields are written most significant bit first whatever littleEndian says, as FromBytes20 reads them.</remarks>
 		public static byte[] ToBytes20(int value, int bitOffset, bool littleEndian, byte[] buffer, int offset)
 		{
@@ -590,13 +464,6 @@ namespace VALMEBEX.BelneLio
 			var result = TryReadBits(buffer, offset, bitOffset, 20, out v);
 			value = (int)v;
 			return result;
-		}
-
-		public static byte[] ToBytes21(int value, int bitOffset, bool littleEndian)
-		{
-			var buffer = new byte[ByteCount(21, bitOffset)];
-			WriteBits(value, 21, bitOffset, buffer, 0);
-			return buffer;
 		}
 
 		/// <remarks>Unaligned fields are written most significant bit first whatever littleEndian says, as FromBytes21 reads them.</remarks>
@@ -618,13 +485,6 @@ namespace VALMEBEX.BelneLio
 			return result;
 		}
 
-		public static byte[] ToBytes22(int value, int bitOffset, bool littleEndian)
-		{
-			var buffer = new byte[ByteCount(22, bitOffset)];
-			WriteBits(value, 22, bitOffset, buffer, 0);
-			return buffer;
-		}
-
 		/// <remarks>Unaligned fields are written most significant bit first whatever littleEndian says, as FromBytes22 reads them.</remarks>
 		public static byte[] ToBytes22(int value, int bitOffset, bool littleEndian, byte[] buffer, int offset)
 		{
@@ -642,13 +502,6 @@ namespace VALMEBEX.BelneLio
 			var result = TryReadBits(buffer, offset, bitOffset, 22, out v);
 			value = (int)v;
 			return result;
-		}
-
-		public static byte[] ToBytes23(int value, int bitOffset, bool littleEndian)
-		{
-			var buffer = new byte[ByteCount(23, bitOffset)];
-			WriteBits(value, 23, bitOffset, buffer, 0);
-			return buffer;
 		}
 
 		/// <remarks>Unaligned fields are written most significant bit first whatever littleEndian says, as FromBytes23 reads them.</remarks>
