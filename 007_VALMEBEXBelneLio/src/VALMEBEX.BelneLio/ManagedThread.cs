@@ -10,6 +10,7 @@ namespace VALMEBEX.BelneLio {
 
 		private static ILog _Log = Log.GetLogger(typeof(ManagedThread));
 
+		private readonly object _Lock = new object();
 		private readonly Action1<ManagedThread> _Loop;
 		private readonly ManagedAutoReleasePool _AutoReleasePool = new ManagedAutoReleasePool();
 		private Thread _Thread;
@@ -28,7 +29,7 @@ namespace VALMEBEX.BelneLio {
 		/// Starts the thread.
 		/// </summary>
 		public void Start() {
-			lock (_AutoReleasePool) {
+			lock (_Lock) {
 				if (_Thread != null) {
 					throw new InvalidOperationException("The thread is already started.");
 				}
