@@ -1,0 +1,7 @@
+namespace VALMEBEX.BelneLio {
+
+	public class WebSocketOpenSuccessArgs {
+
+		public WebSocketOpenArgs OpenArgs { get; set; }
+	}
+}

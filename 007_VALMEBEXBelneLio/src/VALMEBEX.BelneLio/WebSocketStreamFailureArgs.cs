@@ -1,0 +1,13 @@
+using System;
+
+namespace VALMEBEX.BelneLio {
+
+	public class WebSocketStreamFailureArgs {
+
+		public WebSocketOpenArgs OpenArgs { get; set; }
+
+		public WebSocketStatusCode StatusCode { get; set; }
+
+		public Exception Exception { get; set; }
+	}
+}

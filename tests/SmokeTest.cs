@@ -1,9 +1,0 @@
-using Xunit;
-namespace VALMEBEX.BelneLio.Tests
-{
-    public class SmokeTest
-    {
-        [Fact]
-        public void Runs() { Assert.Equal(2, 1 + 1); }
-    }
-}
