@@ -401,6 +401,11 @@ namespace VALMEBEX.BelneLio
 			Initialize(default(TFormat), outputFormat);
 		}
 
+		public MediaPipe(TFormat inputFormat, TFormat outputFormat)
+		{
+			Initialize(inputFormat, outputFormat);
+		}
+
 		public MediaPipe(TFormat inputFormat, TFormat outputFormat, LogContext logContext)
 		{
 			if (logContext != null)

@@ -238,7 +238,10 @@ namespace VALMEBEX.BelneLio {
 	public enum LayoutScale {
 		Contain = 1,
 		Cover = 2,
-		Stretch = 3
+		Stretch = 3,
+		// aliases: fill the view (cropping) and fit inside the view (letterboxing)
+		Fill = Cover,
+		Fit = Contain
 	}
 	public enum LocalMediaState {
 		New = 1,

@@ -4,7 +4,7 @@ namespace VALMEBEX.BelneLio {
     /// <summary>
     /// Represents a video pipe base class.
     /// </summary>
-    public abstract class VideoPipe : MediaPipe<IVideoOutput, IVideoOutputCollection, IVideoInput, IVideoInputCollection, VideoPipe, VideoFrame, VideoBuffer, VideoBufferCollection, VideoFormat>, IVideoInput {
+    public abstract class VideoPipe : MediaPipe<IVideoOutput, IVideoOutputCollection, IVideoInput, IVideoInputCollection, VideoPipe, VideoFrame, VideoBuffer, VideoBufferCollection, VideoFormat>, IVideoInput, IVideoOutput {
         /// <summary>
         /// The video type.
         /// </summary>

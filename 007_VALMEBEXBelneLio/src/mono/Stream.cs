@@ -484,6 +484,11 @@ namespace VALMEBEX.BelneLio {
 	/// </summary>
 	public abstract class StreamBase : Dynamic, IStream {
 		/// <summary>
+		/// The synchronization source of a stateless (not yet bound) stream.
+		/// </summary>
+		public static long StatelessSynchronizationSource { get { return -1; } }
+
+		/// <summary>
 		/// Logging context.
 		/// </summary>
 		private LogContext _logContext;

@@ -11,7 +11,7 @@ namespace VALMEBEX.BelneLio.Vp8
         /// </summary>
         /// <param name="fragment">The VP8 RTP fragment that represents the packet.</param>
         /// <param name="lastFragment">The VP8 RTP fragment that represents the last packet received in the packet queue.</param>
-        public static bool IsGapAllowed(Fragment fragment, Fragment lastFragment)
+        public static bool IsGapAllowed(this Fragment fragment, Fragment lastFragment)
         {
             // must always be a check on the packet sequence number.
             // a gap in picture ids does not mean the packets are not a part of 

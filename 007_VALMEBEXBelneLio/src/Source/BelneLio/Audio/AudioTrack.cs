@@ -24,7 +24,7 @@ namespace VALMEBEX.BelneLio
 		/// <summary>
 		/// Represents a call back handler for level event.
 		/// </summary>
-		public event Action<double> OnLevel;
+		public event Action1<double> OnLevel;
 
 		/// <summary>
 		/// Gets or sets the level interval.

@@ -61,6 +61,7 @@ namespace VALMEBEX.BelneLio
         public TmmbrControlFrame(TmmbrEntry[] entries)
             : base(RegisteredFeedbackMessageType, DataBuffer.Allocate(MediaControlFrame.FixedHeaderLength + FeedbackControlFrame.FixedPayloadHeaderLength + (entries.Length * TmmbrEntry.FixedPayloadLength)))
         {
+            PayloadLengthWithPadding = FeedbackControlFrame.FixedPayloadHeaderLength + (entries.Length * TmmbrEntry.FixedPayloadLength);
             Entries = new TmmbrEntry[entries.Length];
 
             var dataBufferOffset = 0;

@@ -270,6 +270,27 @@ namespace VALMEBEX.BelneLio
         }
 
         /// <summary>
+        /// Resizes the data buffer to a new length placed after the given room at the start of the underlying
+        /// array (so a header can later be prepended without copying), keeping tailPadding bytes free after it.
+        /// </summary>
+        /// <param name="newLength">The new length.</param>
+        /// <param name="headerPadding">The free bytes to keep before the data.</param>
+        /// <param name="tailPadding">The free bytes to keep after the data.</param>
+        public void Resize(int newLength, int headerPadding, int tailPadding = 0)
+        {
+            if (headerPadding < 0 || tailPadding < 0 || newLength < 0 || headerPadding + newLength + tailPadding > Data.Length)
+            {
+                throw new Exception(string.Format("Cannot fit length '{0}' with header padding '{1}' and tail padding '{2}' in '{3}' bytes.", newLength, headerPadding, tailPadding, Data.Length));
+            }
+            if (Index != headerPadding)
+            {
+                BitAssistant.Copy(Data, Index, Data, headerPadding, Math.Min(Length, newLength));
+            }
+            Index = headerPadding;
+            Length = newLength;
+        }
+
+        /// <summary>
         /// Checks whether the buffer can be resized without any additional data loaning or underlying data copying.
         /// </summary>
         /// <param name="newLength">The new length.</param>
@@ -811,12 +832,12 @@ namespace VALMEBEX.BelneLio
         /// Only the byte at the computed index is modified.
         /// </summary>
         /// <param name="value">The unsigned 1-bit integer to write.</param>
-        /// <param name="offset">The offset added in addition to the exact index.</param>
-        /// <param name="bitOffset">The number of bits to offset the bits within the byte (MSB).</param>
+        /// <param name="byteIndex">The offset added in addition to the exact index.</param>
+        /// <param name="bitIndex">The number of bits to offset the bits within the byte (MSB).</param>
         /// <returns>True if successful, false otherwise.</returns>
-        public bool Write1(bool value, int offset, int bitOffset)
+        public bool Write1(bool value, int byteIndex, int bitIndex)
         {
-            return Binary.ToBytes1(value, bitOffset, Data, Index + offset) != null;
+            return Binary.ToBytes1(value, bitIndex, Data, Index + byteIndex) != null;
         }
 
         /// <summary>
