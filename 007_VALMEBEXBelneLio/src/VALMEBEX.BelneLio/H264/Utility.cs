@@ -1,0 +1,93 @@
+namespace VALMEBEX.BelneLio.H264
+{
+    /// <summary>
+    /// H.264 helpers.
+    /// </summary>
+    public static class Utility
+    {
+        private const int _IdrType = 5;
+        private const int _StapAType = 24;
+        private const int _FuAType = 28;
+
+        /// <summary>
+        /// Determines whether H.264 data holds a key frame (an IDR slice). Accepts an Annex B byte stream
+        /// (start-code delimited NAL units) or a single NAL unit / RTP payload (STAP-A, FU-A).
+        /// </summary>
+        /// <param name="dataBuffer">The data.</param>
+        public static bool IsKeyFrame(DataBuffer dataBuffer)
+        {
+            if (dataBuffer == null || dataBuffer.Length == 0)
+            {
+                return false;
+            }
+
+            if (HasStartCode(dataBuffer, 0))
+            {
+                var index = 0;
+                var length = dataBuffer.Length;
+                while (index < length)
+                {
+                    if (HasStartCode(dataBuffer, index) && index + 3 < length)
+                    {
+                        var headerIndex = index + (dataBuffer.Read8(index + 2) == 1 ? 3 : 4);
+                        if (headerIndex < length && (dataBuffer.Read8(headerIndex) & 0x1F) == _IdrType)
+                        {
+                            return true;
+                        }
+                        index = headerIndex;
+                    }
+                    else
+                    {
+                        index++;
+                    }
+                }
+                return false;
+            }
+
+            var type = dataBuffer.Read8(0) & 0x1F;
+            if (type == _IdrType)
+            {
+                return true;
+            }
+            if (type == _FuAType && dataBuffer.Length > 1)
+            {
+                return (dataBuffer.Read8(1) & 0x1F) == _IdrType;
+            }
+            if (type == _StapAType)
+            {
+                var index = 1;
+                while (index + 2 < dataBuffer.Length)
+                {
+                    var naluSize = (dataBuffer.Read8(index) << 8) | dataBuffer.Read8(index + 1);
+                    if (naluSize == 0 || index + 2 + naluSize > dataBuffer.Length)
+                    {
+                        break;
+                    }
+                    if ((dataBuffer.Read8(index + 2) & 0x1F) == _IdrType)
+                    {
+                        return true;
+                    }
+                    index += 2 + naluSize;
+                }
+            }
+            return false;
+        }
+
+        private static bool HasStartCode(DataBuffer dataBuffer, int index)
+        {
+            var length = dataBuffer.Length;
+            if (index + 3 <= length && dataBuffer.Read8(index) == 0 && dataBuffer.Read8(index + 1) == 0)
+            {
+                if (dataBuffer.Read8(index + 2) == 1)
+                {
+                    return true;
+                }
+                if (index + 4 <= length && dataBuffer.Read8(index + 2) == 0 && dataBuffer.Read8(index + 3) == 1)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+    }
+}
