@@ -11,7 +11,7 @@ namespace VALMEBEX.BelneLio
 		/// Initializes a new instance of the <see cref="VideoSynchronizeQueue"/> class.
 		/// </summary>
 		/// <param name="raiseFrame">The action invoked when a frame is raised.</param>
-		public VideoSynchronizeQueue(Action<VideoFrame> raiseFrame) : base(StreamType.Video, raiseFrame)
+		public VideoSynchronizeQueue(Action1<VideoFrame> raiseFrame) : base(StreamType.Video, raiseFrame)
 		{
 		}
 	}
