@@ -236,7 +236,7 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
             {
                 try
                 {
-                    Protocol.Cancel();
+                    Transport?.Close(); // no Cancel() in BouncyCastle 1.9.0: closing the transport ends a pending handshake
                 }
                 catch (Exception)
                 {

@@ -21,6 +21,7 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
         private Action1<byte[]> SendCallback;
 
         ManagedCondition ReceiveLock;
+        private volatile bool Closed;
 
         public UdpTransport(Action1<byte[]> sendCallback)
         {
@@ -83,6 +84,7 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
         {
             lock (ReceiveLock)
             {
+                if (Closed) throw new System.IO.IOException("DTLS transport is closed.");
                 var receivedPacket = Pull(buf, off, len);
                 if (receivedPacket != -1)
                 {
@@ -90,6 +92,7 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
                 }
 
                 ReceiveLock.Halt(waitMillis);
+                if (Closed) throw new System.IO.IOException("DTLS transport is closed.");
 
                 receivedPacket = Pull(buf, off, len);
                 if (receivedPacket != -1)
@@ -115,6 +118,11 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
 
         public void Close()
         {
+            Closed = true;
+            lock (ReceiveLock)
+            {
+                ReceiveLock.Pulse();
+            }
             lock (ReceivedPacketsLock)
             {
                 // Free all received bytes before clearing.

@@ -366,7 +366,7 @@ namespace VALMEBEX.BelneLio.Ice
             _Component = Component.Rtp;
             _Gatherer = null;
             _RemoteParameters = null;
-            Role = VALMEBEX.BelneLio.Ice.IceRole.Controlling;
+            Role = IceRole.Controlling;
             _ActiveCandidatePair = null;
             Options = options;
         }
@@ -1377,7 +1377,7 @@ namespace VALMEBEX.BelneLio.Ice
 
             // to identify a role conflict we look at the request -- whether it contains my role --
             // v. what the role is that I currently assume:
-            if (!existsControlAttribute && Role == Ice.IceRole.Controlling && !isIceControlled)
+            if (!existsControlAttribute && Role == IceRole.Controlling && !isIceControlled)
             {
                 if (_TieBreaker >= messageTieBreaker)
                 {
@@ -1387,15 +1387,15 @@ namespace VALMEBEX.BelneLio.Ice
                 else
                 {
                     _log.Warn(LogContext, "Incoming STUN request contains ICE-CONTROLLING attribute, but local IceTransport also assumes the controlling role. Lost the tie-breaker. Will switch to the controlled role.");
-                    Role = Ice.IceRole.Controlled;
+                    Role = IceRole.Controlled;
                 }
             }
-            else if (!existsControlAttribute && Role == Ice.IceRole.Controlled && isIceControlled)
+            else if (!existsControlAttribute && Role == IceRole.Controlled && isIceControlled)
             {
                 if (_TieBreaker >= messageTieBreaker)
                 {
                     _log.Warn(LogContext, "Incoming STUN request contains ICE-CONTROLLED attribute, but local IceTransport also assumes the controlled role. Won the tie-breaker. Will switch to the controlling role.");
-                    Role = Ice.IceRole.Controlling;
+                    Role = IceRole.Controlling;
                 }
                 else
                 {
@@ -1414,11 +1414,11 @@ namespace VALMEBEX.BelneLio.Ice
             new VALMEBEX.BelneLio.Stun.ErrorCodeAttribute(
                 487
                 , string.Format("Ice Role Conflict. Both peers assume the {0} role, but this entity won the tie-breaker."
-                    , ((Role == Ice.IceRole.Controlled) ? "controlled" : "controlling")
+                    , ((Role == IceRole.Controlled) ? "controlled" : "controlling")
                 )
             ));
             // we are saying that the local role must be conflicting with the remote role:
-            if (Role == Ice.IceRole.Controlled)
+            if (Role == IceRole.Controlled)
             {
                 controllingStunResponse.SetIceControlled(new VALMEBEX.BelneLio.Stun.Ice.ControlledAttribute(_TieBreaker));
             }
@@ -1627,7 +1627,7 @@ namespace VALMEBEX.BelneLio.Ice
                 {
                     _CheckList.AddToTriggeredCheckList(value, candidatePairWasFound);
 
-                    if (Role == Ice.IceRole.Controlled && message.GetUseCandidate() != null)
+                    if (Role == IceRole.Controlled && message.GetUseCandidate() != null)
                     {
                         // we're controlled and the request carries USE-CANDIDATE: nominate the pair
                         // if it already succeeded, otherwise remember the flag for when it does.
