@@ -1140,7 +1140,7 @@ namespace VALMEBEX.BelneLio
 				this.InternalConnection = ConnectionUtility.CreateConnection(this._Lock, connectionId, Type, AudioStream, VideoStream, DataStream, useWebSocketsForMedia);
 			}
 
-			MediaProtocol mp = useWebSocketsForMedia ? MediaProtocol.WebSockets : MediaProtocol.WebRtc;
+			MediaProtocol mp = useWebSocketsForMedia ? MediaProtocol.WebSockets : MediaProtocol.WebRTC;
 
 			ConnectionStateLedger = new ConnectionStateLedger(this.Id, true, type, this.ClientId, mp);
 			ConnectionStateLedger.TransportConnectionId = this.InternalConnection.Id;
