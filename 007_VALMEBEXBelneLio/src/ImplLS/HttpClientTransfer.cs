@@ -92,7 +92,7 @@ namespace VALMEBEX.BelneLio
                 }
 
                 // Add headers
-                foreach (var key in requestArgs.Headers.Keys)
+                foreach (string key in requestArgs.Headers.Keys)
                 {
                     var values = requestArgs.Headers.GetValues(key);
                     // Be careful when setting the Content-Type header as other headers will NOT be accepted by the .NET HTTP client API.
