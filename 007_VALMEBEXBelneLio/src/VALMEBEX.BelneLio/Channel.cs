@@ -162,9 +162,7 @@ namespace VALMEBEX.BelneLio {
 			if (message == null) {
 				return PromiseBase<Message>.RejectNow<Message>(new Exception("Message cannot be null."));
 			}
-			if (_Left) {
-				return PromiseBase<Message>.RejectNow<Message>(new Exception(String.Format("Client has left channel {0}.", Id)));
-			}
+			// still allowed after leaving: the connections send their close messages
 			message.ChannelId = Id;
 			return _Send(message);
 		}
@@ -557,6 +555,10 @@ namespace VALMEBEX.BelneLio {
 					return connection;
 				}
 				if (message.RemoteConnectionId != null && message.Type != MessageType.Offer) {
+					// a message relayed as sent (ID fields not swapped): its remote connection is ours
+					if (_Connections.TryGetValue(message.RemoteConnectionId, out connection)) {
+						return connection;
+					}
 					foreach (var c in _Connections.Values) {
 						if (c.RemoteConnectionId == message.RemoteConnectionId) {
 							return c;
