@@ -19,6 +19,7 @@ namespace LSWrapperLibrary
         }
     }
 
+#if LSWRAPPER_OLD_VIDEOCAPTURER // second copy of AudioSource/VideoCapturer.cs (built there); its VideoAvailableEventArgs call has the arguments out of order
     class VideoCapturer
     {
         public VideoCapturer()
@@ -47,6 +48,7 @@ namespace LSWrapperLibrary
         public event EventHandler<VideoAvailableEventArgs> VideoDataAvailable;
 
     }
+#endif
 
     public enum SeverityLevel
     {

@@ -21,16 +21,18 @@ namespace LSWrapperLibrary
     class AudioCapturer
     {
         long _timeStamp;
+        readonly int _bytesPerSecond;
 
-        public AudioCapturer()
+        public AudioCapturer(int clockRate, int channelCount)
         {
+            _bytesPerSecond = clockRate * channelCount * 2; // 16-bit PCM
         }
 
         public event EventHandler<AudioAvailableEventArgs> AudioDataAvailable;
 
         public void StartCapturer()
         {
-            _timeStamp = Stopwatch.GetTimestamp() * 10000L / Stopwatch.Frequency;
+            _timeStamp = ManagedStopwatch.GetTimestamp(); // 100-ns ticks, as AudioFrame.SystemTimestamp
         }
         public void ConsumeAudioData(byte[] buffer, int size)
         {
@@ -38,9 +40,15 @@ namespace LSWrapperLibrary
         }
         protected void OnAudioDataAvailable(byte[] buffer, int size)
         {
-            int duration = size * 10000 / (16 * 2 * 3);
+            if (size < buffer.Length)
+            {
+                var data = new byte[size];
+                Buffer.BlockCopy(buffer, 0, data, 0, size);
+                buffer = data;
+            }
+            int duration = (int)(size * 1000L / _bytesPerSecond); // milliseconds, as AudioFrame.Duration
             AudioAvailableEventArgs evt = new AudioAvailableEventArgs(duration, buffer, _timeStamp);
-            _timeStamp += duration;
+            _timeStamp += size * 10000000L / _bytesPerSecond;
             var e = this.AudioDataAvailable;
             if (e != null)
             {

@@ -25,7 +25,7 @@ namespace LSWrapperLibrary
         {
             var result = new VALMEBEX.BelneLio.Promise<object>();
 
-            _Capture = new AudioCapturer();
+            _Capture = new AudioCapturer(_config.ClockRate, _config.ChannelCount);
             _Capture.StartCapturer();
             _Capture.AudioDataAvailable += delegate (object sender, AudioAvailableEventArgs e)
             {
