@@ -23,7 +23,13 @@ namespace VALMEBEX.BelneLio.Asn1
                 {
                     value = Integer.DefaultValue;
                 }
-                _Value = Any.Trim(value, 1, value.Length);
+                var trimmed = Any.Trim(value, 1, value.Length);
+                if (trimmed.Length < value.Length && (trimmed[0] & 0x80) == 0x80)
+                {
+                    // keep one leading zero so that a positive value stays positive
+                    trimmed = Any.Pad(trimmed, trimmed.Length + 1);
+                }
+                _Value = trimmed;
             }
         }
 

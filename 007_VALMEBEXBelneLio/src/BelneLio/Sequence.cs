@@ -15,7 +15,7 @@ namespace VALMEBEX.BelneLio.Asn1
         /// <summary>
         /// Constructs an instance.
         /// </summary>
-        public Sequence(Any[] values)
+        public Sequence(params Any[] values)
         {
             Values = values;
         }

@@ -394,7 +394,7 @@ namespace VALMEBEX.BelneLio
             return availableQueue.ToArray();
         }
 
-        internal static void AssignNewPayloadType(MapAttribute attribute, int newPT, Media mediaFormatDescription)
+        internal static void AssignNewPayloadType(MapAttribute attribute, int newPT, Sdp.Media mediaFormatDescription)
         {
             var oldPT = attribute.PayloadType;
             attribute.PayloadType = newPT;

@@ -1,6 +1,7 @@
 using System;
 using VALMEBEX.BelneLio.Asn1;
 using VALMEBEX.BelneLio.X509;
+using VALMEBEX.BelneLio.BouncyCastle;
 
 namespace VALMEBEX.BelneLio
 {

@@ -673,7 +673,7 @@ namespace VALMEBEX.BelneLio.Sctp
                             else
                             {
                                 ScheduledItem ts = new ScheduledItem(
-                                PutForwardTsnOntoControlChunkQueue, 500);
+                                PutForwardTsnOntoControlChunkQueue, 500, ScheduledItem.Unset, ScheduledItem.Unset, 1);
 
                                 _TCB.SendForwardTsnScheduledItem = ts;
                                 _Scheduler.Add(ts);
@@ -687,7 +687,7 @@ namespace VALMEBEX.BelneLio.Sctp
                         if (_TCB.MostRecentOutgoingForwardTsnChunk != null)
                         {
                             ScheduledItem ts = new ScheduledItem(
-                                PutForwardTsnOntoControlChunkQueue, 500);
+                                PutForwardTsnOntoControlChunkQueue, 500, ScheduledItem.Unset, ScheduledItem.Unset, 1);
 
                             _TCB.SendForwardTsnScheduledItem = ts;
                             _Scheduler.Add(ts);
@@ -789,7 +789,7 @@ namespace VALMEBEX.BelneLio.Sctp
             {
                 if (this.Active || this.InnerState == TcbState.ClosedNeverOpened)
                 {
-                    this._log.Error(this.LogContext, "SCTP Transport: Could not process outgoing queue.", ex);
+                    _log.Error(this.LogContext, "SCTP Transport: Could not process outgoing queue.", ex);
                 }
             }
         }
@@ -1857,7 +1857,7 @@ namespace VALMEBEX.BelneLio.Sctp
                 interval = initializeTime;
             }
 
-            this._OutgoingQueueScheduledItem = new ScheduledItem(this.ProcessOutgoingQueueLoop, 0, interval);
+            this._OutgoingQueueScheduledItem = new ScheduledItem(this.ProcessOutgoingQueueLoop, 0, interval, ScheduledItem.Unset, ScheduledItem.Unset);
 
 
             if (maxIncomingStreams < 1)
@@ -1953,7 +1953,7 @@ namespace VALMEBEX.BelneLio.Sctp
                         StaleCookieError e = new StaleCookieError(((cookieThatWasSent.Timestamp + 12000) - Scheduler.GetCurrentTime()));
                         ErrorChunk c = new ErrorChunk(new ErrorCause[]{ e });
                         this._SendControlChunkQueue.Enqueue(c);
-                        this._log.Debug(this.LogContext, "SCTP: Stale cookie at initiation stage.");
+                        _log.Debug(this.LogContext, "SCTP: Stale cookie at initiation stage.");
                         this._Scheduler.Trigger(this._OutgoingQueueScheduledItem);
 
                         return false;
@@ -2040,7 +2040,7 @@ namespace VALMEBEX.BelneLio.Sctp
             if (rawCookie == null)
             {
                 string s = "SCTP: init ack does not contain properly reflected cookie.";
-                this._log.Error(this.LogContext, s);
+                _log.Error(this.LogContext, s);
                 Exception e = new Exception(s);
                 this.CloseOnFailure(e);
                 return;
@@ -2051,7 +2051,7 @@ namespace VALMEBEX.BelneLio.Sctp
             cookieEchoRa.Type = ChunkType.CookieEcho;
 
             ScheduledItem ce = new ScheduledItem(ResendPacket,
-                200, 200, TransmissionControlBlock.InitRetrasmitLifetime);
+                200, 200, TransmissionControlBlock.InitRetrasmitLifetime, ScheduledItem.Unset);
 
             _InitiationControlChunkScheduledItem = ce;
             ce.State = cookieEchoRa;
@@ -2061,7 +2061,7 @@ namespace VALMEBEX.BelneLio.Sctp
             if (incomingINITACKChunk.InitiateTag == 0)
             {
                 string s = "SCTP: initiate tag is 0. Aborting association establishment.";
-                this._log.Error(this.LogContext, s);
+                _log.Error(this.LogContext, s);
                 Exception e = new Exception(s);
                 this.CloseOnFailure(e);
 
@@ -2084,7 +2084,7 @@ namespace VALMEBEX.BelneLio.Sctp
             if (_TCB.OutboundStreams.Count == 0)
             {
                 string s = "SCTP: The number of outbound streams must be a positive value.";
-                this._log.Error(this.LogContext, s);
+                _log.Error(this.LogContext, s);
                 Exception e = new Exception(s);
                 this.CloseOnFailure(e);
                 return;
@@ -2108,7 +2108,7 @@ namespace VALMEBEX.BelneLio.Sctp
                 {
                     if (this.LocalSupportsPartialReliabilityExtension)
                     {
-                        this._log.Debug(this.LogContext, "SCTP partial reliability has been negotiated for data stream.");
+                        _log.Debug(this.LogContext, "SCTP partial reliability has been negotiated for data stream.");
                         
                         partialReliabilityUsedInThisAssociation = true;
                     }
@@ -2171,11 +2171,11 @@ namespace VALMEBEX.BelneLio.Sctp
             
             if (_log.IsVerboseEnabled)
             {
-                this._log.Verbose(this.LogContext, string.Format("SCTP: sending COOKIE_ECHO at {0} and moving into the COOKIE_ECHOED state.", Scheduler.GetCurrentTime().ToString()));
+                _log.Verbose(this.LogContext, string.Format("SCTP: sending COOKIE_ECHO at {0} and moving into the COOKIE_ECHOED state.", Scheduler.GetCurrentTime().ToString()));
             }
             else
             {
-                this._log.Debug(this.LogContext, "SCTP: sending COOKIE_ECHO and moving into the COOKIE_ECHOED state.");
+                _log.Debug(this.LogContext, "SCTP: sending COOKIE_ECHO and moving into the COOKIE_ECHOED state.");
             }
             this._SendControlChunkQueue.Enqueue(cookieEchoC);
 
@@ -2225,7 +2225,7 @@ namespace VALMEBEX.BelneLio.Sctp
             if (numberOfInboundStreamsReportedByPeer == 0)
             {
                 string s = "SCTP: The number of outbound channels must be a positive value.";
-                this._log.Error(this.LogContext, s);
+                _log.Error(this.LogContext, s);
                 this.CloseOnFailure(new Exception("SCTP: The number of outbound channels must be a positive value."));
 
                 return;
@@ -2251,7 +2251,7 @@ namespace VALMEBEX.BelneLio.Sctp
                 {
                     if (this.LocalSupportsPartialReliabilityExtension)
                     {
-                        this._log.Debug(this.LogContext, "SCTP partial reliability has been negotiated for data stream.");
+                        _log.Debug(this.LogContext, "SCTP partial reliability has been negotiated for data stream.");
                         
                         partialReliabilityUsedInThisAssociation = true;
                     }
@@ -2295,7 +2295,7 @@ namespace VALMEBEX.BelneLio.Sctp
             if (cookie == null)
             {
                 string s = "SCTP: could not prepare cookie. Shutting down.";
-                this._log.Error(this.LogContext, s);
+                _log.Error(this.LogContext, s);
                 this.CloseOnFailure(new Exception(s));
                 return;
             }
@@ -2322,11 +2322,11 @@ namespace VALMEBEX.BelneLio.Sctp
 
             if (_log.IsVerboseEnabled)
             {
-                this._log.Verbose(this.LogContext, string.Format("SCTP: Responding with INIT_ACK at {0}. Remaining in {1} state.", Scheduler.GetCurrentTime().ToString(), state));
+                _log.Verbose(this.LogContext, string.Format("SCTP: Responding with INIT_ACK at {0}. Remaining in {1} state.", Scheduler.GetCurrentTime().ToString(), state));
             }
             else
             {
-                this._log.Debug(this.LogContext, string.Format("SCTP: Responding with INIT_ACK. Remaining in {0} state.", state));
+                _log.Debug(this.LogContext, string.Format("SCTP: Responding with INIT_ACK. Remaining in {0} state.", state));
             }
             this._Scheduler.Trigger(this._OutgoingQueueScheduledItem);
 
@@ -2349,7 +2349,7 @@ namespace VALMEBEX.BelneLio.Sctp
                 ra.Type = ChunkType.Initiation;
 
                 ScheduledItem ce = new ScheduledItem(ResendPacket,
-                    200, 200, TransmissionControlBlock.InitRetrasmitLifetime);
+                    200, 200, TransmissionControlBlock.InitRetrasmitLifetime, ScheduledItem.Unset);
 
                 _InitiationControlChunkScheduledItem = ce;
                 ce.State = ra;
@@ -2382,7 +2382,7 @@ namespace VALMEBEX.BelneLio.Sctp
                     {
                         string s;
 
-                        if (this._log.IsVerboseEnabled)
+                        if (_log.IsVerboseEnabled)
                         {
                             s = String.Format("SCTP has not received valid response to a control chunk of type {0} within expected time period of {2} ms at {1}.", o.Type.ToString(), Scheduler.GetCurrentTime().ToString(), TransmissionControlBlock.InitRetrasmitLifetime.ToString());
                         }

@@ -1099,7 +1099,7 @@ namespace VALMEBEX.BelneLio.Stun {
 
 		public static AlternateServerAttribute ReadValueFrom(DataBuffer buffer, int offset) {
 			var addressType = ReadAddressType(buffer, offset + 1);
-			if (addressType == AddressType.Invalid) {
+			if (addressType == AddressType.Unknown) {
 				return null;
 			}
 			return new AlternateServerAttribute() {

@@ -22,7 +22,7 @@ namespace VALMEBEX.BelneLio.Stun.Turn
 		/// </summary>
 		/// <param name="message">The message to use instead of the default message.</param>
 		public AddressFamilyNotSupportedError(String message)
-			: base(ErrorCode.StunUnauthorized, message ?? "Server responded with 440 Address Family Not Supported.")
+			: base(ErrorCode.StunAddressFamilyNotSupported, message ?? "Server responded with 440 Address Family Not Supported.")
 		{
 		}
 

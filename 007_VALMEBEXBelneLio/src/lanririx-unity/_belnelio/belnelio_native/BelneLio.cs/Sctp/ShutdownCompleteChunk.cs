@@ -1,5 +1,4 @@
 using System;
-using VALMEBEX.IO;
 
 namespace VALMEBEX.BelneLio.Sctp
 {

@@ -1,4 +1,3 @@
-using VALMEBEX.IO;
 
 namespace VALMEBEX.BelneLio.Sctp
 {

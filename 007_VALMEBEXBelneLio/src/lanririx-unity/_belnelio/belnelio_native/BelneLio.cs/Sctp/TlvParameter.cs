@@ -1,4 +1,3 @@
-using VALMEBEX.IO;
 using System;
 
 namespace VALMEBEX.BelneLio.Sctp
