@@ -544,7 +544,7 @@ namespace VALMEBEX.BelneLio.Ice
 			{
 				return;
 			}
-			IPAddress parsed;
+			System.Net.IPAddress parsed;
 			if (System.Net.IPAddress.TryParse(host, out parsed))
 			{
 				server.IPAddresses = new[] { parsed.ToString() };
