@@ -308,6 +308,11 @@ namespace VALMEBEX.BelneLio.Ice
 				}
 			}
 			SetState(IceGatheringState.Gathering);
+			if (_Scheduler != null)
+			{
+				// starts the scheduler that runs the STUN/TURN transactions (no-op if it already runs)
+				TransactionManager.Start();
+			}
 			_Starting = true;
 			try
 			{
