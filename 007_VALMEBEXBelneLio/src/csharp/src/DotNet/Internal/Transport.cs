@@ -24,7 +24,7 @@ namespace VALMEBEX.BelneLio {
 
         public Gatherer Gatherer { get; private set; }
 
-        public Transport IceTransport { get; private set; }
+        public Ice.Transport IceTransport { get; private set; }
 
         public Dtls.Transport DtlsTransport { get; private set; }
 
@@ -78,7 +78,7 @@ namespace VALMEBEX.BelneLio {
             return transportInfo;
         }
 
-        public CoreTransport(object lockObject, string connectionId, IScheduler scheduler, Gatherer gatherer, Transport iceTransport, Dtls.Transport dtlsTransport, BundleTransport bundleTransport) {
+        public CoreTransport(object lockObject, string connectionId, IScheduler scheduler, Gatherer gatherer, Ice.Transport iceTransport, Dtls.Transport dtlsTransport, BundleTransport bundleTransport) {
 
             this.Id = Utility.GenerateId();
             _Lock = lockObject;
