@@ -16,7 +16,7 @@ namespace VALMEBEX.BelneLio
 		private static ILog _Log = Log.GetLogger(typeof(TcpSocket));
 
 		private Socket _Socket;
-		private Stream _Stream;
+		private System.IO.Stream _Stream;
 		private readonly object _SendLock = new object();
 		private readonly object _ReceiveLock = new object();
 		private readonly object _IsClosedLock = new object();
