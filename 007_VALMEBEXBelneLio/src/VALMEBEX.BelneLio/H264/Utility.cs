@@ -8,6 +8,7 @@ namespace VALMEBEX.BelneLio.H264
         private const int _IdrType = 5;
         private const int _StapAType = 24;
         private const int _FuAType = 28;
+        private const int _AudType = 9;
 
         /// <summary>
         /// Determines whether H.264 data holds a key frame (an IDR slice). Accepts an Annex B byte stream
@@ -71,6 +72,39 @@ namespace VALMEBEX.BelneLio.H264
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// Removes the leading access unit delimiter NAL units (type 9) of an Annex B byte stream.
+        /// </summary>
+        /// <param name="dataBuffer">The data.</param>
+        /// <returns>The data from the first NAL unit that is not an access unit delimiter (the same buffer if there is none).</returns>
+        public static DataBuffer TrimAud(DataBuffer dataBuffer)
+        {
+            if (dataBuffer == null)
+            {
+                return null;
+            }
+            while (HasStartCode(dataBuffer, 0))
+            {
+                var headerIndex = dataBuffer.Read8(2) == 1 ? 3 : 4;
+                if (headerIndex >= dataBuffer.Length || (dataBuffer.Read8(headerIndex) & 0x1F) != _AudType)
+                {
+                    break;
+                }
+                var next = headerIndex + 1;
+                while (next < dataBuffer.Length && !HasStartCode(dataBuffer, next))
+                {
+                    next++;
+                }
+                if (next >= dataBuffer.Length)
+                {
+                    // only delimiters: nothing left
+                    return dataBuffer.Subset(dataBuffer.Length);
+                }
+                dataBuffer = dataBuffer.Subset(next);
+            }
+            return dataBuffer;
         }
 
         private static bool HasStartCode(DataBuffer dataBuffer, int index)
