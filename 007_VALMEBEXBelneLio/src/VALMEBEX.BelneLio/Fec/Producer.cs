@@ -17,6 +17,7 @@ namespace VALMEBEX.BelneLio.Fec
         private FecProtectionParameters _Parameters = new FecProtectionParameters();
         private int _FramesInBatch;
         private byte[] _LastMediaHeader;
+        private bool _LastMarker;
 
         /// <summary>
         /// Creates a producer.
@@ -92,11 +93,22 @@ namespace VALMEBEX.BelneLio.Fec
                 }
             }
 
+            // a frame also ends where the timestamp changes without a marker (audio sets no marker per frame)
+            if (_MediaPackets.Count > 0 && !_LastMarker && !SameTimestamp(rtpPacket, _MediaPackets[_MediaPackets.Count - 1].Data))
+            {
+                _FramesInBatch++;
+                if (_FramesInBatch >= Math.Max(1, _Parameters.MaxFrames) && !Generate())
+                {
+                    return false;
+                }
+            }
+
             _MediaPackets.Add(RawPacket.Copy(rtpPacket, length));
             _LastMediaHeader = new byte[rtpHeaderLength];
             Buffer.BlockCopy(rtpPacket, 0, _LastMediaHeader, 0, rtpHeaderLength);
 
             var marker = (rtpPacket[1] & 0x80) != 0;
+            _LastMarker = marker;
             if (marker)
             {
                 _FramesInBatch++;
@@ -106,6 +118,11 @@ namespace VALMEBEX.BelneLio.Fec
                 return Generate();
             }
             return true;
+        }
+
+        private static bool SameTimestamp(byte[] packet1, byte[] packet2)
+        {
+            return packet1[4] == packet2[4] && packet1[5] == packet2[5] && packet1[6] == packet2[6] && packet1[7] == packet2[7];
         }
 
         private bool Generate()
