@@ -156,7 +156,7 @@ namespace LSWrapperLibrary
             Client client;
             lock (_lock)
             {
-                if (_client != null && _client.State != ClientState.Unregistered)
+                if (_client != null && _client.State != ClientState.Unregistered && _client.State != ClientState.New)
                 {
                     return Promise<Channel[]>.RejectNow(new Exception("The client is already registered; unregister it first."));
                 }
