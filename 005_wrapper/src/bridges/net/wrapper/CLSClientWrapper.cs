@@ -232,12 +232,13 @@ namespace LSWrapperLibrary
                 UpstreamMedia av = null, ss = null;
                 lock (_lock)
                 {
-                    if (_client == client)
+                    if (_client != client)
                     {
-                        _channel = null;
-                        av = Detach(false);
-                        ss = Detach(true);
+                        return; // an earlier client
                     }
+                    _channel = null;
+                    av = Detach(false);
+                    ss = Detach(true);
                 }
                 CloseUpstream(av);
                 CloseUpstream(ss);
@@ -531,7 +532,7 @@ namespace LSWrapperLibrary
             media.Connection = null;
             media.StopAudio();
             media.StopVideo();
-            if (connection == null)
+            if (connection == null || connection.State == ConnectionState.Closed)
             {
                 media.Destroy();
                 return;
