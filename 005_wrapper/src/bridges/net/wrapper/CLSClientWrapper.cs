@@ -391,6 +391,11 @@ namespace LSWrapperLibrary
             Future<object> open = created ? OpenUpstream(channel, media, screenShare, _forcedWebsocketFallback) : null;
 
             var start = video ? media.StartVideo() : media.StartAudio();
+            start.Fail(ex =>
+            {
+                _Log.Error(String.Format("Could not start the {0} {1} source.", media.Name, video ? "video" : "audio"), ex);
+                CloseIfIdle(media, screenShare);
+            });
             if (open == null)
             {
                 return start;
@@ -411,7 +416,11 @@ namespace LSWrapperLibrary
             }
             var stop = video ? media.StopVideo() : media.StopAudio();
             stop.Fail(ex => _Log.Error(String.Format("Could not stop the {0} {1} source.", media.Name, video ? "video" : "audio"), ex));
+            CloseIfIdle(media, screenShare);
+        }
 
+        private void CloseIfIdle(UpstreamMedia media, bool screenShare)
+        {
             UpstreamMedia idle = null;
             lock (_lock)
             {
