@@ -1,0 +1,23 @@
+namespace VALMEBEX.BelneLio
+{
+	/// <summary>
+	/// The settings of one audio encoding a local media sends (one per simulcast layer).
+	/// </summary>
+	public class AudioEncodingConfig
+	{
+		/// <summary>
+		/// Gets or sets the target bitrate in kbps, or -1 to leave it to the encoder.
+		/// </summary>
+		public int Bitrate { get; set; }
+
+		/// <summary>
+		/// Gets or sets whether the encoding is switched off.
+		/// </summary>
+		public bool Deactivated { get; set; }
+
+		public AudioEncodingConfig()
+		{
+			Bitrate = -1;
+		}
+	}
+}
