@@ -1,3 +1,5 @@
+using System;
+
 namespace VALMEBEX.BelneLio
 {
     /// <summary>
@@ -61,6 +63,22 @@ namespace VALMEBEX.BelneLio
         {
             VideoType = VideoType.Camera;
             TargetConfig = targetConfig;
+        }
+
+        /// <summary>
+        /// Gets how far a frame size is from a target size (0 for a match), to pick a device profile.
+        /// </summary>
+        protected static int GetSizeDistance(int width, int height, int targetWidth, int targetHeight)
+        {
+            return Math.Abs(width - targetWidth) + Math.Abs(height - targetHeight);
+        }
+
+        /// <summary>
+        /// Gets how far a frame rate is from a target frame rate (0 for a match), to pick a device profile.
+        /// </summary>
+        protected static double GetFrameRateDistance(double frameRate, double targetFrameRate)
+        {
+            return Math.Abs(frameRate - targetFrameRate);
         }
     }
 }
