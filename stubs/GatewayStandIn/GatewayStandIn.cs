@@ -337,6 +337,16 @@ namespace VALMEBEX.BelneLio.StandIn
 				return RefuseHandshake(request, register, reason);
 			}
 
+			// a client that registers again (after losing its session) replaces its old session
+			foreach (var existing in Clients)
+			{
+				if (existing.Id == register.ClientId && existing.ApplicationId == register.ApplicationId)
+				{
+					_Log.Info(String.Format("Client {0} registers again: its previous session ends.", existing.Id));
+					RemoveClient(existing);
+				}
+			}
+
 			var client = new StandInClient(Guid.NewGuid().ToString().Replace("-", ""), register, token.ClientRoles);
 			lock (_Lock)
 			{
@@ -838,13 +848,14 @@ namespace VALMEBEX.BelneLio.StandIn
 			response.MediaServerId = MediaServerIdentifier;
 			response.Payload = answer.ToJson();
 
+			var candidateDelay = CandidateDelay;
 			afterReply.Add(delegate
 			{
-				new Timer(delegate (object state)
+				ThreadPool.QueueUserWorkItem(delegate (object state)
 				{
-					((Timer)state).Dispose();
+					Thread.Sleep(candidateDelay);
 					connection.ProcessAnswerSent();
-				}).Change(CandidateDelay, Timeout.Infinite);
+				});
 			});
 			if (connection.Type == ConnectionType.Sfu && !connection.IsDownstream)
 			{
