@@ -4,8 +4,9 @@ using System.Collections.Generic;
 namespace VALMEBEX.BelneLio
 {
 	/// <summary>
-	/// A peer connection: offer/answer through the session description manager, then ICE, DTLS-SRTP, SCTP and the
-	/// RTP engine for its audio, video and data streams (or media over a WebSocket media server when asked to).
+	/// A peer connection: offer/answer through the session description manager, then the ICE, DTLS and SCTP
+	/// transports of its audio, video and data streams (or media over a WebSocket media server when asked to).
+	/// The media streams run their RTP engines over these transports once the connection is connected.
 	/// </summary>
 	public class Connection : ConnectionBase<Connection, Stream, AudioStream, VideoStream, DataStream, DataChannel>
 	{
@@ -33,9 +34,6 @@ namespace VALMEBEX.BelneLio
 		private SchedulerMulti _Scheduler;
 		private readonly List<CoreTransport> _CoreTransports = new List<CoreTransport>();
 		private readonly List<CoreTransport> _SecuredCoreTransports = new List<CoreTransport>();
-		private readonly Dictionary<string, Rtp.AudioTransport> _AudioTransports = new Dictionary<string, Rtp.AudioTransport>();
-		private readonly Dictionary<string, Rtp.VideoTransport> _VideoTransports = new Dictionary<string, Rtp.VideoTransport>();
-		private readonly Dictionary<string, Rtp.Listener> _RtpListeners = new Dictionary<string, Rtp.Listener>();
 
 		private readonly List<Candidate> _CachedLocalCandidates = new List<Candidate>();
 		private readonly List<Action0> _PendingDescribeActions = new List<Action0>();
@@ -357,7 +355,7 @@ namespace VALMEBEX.BelneLio
 			set
 			{
 				_TestRoundTripTime = value;
-				ForEachRtpTransport(t => t.TestRoundTripTime = value, t => t.TestRoundTripTime = value);
+				ApplyTestSettings();
 			}
 		}
 
@@ -370,7 +368,7 @@ namespace VALMEBEX.BelneLio
 			set
 			{
 				_TestReceivedRtpBuffer = value;
-				ForEachRtpTransport(t => t.TestReceivedRtpBuffer = value, t => t.TestReceivedRtpBuffer = value);
+				ApplyTestSettings();
 			}
 		}
 
@@ -383,22 +381,47 @@ namespace VALMEBEX.BelneLio
 			set
 			{
 				_TestSendingRtpBuffer = value;
-				ForEachRtpTransport(t => t.TestSendingRtpBuffer = value, t => t.TestSendingRtpBuffer = value);
+				ApplyTestSettings();
 			}
 		}
 
-		private void ForEachRtpTransport(Action1<Rtp.AudioTransport> audio, Action1<Rtp.VideoTransport> video)
+		/// <summary>
+		/// Hands the test settings to the RTP engines of the media streams (they exist while the streams are connected).
+		/// </summary>
+		private void ApplyTestSettings()
 		{
 			lock (ConnectionLock)
 			{
-				foreach (var transport in _AudioTransports.Values)
+				foreach (var audioStream in _AudioStreams)
 				{
-					audio(transport);
+					var transport = audioStream.RtpTransport;
+					if (transport != null)
+					{
+						transport.TestRoundTripTime = _TestRoundTripTime;
+						transport.TestReceivedRtpBuffer = _TestReceivedRtpBuffer;
+						transport.TestSendingRtpBuffer = _TestSendingRtpBuffer;
+					}
 				}
-				foreach (var transport in _VideoTransports.Values)
+				foreach (var videoStream in _VideoStreams)
 				{
-					video(transport);
+					var transport = videoStream.RtpTransport;
+					if (transport != null)
+					{
+						transport.TestRoundTripTime = _TestRoundTripTime;
+						transport.TestReceivedRtpBuffer = _TestReceivedRtpBuffer;
+						transport.TestSendingRtpBuffer = _TestSendingRtpBuffer;
+					}
 				}
+			}
+		}
+
+		protected override void ProcessStateChange()
+		{
+			// the media streams start their RTP engines when they connect
+			base.ProcessStateChange();
+			if (State == ConnectionState.Connected)
+			{
+				ApplyTestSettings();
 			}
 		}
 
@@ -524,12 +547,6 @@ namespace VALMEBEX.BelneLio
 					}
 				}
 
-				ForEachRtpTransport(t => t.Stop(), t => t.Stop());
-				foreach (var listener in _RtpListeners.Values)
-				{
-					listener.Stop();
-				}
-
 				foreach (var coreTransport in _CoreTransports.ToArray())
 				{
 					StopCoreTransport(coreTransport);
@@ -652,17 +669,9 @@ namespace VALMEBEX.BelneLio
 					stream.CoreTransportRtcp = rtcpTransport;
 				}
 
-				if (stream.Type == StreamType.Audio)
+				if (stream.Type == StreamType.Application)
 				{
-					CreateAudioEngine((AudioStream)stream);
-				}
-				else if (stream.Type == StreamType.Video)
-				{
-					CreateVideoEngine((VideoStream)stream);
-				}
-				else if (stream.Type == StreamType.Application)
-				{
-					CreateDataEngine((DataStream)stream);
+					CreateDataTransports((DataStream)stream);
 				}
 			}
 		}
@@ -731,47 +740,7 @@ namespace VALMEBEX.BelneLio
 			}
 		}
 
-		private Ice.Transport GetRtcpIceTransport(Stream stream)
-		{
-			var coreTransport = stream.CoreTransportRtcp ?? stream.CoreTransportRtp;
-			return coreTransport.IceTransport;
-		}
-
-		private void CreateAudioEngine(AudioStream stream)
-		{
-			var transport = new Rtp.AudioTransport(ConnectionLock, stream.SimulcastMode, new NackConfig(), new RedFecConfig(), new JitterConfig(), false, null,
-				stream.CoreTransportRtp.IceTransport, GetRtcpIceTransport(stream), DiagnosticsConfig);
-			transport.ConnectionId = Id;
-			transport.StreamId = stream.Id;
-			transport.MediaStreamType = StreamType.Audio;
-			transport.UpdateLogContext(LogContext);
-			transport.TestRoundTripTime = _TestRoundTripTime;
-			transport.TestReceivedRtpBuffer = _TestReceivedRtpBuffer;
-			transport.TestSendingRtpBuffer = _TestSendingRtpBuffer;
-
-			_RtpListeners[stream.Id] = new Rtp.Listener(ConnectionLock, transport);
-			_AudioTransports[stream.Id] = transport;
-			stream.RtpTransport = transport;
-		}
-
-		private void CreateVideoEngine(VideoStream stream)
-		{
-			var transport = new Rtp.VideoTransport(ConnectionLock, stream.SimulcastMode, new NackConfig(), new RedFecConfig(), new JitterConfig(), false, null,
-				stream.CoreTransportRtp.IceTransport, GetRtcpIceTransport(stream), DiagnosticsConfig);
-			transport.ConnectionId = Id;
-			transport.StreamId = stream.Id;
-			transport.MediaStreamType = StreamType.Video;
-			transport.UpdateLogContext(LogContext);
-			transport.TestRoundTripTime = _TestRoundTripTime;
-			transport.TestReceivedRtpBuffer = _TestReceivedRtpBuffer;
-			transport.TestSendingRtpBuffer = _TestSendingRtpBuffer;
-
-			_RtpListeners[stream.Id] = new Rtp.Listener(ConnectionLock, transport);
-			_VideoTransports[stream.Id] = transport;
-			stream.RtpTransport = transport;
-		}
-
-		private void CreateDataEngine(DataStream stream)
+		private void CreateDataTransports(DataStream stream)
 		{
 			var bundleTransport = stream.CoreTransportRtp.BundleTransport;
 			var sctpTransport = new Sctp.Transport(ConnectionLock, _Scheduler, bundleTransport, bundleTransport,
@@ -1163,18 +1132,6 @@ namespace VALMEBEX.BelneLio
 				{
 					StopCoreTransport(rtcpTransport);
 				}
-
-				var iceTransport = stream.CoreTransportRtp.IceTransport;
-				Rtp.AudioTransport audioTransport;
-				Rtp.VideoTransport videoTransport;
-				if (_AudioTransports.TryGetValue(stream.Id, out audioTransport))
-				{
-					audioTransport.RtcpTransport = iceTransport;
-				}
-				else if (_VideoTransports.TryGetValue(stream.Id, out videoTransport))
-				{
-					videoTransport.RtcpTransport = iceTransport;
-				}
 			}
 		}
 
@@ -1460,8 +1417,8 @@ namespace VALMEBEX.BelneLio
 		}
 
 		/// <summary>
-		/// Once ICE connects a transport: starts its DTLS handshake, or with SDES (or no encryption) uses the
-		/// keys from the descriptions right away.
+		/// Once ICE connects a transport: starts its DTLS handshake; without DTLS (SDES keys from the descriptions,
+		/// or no encryption) the transport is ready right away.
 		/// </summary>
 		private void SecureCoreTransport(CoreTransport coreTransport)
 		{
@@ -1496,15 +1453,7 @@ namespace VALMEBEX.BelneLio
 				return;
 			}
 
-			Srtp.ProtectionParameters localParameters = null;
-			Srtp.ProtectionParameters remoteParameters = null;
-			if (owner.UseSdes && owner.LocalCryptoKey != null && owner.RemoteCryptoKey != null)
-			{
-				var profile = Srtp.ProtectionProfile.EncryptionModeToProtectionProfileCode(owner.EncryptionMode);
-				localParameters = new Srtp.ProtectionParameters(profile, owner.LocalCryptoKey, owner.LocalCryptoSalt);
-				remoteParameters = new Srtp.ProtectionParameters(profile, owner.RemoteCryptoKey, owner.RemoteCryptoSalt);
-			}
-			CompleteCoreTransport(coreTransport, localParameters, remoteParameters);
+			CompleteCoreTransport(coreTransport);
 		}
 
 		private void ProcessDtlsTransportStateChange(CoreTransport coreTransport)
@@ -1520,15 +1469,7 @@ namespace VALMEBEX.BelneLio
 				var state = dtlsTransport.State;
 				if (state == Dtls.TransportState.Connected)
 				{
-					Srtp.ProtectionParameters localParameters = null;
-					Srtp.ProtectionParameters remoteParameters = null;
-					var profile = dtlsTransport.SelectedSrtpProtectionProfile;
-					if (profile > 0)
-					{
-						localParameters = new Srtp.ProtectionParameters(profile, dtlsTransport.LocalKey, dtlsTransport.LocalSalt);
-						remoteParameters = new Srtp.ProtectionParameters(profile, dtlsTransport.RemoteKey, dtlsTransport.RemoteSalt);
-					}
-					CompleteCoreTransport(coreTransport, localParameters, remoteParameters);
+					CompleteCoreTransport(coreTransport);
 				}
 				else if (state == Dtls.TransportState.Failed)
 				{
@@ -1546,31 +1487,20 @@ namespace VALMEBEX.BelneLio
 		}
 
 		/// <summary>
-		/// Hands the keys to the transport's streams, starts their RTP engines and SCTP associations, and moves
-		/// the connection to the connected state once every transport is secured.
+		/// Marks the transport secured and opens the SCTP associations of the data streams it carries. Once every
+		/// transport is secured the connection (and with it each stream, which then starts its RTP engine with the
+		/// keys of its transport) is connected.
 		/// </summary>
-		private void CompleteCoreTransport(CoreTransport coreTransport, Srtp.ProtectionParameters localParameters, Srtp.ProtectionParameters remoteParameters)
+		private void CompleteCoreTransport(CoreTransport coreTransport)
 		{
 			_SecuredCoreTransports.Add(coreTransport);
 
-			if (localParameters != null)
+			foreach (var dataStream in _DataStreams)
 			{
-				coreTransport.BundleTransport.SetProtectionParameters(localParameters, remoteParameters);
-			}
-
-			foreach (var stream in _Streams)
-			{
-				if (stream.CoreTransportRtp == coreTransport)
+				var sctpTransport = dataStream.SctpTransport;
+				if (dataStream.CoreTransportRtp == coreTransport && sctpTransport != null)
 				{
-					StartStreamEngine(stream, coreTransport, localParameters, remoteParameters);
-				}
-				else if (stream.CoreTransportRtcp == coreTransport)
-				{
-					Rtp.Listener listener;
-					if (_RtpListeners.TryGetValue(stream.Id, out listener))
-					{
-						coreTransport.BundleTransport.AddRtpListener(listener, stream.MediaStreamIdentification);
-					}
+					sctpTransport.Start();
 				}
 			}
 
@@ -1582,60 +1512,6 @@ namespace VALMEBEX.BelneLio
 				}
 			}
 			SetState(ConnectionState.Connected);
-		}
-
-		private void StartStreamEngine(Stream stream, CoreTransport coreTransport, Srtp.ProtectionParameters localParameters, Srtp.ProtectionParameters remoteParameters)
-		{
-			if (stream.Type == StreamType.Application)
-			{
-				var sctpTransport = ((DataStream)stream).SctpTransport;
-				if (sctpTransport != null)
-				{
-					sctpTransport.Start();
-				}
-				return;
-			}
-
-			Rtp.Listener listener;
-			if (!_RtpListeners.TryGetValue(stream.Id, out listener))
-			{
-				return;
-			}
-			listener.Start(coreTransport.ReceiveBufferSize);
-			coreTransport.BundleTransport.AddRtpListener(listener, stream.MediaStreamIdentification);
-
-			Rtp.AudioTransport audioTransport;
-			Rtp.VideoTransport videoTransport;
-			if (_AudioTransports.TryGetValue(stream.Id, out audioTransport))
-			{
-				if (localParameters != null)
-				{
-					audioTransport.SetProtectionParameters(localParameters, remoteParameters);
-				}
-				StartRtpTransport(stream, audioTransport.Parameters != null ? (Function0<bool>)audioTransport.Start : null);
-			}
-			else if (_VideoTransports.TryGetValue(stream.Id, out videoTransport))
-			{
-				if (localParameters != null)
-				{
-					videoTransport.SetProtectionParameters(localParameters, remoteParameters);
-				}
-				StartRtpTransport(stream, videoTransport.Parameters != null ? (Function0<bool>)videoTransport.Start : null);
-			}
-		}
-
-		private void StartRtpTransport(Stream stream, Function0<bool> start)
-		{
-			if (start == null)
-			{
-				// the stream sets the negotiated RTP parameters and starts its engine itself
-				_log.Debug(LogContext, string.Format("RTP parameters of {0} stream {1} are not set yet for connection {2}.", stream.Type.ToString().ToLower(), stream.Id, Id));
-				return;
-			}
-			if (!start())
-			{
-				_log.Debug(LogContext, string.Format("RTP engine of {0} stream {1} did not start (already started or not ready) for connection {2}.", stream.Type.ToString().ToLower(), stream.Id, Id));
-			}
 		}
 
 		private void ProcessSctpTransportStateChange(DataStream stream, Sctp.Transport sctpTransport)
