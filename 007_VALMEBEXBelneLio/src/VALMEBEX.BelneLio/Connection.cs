@@ -37,6 +37,7 @@ namespace VALMEBEX.BelneLio
 
 		private readonly List<Candidate> _CachedLocalCandidates = new List<Candidate>();
 		private readonly List<Action0> _PendingDescribeActions = new List<Action0>();
+		private readonly List<Promise<SessionDescription>> _PendingDescribePromises = new List<Promise<SessionDescription>>();
 
 		private bool _Initialized;
 		private bool _TransportsStarted;
@@ -511,6 +512,11 @@ namespace VALMEBEX.BelneLio
 
 				StopDisconnectedTimer();
 				_PendingDescribeActions.Clear();
+				foreach (var promise in _PendingDescribePromises)
+				{
+					promise.Reject(new Exception(string.Format("Connection {0} closed before its description was ready.", Id)));
+				}
+				_PendingDescribePromises.Clear();
 				_CachedLocalCandidates.Clear();
 
 				var wssConnection = _WssConnection;
@@ -536,7 +542,7 @@ namespace VALMEBEX.BelneLio
 							reliableTransport.Stop();
 						}
 						var sctpTransport = dataStream.SctpTransport;
-						if (sctpTransport != null)
+						if (sctpTransport != null && sctpTransport.State != Sctp.TransportState.New)
 						{
 							sctpTransport.Stop();
 						}
@@ -783,7 +789,7 @@ namespace VALMEBEX.BelneLio
 				Initialize();
 				_SessionDescriptionManager.SetMediaStreamIdentifications(AudioStreams, VideoStreams, DataStreams);
 
-				WhenReadyToDescribe(() =>
+				WhenReadyToDescribe(promise, () =>
 				{
 					_SessionDescriptionManager.CreateOffer(CreateRequirements(), promise);
 				});
@@ -808,7 +814,7 @@ namespace VALMEBEX.BelneLio
 
 				Initialize();
 
-				WhenReadyToDescribe(() =>
+				WhenReadyToDescribe(promise, () =>
 				{
 					_SessionDescriptionManager.CreateAnswer(CreateRequirements(), promise);
 				});
@@ -819,7 +825,7 @@ namespace VALMEBEX.BelneLio
 		/// Runs the action now with trickle ICE, or once candidate gathering completes without it (so that
 		/// the description carries the candidates).
 		/// </summary>
-		private void WhenReadyToDescribe(Action0 action)
+		private void WhenReadyToDescribe(Promise<SessionDescription> promise, Action0 action)
 		{
 			if (UseTrickleIce || GatheringState != IceGatheringState.Gathering)
 			{
@@ -828,6 +834,7 @@ namespace VALMEBEX.BelneLio
 			else
 			{
 				_PendingDescribeActions.Add(action);
+				_PendingDescribePromises.Add(promise);
 			}
 		}
 
@@ -1255,6 +1262,7 @@ namespace VALMEBEX.BelneLio
 			{
 				var actions = _PendingDescribeActions.ToArray();
 				_PendingDescribeActions.Clear();
+				_PendingDescribePromises.Clear();
 				foreach (var action in actions)
 				{
 					action();
