@@ -28,7 +28,7 @@ namespace VALMEBEX.BelneLio
 		/// </summary>
 		public Candidate[] HostCandidates
 		{
-			get { return GetCandidates(CandidateType.Host); }
+			get { return GetCandidates(Sdp.Ice.CandidateType.Host); }
 		}
 
 		/// <summary>
@@ -36,7 +36,7 @@ namespace VALMEBEX.BelneLio
 		/// </summary>
 		public Candidate[] PeerReflexiveCandidates
 		{
-			get { return GetCandidates(CandidateType.PeerReflexive); }
+			get { return GetCandidates(Sdp.Ice.CandidateType.PeerReflexive); }
 		}
 
 		/// <summary>
@@ -44,7 +44,7 @@ namespace VALMEBEX.BelneLio
 		/// </summary>
 		public Candidate[] ServerReflexiveCandidates
 		{
-			get { return GetCandidates(CandidateType.ServerReflexive); }
+			get { return GetCandidates(Sdp.Ice.CandidateType.ServerReflexive); }
 		}
 
 		/// <summary>
@@ -52,7 +52,7 @@ namespace VALMEBEX.BelneLio
 		/// </summary>
 		public Candidate[] RelayedCandidates
 		{
-			get { return GetCandidates(CandidateType.Relayed); }
+			get { return GetCandidates(Sdp.Ice.CandidateType.Relayed); }
 		}
 
 		private Candidate[] GetCandidates (string candidateType)

@@ -167,7 +167,7 @@ namespace VALMEBEX.BelneLio
         private void CreateOfferAnswer(bool isOffer, SessionDescriptionRequirements sessionInfo, Promise<SessionDescription> promise)
         {
             SessionDescription description = null;
-            Message message = null;
+            Sdp.Message message = null;
 
             if (isOffer)
             {
@@ -198,7 +198,7 @@ namespace VALMEBEX.BelneLio
 
                 MultiplexPolicy = sessionInfo.MultiplexPolicy;
 
-                message = new Message(origin, "Sample Media");
+                message = new Sdp.Message(origin, "Sample Media");
 
                 UpdateTrickleIcePolicy(message, sessionInfo.TrickleIcePolicy);
 
@@ -299,7 +299,7 @@ namespace VALMEBEX.BelneLio
 
         // Synchronise our RTP header extension IDs for every media stream in a message.
         // Remove any remaining headerExtensions that cannot be synchronised
-        internal static string[] SynchroniseRtpHeaderExtensions(Message message,
+        internal static string[] SynchroniseRtpHeaderExtensions(Sdp.Message message,
                                                                 Dictionary<string, string> headerExtensionsByIdToUri,
                                                                 Dictionary<string, string> headerExtensionByUriToId,
                                                                 string[] availableRtpHeaderPriorityQueue, bool nosync)
@@ -433,7 +433,7 @@ namespace VALMEBEX.BelneLio
         // Will also assign new payload type IDs.
         // If nosync == true, then this session description is not from the peer
         // In this case, discard any received payload type mappings even if they would not otherwise conflict with any existing known assignments.
-        internal static int[] SynchronisePayloads(Message message,
+        internal static int[] SynchronisePayloads(Sdp.Message message,
                                                   Dictionary<string, MapAttribute> payloadsByPT,
                                                   Dictionary<string, MapAttribute> payloadsByDescription,
                                                   int[] availablePayloadPriorityQueue,
@@ -722,7 +722,7 @@ namespace VALMEBEX.BelneLio
 
         #endregion
 
-        private void SortMediaDescriptions(Message msg)
+        private void SortMediaDescriptions(Sdp.Message msg)
         {
             MediaDescription[] mds = msg.MediaDescriptions;
             foreach (MediaDescription md in mds)

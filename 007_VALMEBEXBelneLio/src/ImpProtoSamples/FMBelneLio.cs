@@ -621,6 +621,7 @@ namespace VALMEBEX.BelneLio.Ice {
 		Failed = 3
 	}
 	internal enum LocalRelayedCandidateState {
+		New = 0,
 		Allocated = 1,
 		Refreshing = 2,
 		Closing = 3,

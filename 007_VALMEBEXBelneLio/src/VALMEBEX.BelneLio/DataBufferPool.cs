@@ -38,6 +38,14 @@ namespace VALMEBEX.BelneLio
 		}
 
 		/// <summary>
+		/// Gets whether buffers can be pooled on this platform (always: the pool is managed arrays).
+		/// </summary>
+		public static bool IsSupported
+		{
+			get { return true; }
+		}
+
+		/// <summary>
 		/// Gets a pool that tags its buffers with the given type's name.
 		/// </summary>
 		public static IDataBufferPool GetTracer(Type type)

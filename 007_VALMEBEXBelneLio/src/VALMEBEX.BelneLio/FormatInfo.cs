@@ -101,6 +101,18 @@ namespace VALMEBEX.BelneLio
         }
 
         /// <summary>
+        /// Determines whether another format info has the same name (case-insensitive), clock rate and channel count.
+        /// </summary>
+        /// <param name="instance">The other format info.</param>
+        public bool IsEquivalent(FormatInfo instance)
+        {
+            return instance != null &&
+                string.Equals(instance.Name, Name, System.StringComparison.OrdinalIgnoreCase) &&
+                instance.ClockRate == ClockRate &&
+                instance.ChannelCount == ChannelCount;
+        }
+
+        /// <summary>
         /// Returns a string that represents this instance.
         /// </summary>
         public override string ToString()

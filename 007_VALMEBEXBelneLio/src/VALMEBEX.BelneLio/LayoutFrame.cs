@@ -26,6 +26,26 @@ namespace VALMEBEX.BelneLio
         public int Height { get; set; }
 
         /// <summary>
+        /// Gets or sets the id of the view shown in this frame.
+        /// </summary>
+        public string ViewId { get; set; }
+
+        /// <summary>
+        /// Gets or sets the id of the user whose media is shown in this frame.
+        /// </summary>
+        public string UserId { get; set; }
+
+        /// <summary>
+        /// Gets or sets the id of the device whose media is shown in this frame.
+        /// </summary>
+        public string DeviceId { get; set; }
+
+        /// <summary>
+        /// Gets or sets the id of the client whose media is shown in this frame.
+        /// </summary>
+        public string ClientId { get; set; }
+
+        /// <summary>
         /// Creates a layout frame.
         /// </summary>
         /// <param name="x">The X coordinate.</param>
@@ -89,6 +109,18 @@ namespace VALMEBEX.BelneLio
                 jsonObject["y"] = JsonSerializer.SerializeInteger(frame.Y);
                 jsonObject["w"] = JsonSerializer.SerializeInteger(frame.Width);
                 jsonObject["h"] = JsonSerializer.SerializeInteger(frame.Height);
+                if (frame.UserId != null)
+                {
+                    jsonObject["userId"] = JsonSerializer.SerializeString(frame.UserId);
+                }
+                if (frame.DeviceId != null)
+                {
+                    jsonObject["deviceId"] = JsonSerializer.SerializeString(frame.DeviceId);
+                }
+                if (frame.ClientId != null)
+                {
+                    jsonObject["clientId"] = JsonSerializer.SerializeString(frame.ClientId);
+                }
             });
         }
 
@@ -113,6 +145,15 @@ namespace VALMEBEX.BelneLio
                         break;
                     case "h":
                         frame.Height = JsonSerializer.DeserializeInteger(valueJson).Value;
+                        break;
+                    case "userId":
+                        frame.UserId = JsonSerializer.DeserializeString(valueJson);
+                        break;
+                    case "deviceId":
+                        frame.DeviceId = JsonSerializer.DeserializeString(valueJson);
+                        break;
+                    case "clientId":
+                        frame.ClientId = JsonSerializer.DeserializeString(valueJson);
                         break;
                 }
             });

@@ -11,6 +11,8 @@ namespace VALMEBEX.BelneLio
 
 		public string ConnectionId { get; set; }
 
+		public string ExternalConnectionId { get; set; }
+
 		public string StreamId { get; set; }
 
 		public string MediaSourceId { get; set; }
@@ -49,6 +51,7 @@ namespace VALMEBEX.BelneLio
 			var sb = new StringBuilder();
 			Append(sb, "label", Label);
 			Append(sb, "connection", ConnectionId);
+			Append(sb, "externalConnection", ExternalConnectionId);
 			Append(sb, "stream", StreamId);
 			Append(sb, "source", MediaSourceId);
 			Append(sb, "pipe", MediaPipeId);

@@ -81,6 +81,43 @@ namespace VALMEBEX.BelneLio
         }
 
         /// <summary>
+        /// Gets the transmission rating (R, 0 to 93.2) of a network path with the simplified E-model of ITU-T G.107:
+        /// delay impairment from the one-way delay (half the round trip, plus twice the jitter, plus 10 ms of processing)
+        /// and loss impairment of 2.5 per percent of packets lost.
+        /// </summary>
+        /// <param name="lossFraction">The fraction (0 to 1) of packets lost.</param>
+        /// <param name="roundTripTime">The round-trip time in milliseconds (negative if unknown).</param>
+        /// <param name="jitter">The jitter in milliseconds.</param>
+        protected static double GetRating(double lossFraction, int roundTripTime, double jitter)
+        {
+            var latency = (roundTripTime > 0 ? roundTripTime / 2.0 : 0.0) + 2.0 * (jitter > 0 ? jitter : 0.0) + 10.0;
+            var delayImpairment = latency < 160.0 ? latency / 40.0 : (latency - 120.0) / 10.0;
+            var lossImpairment = MathAssistant.Min(MathAssistant.Max(lossFraction, 0.0), 1.0) * 100.0 * 2.5;
+            return MathAssistant.Min(MathAssistant.Max(93.2 - delayImpairment - lossImpairment, 0.0), 93.2);
+        }
+
+        /// <summary>
+        /// Gets the network quality (0 to 1) of a transmission rating.
+        /// </summary>
+        protected static double GetQuality(double rating)
+        {
+            return rating / 93.2;
+        }
+
+        /// <summary>
+        /// Gets the mean opinion score estimate (1 to 4.5) of a transmission rating.
+        /// </summary>
+        protected static double GetScore(double rating)
+        {
+            if (rating <= 0)
+            {
+                return 1.0;
+            }
+            var score = 1.0 + 0.035 * rating + 0.000007 * rating * (rating - 60.0) * (100.0 - rating);
+            return MathAssistant.Min(MathAssistant.Max(score, 1.0), 4.5);
+        }
+
+        /// <summary>
         /// Determines whether the fields of this instance equal those of another.
         /// </summary>
         protected bool IsComponentEquivalent(MediaComponentStats instance)

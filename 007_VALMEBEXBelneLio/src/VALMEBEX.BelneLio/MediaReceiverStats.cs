@@ -29,6 +29,29 @@ namespace VALMEBEX.BelneLio
         public long Jitter { get; set; }
 
         /// <summary>
+        /// Gets the quality (0 to 1) of the network path the stream arrives on, from its packet loss, jitter and round-trip time.
+        /// </summary>
+        public double NetworkQuality
+        {
+            get { return GetQuality(GetRating()); }
+        }
+
+        /// <summary>
+        /// Gets the mean opinion score estimate (1 to 4.5) of the network path the stream arrives on.
+        /// </summary>
+        public double NetworkScore
+        {
+            get { return GetScore(GetRating()); }
+        }
+
+        private double GetRating()
+        {
+            var expected = PacketsReceived + PacketsLost;
+            var lossFraction = expected > 0 && PacketsLost > 0 ? (double)PacketsLost / expected : 0.0;
+            return GetRating(lossFraction, RoundTripTime, Jitter);
+        }
+
+        /// <summary>
         /// Determines whether this instance equals another.
         /// </summary>
         public bool IsEquivalent(MediaReceiverStats instance)

@@ -17,6 +17,29 @@ namespace VALMEBEX.BelneLio
         public RemoteReceiverStats LastRemoteReceiverStats { get; set; }
 
         /// <summary>
+        /// Gets the quality (0 to 1) of the network path the stream is sent on, from the loss and jitter the
+        /// remote receiver reports and the round-trip time (1 until the remote receiver reports).
+        /// </summary>
+        public double NetworkQuality
+        {
+            get
+            {
+                var report = LastRemoteReceiverStats;
+                if (report == null)
+                {
+                    return 1.0;
+                }
+                var jitter = 0.0;
+                var codec = Codec;
+                if (codec != null && codec.ClockRate > 0)
+                {
+                    jitter = report.InterarrivalJitter * 1000.0 / codec.ClockRate;
+                }
+                return GetQuality(GetRating(report.FractionLost / 256.0, RoundTripTime, jitter));
+            }
+        }
+
+        /// <summary>
         /// Determines whether this instance equals another.
         /// </summary>
         public bool IsEquivalent(MediaSenderStats instance)

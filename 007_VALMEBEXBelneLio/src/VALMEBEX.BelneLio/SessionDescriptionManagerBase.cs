@@ -389,7 +389,7 @@ namespace VALMEBEX.BelneLio
             return null;
         }
 
-        internal static void UpdateTrickleIcePolicy(Message message, TrickleIcePolicy policy)
+        internal static void UpdateTrickleIcePolicy(Sdp.Message message, TrickleIcePolicy policy)
         {
             if (policy == TrickleIcePolicy.FullTrickle || policy == TrickleIcePolicy.HalfTrickle)
             {

@@ -75,6 +75,32 @@ namespace VALMEBEX.BelneLio
 			return Compose(!IsSendDisabled(direction), !disabled);
 		}
 
+		public static bool IsSendDisabled(string direction)
+		{
+			return IsSendDisabled(DirectionFromString(direction));
+		}
+
+		public static bool IsReceiveDisabled(string direction)
+		{
+			return IsReceiveDisabled(DirectionFromString(direction));
+		}
+
+		/// <summary>
+		/// Gets the SDP name of the direction with sending turned off or on, keeping its receive half.
+		/// </summary>
+		public static string SetSendDisabled(string direction, bool disabled)
+		{
+			return DirectionToString(SetSendDisabled(DirectionFromString(direction), disabled));
+		}
+
+		/// <summary>
+		/// Gets the SDP name of the direction with receiving turned off or on, keeping its send half.
+		/// </summary>
+		public static string SetReceiveDisabled(string direction, bool disabled)
+		{
+			return DirectionToString(SetReceiveDisabled(DirectionFromString(direction), disabled));
+		}
+
 		private static StreamDirection Compose(bool send, bool receive)
 		{
 			if (send && receive)

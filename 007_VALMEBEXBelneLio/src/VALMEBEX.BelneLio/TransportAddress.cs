@@ -13,6 +13,14 @@ namespace VALMEBEX.BelneLio
 
 		public int Port { get; private set; }
 
+		/// <summary>
+		/// Gets the family (IPv4 or IPv6) of the IP address.
+		/// </summary>
+		public AddressType AddressType
+		{
+			get { return LocalNetwork.GetAddressType(IPAddress); }
+		}
+
 		public TransportAddress(string ipAddress, int port)
 		{
 			IPAddress = SanitizeIPAddress(ipAddress);

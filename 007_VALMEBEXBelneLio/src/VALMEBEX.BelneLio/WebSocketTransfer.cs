@@ -230,7 +230,7 @@ namespace VALMEBEX.BelneLio {
 		private void FailAll(Exception ex) {
 			var failed = new List<PendingRequest>();
 			lock (_Lock) {
-				failed.AddRange(_Pending);
+				failed.AddRange(_Pending.ToList());
 				_Pending.Clear();
 			}
 			foreach (var pending in failed) {

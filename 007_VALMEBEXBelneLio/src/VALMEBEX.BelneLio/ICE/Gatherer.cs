@@ -557,7 +557,7 @@ namespace VALMEBEX.BelneLio.Ice
 			}
 			try
 			{
-				var addresses = Dns.GetHostAddresses(host);
+				var addresses = System.Net.Dns.GetHostAddresses(host);
 				var ipAddresses = new List<string>();
 				foreach (var address in addresses)
 				{

@@ -270,7 +270,7 @@ namespace VALMEBEX.BelneLio.Ice
 			var relayed = false;
 			var socket = Socket;
 			TransportAddress address = null;
-			Message message = null;
+			Stun.Message message = null;
 			DataBuffer newBuffer = null;
 			if (socket != null && !socket.IsClosed)
 			{
@@ -315,13 +315,13 @@ namespace VALMEBEX.BelneLio.Ice
 			return false;
 		}
 
-		private Message PostProcess(DataBuffer buffer, TransportAddress address, out DataBuffer newBuffer, out TransportAddress newAddress, out bool relayed, out int readLength)
+		private Stun.Message PostProcess(DataBuffer buffer, TransportAddress address, out DataBuffer newBuffer, out TransportAddress newAddress, out bool relayed, out int readLength)
 		{
-			Message message = null;
+			Stun.Message message = null;
 			readLength = 0;
 			try
 			{
-				message = Message.ReadFrom(buffer, 0, out readLength);
+				message = Stun.Message.ReadFrom(buffer, 0, out readLength);
 				if (message is DataIndication)
 				{
 					var data = message.GetData();
@@ -329,7 +329,7 @@ namespace VALMEBEX.BelneLio.Ice
 					newBuffer = data.Data;
 					newAddress = new TransportAddress(address2.IPAddress, address2.Port);
 					relayed = true;
-					message = Message.ReadFrom(newBuffer);
+					message = Stun.Message.ReadFrom(newBuffer);
 					return message;
 				}
 			} catch (System.Exception)
@@ -592,7 +592,7 @@ namespace VALMEBEX.BelneLio.Ice
 			return true;
 		}
 		
-		internal static Error ValidateResponse(SendMessageArgs sendRequestArgs, Message response, TransportAddress remoteAddress)
+		internal static Error ValidateResponse(SendMessageArgs sendRequestArgs, Stun.Message response, TransportAddress remoteAddress)
 		{
 			if (sendRequestArgs.Message is BindingRequest && !(response is BindingResponse))
 			{
@@ -609,7 +609,7 @@ namespace VALMEBEX.BelneLio.Ice
 						response.TransactionId.ToHexString(), sendRequestArgs.Message.TransactionId.ToHexString())));
 			}
 
-			if (response.MessageType == MessageType.ErrorResponse)
+			if (response.MessageType == Stun.MessageType.ErrorResponse)
 			{
 				var code = response.GetErrorCode();
 				if (code == null)

@@ -154,7 +154,7 @@ namespace VALMEBEX.BelneLio
 			{
 				// Fallback to just using the address list reported by the host entry
 
-				var hostAddresses = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
+				var hostAddresses = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).AddressList;
 				foreach (var ip in hostAddresses)
 				{
 					var ipAddress = ip.ToString();

@@ -12,7 +12,7 @@ namespace VALMEBEX.BelneLio {
             this.InnerDataChannel = null;
         }
 
-        internal Channel InnerDataChannel { get; set; }
+        internal Reliable.Channel InnerDataChannel { get; set; }
 
         public DataChannel(string label) : this(label, true) {
         }
@@ -26,7 +26,7 @@ namespace VALMEBEX.BelneLio {
 
         internal DataChannel(string label, bool ordered, string subprotocol, bool internalChannel) : base(label, ordered, subprotocol, internalChannel) { }
 
-        internal DataChannel(Channel innerChannel, object stateLock)
+        internal DataChannel(Reliable.Channel innerChannel, object stateLock)
             : this(innerChannel.Label, innerChannel.Ordered, innerChannel.SubProtocol, innerChannel.Label.StartsWith("fm/")) {
             this.InnerDataChannel = innerChannel;
             this.StateLock = stateLock;
@@ -35,7 +35,7 @@ namespace VALMEBEX.BelneLio {
         protected override void ProcessStateLockChange() {
             base.ProcessStateLockChange();
             if (this.InnerDataChannel == null) {
-                this.InnerDataChannel = new Channel(this.Label, this.Ordered, this.Subprotocol, this.StateLock);
+                this.InnerDataChannel = new Reliable.Channel(this.Label, this.Ordered, this.Subprotocol, this.StateLock);
             }
             AttachInnerEventListeners();
         }
@@ -90,7 +90,7 @@ namespace VALMEBEX.BelneLio {
         }
 
         internal override void PromisedSendDataString(string dataString, int dataLength, Promise<object> promise) {
-            Channel c = InnerDataChannel;
+            Reliable.Channel c = InnerDataChannel;
             if (c != null) {
                 c.SendString(dataString,
                     delegate () {
@@ -111,7 +111,7 @@ namespace VALMEBEX.BelneLio {
             if (onDataSending != null) {
                 onDataSending(dataBytes);
             }
-            Channel c = InnerDataChannel;
+            Reliable.Channel c = InnerDataChannel;
             if (c != null) {
                 c.SendBytes(dataBytes,
                     delegate () {
@@ -125,7 +125,7 @@ namespace VALMEBEX.BelneLio {
             }
         }
 
-        private void ProcessInnerChannelStateChange(Channel channel) {
+        private void ProcessInnerChannelStateChange(Reliable.Channel channel) {
             ChannelState innerChannelState = channel.State;
             switch (innerChannelState) {
                 case ChannelState.Opening:

@@ -108,14 +108,14 @@ namespace VALMEBEX.BelneLio.Vp9
 			}
 			if (message.LayerIndicesPresent)
 			{
-				byte temporalLayerId = stream.Read3();
+				byte temporalLayerId = (byte)stream.Read3();
 				bool switchingPoint = stream.Read1();
-				byte spatialLayerId = stream.Read3();
+				byte spatialLayerId = (byte)stream.Read3();
 				bool homogeneity = stream.Read1();
 
 				if (!message.FlexibleMode)
 				{
-					byte tl0PicIdx = stream.Read8();
+					byte tl0PicIdx = (byte)stream.Read8();
 				}
 			}
 			if (message.InterPicturePredictedLayerFrame && message.FlexibleMode)
@@ -123,7 +123,7 @@ namespace VALMEBEX.BelneLio.Vp9
 				bool nBit = false;
 				do
 				{
-					short pDiff = stream.Read7();
+					short pDiff = (short)stream.Read7();
 					nBit = stream.Read1();
 				} while (nBit);
 			}
@@ -150,17 +150,17 @@ namespace VALMEBEX.BelneLio.Vp9
 
 				if (groupPresent)
 				{
-					byte groupCount = stream.Read8();
+					byte groupCount = (byte)stream.Read8();
 					for (int i = 0; i < groupCount; i++)
 					{
-						byte temporalLayerId = stream.Read3();
+						byte temporalLayerId = (byte)stream.Read3();
 						bool switchingPoint = stream.Read1();
-						byte numberOfDependantFrames = stream.Read2();
+						byte numberOfDependantFrames = (byte)stream.Read2();
 
 						stream.NextByte();
 						for (int j = 0; j < numberOfDependantFrames; j++)
 						{
-							byte dependantFrame = stream.Read8();
+							byte dependantFrame = (byte)stream.Read8();
 						}
 					}
 				}

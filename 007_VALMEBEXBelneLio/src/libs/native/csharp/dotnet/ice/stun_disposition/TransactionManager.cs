@@ -103,7 +103,7 @@ namespace VALMEBEX.BelneLio.Ice
             if (item != null && caller != null)
             {
                 SendMessageArgs sendMessageArgs = (SendMessageArgs)item.State;
-                Message message = sendMessageArgs == null ? null : sendMessageArgs.Message;
+                Stun.Message message = sendMessageArgs == null ? null : sendMessageArgs.Message;
                 DataBuffer transactionId = message == null ? null : message.TransactionId;
 
                 if (transactionId != null)
