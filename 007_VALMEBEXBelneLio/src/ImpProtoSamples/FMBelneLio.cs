@@ -227,7 +227,9 @@ namespace VALMEBEX.BelneLio {
 		FloatRemote = 2,
 		Block = 3,
 		Inline = 4,
-		InlineOverflow = 5
+		InlineOverflow = 5,
+		// alias: the local view floats over the remote views
+		Overlay = FloatLocal
 	}
 	public enum LayoutOrigin {
 		TopLeft = 1,
