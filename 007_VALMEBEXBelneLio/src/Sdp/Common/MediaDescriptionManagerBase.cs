@@ -19,7 +19,7 @@ namespace VALMEBEX.BelneLio
             }
         }        
 
-        public virtual Error ProcessSdpMediaDescription(MediaDescriptionRequirementsBase mediaRequirements, Message sdpMessage, int index, bool isLocalDescription, bool isRenegotiation, bool isOffer)
+        public virtual Error ProcessSdpMediaDescription(MediaDescriptionRequirementsBase mediaRequirements, Sdp.Message sdpMessage, int index, bool isLocalDescription, bool isRenegotiation, bool isOffer)
         {
             mediaRequirements.MediaStreamIdentifier = SyncroniseMediaIdentification(sdpMessage.MediaDescriptions[index], index);
             MediaStreamIdentifier = mediaRequirements.MediaStreamIdentifier;

@@ -13,7 +13,7 @@ namespace VALMEBEX.BelneLio {
         public int SctpPort { get => _sctpPort; set => _sctpPort = value; }
         public long MaxMessageSize { get => _maxMessageSize; }
 
-        public override MediaDescription CreateSdpMediaDescription(MediaDescriptionRequirements requirements, Message sdpMessage, bool isOffer, bool renegotiation)
+        public override MediaDescription CreateSdpMediaDescription(MediaDescriptionRequirements requirements, Sdp.Message sdpMessage, bool isOffer, bool renegotiation)
         {
             var mediaDescription = base.CreateSdpMediaDescription(requirements, sdpMessage, isOffer, renegotiation);
 
@@ -49,7 +49,7 @@ namespace VALMEBEX.BelneLio {
             return mediaDescription;
         }
 
-        public override Error ProcessSdpMediaDescription(MediaDescriptionRequirementsBase mediaRequirements, Message sdpMessage, int index, bool isLocalDescription, bool isRenegotiation, bool isOffer)
+        public override Error ProcessSdpMediaDescription(MediaDescriptionRequirementsBase mediaRequirements, Sdp.Message sdpMessage, int index, bool isLocalDescription, bool isRenegotiation, bool isOffer)
         {
 
             Error error = base.ProcessSdpMediaDescription(mediaRequirements, sdpMessage,
