@@ -255,9 +255,28 @@ namespace VALMEBEX.BelneLio {
 				}
 				_Inputs.Add(input);
 			}
+			AssignSynchronizationSource(input);
 			input.OnRaiseFrame += ProcessInputFrame;
 			input.OnRaiseControlFrameResponses += ProcessInputControlFrameResponses;
 			UpdateLocalDirection(oldCapabilities);
+		}
+
+		// The sources feeding this stream stamp their frames with the stream's SSRC (the one in the SDP), so that
+		// the RTP sender and the bitrate requests (TMMBR) addressed to it reach the whole send pipeline.
+		private void AssignSynchronizationSource(TIOutput input) {
+			var source = input as TSource;
+			if (source != null) {
+				if (source.OutputSynchronizationSource == -1) {
+					source.OutputSynchronizationSource = _LocalSynchronizationSource;
+				}
+				return;
+			}
+			var pipe = input as TPipe;
+			if (pipe != null) {
+				foreach (var pipeInput in pipe.Inputs) {
+					AssignSynchronizationSource(pipeInput);
+				}
+			}
 		}
 
 		/// <summary>
@@ -545,6 +564,9 @@ namespace VALMEBEX.BelneLio {
 			if (frame.Discard || !IsSending) {
 				return;
 			}
+			if (frame.SynchronizationSource != _LocalSynchronizationSource) {
+				frame.SynchronizationSource = _LocalSynchronizationSource;
+			}
 			var transport = RtpTransport;
 			if (transport == null) {
 				return;
@@ -705,8 +727,9 @@ namespace VALMEBEX.BelneLio {
 				return;
 			}
 			foreach (var input in Inputs) {
-				if (!IsInjected(input.OutputFormat)) {
-					input.ProcessControlFrames(new MediaControlFrame[] { TmmbrControlFrame.Normalized(maxBitrate, input.OutputSynchronizationSource) });
+				var synchronizationSource = input.OutputSynchronizationSource;
+				if (!IsInjected(input.OutputFormat) && synchronizationSource != -1) {
+					input.ProcessControlFrames(new MediaControlFrame[] { TmmbrControlFrame.Normalized(maxBitrate, synchronizationSource) });
 				}
 			}
 		}
@@ -748,6 +771,8 @@ namespace VALMEBEX.BelneLio {
 			RelatedMediaDescription = sdpMediaDescription;
 
 			if (isLocalDescription) {
+				// the session may have renumbered payload types (one numbering across bundled streams); keep them
+				RememberLocalPayloadTypes(sdpMediaDescription);
 				var direction = sdpMediaDescription.StreamDirection;
 				if (direction != StreamDirection.Unset && direction != LocalDirection) {
 					LocalDirection = direction;
@@ -964,6 +989,26 @@ namespace VALMEBEX.BelneLio {
 			}
 			lock (_TransportLock) {
 				_RemoteFormats = remoteFormats;
+			}
+		}
+
+		private void RememberLocalPayloadTypes(Sdp.MediaDescription sdpMediaDescription) {
+			var candidates = new List<TFormat>();
+			foreach (var input in Inputs) {
+				AddCandidateFormat(candidates, input.OutputFormat);
+			}
+			foreach (var output in Outputs) {
+				AddCandidateFormat(candidates, output.InputFormat);
+			}
+			foreach (var mapAttribute in sdpMediaDescription.GetRtpMapAttributes()) {
+				var format = CreateFormat(mapAttribute, mapAttribute.RelatedFormatParametersAttribute);
+				if (format == null) {
+					continue;
+				}
+				var candidate = FindEquivalent(candidates, format);
+				if (candidate != null) {
+					_LocalPayloadTypes[candidate.FullName] = mapAttribute.PayloadType;
+				}
 			}
 		}
 
@@ -1240,6 +1285,43 @@ namespace VALMEBEX.BelneLio {
 		#endregion
 
 		#region Info
+
+		/// <summary>
+		/// Gets the stats of this stream: its transports and the RTP senders and receivers.
+		/// </summary>
+		internal MediaStreamStats GetStats() {
+			var stats = new MediaStreamStats {
+				Id = Id,
+				Timestamp = DateTime.UtcNow,
+				Type = Type,
+				Direction = Direction,
+				MaxSendBitrate = MaxSendBitrate,
+				MaxReceiveBitrate = MaxReceiveBitrate
+			};
+
+			var coreTransport = CoreTransportRtp;
+			if (coreTransport != null) {
+				var transportStats = coreTransport.GetStats();
+				var rtcpCoreTransport = CoreTransportRtcp;
+				transportStats.RtcpTransport = rtcpCoreTransport != null && rtcpCoreTransport != coreTransport ? rtcpCoreTransport.GetStats() : transportStats;
+				stats.Transport = transportStats;
+			}
+
+			var transport = RtpTransport;
+			if (transport != null) {
+				var senders = new List<MediaSenderStats>();
+				foreach (var sender in transport.Senders) {
+					senders.Add(sender.GetStats());
+				}
+				var receivers = new List<MediaReceiverStats>();
+				foreach (var receiver in transport.Receivers) {
+					receivers.Add(receiver.GetStats());
+				}
+				stats.Senders = senders.ToArray();
+				stats.Receivers = receivers.ToArray();
+			}
+			return stats;
+		}
 
 		protected override void PopulateInfo(MediaStreamInfo info) {
 			var sendFormats = new List<FormatInfo>();
