@@ -895,7 +895,7 @@ namespace VALMEBEX.BelneLio {
 			var formats = new List<TFormat>();
 			var usedPayloadTypes = new List<int>();
 			foreach (var candidate in candidates) {
-				var remoteFormat = FindEquivalent(remoteFormats, candidate);
+				var remoteFormat = FindMatching(remoteFormats, candidate);
 				if (!isOffer && remoteFormats.Count > 0 && remoteFormat == null) {
 					// an answer holds only formats of the offer
 					continue;
@@ -978,6 +978,24 @@ namespace VALMEBEX.BelneLio {
 			return null;
 		}
 
+		// an equivalent format, or else one compatible with it (e.g. another H.264 level the codec can handle)
+		private static TFormat FindMatching(List<TFormat> formats, TFormat format) {
+			var equivalent = FindEquivalent(formats, format);
+			if (equivalent != null) {
+				return equivalent;
+			}
+			var packetizedFormat = format.Clone();
+			packetizedFormat.IsPacketized = true;
+			foreach (var f in formats) {
+				var packetized = f.Clone();
+				packetized.IsPacketized = true;
+				if (packetized.IsCompatible(packetizedFormat)) {
+					return f;
+				}
+			}
+			return null;
+		}
+
 		private void ReadRemoteFormats(Sdp.MediaDescription sdpMediaDescription) {
 			var remoteFormats = new List<TFormat>();
 			foreach (var mapAttribute in sdpMediaDescription.GetRtpMapAttributes()) {
@@ -1005,7 +1023,7 @@ namespace VALMEBEX.BelneLio {
 				if (format == null) {
 					continue;
 				}
-				var candidate = FindEquivalent(candidates, format);
+				var candidate = FindMatching(candidates, format);
 				if (candidate != null) {
 					_LocalPayloadTypes[candidate.FullName] = mapAttribute.PayloadType;
 				}
@@ -1018,7 +1036,7 @@ namespace VALMEBEX.BelneLio {
 			var negotiated = new List<TFormat>();
 			lock (_TransportLock) {
 				foreach (var remoteFormat in _RemoteFormats) {
-					var localFormat = FindEquivalent(localFormats, remoteFormat);
+					var localFormat = FindMatching(localFormats, remoteFormat);
 					if (localFormat == null) {
 						continue;
 					}
