@@ -4,6 +4,9 @@ namespace VALMEBEX.BelneLio
 {
     internal class WssPacket
     {
+        protected const int VERSION_0 = 0;
+        protected const int STREAM_ID_0 = 0;
+
         private DataBuffer _buffer;
 
         virtual internal DataBuffer Buffer { get => _buffer; set => _buffer = value; }
