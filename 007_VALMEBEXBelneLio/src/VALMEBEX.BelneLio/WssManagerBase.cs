@@ -38,7 +38,7 @@ namespace VALMEBEX.BelneLio
         // the service connections in use, by URL, and the connections waiting for one to open
         private static readonly object _serviceLock = new object();
         private static readonly Dictionary<string, WssServiceConnection> _serviceConnections = new Dictionary<string, WssServiceConnection>();
-        private static readonly Dictionary<string, List<WssConnectionOpenAwaitArgs>> _openAwaits = new Dictionary<string, List<WssConnectionOpenAwaitArgs>>();
+        private static readonly Dictionary<WssServiceConnection, List<WssConnectionOpenAwaitArgs>> _openAwaits = new Dictionary<WssServiceConnection, List<WssConnectionOpenAwaitArgs>>();
 
         protected readonly object _lock = new object();
         protected readonly WssServiceOpenArgs _openArgs;
@@ -55,8 +55,10 @@ namespace VALMEBEX.BelneLio
 
         private readonly string _connectionId;
         private readonly AtomicLong _plisReceived = new AtomicLong();
-        private readonly Dictionary<int, Promise<object>> _changeResponsePromises = new Dictionary<int, Promise<object>>();
+        // the connection update waiting for the server to confirm the changes on these stream ids
+        private Promise<object> _changeResponsePromise;
         private readonly List<int> _changeResponseStreamIds = new List<int>();
+        private readonly List<int> _changeResponseListenerStreamIds = new List<int>();
         private long _noServerSinceMillis = -1;
         private int _noServerBackoff = InitialNoServerBackoff;
         private bool _streaming;
@@ -364,7 +366,7 @@ namespace VALMEBEX.BelneLio
                     }
                     else
                     {
-                        _openAwaits[url].Add(new WssConnectionOpenAwaitArgs(_connectionId, promise));
+                        _openAwaits[serviceConnection].Add(new WssConnectionOpenAwaitArgs(_connectionId, promise));
                     }
                     return promise;
                 }
@@ -379,7 +381,7 @@ namespace VALMEBEX.BelneLio
                     return promise;
                 }
                 _serviceConnections[url] = serviceConnection;
-                _openAwaits[url] = new List<WssConnectionOpenAwaitArgs> { new WssConnectionOpenAwaitArgs(_connectionId, promise) };
+                _openAwaits[serviceConnection] = new List<WssConnectionOpenAwaitArgs> { new WssConnectionOpenAwaitArgs(_connectionId, promise) };
             }
 
             var opened = serviceConnection;
@@ -396,7 +398,7 @@ namespace VALMEBEX.BelneLio
             };
             opened.Open().Then((o) =>
             {
-                foreach (var awaitArgs in TakeOpenAwaits(url))
+                foreach (var awaitArgs in TakeOpenAwaits(opened))
                 {
                     opened.AddConnection(awaitArgs.RequestingConnectionId);
                     awaitArgs.Promise.Resolve(opened);
@@ -411,7 +413,7 @@ namespace VALMEBEX.BelneLio
                         _serviceConnections.Remove(url);
                     }
                 }
-                foreach (var awaitArgs in TakeOpenAwaits(url))
+                foreach (var awaitArgs in TakeOpenAwaits(opened))
                 {
                     awaitArgs.Promise.Reject(ex);
                 }
@@ -419,16 +421,16 @@ namespace VALMEBEX.BelneLio
             return promise;
         }
 
-        private static List<WssConnectionOpenAwaitArgs> TakeOpenAwaits(string url)
+        private static List<WssConnectionOpenAwaitArgs> TakeOpenAwaits(WssServiceConnection serviceConnection)
         {
             lock (_serviceLock)
             {
                 List<WssConnectionOpenAwaitArgs> awaits;
-                if (!_openAwaits.TryGetValue(url, out awaits))
+                if (!_openAwaits.TryGetValue(serviceConnection, out awaits))
                 {
                     return new List<WssConnectionOpenAwaitArgs>();
                 }
-                _openAwaits.Remove(url);
+                _openAwaits.Remove(serviceConnection);
                 return awaits;
             }
         }
@@ -650,8 +652,8 @@ namespace VALMEBEX.BelneLio
             {
                 if (_changeResponseStreamIds.Remove(response.StreamId) && _changeResponseStreamIds.Count == 0)
                 {
-                    _changeResponsePromises.TryGetValue(0, out promise);
-                    _changeResponsePromises.Remove(0);
+                    promise = _changeResponsePromise;
+                    _changeResponsePromise = null;
                 }
             }
             if (promise != null)
@@ -686,13 +688,13 @@ namespace VALMEBEX.BelneLio
                 {
                     demuxer.AddOnKeyFrameRequestReceived(videoStreamId.ToString(), ProcessKeyFrameRequest);
                     demuxer.AddOnMediaChangeRequest(videoStreamId.ToString(), ProcessMediaChangeRequest);
-                    demuxer.AddOnMediaChangeResponse(videoStreamId.ToString(), ProcessMediaChangeResponse);
                 }
                 if (audioStreamId > 0)
                 {
                     demuxer.AddOnMediaChangeRequest(audioStreamId.ToString(), ProcessMediaChangeRequest);
-                    demuxer.AddOnMediaChangeResponse(audioStreamId.ToString(), ProcessMediaChangeResponse);
                 }
+                ListenForMediaChangeResponses(demuxer, audioStreamId);
+                ListenForMediaChangeResponses(demuxer, videoStreamId);
             }
         }
 
@@ -726,16 +728,31 @@ namespace VALMEBEX.BelneLio
                 remoteMediaStreamer.Start();
             }
 
-            if (audioStreamId > 0)
-            {
-                demuxer.AddOnMediaChangeResponse(audioStreamId.ToString(), ProcessMediaChangeResponse);
-            }
+            ListenForMediaChangeResponses(demuxer, audioStreamId);
+            ListenForMediaChangeResponses(demuxer, videoStreamId);
             if (videoStreamId > 0)
             {
-                demuxer.AddOnMediaChangeResponse(videoStreamId.ToString(), ProcessMediaChangeResponse);
                 // the decoder needs a key frame to start with
                 RequestRemoteKeyFrame(videoStreamId);
             }
+        }
+
+        // once per stream id, for a connection that both sends and receives on it
+        private void ListenForMediaChangeResponses(WssDemuxer demuxer, int streamId)
+        {
+            if (streamId <= 0)
+            {
+                return;
+            }
+            lock (_lock)
+            {
+                if (_changeResponseListenerStreamIds.Contains(streamId))
+                {
+                    return;
+                }
+                _changeResponseListenerStreamIds.Add(streamId);
+            }
+            demuxer.AddOnMediaChangeResponse(streamId.ToString(), ProcessMediaChangeResponse);
         }
 
         /// <summary>
@@ -812,8 +829,8 @@ namespace VALMEBEX.BelneLio
             lock (_lock)
             {
                 // a newer update replaces one still waiting for its confirmation
-                _changeResponsePromises.TryGetValue(0, out previous);
-                _changeResponsePromises[0] = promise;
+                previous = _changeResponsePromise;
+                _changeResponsePromise = promise;
                 _changeResponseStreamIds.Clear();
                 foreach (var request in requests)
                 {
@@ -825,13 +842,38 @@ namespace VALMEBEX.BelneLio
                 previous.Resolve(null);
             }
 
+            var timeout = _connection == null ? 0 : _connection.Timeout;
+            if (timeout > 0)
+            {
+                PromiseBase<object>.Delay<object>(timeout).Then((o) =>
+                {
+                    bool timedOut;
+                    lock (_lock)
+                    {
+                        timedOut = _changeResponsePromise == promise;
+                        if (timedOut)
+                        {
+                            _changeResponsePromise = null;
+                            _changeResponseStreamIds.Clear();
+                        }
+                    }
+                    if (timedOut)
+                    {
+                        promise.Reject(new Exception("The WebSocket media server did not confirm the media parameters change in time."));
+                    }
+                });
+            }
+
             foreach (var request in requests)
             {
                 if (!serviceConnection.Send(request))
                 {
                     lock (_lock)
                     {
-                        _changeResponsePromises.Remove(0);
+                        if (_changeResponsePromise == promise)
+                        {
+                            _changeResponsePromise = null;
+                        }
                         _changeResponseStreamIds.Clear();
                     }
                     promise.Reject(new Exception("Could not send the media parameters change to the WebSocket media server."));
@@ -918,8 +960,8 @@ namespace VALMEBEX.BelneLio
                 }
                 _stopped = true;
                 serviceConnection = _serviceConnection;
-                _changeResponsePromises.TryGetValue(0, out changePromise);
-                _changeResponsePromises.Clear();
+                changePromise = _changeResponsePromise;
+                _changeResponsePromise = null;
                 _changeResponseStreamIds.Clear();
             }
 
@@ -953,12 +995,20 @@ namespace VALMEBEX.BelneLio
                     {
                         demuxer.RemoveOnKeyFrameRequestReceived(_videoStreamId.ToString(), ProcessKeyFrameRequest);
                         demuxer.RemoveOnMediaChangeRequest(_videoStreamId.ToString(), ProcessMediaChangeRequest);
-                        demuxer.RemoveOnMediaChangeResponse(_videoStreamId.ToString(), ProcessMediaChangeResponse);
                     }
                     if (_audioStreamId > 0)
                     {
                         demuxer.RemoveOnMediaChangeRequest(_audioStreamId.ToString(), ProcessMediaChangeRequest);
-                        demuxer.RemoveOnMediaChangeResponse(_audioStreamId.ToString(), ProcessMediaChangeResponse);
+                    }
+                    int[] listenerStreamIds;
+                    lock (_lock)
+                    {
+                        listenerStreamIds = _changeResponseListenerStreamIds.ToArray();
+                        _changeResponseListenerStreamIds.Clear();
+                    }
+                    foreach (var streamId in listenerStreamIds)
+                    {
+                        demuxer.RemoveOnMediaChangeResponse(streamId.ToString(), ProcessMediaChangeResponse);
                     }
 
                     if (serviceConnection.IsOpen)
