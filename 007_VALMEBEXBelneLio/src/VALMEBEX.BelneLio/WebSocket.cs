@@ -50,6 +50,14 @@ namespace VALMEBEX.BelneLio {
 			return url;
 		}
 
+		// the URL without its query (which may hold an access token)
+		private string LogUrl {
+			get {
+				var index = RequestUrl.IndexOf('?');
+				return index < 0 ? RequestUrl : RequestUrl.Substring(0, index);
+			}
+		}
+
 		/// <summary>
 		/// The number of bytes queued for sending but not sent yet.
 		/// </summary>
@@ -103,7 +111,7 @@ namespace VALMEBEX.BelneLio {
 				handshake.Dispose();
 				if (t.IsFaulted || t.IsCanceled) {
 					var ex = t.IsCanceled ? new Exception("Web socket handshake timed out.") : t.Exception.GetBaseException();
-					_log.Debug(string.Format("Could not open web socket to {0}.", RequestUrl), ex);
+					_log.Debug(string.Format("Could not open web socket to {0}.", LogUrl), ex);
 					Reset(socket);
 					RaiseOpenFailure(openArgs, t.IsCanceled ? WebSocketStatusCode.GoingAway : WebSocketStatusCode.Abnormal, ex);
 					return;
@@ -168,7 +176,7 @@ namespace VALMEBEX.BelneLio {
 				}
 			} catch (Exception ex) {
 				if (!IsClosing(socket)) {
-					_log.Debug(string.Format("Web socket to {0} failed.", RequestUrl), ex);
+					_log.Debug(string.Format("Web socket to {0} failed.", LogUrl), ex);
 					Reset(socket);
 					RaiseStreamFailure(openArgs, WebSocketStatusCode.Abnormal, ex);
 				}
@@ -232,7 +240,7 @@ namespace VALMEBEX.BelneLio {
 					}
 				} catch (Exception ex) {
 					if (!IsClosing(socket)) {
-						_log.Debug(string.Format("Could not send a message over the web socket to {0}.", RequestUrl), ex);
+						_log.Debug(string.Format("Could not send a message over the web socket to {0}.", LogUrl), ex);
 						Reset(socket);
 						RaiseStreamFailure(openArgs, WebSocketStatusCode.Abnormal, ex);
 					}
