@@ -1013,7 +1013,9 @@ namespace VALMEBEX.BelneLio
 
                     if (serviceConnection.IsOpen)
                     {
-                        serviceConnection.Send(new WssConnectionStateUpdate(_connectionId, ConnectionState.Closed));
+                        var connection = _connection;
+                        var state = connection != null && (connection.State == ConnectionState.Failing || connection.State == ConnectionState.Failed) ? ConnectionState.Failed : ConnectionState.Closed;
+                        serviceConnection.Send(new WssConnectionStateUpdate(_connectionId, state));
                     }
                     ReleaseServiceConnection(serviceConnection);
                 }
