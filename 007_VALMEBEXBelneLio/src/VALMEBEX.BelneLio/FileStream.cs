@@ -66,7 +66,8 @@ namespace VALMEBEX.BelneLio
 				{
 					Directory.CreateDirectory(directory);
 				}
-				_Stream = new System.IO.FileStream(Path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+				// unbuffered, so what is written (a log line, say) is in the file at once
+				_Stream = new System.IO.FileStream(Path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 1);
 				_Stream.Seek(0, SeekOrigin.End);
 			}
 			else
