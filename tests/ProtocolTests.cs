@@ -133,9 +133,11 @@ namespace VALMEBEX.BelneLio.Tests
             var sha256 = SHA256.Create().ComputeHash(bytes);
             Assert.Equal(string.Join(":", sha256.Select(b => b.ToString("X2"))), fingerprint.Value);
 
-            // an independent X.509 reader accepts it and sees the same certificate
+            // independent X.509 readers accept it, and its signature verifies with its own key
             var x509 = new X509Certificate2(bytes);
             Assert.Contains("belnelio-test", x509.Subject);
+            var bouncy = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(bytes);
+            bouncy.Verify(bouncy.GetPublicKey());
         }
 
         static Srtp.Context[] SrtpPeers()
@@ -211,7 +213,7 @@ namespace VALMEBEX.BelneLio.Tests
             Chunk[] chunks =
             {
                 new InitChunk(1111, 131072, 1024, 1024, 1111, new PartialReliabilitySupportParameters(true), null, null, null, null),
-                new InitAckChunk(2222, 131072, 1024, 1024, 2222, new StateCookieChunkParameter(cookie), null, null),
+                new InitAckChunk(2222, 131072, 1024, 1024, 2222, new StateCookieChunkParameter(cookie), null, null) { PartialReliabilityParameters = new PartialReliabilitySupportParameters(true) },
                 new CookieEchoChunk(cookie),
                 new CookieAckChunk(),
                 new DataChunk(false, true, true, 1111, 1, 0, 51, System.Text.Encoding.UTF8.GetBytes("hello"), true),
