@@ -25,12 +25,17 @@ namespace AForge.Video
 		/// <summary>
 		/// Initializes a new instance of the <see cref="MJPEGStream"/> class.
 		/// </summary>
-		/// <param name="source">The URL of the stream.</param>
+		/// <param name="source">The URL of the stream (http or https).</param>
 		public MJPEGStream(string source)
 		{
 			if (source == null)
 			{
 				throw new ArgumentNullException("source");
+			}
+			Uri uri;
+			if (!Uri.TryCreate(source, UriKind.Absolute, out uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+			{
+				throw new ArgumentException(string.Format("'{0}' is not an HTTP URL.", source), "source");
 			}
 			_Source = source;
 		}
