@@ -85,17 +85,44 @@ namespace VALMEBEX.BelneLio.Tests
         }
 
         [Fact]
-        public void ScreenSourceRaisesFramesTheSizeOfTheScreen()
+        public void ScreenSourceRaisesFramesOfTheScreen()
         {
             var screen = Screen.PrimaryScreen.Bounds;
-            var source = new WinForms.ScreenSource(10);
+            byte[] pixel;
+            Assert.Equal(new[] { screen.Width & ~1, screen.Height & ~1 }, FirstFrame(new WinForms.ScreenSource(10), out pixel));
+
+            // a region over a red window: odd sizes are cut to even ones, and the frame shows the window
+            using (var window = new Window())
+            {
+                window.Invoke(() =>
+                {
+                    window.Form.TopMost = true;
+                    window.Form.Location = new System.Drawing.Point(200, 200);
+                    window.Form.BackColor = System.Drawing.Color.Red;
+                    window.Form.Refresh();
+                    return 0;
+                });
+                Assert.Equal(new[] { 100, 50 }, FirstFrame(new WinForms.ScreenSource(new Rectangle(250, 260, 101, 51), 10), out pixel));
+                Assert.Equal(new byte[] { 0, 0, 255 }, pixel);
+            }
+        }
+
+        // Starts the source, waits (bounded) for its first frame, stops it; returns the frame's size and first BGR pixel.
+        private static int[] FirstFrame(WinForms.ScreenSource source, out byte[] pixel)
+        {
             var size = new int[2];
+            var first = new byte[3];
             var raised = new ManualResetEventSlim();
             source.OnRaiseFrame += f =>
             {
-                size[0] = f.LastBuffer.Width;
-                size[1] = f.LastBuffer.Height;
-                raised.Set();
+                if (!raised.IsSet)
+                {
+                    var buffer = f.LastBuffer;
+                    size[0] = buffer.Width;
+                    size[1] = buffer.Height;
+                    Array.Copy(buffer.DataBuffer.Data, buffer.DataBuffer.Index, first, 0, 3);
+                    raised.Set();
+                }
             };
             source.Start().WaitForResult();
             try
@@ -106,8 +133,8 @@ namespace VALMEBEX.BelneLio.Tests
             {
                 source.Stop().WaitForResult();
             }
-            // frame sizes are even
-            Assert.Equal(new[] { screen.Width & ~1, screen.Height & ~1 }, size);
+            pixel = first;
+            return size;
         }
 
         [Fact]
