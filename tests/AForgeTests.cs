@@ -108,8 +108,12 @@ namespace VALMEBEX.BelneLio.Tests
         {
             // the stand-in camera offers 320x240@30, 640x480@15, 640x480@30 and 1280x720@30
             var source = new CameraSource(new VideoConfig(600, 460, 25));
+            source.Input = source.GetInputs().WaitForResult()[0];
             Assert.Equal(new[] { 640, 480 }, FirstFrameSize(source));
             Assert.Equal(30, source.Config.FrameRate);
+
+            var missing = new CameraSource(new VideoConfig(640, 480, 30)) { Input = new SourceInput("@device:none", "No camera") };
+            Assert.ThrowsAny<Exception>(() => missing.Start().WaitForResult());
         }
     }
 }

@@ -165,6 +165,13 @@ namespace VALMEBEX.BelneLio.Tests
                 Assert.Equal(bounds(expected.RemoteFrames[0]), window.Invoke(() => remote1.Bounds));
                 Assert.Equal(bounds(expected.RemoteFrames[1]), window.Invoke(() => remote2.Bounds));
                 Assert.NotEqual(window.Invoke(() => remote1.Bounds), window.Invoke(() => remote2.Bounds));
+
+                // with one remote view left, it takes the place of the only remote
+                manager.RemoveRemoteView("remote1");
+                window.WaitUntil(() => container.Controls.Count == 2);
+                expected = LayoutPreset.Facetime.CalculateLayout(400, 300, true, 1, LayoutOrigin.TopLeft, null, null);
+                Assert.False(window.Invoke(() => container.Controls.Contains(remote1)));
+                Assert.Equal(bounds(expected.RemoteFrames[0]), window.Invoke(() => remote2.Bounds));
             }
         }
     }
