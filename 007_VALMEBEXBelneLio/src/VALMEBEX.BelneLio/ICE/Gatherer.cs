@@ -389,7 +389,8 @@ namespace VALMEBEX.BelneLio.Ice
 				{
 					StartStreamRelays(server, localAddresses);
 				}
-				else if (server.IsStun || server.IsTurn)
+				// a TURN URL without ?transport= is both UDP and TCP
+				if (server.IsStun || (server.IsTurn && server.IsUdp && !server.IsSecure))
 				{
 					foreach (var manager in datagramManagers)
 					{
