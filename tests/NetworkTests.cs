@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Text;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
@@ -93,6 +94,131 @@ namespace VALMEBEX.BelneLio.Tests
             finally
             {
                 server.Stop();
+            }
+        }
+
+        // A DTLS endpoint (client or server) on its own loopback UDP socket.
+        private sealed class DtlsPeer : IDisposable
+        {
+            public readonly UdpClient Socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            public readonly DtlsCertificate Certificate = DtlsCertificate.GenerateCertificate();
+            public IPEndPoint Remote;
+            public Dtls.IClient Client;
+            public Dtls.IServer Server;
+            public byte[] Keys;
+            public readonly TaskCompletionSource<string> Decrypted = new TaskCompletionSource<string>();
+
+            public DtlsFingerprint Fingerprint { get { return Certificate.CalculateFingerprint(VALMEBEX.BelneLio.Fingerprint.Sha256Algorithm); } }
+
+            public void Send(DataBuffer buffer)
+            {
+                var bytes = buffer.ToArray();
+                Socket.Send(bytes, bytes.Length, Remote);
+            }
+
+            public void Listen()
+            {
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            var sender = new IPEndPoint(IPAddress.Any, 0);
+                            var packet = DataBuffer.Wrap(Socket.Receive(ref sender));
+                            if (Client != null) Client.Receive(packet); else Server.Receive(packet);
+                        }
+                    }
+                    catch (Exception) { } // closed
+                }) { IsBackground = true }.Start();
+            }
+
+            public void Close()
+            {
+                if (Client != null) Client.Close();
+                if (Server != null) Server.Close();
+            }
+
+            public void Dispose()
+            {
+                Socket.Close();
+                Close();
+            }
+        }
+
+        private static readonly DtlsCipherSuite[] EcdsaSuites = { DtlsCipherSuite.EcdheEcdsaAes128GcmSha256, DtlsCipherSuite.EcdheEcdsaAes128Sha };
+
+        // Starts a handshake between a client and a server that expect the given fingerprints of each other; the tasks give the errors of Open.
+        private static Task<Error>[] StartHandshake(DtlsPeer client, DtlsPeer server, DtlsFingerprint clientExpects, DtlsFingerprint serverExpects)
+        {
+            client.Remote = (IPEndPoint)server.Socket.Client.LocalEndPoint;
+            server.Remote = (IPEndPoint)client.Socket.Client.LocalEndPoint;
+            client.Client = Dtls.Factory.Client(new LogContext(), client.Certificate, EcdsaSuites, DtlsProtocolVersion.Dtls12, clientExpects, new[] { 2, 1 }, null, client.Send);
+            server.Server = Dtls.Factory.Server(new LogContext(), server.Certificate, EcdsaSuites, DtlsProtocolVersion.Dtls10, DtlsProtocolVersion.Dtls12, serverExpects, new[] { 1 }, null, server.Send);
+            client.Client.OnKeyingMaterialAvailable = keys => client.Keys = keys.ToArray();
+            server.Server.OnKeyingMaterialAvailable = keys => server.Keys = keys.ToArray();
+            client.Client.OnDataDecrypted = data => client.Decrypted.TrySetResult(Encoding.UTF8.GetString(data.ToArray()));
+            server.Server.OnDataDecrypted = data => server.Decrypted.TrySetResult(Encoding.UTF8.GetString(data.ToArray()));
+            client.Listen();
+            server.Listen();
+            return new[] { Task.Run(() => client.Client.Open()), Task.Run(() => server.Server.Open()) };
+        }
+
+        private static Error Result(Task<Error> open)
+        {
+            Assert.True(open.Wait(TimeSpan.FromSeconds(10)), "DTLS open did not end");
+            return open.Result;
+        }
+
+        [Fact]
+        public void DtlsClientAndServerAgreeOnSrtpProfileAndKeys()
+        {
+            using (var client = new DtlsPeer())
+            using (var server = new DtlsPeer())
+            {
+                var open = StartHandshake(client, server, server.Fingerprint, client.Fingerprint);
+                Assert.Null(Result(open[0]));
+                Assert.Null(Result(open[1]));
+                Assert.Equal(1, client.Client.SelectedSrtpProtectionProfile);
+                Assert.Equal(1, server.Server.SelectedSrtpProtectionProfile);
+                Assert.Equal(60, client.Keys.Length);
+                Assert.Equal(client.Keys, server.Keys);
+
+                client.Client.Send(DataBuffer.Wrap(Encoding.UTF8.GetBytes("to server")));
+                server.Server.Send(DataBuffer.Wrap(Encoding.UTF8.GetBytes("to client")));
+                Assert.True(server.Decrypted.Task.Wait(TimeSpan.FromSeconds(5)));
+                Assert.True(client.Decrypted.Task.Wait(TimeSpan.FromSeconds(5)));
+                Assert.Equal("to server", server.Decrypted.Task.Result);
+                Assert.Equal("to client", client.Decrypted.Task.Result);
+            }
+        }
+
+        [Fact]
+        public void DtlsHandshakeFailsOnAMismatchedFingerprintOnEitherSide()
+        {
+            using (var stranger = new DtlsPeer())
+            {
+                // the side that checks fails at once; the other side's pending handshake ends with an error when closed
+                using (var client = new DtlsPeer())
+                using (var server = new DtlsPeer())
+                {
+                    var open = StartHandshake(client, server, stranger.Fingerprint, client.Fingerprint);
+                    Assert.NotNull(Result(open[0]));
+                    server.Close();
+                    Assert.NotNull(Result(open[1]));
+                    Assert.Null(client.Keys);
+                    Assert.Null(server.Keys);
+                }
+                using (var client = new DtlsPeer())
+                using (var server = new DtlsPeer())
+                {
+                    var open = StartHandshake(client, server, server.Fingerprint, stranger.Fingerprint);
+                    Assert.NotNull(Result(open[1]));
+                    client.Close();
+                    Assert.NotNull(Result(open[0]));
+                    Assert.Null(client.Keys);
+                    Assert.Null(server.Keys);
+                }
             }
         }
     }

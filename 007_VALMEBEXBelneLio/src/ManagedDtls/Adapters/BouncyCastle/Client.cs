@@ -183,7 +183,7 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
                     var count = 0;
                     while (count != -1)
                     {
-                        count = connection.Receive(receiveBuffer, 0, receiveBuffer.Length, 0);
+                        count = connection.Receive(receiveBuffer, 0, receiveBuffer.Length, 1); // BouncyCastle 1.9 waits forever on 0
                         if (count > 0)
                         {
                             OnDataDecrypted(DataBuffer.Wrap(receiveBuffer, 0, count));
