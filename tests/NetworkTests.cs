@@ -1,7 +1,7 @@
 using System;
 using System.Net;
-using System.Text;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -16,6 +16,15 @@ namespace VALMEBEX.BelneLio.Tests
             {
                 return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
             }
+        }
+
+        private static int FreeTcpPort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         // A one-client NAT on 127.0.0.1: the server sees the NAT's port, not the client's, as on the internet.
@@ -62,12 +71,16 @@ namespace VALMEBEX.BelneLio.Tests
         {
             using (var nat = new Nat(serverPort))
             {
-                var test = new IceServerTest(server("127.0.0.1:" + nat.Port), null, new[] { AddressType.IPv4 });
-                var done = new TaskCompletionSource<IceServerTestResult>();
-                test.Run().Then(r => done.TrySetResult(r), ex => done.TrySetException(ex));
-                Assert.True(done.Task.Wait(TimeSpan.FromSeconds(20)), "gathering did not complete");
-                return done.Task.Result;
+                return Run(new IceServerTest(server("127.0.0.1:" + nat.Port), null, new[] { AddressType.IPv4 }));
             }
+        }
+
+        private static IceServerTestResult Run(IceServerTest test)
+        {
+            var done = new TaskCompletionSource<IceServerTestResult>();
+            test.Run().Then(r => done.TrySetResult(r), ex => done.TrySetException(ex));
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(20)), "gathering did not complete");
+            return done.Task.Result;
         }
 
         [Fact]
@@ -90,6 +103,23 @@ namespace VALMEBEX.BelneLio.Tests
                 var refused = Gather(port, address => new IceServer("turn:" + address, "user", "wrong"));
                 Assert.NotEmpty(refused.HostCandidates);
                 Assert.Empty(refused.RelayedCandidates);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void TurnServerGrantsAllocationsOverTcp()
+        {
+            var port = FreeTcpPort();
+            var server = new TurnServer(args => TurnAuthResult.FromPassword("secret"));
+            Assert.True(server.Start(null, new[] { new ServerAddress("127.0.0.1", port) }));
+            try
+            {
+                var result = Run(new IceServerTest(new IceServer("turn:127.0.0.1:" + port + "?transport=tcp", "user", "secret"), null, new[] { AddressType.IPv4 }));
+                Assert.NotEmpty(result.RelayedCandidates);
             }
             finally
             {
