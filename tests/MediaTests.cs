@@ -50,5 +50,27 @@ namespace VALMEBEX.BelneLio.Tests
                 }
             }
         }
+
+        [Fact]
+        public void DtmfToneSentIsReceivedAsItsDigit()
+        {
+            var sender = new Dtmf.Sender(8000);
+            var receiver = new Dtmf.Receiver(8000);
+            receiver.AddInput(sender);
+            new NullAudioSink(receiver.OutputFormat).AddInput(receiver);
+            var received = new List<string>();
+            receiver.OnToneChange += tone => received.Add(tone.Value);
+
+            sender.InsertTones(Dtmf.Tone.FromToneString("73", 100, 40));
+            var timestamp = 1000L;
+            for (var i = 0; i < 30 && sender.HasTone(); i++)
+            {
+                timestamp += 160;
+                sender.RaiseTone(20, timestamp, 1234);
+            }
+
+            Assert.False(sender.HasTone());
+            Assert.Equal(new[] { "7", Dtmf.Tone.EmptyValue, "3", Dtmf.Tone.EmptyValue }, received);
+        }
     }
 }
