@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 
 namespace VALMEBEX.BelneLio.Tests
@@ -23,7 +24,7 @@ namespace VALMEBEX.BelneLio.Tests
             var sink = new NullAudioSink(decoder.OutputFormat);
             sink.AddInput(decoder);
             var decoded = new List<short>();
-            sink.OnProcessFrame += frame => decoded.AddRange(Samples(frame.Buffer));
+            sink.OnProcessFrame += frame => decoded.AddRange(Samples(frame.LastBuffer));
             encoder.ProcessFrame(new AudioFrame(duration, new AudioBuffer(pcm, (AudioFormat)encoder.InputFormat)));
 
             return decoded.ToArray();
@@ -71,6 +72,70 @@ namespace VALMEBEX.BelneLio.Tests
 
             Assert.False(sender.HasTone());
             Assert.Equal(new[] { "7", Dtmf.Tone.EmptyValue, "3", Dtmf.Tone.EmptyValue }, received);
+        }
+
+        [Fact]
+        public void SoundConverterTurns48kStereoInto16kMonoTone()
+        {
+            var input = new AudioConfig(48000, 2);
+            var output = new AudioConfig(16000, 1);
+            var converter = new SoundConverter(input, output);
+            var sink = new NullAudioSink(new Pcm.Format(output));
+            sink.AddInput(converter);
+            var frames = new List<short[]>();
+            sink.OnProcessFrame += frame => frames.Add(Samples(frame.LastBuffer));
+
+            var tone = new ToneGenerator(input, 500, 10000);
+            for (var i = 0; i < 10; i++)
+            {
+                converter.ProcessFrame(new AudioFrame(20, new AudioBuffer(tone.CreateBuffer(20), new Pcm.Format(input))));
+            }
+
+            Assert.Equal(10, frames.Count);
+            Assert.All(frames, samples => Assert.Equal(320, samples.Length));
+            // the last 100 ms still hold a 500 Hz tone of the same amplitude: 100 zero crossings
+            var last = new List<short>();
+            for (var i = 5; i < 10; i++) last.AddRange(frames[i]);
+            var crossings = 0;
+            for (var i = 1; i < last.Count; i++)
+            {
+                if ((last[i - 1] < 0) != (last[i] < 0)) crossings++;
+            }
+            Assert.InRange(crossings, 98, 102);
+            Assert.InRange(Math.Max(last.Max(), -last.Min()), 9000, 11000);
+        }
+
+        [Fact]
+        public void AudioMixerSumsTwoSources()
+        {
+            var config = new AudioConfig(8000, 1);
+            var mixer = new AudioMixer(config, 100, 10);
+            try
+            {
+                var sink = new NullAudioSink(new Pcm.Format(config));
+                sink.AddInput(mixer);
+                var mixed = new System.Threading.ManualResetEventSlim();
+                sink.OnProcessFrame += frame =>
+                {
+                    if (Samples(frame.LastBuffer).All(sample => Math.Abs(sample - 3000) <= 1)) mixed.Set();
+                };
+
+                for (var i = 0; i < 5; i++)
+                {
+                    foreach (var source in new[] { 1, 2 })
+                    {
+                        var data = DataBuffer.Allocate(160, true);
+                        for (var j = 0; j < 80; j++) data.Write16(source * 1000, j * 2);
+                        mixer.ProcessFrame(new AudioFrame(10, new AudioBuffer(data, new Pcm.Format(config))) { SynchronizationSource = source });
+                    }
+                }
+
+                Assert.True(mixed.Wait(2000), "no frame of 1000 + 2000");
+            }
+            finally
+            {
+                mixer.Destroy();
+            }
         }
     }
 }
