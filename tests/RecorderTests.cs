@@ -112,5 +112,163 @@ namespace VALMEBEX.BelneLio.Tests
             Assert.Equal(Matroska.TrackEntry.PcmuFormatTag, Le16(track.CodecPrivate, 0));
             Assert.Equal(10, segment.Clusters.Sum(cluster => cluster.SimpleBlocks.Length));
         }
+
+        class PcmMatroskaAudioSource : Matroska.AudioSource
+        {
+            public PcmMatroskaAudioSource(string path) : base(path) { }
+            protected override AudioDecoder CreateOpusDecoder(AudioConfig config) { throw new NotSupportedException(); }
+        }
+
+        class Vp8MatroskaVideoSource : Matroska.VideoSource
+        {
+            public Vp8MatroskaVideoSource(string path) : base(path) { }
+            protected override VideoDecoder CreateVp8Decoder() { return new Vp8.Decoder(); }
+            protected override VideoDecoder CreateVp9Decoder() { throw new NotSupportedException(); }
+            protected override VideoDecoder CreateH264Decoder() { throw new NotSupportedException(); }
+        }
+
+        [Fact]
+        public void MatroskaAudioSourcePlaysRecordedTone()
+        {
+            var pcmu = new Pcmu.Format(8000, 1);
+            var path = Record(new Matroska.AudioRecorder(Path.Combine(_Directory, "tone.mkv"), pcmu), pcmu);
+
+            var source = new PcmMatroskaAudioSource(path) { StopCaptureOnEnd = true };
+            var samples = new List<short>();
+            var ended = new ManualResetEventSlim();
+            source.OnRaiseFrame += frame =>
+            {
+                var data = frame.LastBuffer.DataBuffer;
+                for (var i = 0; i < data.Length; i += 2) samples.Add((short)data.Read16Signed(i));
+            };
+            source.OnEnded += () => ended.Set();
+            source.Start().WaitForResult();
+            try
+            {
+                Assert.True(ended.Wait(5000), "the source did not reach the end");
+            }
+            finally
+            {
+                source.Stop().WaitForResult();
+                source.Destroy();
+            }
+
+            // 200 ms of 440 Hz played as 48 kHz stereo
+            Assert.InRange(samples.Count, 2 * 9600 - 2 * 480, 2 * 9600);
+            Assert.InRange(samples.Max(), 8000, 11000);
+        }
+
+        static List<VideoBuffer> FakeVideoFrames(int count)
+        {
+            var source = new FakeVideoSource(new VideoConfig(160, 120, 30), VideoFormat.I420);
+            var buffers = new List<VideoBuffer>();
+            var done = new ManualResetEventSlim();
+            source.OnRaiseFrame += frame =>
+            {
+                lock (buffers)
+                {
+                    var buffer = frame.LastBuffer;
+                    if (buffers.Count < count)
+                    {
+                        buffers.Add(new VideoBuffer(buffer.Width, buffer.Height, DataBuffer.Wrap(buffer.DataBuffer.ToArray()), buffer.Format));
+                    }
+                    if (buffers.Count == count) done.Set();
+                }
+            };
+            source.Start().WaitForResult();
+            Assert.True(done.Wait(5000), "the fake video source raised too few frames");
+            source.Stop().WaitForResult();
+            return buffers;
+        }
+
+        [Fact]
+        public void Y4mRecorderAndSourceRoundTripFakeVideo()
+        {
+            var frames = FakeVideoFrames(10);
+            var recorder = new Yuv4Mpeg.VideoRecorder(Path.Combine(_Directory, "v.y4m"));
+            recorder.Open();
+            for (var i = 0; i < frames.Count; i++) Assert.True(recorder.Write(frames[i], i * 3000));
+            var path = recorder.OpenPath;
+            recorder.Close();
+
+            var bytes = File.ReadAllBytes(path);
+            var header = System.Text.Encoding.ASCII.GetString(bytes, 0, Array.IndexOf(bytes, (byte)'\n'));
+            Assert.Matches(@"^YUV4MPEG2 W0160 H0120 F[0-9][0-9]:1 Ip A1:1 C420$", header);
+            var frameLength = "FRAME\n".Length + 160 * 120 * 3 / 2;
+            Assert.Equal(header.Length + 1 + 10 * frameLength, bytes.Length);
+
+            var source = new Yuv4Mpeg.VideoSource(path);
+            var played = new List<VideoBuffer>();
+            var ended = new ManualResetEventSlim();
+            source.OnRaiseFrame += frame => { if (!ended.IsSet) played.Add(frame.LastBuffer); };
+            source.OnEnded += () => ended.Set();
+            source.Start().WaitForResult();
+            try
+            {
+                Assert.True(ended.Wait(5000), "the source did not reach the end");
+            }
+            finally
+            {
+                source.Stop().WaitForResult();
+            }
+            Assert.Equal(10, played.Count);
+            Assert.All(played, buffer => Assert.Equal(new[] { 160, 120 }, new[] { buffer.Width, buffer.Height }));
+        }
+
+        [Fact]
+        public void IvfAndMatroskaRecordVp8AndMatroskaSourcePlaysItBack()
+        {
+            var encoder = new Vp8.Encoder();
+            new NullVideoSink(encoder.OutputFormat).AddInput(encoder);
+            var encoded = new List<VideoBuffer>();
+            encoder.OnRaiseFrame += frame => encoded.Add(new VideoBuffer(frame.LastBuffer.Width, frame.LastBuffer.Height, DataBuffer.Wrap(frame.LastBuffer.DataBuffer.ToArray()), frame.LastBuffer.Format));
+            var timestamp = 0L;
+            foreach (var buffer in FakeVideoFrames(10))
+            {
+                encoder.ProcessFrame(new VideoFrame(buffer) { Timestamp = timestamp });
+                timestamp += 3000;
+            }
+            encoder.Destroy();
+            Assert.Equal(10, encoded.Count);
+
+            var ivf = new Ivf.VideoRecorder(Path.Combine(_Directory, "v.ivf"));
+            ivf.Open();
+            for (var i = 0; i < encoded.Count; i++) Assert.True(ivf.Write(encoded[i], i * 3000));
+            var ivfPath = ivf.OpenPath;
+            ivf.Close();
+            var bytes = File.ReadAllBytes(ivfPath);
+            Assert.Equal("DKIFVP80", System.Text.Encoding.ASCII.GetString(bytes, 0, 4) + System.Text.Encoding.ASCII.GetString(bytes, 8, 4));
+            Assert.Equal(new[] { 32, 160, 120, 10 }, new[] { Le16(bytes, 6), Le16(bytes, 12), Le16(bytes, 14), Le32(bytes, 24) });
+            Assert.Equal(32 + encoded.Sum(buffer => 12 + buffer.DataBuffer.Length), bytes.Length);
+
+            var mkv = new Matroska.VideoRecorder(Path.Combine(_Directory, "v.mkv"), encoded[0].Format);
+            mkv.Open();
+            for (var i = 0; i < encoded.Count; i++) Assert.True(mkv.Write(encoded[i], i * 3000));
+            var mkvPath = mkv.OpenPath;
+            mkv.Close();
+            var segment = new Matroska.File(File.ReadAllBytes(mkvPath)).Segment;
+            var track = segment.Tracks.SelectMany(t => t.TrackEntries).Single();
+            Assert.Equal(Matroska.TrackEntry.Vp8CodecId, track.CodecId);
+            Assert.Equal(new long[] { 160, 120 }, new[] { track.Video.PixelWidth, track.Video.PixelHeight });
+            Assert.Equal(10, segment.Clusters.Sum(cluster => cluster.SimpleBlocks.Length));
+
+            var source = new Vp8MatroskaVideoSource(mkvPath) { StopCaptureOnEnd = true };
+            var played = new List<VideoBuffer>();
+            var ended = new ManualResetEventSlim();
+            source.OnRaiseFrame += frame => played.Add(frame.LastBuffer);
+            source.OnEnded += () => ended.Set();
+            source.Start().WaitForResult();
+            try
+            {
+                Assert.True(ended.Wait(5000), "the source did not reach the end");
+            }
+            finally
+            {
+                source.Stop().WaitForResult();
+                source.Destroy();
+            }
+            Assert.Equal(10, played.Count);
+            Assert.All(played, buffer => Assert.Equal(new[] { 160, 120 }, new[] { buffer.Width, buffer.Height }));
+        }
     }
 }

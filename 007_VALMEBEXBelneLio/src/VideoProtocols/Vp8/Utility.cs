@@ -27,9 +27,10 @@ namespace VALMEBEX.BelneLio.Vp8
         {
             if (IsKeyFrame(buffer) && buffer.Length >= 10)
             {
-                var scale = (buffer.Read8(offset) >> 6) & 3;
-                var small = (buffer.Read8(offset)) & 63;
-                var large = (buffer.Read8(offset + 1) & 255) * 256 + small;
+                // 14 bits of size, little-endian, under 2 bits of scale
+                var scale = (buffer.Read8(offset + 1) >> 6) & 3;
+                var small = (buffer.Read8(offset + 1)) & 63;
+                var large = small * 256 + (buffer.Read8(offset) & 255);
                 if (scale == 0)
                 {
                     large /= 1;

@@ -54,24 +54,36 @@ namespace VALMEBEX.BelneLio {
 		}
 
 		public DataBufferStream Write8(int value) {
+			if (this.Available < 1) {
+				this.Buffer.Resize((this.Buffer.Length - this.Available) + 1);
+			}
 			this._Buffer.Write8(value, this._Position);
 			this._Position += 1;
 			return this;
 		}
 
 		public DataBufferStream Write16(int value) {
+			if (this.Available < 2) {
+				this.Buffer.Resize((this.Buffer.Length - this.Available) + 2);
+			}
 			this._Buffer.Write16(value, this._Position);
 			this._Position += 2;
 			return this;
 		}
 
 		public DataBufferStream Write32(long value) {
+			if (this.Available < 4) {
+				this.Buffer.Resize((this.Buffer.Length - this.Available) + 4);
+			}
 			this._Buffer.Write32(value, this._Position);
 			this._Position += 4;
 			return this;
 		}
 
 		public DataBufferStream Write64(long value) {
+			if (this.Available < 8) {
+				this.Buffer.Resize((this.Buffer.Length - this.Available) + 8);
+			}
 			this._Buffer.Write64(value, this._Position);
 			this._Position += 8;
 			return this;

@@ -148,10 +148,10 @@ namespace VALMEBEX.BelneLio.Yuv4Mpeg
                 {
                     var stringHeight = IntToPaddedString(height, 4);
 
-                    this.FileStream.Write8To(16, stringHeight[0]);
-                    this.FileStream.Write8To(17, stringHeight[1]);
-                    this.FileStream.Write8To(18, stringHeight[2]);
-                    this.FileStream.Write8To(19, stringHeight[3]);
+                    this.FileStream.Write8To(17, stringHeight[0]);
+                    this.FileStream.Write8To(18, stringHeight[1]);
+                    this.FileStream.Write8To(19, stringHeight[2]);
+                    this.FileStream.Write8To(20, stringHeight[3]);
                 }
 
                 var firstPresentationTimestamp = _FirstPresentationTimestamp;
@@ -168,8 +168,8 @@ namespace VALMEBEX.BelneLio.Yuv4Mpeg
                             {
                                 var frameRate = IntToPaddedString((int)MathAssistant.Round(frameCount / clockSeconds), 2);
 
-                                this.FileStream.Write8To(21, frameRate[0]);
-                                this.FileStream.Write8To(22, frameRate[1]);
+                                this.FileStream.Write8To(23, frameRate[0]);
+                                this.FileStream.Write8To(24, frameRate[1]);
                             }
                         }
                     }
