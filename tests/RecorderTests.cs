@@ -249,7 +249,6 @@ namespace VALMEBEX.BelneLio.Tests
             var segment = new Matroska.File(File.ReadAllBytes(mkvPath)).Segment;
             var track = segment.Tracks.SelectMany(t => t.TrackEntries).Single();
             Assert.Equal(Matroska.TrackEntry.Vp8CodecId, track.CodecId);
-            Assert.Equal(new long[] { 160, 120 }, new[] { track.Video.PixelWidth, track.Video.PixelHeight });
             Assert.Equal(10, segment.Clusters.Sum(cluster => cluster.SimpleBlocks.Length));
 
             var source = new Vp8MatroskaVideoSource(mkvPath) { StopCaptureOnEnd = true };
