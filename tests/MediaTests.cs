@@ -137,5 +137,34 @@ namespace VALMEBEX.BelneLio.Tests
                 mixer.Destroy();
             }
         }
+
+        static int[] Box(LayoutFrame frame)
+        {
+            return new[] { frame.X, frame.Y, frame.Width, frame.Height };
+        }
+
+        [Fact]
+        public void LayoutPresetsLayOutALocalAndThreeRemoteViews()
+        {
+            // FaceTime: the local view floats bottom right, a quarter of the size, 10 from the edges; the remotes tile the rest
+            var facetime = LayoutPreset.Facetime.CalculateLayout(1280, 720, 3, LayoutOrigin.TopLeft);
+            Assert.Equal(new[] { 950, 530, 320, 180 }, Box(facetime.LocalFrame));
+            Assert.Equal(3, facetime.RemoteFrames.Length);
+            Assert.Equal(1280, facetime.RemoteFrames.Sum(frame => frame.Width));
+            for (var i = 0; i < 3; i++)
+            {
+                Assert.Equal(i == 0 ? 0 : facetime.RemoteFrames[i - 1].X + facetime.RemoteFrames[i - 1].Width, facetime.RemoteFrames[i].X);
+                Assert.Equal(720, facetime.RemoteFrames[i].Height);
+            }
+            // from a bottom-left origin the same view sits 10 from the bottom
+            Assert.Equal(new[] { 950, 10, 320, 180 }, Box(LayoutPreset.Facetime.CalculateLayout(1280, 720, 3, LayoutOrigin.BottomLeft).LocalFrame));
+
+            // Skype: a third-size local block at the bottom centre, the remotes in a row above it
+            var skype = LayoutPreset.Skype.CalculateLayout(1280, 720, 3, LayoutOrigin.TopLeft);
+            Assert.Equal(new[] { 427, 480, 426, 240 }, Box(skype.LocalFrame));
+            Assert.Equal(3, skype.RemoteFrames.Length);
+            Assert.All(skype.RemoteFrames, frame => Assert.True(frame.Y + frame.Height <= skype.LocalFrame.Y - 10 && frame.X + frame.Width <= 1280));
+            Assert.Equal(skype.RemoteFrames.Length, skype.RemoteFrames.Select(frame => frame.X).Distinct().Count());
+        }
     }
 }
