@@ -166,5 +166,66 @@ namespace VALMEBEX.BelneLio.Tests
             Assert.All(skype.RemoteFrames, frame => Assert.True(frame.Y + frame.Height <= skype.LocalFrame.Y - 10 && frame.X + frame.Width <= 1280));
             Assert.Equal(skype.RemoteFrames.Length, skype.RemoteFrames.Select(frame => frame.X).Distinct().Count());
         }
+
+        // a feedback frame the SDK only parses: common header, sender and media SSRCs, then the given FCI
+        static DataBuffer FeedbackBuffer(int payloadType, int format, params byte[] fci)
+        {
+            var buffer = DataBuffer.Allocate(12 + fci.Length);
+            buffer.Write8(0x80 | format, 0);
+            buffer.Write8(payloadType, 1);
+            buffer.Write16((12 + fci.Length) / 4 - 1, 2);
+            buffer.Write32(1111, 4);
+            buffer.Write32(2222, 8);
+            for (var i = 0; i < fci.Length; i++) buffer.Write8(fci[i], 12 + i);
+            return buffer;
+        }
+
+        [Fact]
+        public void RtcpCompoundPacketWithSenderReportSdesAndFeedbackRoundTrips()
+        {
+            var nack = new GenericNack();
+            nack.PacketId = 500;
+            nack.BitmaskOfLostPackets = 0x0005;
+            var frames = new MediaControlFrame[]
+            {
+                new SRControlFrame(1111, 0x0102030405060708L, 90000, 10, 1200),
+                new SdesControlFrame(new SdesChunk(1111, new[] { new SdesItem(1, "cname@test") })),
+                new GenericNackControlFrame(nack),
+                new TmmbrControlFrame(300000, 2222),
+                new TmmbnControlFrame(300000, 2222),
+                new TransportCCControlFrame(FeedbackBuffer(205, 15, 0, 1, 0, 1, 0, 0, 0, 1, 0x20, 0x01, 0x04, 0)),
+                new PliControlFrame(),
+                new FirControlFrame(new FirEntry(7)),
+                new LrrControlFrame(new LrrEntry(9, 1, 2)),
+                new SliControlFrame(FeedbackBuffer(206, 2, 0x00, 0x40, 0x10, 0x05)),
+                new RembControlFrame(500000, new long[] { 2222 }),
+            };
+            var length = frames.Sum(frame => frame.DataBuffer.Length);
+            var compound = DataBuffer.Allocate(length);
+            var offset = 0;
+            foreach (var frame in frames)
+            {
+                compound.Write(frame.DataBuffer, offset);
+                offset += frame.DataBuffer.Length;
+            }
+
+            var parsed = MediaControlFrame.Parse(compound);
+
+            Assert.Equal(frames.Select(frame => frame.GetType()), parsed.Select(frame => frame.GetType()));
+            for (var i = 0; i < frames.Length; i++)
+            {
+                Assert.Equal(frames[i].DataBuffer.ToArray(), parsed[i].DataBuffer.ToArray());
+            }
+            var sr = (SRControlFrame)parsed[0];
+            Assert.Equal(new long[] { 1111, 0x0102030405060708L, 90000, 10, 1200 }, new[] { sr.SynchronizationSource, sr.NtpTimestamp, sr.RtpTimestamp, sr.PacketCount, sr.OctetCount });
+            var item = ((SdesControlFrame)parsed[1]).Chunks.Single().Items.Single();
+            Assert.Equal("cname@test", item.Text);
+            Assert.Equal(new[] { 500, 5 }, new[] { ((GenericNackControlFrame)parsed[2]).GenericNack.PacketId, ((GenericNackControlFrame)parsed[2]).GenericNack.BitmaskOfLostPackets });
+            Assert.Equal(300000, ((TmmbrControlFrame)parsed[3]).Entry.MaximumBitrate);
+            Assert.Equal(300000, ((TmmbnControlFrame)parsed[4]).Entry.MaximumBitrate);
+            Assert.Equal(7, ((FirControlFrame)parsed[7]).Entry.SequenceNumber);
+            Assert.Equal(9, ((LrrControlFrame)parsed[8]).Entry.SequenceNumber);
+            Assert.Equal(new long[] { 2222 }, ((RembControlFrame)parsed[10]).SsrcEntries);
+        }
     }
 }
