@@ -227,5 +227,59 @@ namespace VALMEBEX.BelneLio.Tests
             Assert.Equal(9, ((LrrControlFrame)parsed[8]).Entry.SequenceNumber);
             Assert.Equal(new long[] { 2222 }, ((RembControlFrame)parsed[10]).SsrcEntries);
         }
+
+        [Fact]
+        public void FecRecoversALostPacket()
+        {
+            foreach (var run in new[] { Tuple.Create(FecMaskType.Random, 1), Tuple.Create(FecMaskType.Bursty, 3) })
+            {
+                // one frame of four RTP packets of different lengths, the last with the marker
+                var media = new List<byte[]>();
+                for (var i = 0; i < 4; i++)
+                {
+                    var packet = new byte[12 + 20 + i * 7];
+                    packet[0] = 0x80;
+                    packet[1] = (byte)((i == 3 ? 0x80 : 0) | 96);
+                    packet[2] = 0; packet[3] = (byte)(100 + i);
+                    packet[4] = 0; packet[5] = 1; packet[6] = 2; packet[7] = 3;
+                    packet[8] = 0; packet[9] = 0; packet[10] = 0x04; packet[11] = 0xD2;
+                    for (var j = 12; j < packet.Length; j++) packet[j] = (byte)(i * 31 + j);
+                    media.Add(packet);
+                }
+
+                var producer = new Fec.Producer(new Fec.Context());
+                producer.SetFecParameters(new FecProtectionParameters { MaskType = run.Item1 }, 0);
+                var sent = new List<Fec.RawPacket>();
+                foreach (var packet in media)
+                {
+                    sent.Add(producer.BuildRedPacket(packet, packet.Length - 12, 12, 116));
+                    Assert.True(producer.AddRtpPacketAndGenerateFec(packet, packet.Length - 12, 12));
+                }
+                Assert.True(producer.FecAvailable);
+                sent.Add(producer.GetFecPacket(116, 117, 104, 12));
+                Assert.False(producer.FecAvailable);
+
+                var received = new Dictionary<int, byte[]>();
+                var recovered = new List<int>();
+                var receiver = new Fec.Receiver((raw, isRecovered) =>
+                {
+                    var sequenceNumber = (raw.Data[2] << 8) | raw.Data[3];
+                    received[sequenceNumber] = raw.Data.Take(raw.Length).ToArray();
+                    if (isRecovered) recovered.Add(sequenceNumber);
+                });
+                for (var i = 0; i < sent.Count; i++)
+                {
+                    if (i == run.Item2) continue; // lost
+                    Assert.True(receiver.AddReceivedRedPacket(12, 100 + i, sent[i].Data, sent[i].Length, 117));
+                    Assert.True(receiver.ProcessReceivedFec());
+                }
+
+                Assert.Equal(new[] { 100 + run.Item2 }, recovered);
+                for (var i = 0; i < 4; i++)
+                {
+                    Assert.Equal(media[i], received[100 + i]);
+                }
+            }
+        }
     }
 }
