@@ -303,6 +303,11 @@ namespace VALMEBEX.BelneLio.Matroska
 
         private void CaptureLoop(ManagedThread thread)
         {
+            // frames raised before Start completes are dropped: wait for it
+            while (_ThreadActive && State == MediaSourceState.Starting)
+            {
+                ManagedThread.Sleep(1);
+            }
             while (_ThreadActive)
             {
                 try
