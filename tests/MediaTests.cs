@@ -18,36 +18,39 @@ namespace VALMEBEX.BelneLio.Tests
             return samples;
         }
 
-        static short[] RoundTrip(AudioEncoder encoder, AudioDecoder decoder, DataBuffer pcm, int duration)
+        static short[] RoundTrip(AudioEncoder encoder, AudioDecoder decoder, DataBuffer pcm)
         {
             decoder.AddInput(encoder);
             var sink = new NullAudioSink(decoder.OutputFormat);
             sink.AddInput(decoder);
             var decoded = new List<short>();
             sink.OnProcessFrame += frame => decoded.AddRange(Samples(frame.LastBuffer));
-            encoder.ProcessFrame(new AudioFrame(duration, new AudioBuffer(pcm, (AudioFormat)encoder.InputFormat)));
-
+            encoder.ProcessFrame(new AudioFrame(20, new AudioBuffer(pcm, encoder.InputFormat)));
             return decoded.ToArray();
         }
 
         [Fact]
         public void ToneSurvivesG711AndL16()
         {
-            foreach (var codec in new[] { "PCMU", "PCMA", "L16" })
+            var narrow = new AudioConfig(8000, 1);
+            var wide = new AudioConfig(48000, 2);
+            var codecs = new[]
             {
-                var config = codec == "L16" ? new AudioConfig(48000, 2) : new AudioConfig(8000, 1);
-                var pcm = new ToneGenerator(config, 440, 10000).CreateBuffer(20);
-                var input = Samples(new AudioBuffer(pcm, new Pcm.Format(config)));
-                short[] output;
-                int error;
-                if (codec == "PCMU") { output = RoundTrip(new Pcmu.Encoder(config), new Pcmu.Decoder(config), pcm, 20); error = 320; }
-                else if (codec == "PCMA") { output = RoundTrip(new Pcma.Encoder(config), new Pcma.Decoder(config), pcm, 20); error = 320; }
-                else { output = RoundTrip(new L16.Encoder(config), new L16.Decoder(config), pcm, 20); error = 0; }
+                // G.711 keeps 4 bits of mantissa: at most half a 512 step off for samples under 16384
+                Tuple.Create("PCMU", (AudioEncoder)new Pcmu.Encoder(narrow), (AudioDecoder)new Pcmu.Decoder(narrow), narrow, 256),
+                Tuple.Create("PCMA", (AudioEncoder)new Pcma.Encoder(narrow), (AudioDecoder)new Pcma.Decoder(narrow), narrow, 256),
+                Tuple.Create("L16", (AudioEncoder)new L16.Encoder(wide), (AudioDecoder)new L16.Decoder(wide), wide, 0),
+            };
+            foreach (var codec in codecs)
+            {
+                var pcm = new ToneGenerator(codec.Item4, 440, 10000).CreateBuffer(20);
+                var input = Samples(new AudioBuffer(pcm, new Pcm.Format(codec.Item4)));
+                var output = RoundTrip(codec.Item2, codec.Item3, pcm);
 
                 Assert.Equal(input.Length, output.Length);
                 for (var i = 0; i < input.Length; i++)
                 {
-                    Assert.True(Math.Abs(input[i] - output[i]) <= error, codec + " sample " + i + ": " + input[i] + " became " + output[i]);
+                    Assert.True(Math.Abs(input[i] - output[i]) <= codec.Item5, codec.Item1 + " sample " + i + ": " + input[i] + " became " + output[i]);
                 }
             }
         }
@@ -231,7 +234,8 @@ namespace VALMEBEX.BelneLio.Tests
         [Fact]
         public void FecRecoversALostPacket()
         {
-            foreach (var run in new[] { Tuple.Create(FecMaskType.Random, 1), Tuple.Create(FecMaskType.Bursty, 3) })
+            // one FEC packet recovers one loss, whichever mask; two losses it must leave alone
+            foreach (var run in new[] { Tuple.Create(FecMaskType.Random, new[] { 1 }), Tuple.Create(FecMaskType.Bursty, new[] { 3 }), Tuple.Create(FecMaskType.Random, new[] { 0, 2 }) })
             {
                 // one frame of four RTP packets of different lengths, the last with the marker
                 var media = new List<byte[]>();
@@ -269,16 +273,17 @@ namespace VALMEBEX.BelneLio.Tests
                 });
                 for (var i = 0; i < sent.Count; i++)
                 {
-                    if (i == run.Item2) continue; // lost
+                    if (run.Item2.Contains(i)) continue; // lost
                     Assert.True(receiver.AddReceivedRedPacket(12, 100 + i, sent[i].Data, sent[i].Length, 117));
                     Assert.True(receiver.ProcessReceivedFec());
                 }
 
-                Assert.Equal(new[] { 100 + run.Item2 }, recovered);
+                Assert.Equal(run.Item2.Length == 1 ? new[] { 100 + run.Item2[0] } : new int[0], recovered);
                 for (var i = 0; i < 4; i++)
                 {
-                    Assert.Equal(media[i], received[100 + i]);
+                    if (run.Item2.Length == 1 || !run.Item2.Contains(i)) Assert.Equal(media[i], received[100 + i]);
                 }
+                Assert.Equal(4 - (run.Item2.Length == 1 ? 0 : 2), received.Count);
             }
         }
     }
