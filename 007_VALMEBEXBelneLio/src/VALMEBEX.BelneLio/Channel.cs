@@ -199,7 +199,7 @@ namespace VALMEBEX.BelneLio {
 			}
 			_MessagesSent.Increment();
 			_MessageBytesSent.Add(Utf8.Encode(message).Length);
-			Send(createMessage(JsonSerializer.SerializeString(message))).Then(delegate (Message response) {
+			Send(createMessage(message)).Then(delegate (Message response) {
 				if (response != null && response.Type == MessageType.Error) {
 					promise.Reject(new Exception("Gateway declined message. " + JsonSerializer.DeserializeString(response.Payload)));
 				} else {

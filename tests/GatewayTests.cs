@@ -1,0 +1,126 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using VALMEBEX.BelneLio.StandIn;
+using Xunit;
+
+namespace VALMEBEX.BelneLio.Tests
+{
+    public class GatewayTests : IDisposable
+    {
+        private const string Secret = "stand-in secret";
+        private const int Timeout = 20000;
+
+        private readonly GatewayStandIn _StandIn = new GatewayStandIn();
+
+        public GatewayTests()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            _StandIn.LongPollTimeout = 2000;
+            _StandIn.Start(port, Secret);
+        }
+
+        public void Dispose()
+        {
+            _StandIn.Stop();
+        }
+
+        private static T Wait<T>(Future<T> future) where T : class
+        {
+            var result = default(T);
+            Exception error = null;
+            using (var done = new ManualResetEvent(false))
+            {
+                future.Then(r => { result = r; done.Set(); }, ex => { error = ex; done.Set(); });
+                Assert.True(done.WaitOne(Timeout), "timed out");
+            }
+            if (error != null)
+            {
+                throw new Exception("rejected: " + error.Message, error);
+            }
+            return result;
+        }
+
+        private Client NewClient(string userId)
+        {
+            return new Client(_StandIn.Url, "app", userId, userId + "-device");
+        }
+
+        private static string RegisterToken(Client client, string channelId, string secret)
+        {
+            return Token.GenerateClientRegisterToken("app", client.UserId, client.DeviceId, client.Id, null, channelId, secret);
+        }
+
+        private static void WaitFor(Func<bool> condition, string what)
+        {
+            var deadline = DateTime.UtcNow.AddMilliseconds(Timeout);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + what);
+                Thread.Sleep(50);
+            }
+        }
+
+        [Fact]
+        public void ClientRegistersJoinsMessagesPublishesLeavesAndUnregisters()
+        {
+            var alice = NewClient("alice");
+            var channels = Wait(alice.Register(RegisterToken(alice, "lobby", Secret)));
+            Assert.Equal("lobby", Assert.Single(channels).Id);
+
+            var bob = NewClient("bob");
+            Wait(bob.Register(RegisterToken(bob, null, Secret)));
+            var joinToken = Token.GenerateClientJoinToken("app", bob.UserId, bob.DeviceId, bob.Id, new ChannelClaim("lobby"), Secret);
+            var bobLobby = Wait(bob.Join("lobby", joinToken));
+            Assert.Equal("lobby", bobLobby.Id);
+
+            string received = null;
+            using (var messaged = new ManualResetEvent(false))
+            {
+                bobLobby.OnMessage += (sender, message) => { received = sender.UserId + ": " + message; messaged.Set(); };
+                Wait(channels[0].SendMessage("hello"));
+                Assert.True(messaged.WaitOne(Timeout), "message not received");
+            }
+            Assert.Equal("alice: hello", received);
+
+            var audioSource = new FakeAudioSource(Opus.Format.DefaultConfig);
+            var videoSource = new FakeVideoSource(new VideoConfig(160, 120, 15));
+            var audioTrack = new AudioTrack(audioSource).Next(new Opus.Encoder()).Next(new Opus.Packetizer());
+            var videoTrack = new VideoTrack(videoSource).Next(new Yuv.ImageConverter(VideoFormat.Bgr, VideoFormat.I420)).Next(new Vp8.Encoder()).Next(new Vp8.Packetizer());
+            Wait(audioSource.Start());
+            Wait(videoSource.Start());
+            try
+            {
+                var upstream = channels[0].CreateSfuUpstreamConnection(new AudioStream(audioTrack), new VideoStream(videoTrack));
+                Wait(upstream.Open());
+                WaitFor(() => upstream.State == ConnectionState.Connected, "upstream connected");
+                var server = _StandIn.GetConnection(upstream.Id);
+                WaitFor(() => server.AudioFramesReceived > 0 && server.VideoFramesReceived > 0, "frames at the media server");
+            }
+            finally
+            {
+                Wait(audioSource.Stop());
+                Wait(videoSource.Stop());
+            }
+
+            Wait(bob.Leave("lobby"));
+            Assert.Empty(bob.Channels);
+            Wait(alice.Unregister());
+            Wait(bob.Unregister());
+            Assert.Equal(ClientState.Unregistered, alice.State);
+            Assert.Empty(_StandIn.Clients);
+        }
+
+        [Fact]
+        public void TokenSignedWithAnotherSecretIsRefused()
+        {
+            var client = NewClient("mallory");
+            Assert.ThrowsAny<Exception>(() => Wait(client.Register(RegisterToken(client, "lobby", "another secret"))));
+            Assert.Empty(_StandIn.Clients);
+        }
+    }
+}
