@@ -116,6 +116,36 @@ namespace VALMEBEX.BelneLio.Tests
         }
 
         [Fact]
+        public void UpstreamWithWebSocketsForMediaStreamsToTheWebSocketMediaServer()
+        {
+            var client = NewClient("alice");
+            var channel = Wait(client.Register(RegisterToken(client, "lobby", Secret)))[0];
+            var audioSource = new FakeAudioSource(Opus.Format.DefaultConfig);
+            var videoSource = new FakeVideoSource(new VideoConfig(160, 120, 15));
+            var audioTrack = new AudioTrack(audioSource).Next(new Opus.Encoder()).Next(new Opus.Packetizer());
+            var videoTrack = new VideoTrack(videoSource).Next(new Yuv.ImageConverter(VideoFormat.Bgr, VideoFormat.I420)).Next(new Vp8.Encoder()).Next(new Vp8.Packetizer());
+            Wait(audioSource.Start());
+            Wait(videoSource.Start());
+            try
+            {
+                var upstream = channel.CreateSfuUpstreamConnection(new AudioStream(audioTrack), new VideoStream(videoTrack), null, null, true);
+                upstream.WmsAddress = _StandIn.WebSocketMediaServer.Url;
+                upstream.WmsConnectionToken = _StandIn.WebSocketMediaServer.AccessToken;
+                Wait(upstream.Open());
+                WaitFor(() => upstream.State == ConnectionState.Connected, "upstream connected");
+                WaitFor(() => _StandIn.GetAudioFramesReceived(upstream.Id) > 0 && _StandIn.GetVideoFramesReceived(upstream.Id) > 0, "frames at the WebSocket media server");
+                Wait(upstream.Close());
+                WaitFor(() => _StandIn.WebSocketMediaServer.GetConnection(upstream.Id).State == ConnectionState.Closed, "WebSocket media closed");
+            }
+            finally
+            {
+                Wait(audioSource.Stop());
+                Wait(videoSource.Stop());
+                Wait(client.Unregister());
+            }
+        }
+
+        [Fact]
         public void TokenSignedWithAnotherSecretIsRefused()
         {
             var client = NewClient("mallory");

@@ -31,6 +31,7 @@ namespace VALMEBEX.BelneLio.StandIn
 		private readonly Dictionary<MediaServerConnection, long> _LoggedFrames = new Dictionary<MediaServerConnection, long>();
 
 		private HttpListener _Listener;
+		private WebSocketMediaServer _WebSocketMediaServer;
 		private Thread _ListenThread;
 		private Timer _FrameLogTimer;
 		private volatile bool _Started;
@@ -85,6 +86,12 @@ namespace VALMEBEX.BelneLio.StandIn
 			}
 		}
 
+		/// <summary>The WebSocket media server, for connections that use WebSockets for media (null until started).</summary>
+		public WebSocketMediaServer WebSocketMediaServer
+		{
+			get { return _WebSocketMediaServer; }
+		}
+
 		/// <summary>Raised when the media server has answered a client's connection.</summary>
 		public event Action1<MediaServerConnection> OnConnection;
 
@@ -113,6 +120,8 @@ namespace VALMEBEX.BelneLio.StandIn
 				_Listener = new HttpListener();
 				_Listener.Prefixes.Add(Url);
 				_Listener.Start();
+				_WebSocketMediaServer = new WebSocketMediaServer();
+				_WebSocketMediaServer.Start();
 				_Started = true;
 			}
 			_ListenThread = new Thread(Listen) { IsBackground = true, Name = "GatewayStandIn" };
@@ -151,6 +160,7 @@ namespace VALMEBEX.BelneLio.StandIn
 			{
 				connection.Close();
 			}
+			_WebSocketMediaServer.Stop();
 			try
 			{
 				_Listener.Stop();
@@ -184,14 +194,24 @@ namespace VALMEBEX.BelneLio.StandIn
 		public long GetAudioFramesReceived(string connectionId)
 		{
 			var connection = GetConnection(connectionId);
-			return connection == null ? 0 : connection.AudioFramesReceived;
+			if (connection == null)
+			{
+				var webSocketConnection = _WebSocketMediaServer == null ? null : _WebSocketMediaServer.GetConnection(connectionId);
+				return webSocketConnection == null ? 0 : webSocketConnection.AudioFramesReceived;
+			}
+			return connection.AudioFramesReceived;
 		}
 
 		/// <summary>The video frames the media server received on a connection (0 for an unknown connection).</summary>
 		public long GetVideoFramesReceived(string connectionId)
 		{
 			var connection = GetConnection(connectionId);
-			return connection == null ? 0 : connection.VideoFramesReceived;
+			if (connection == null)
+			{
+				var webSocketConnection = _WebSocketMediaServer == null ? null : _WebSocketMediaServer.GetConnection(connectionId);
+				return webSocketConnection == null ? 0 : webSocketConnection.VideoFramesReceived;
+			}
+			return connection.VideoFramesReceived;
 		}
 
 		#region HTTP
