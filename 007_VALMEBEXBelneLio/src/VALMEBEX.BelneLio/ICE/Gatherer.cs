@@ -578,6 +578,7 @@ namespace VALMEBEX.BelneLio.Ice
 		{
 			manager.OnLocalCandidate = candidate =>
 			{
+				AssignPriority(manager, candidate);
 				var handler = OnLocalCandidate;
 				if (handler != null)
 				{
@@ -605,6 +606,29 @@ namespace VALMEBEX.BelneLio.Ice
 			{
 				_SocketManagers.Add(manager);
 			}
+		}
+
+		/// <summary>
+		/// Gives a new local candidate its ICE priority (RFC 8445 5.1.2): the type preference of its type, a local
+		/// preference that favours IPv4 and the earlier local addresses, and its component. Connectivity checks
+		/// and the choice of the nominated pair rank pairs by these priorities.
+		/// </summary>
+		private void AssignPriority(SocketManager manager, Candidate candidate)
+		{
+			if (candidate.Priority > 0)
+			{
+				return;
+			}
+			int index;
+			lock (_Lock)
+			{
+				index = Math.Max(0, _SocketManagers.IndexOf(manager));
+			}
+			var ipv4 = LocalNetwork.GetAddressType(candidate.IPAddress) == AddressType.IPv4;
+			var localPreference = Math.Max(0, (ipv4 ? 65535 : 32767) - index);
+			var protocol = candidate.Type == CandidateType.Relayed ? candidate.RelayProtocol : candidate.Protocol;
+			candidate.Preference = localPreference;
+			candidate.PriorityOverSignalling = Candidate.CalculatePriority(candidate.Type, localPreference, Component, protocol);
 		}
 
 		private void UpdateState()
