@@ -180,7 +180,8 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
                     Int32 count = 0;
                     while (count != -1)
                     {
-                        count = connection.Receive(receiveBuffer, 0, receiveBuffer.Length, 0);
+                        // BouncyCastle 1.9 waits forever when asked to wait 0 ms: wait the least it can to drain what has arrived
+                        count = connection.Receive(receiveBuffer, 0, receiveBuffer.Length, 1);
                         if(count > 0)
                         {
                             OnDataDecrypted(DataBuffer.Wrap(receiveBuffer, 0, count));
