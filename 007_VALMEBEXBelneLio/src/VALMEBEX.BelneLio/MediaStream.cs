@@ -258,7 +258,42 @@ namespace VALMEBEX.BelneLio {
 			AssignSynchronizationSource(input);
 			input.OnRaiseFrame += ProcessInputFrame;
 			input.OnRaiseControlFrameResponses += ProcessInputControlFrameResponses;
+			AddInputSink(input);
 			UpdateLocalDirection(oldCapabilities);
+		}
+
+		// An element with no output that can take its frames is disabled, and the elements before it stop feeding it:
+		// the stream takes the input's frames from its OnRaiseFrame, so a null sink stands as the input's output.
+		private readonly Dictionary<TIOutput, TIInput> _InputSinks = new Dictionary<TIOutput, TIInput>();
+
+		private void AddInputSink(TIOutput input) {
+			var format = input.OutputFormat;
+			if (format == null) {
+				return;
+			}
+			object sink;
+			if (Type == StreamType.Audio) {
+				sink = new NullAudioSink((AudioFormat)(object)format);
+			} else if (Type == StreamType.Video) {
+				sink = new NullVideoSink((VideoFormat)(object)format);
+			} else {
+				return;
+			}
+			lock (_IOLock) {
+				_InputSinks[input] = (TIInput)sink;
+			}
+			input.AddOutput((TIInput)sink);
+		}
+
+		private void RemoveInputSink(TIOutput input) {
+			TIInput sink;
+			lock (_IOLock) {
+				if (!_InputSinks.TryGetValue(input, out sink)) {
+					return;
+				}
+				_InputSinks.Remove(input);
+			}
+			input.RemoveOutput(sink);
 		}
 
 		// The sources feeding this stream stamp their frames with the stream's SSRC (the one in the SDP), so that
@@ -303,6 +338,7 @@ namespace VALMEBEX.BelneLio {
 			}
 			input.OnRaiseFrame -= ProcessInputFrame;
 			input.OnRaiseControlFrameResponses -= ProcessInputControlFrameResponses;
+			RemoveInputSink(input);
 			UpdateLocalDirection(oldCapabilities);
 			return true;
 		}
