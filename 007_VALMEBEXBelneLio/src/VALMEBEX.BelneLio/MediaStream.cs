@@ -585,10 +585,14 @@ namespace VALMEBEX.BelneLio {
 			}
 		}
 
+		// the base of the timestamps given to sent frames that come without any
+		private long _BaseSystemTimestamp = -1;
+
 		private void ProcessInputFrame(TFrame frame) {
 			if (frame == null) {
 				return;
 			}
+			StampFrame(frame);
 			var onProcessFrame = OnProcessFrame;
 			if (onProcessFrame != null) {
 				try {
@@ -611,6 +615,27 @@ namespace VALMEBEX.BelneLio {
 			if (result != MediaTransport<TFrame, TBuffer, TBufferCollection, TFormat, TFormatCollection>.SendFrameSuccess && Log.IsVerboseEnabled) {
 				_log.Verbose(LogContext, string.Format("Stream {0} could not send a frame (result {1}).", Id, result.ToString()));
 			}
+		}
+
+		// Sources that don't stamp their frames leave the timestamps unset, and the RTP sender discards such frames:
+		// a frame without a system timestamp is stamped now, and its media timestamp follows from the system one.
+		private void StampFrame(TFrame frame) {
+			if (frame.SystemTimestamp == -1) {
+				frame.SystemTimestamp = ManagedStopwatch.GetTimestamp();
+			}
+			if (frame.Timestamp != -1 || frame.RtpTimestamp != -1) {
+				return;
+			}
+			var buffer = frame.LastBuffer;
+			if (buffer == null || buffer.Format == null || buffer.Format.ClockRate <= 0) {
+				return;
+			}
+			lock (_IOLock) {
+				if (_BaseSystemTimestamp == -1) {
+					_BaseSystemTimestamp = frame.SystemTimestamp;
+				}
+			}
+			frame.Timestamp = MediaFrame<TBuffer, TBufferCollection, TFormat, TFrame>.CalculateTimestamp(_BaseSystemTimestamp, frame.SystemTimestamp, buffer.Format.ClockRate);
 		}
 
 		/// <summary>
