@@ -298,12 +298,12 @@ namespace VALMEBEX.BelneLio {
 
 		// The sources feeding this stream stamp their frames with the stream's SSRC (the one in the SDP), so that
 		// the RTP sender and the bitrate requests (TMMBR) addressed to it reach the whole send pipeline.
+		// (A source starts with an SSRC of its own, which the stream's replaces: else key frame requests for the
+		// stream's SSRC never reach the encoder.)
 		private void AssignSynchronizationSource(TIOutput input) {
 			var source = input as TSource;
 			if (source != null) {
-				if (source.OutputSynchronizationSource == -1) {
-					source.OutputSynchronizationSource = _LocalSynchronizationSource;
-				}
+				source.OutputSynchronizationSource = _LocalSynchronizationSource;
 				return;
 			}
 			var pipe = input as TPipe;
