@@ -109,10 +109,15 @@ namespace VALMEBEX.BelneLio.Tests
 
             Wait(bob.Leave("lobby"));
             Assert.Empty(bob.Channels);
+            var aliceAtGateway = Array.Find(_StandIn.Clients, c => c.Id == alice.Id);
             Wait(alice.Unregister());
             Wait(bob.Unregister());
             Assert.Equal(ClientState.Unregistered, alice.State);
             Assert.Empty(_StandIn.Clients);
+            Assert.Equal(alice.Id, Assert.Single(aliceAtGateway.ClientReports).Id);
+            var lobbyReport = Assert.Single(aliceAtGateway.ChannelReports);
+            Assert.Equal("lobby", lobbyReport.Id);
+            Assert.Equal(1, lobbyReport.MessagesSent);
         }
 
         [Fact]

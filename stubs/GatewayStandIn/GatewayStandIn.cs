@@ -455,8 +455,14 @@ namespace VALMEBEX.BelneLio.StandIn
 				{
 					_Log.Warn(String.Format("Client {0} disconnected without an unregister message.", client.Id));
 				}
+				else
+				{
+					client.ClientReports = unregister.ClientReports;
+					client.ChannelReports = unregister.ChannelReports;
+				}
 				RemoveClient(client);
-				_Log.Info(String.Format("Client {0} (user {1}, device {2}) unregistered.", client.Id, client.UserId, client.DeviceId));
+				_Log.Info(String.Format("Client {0} (user {1}, device {2}) unregistered. Client reports: {3}; channel reports: {4}.", client.Id, client.UserId, client.DeviceId,
+					client.ClientReports == null ? "none" : ClientReport.ToJsonArray(client.ClientReports), client.ChannelReports == null ? "none" : ChannelReport.ToJsonArray(client.ChannelReports)));
 			}
 			return request.CreateReply(true, null);
 		}

@@ -36,6 +36,12 @@ namespace VALMEBEX.BelneLio.StandIn
 
 		public string[] Roles { get; internal set; }
 
+		/// <summary>The client reports its unregister message carried (null until it unregisters).</summary>
+		public ClientReport[] ClientReports { get; internal set; }
+
+		/// <summary>The channel reports its unregister message carried (null until it unregisters).</summary>
+		public ChannelReport[] ChannelReports { get; internal set; }
+
 		/// <summary>The Bayeux channel the client is subscribed to for pushed messages.</summary>
 		public string PushChannel
 		{
