@@ -34,6 +34,7 @@ namespace VALMEBEX.BelneLio {
 		private readonly object _TransportLock = new object();
 		private List<TIOutput> _Inputs = new List<TIOutput>();
 		private List<TIInput> _Outputs = new List<TIInput>();
+		private readonly Dictionary<TIOutput, TIInput> _InputSinks = new Dictionary<TIOutput, TIInput>();
 
 		private readonly MediaStreamMediaDescriptionManager<TFormat> _MediaDescriptionManager = new MediaStreamMediaDescriptionManager<TFormat>();
 		private readonly long _LocalSynchronizationSource;
@@ -258,7 +259,39 @@ namespace VALMEBEX.BelneLio {
 			AssignSynchronizationSource(input);
 			input.OnRaiseFrame += ProcessInputFrame;
 			input.OnRaiseControlFrameResponses += ProcessInputControlFrameResponses;
+			AddInputSink(input);
 			UpdateLocalDirection(oldCapabilities);
+		}
+
+		// Sources and pipes raise frames only while one of their outputs is enabled, so an input whose frames go to
+		// the stream alone (through OnRaiseFrame) would discard them: the stream gives each input an enabled null sink
+		// of its output format, which keeps the pipeline before it (source, encoder, packetizer) running.
+		private void AddInputSink(TIOutput input) {
+			object format = input.OutputFormat;
+			object sink = null;
+			if (format is AudioFormat) {
+				sink = new NullAudioSink((AudioFormat)format);
+			} else if (format is VideoFormat) {
+				sink = new NullVideoSink((VideoFormat)format);
+			}
+			if (sink == null) {
+				return;
+			}
+			lock (_IOLock) {
+				_InputSinks[input] = (TIInput)sink;
+			}
+			input.AddOutput((TIInput)sink);
+		}
+
+		private void RemoveInputSink(TIOutput input) {
+			TIInput sink;
+			lock (_IOLock) {
+				if (!_InputSinks.TryGetValue(input, out sink)) {
+					return;
+				}
+				_InputSinks.Remove(input);
+			}
+			input.RemoveOutput(sink);
 		}
 
 		// The sources feeding this stream stamp their frames with the stream's SSRC (the one in the SDP), so that
@@ -303,6 +336,7 @@ namespace VALMEBEX.BelneLio {
 			}
 			input.OnRaiseFrame -= ProcessInputFrame;
 			input.OnRaiseControlFrameResponses -= ProcessInputControlFrameResponses;
+			RemoveInputSink(input);
 			UpdateLocalDirection(oldCapabilities);
 			return true;
 		}
@@ -1321,7 +1355,8 @@ namespace VALMEBEX.BelneLio {
 			if (coreTransport != null) {
 				var transportStats = coreTransport.GetStats();
 				var rtcpCoreTransport = CoreTransportRtcp;
-				transportStats.RtcpTransport = rtcpCoreTransport != null && rtcpCoreTransport != coreTransport ? rtcpCoreTransport.GetStats() : transportStats;
+				// RTCP multiplexed on the RTP transport has no transport of its own (the stats would hold themselves and never serialize)
+				transportStats.RtcpTransport = rtcpCoreTransport != null && rtcpCoreTransport != coreTransport ? rtcpCoreTransport.GetStats() : null;
 				stats.Transport = transportStats;
 			}
 

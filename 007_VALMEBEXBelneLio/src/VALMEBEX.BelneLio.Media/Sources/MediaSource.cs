@@ -268,6 +268,7 @@ namespace VALMEBEX.BelneLio
         #region Raise Frame
 
         private volatile bool _RaisingFrame;
+        private long _AutoTimestampBaseSystemTimestamp = -1;
 
         protected virtual void RaiseFrame(TFrame frame)
         {
@@ -278,6 +279,21 @@ namespace VALMEBEX.BelneLio
                 {
                     OutputFormat = buffer.Format;
                 }
+            }
+
+            // a frame raised without a timestamp (camera, screen, generated frames) is stamped with the time it is
+            // raised: the RTP sender discards frames that have none
+            if (frame.Timestamp == -1 && OutputFormat != null && OutputFormat.ClockRate > 0)
+            {
+                if (frame.SystemTimestamp == -1)
+                {
+                    frame.SystemTimestamp = ManagedStopwatch.GetTimestamp();
+                }
+                if (_AutoTimestampBaseSystemTimestamp == -1)
+                {
+                    _AutoTimestampBaseSystemTimestamp = frame.SystemTimestamp;
+                }
+                frame.Timestamp = MediaFrame<TBuffer, TBufferCollection, TFormat, TFrame>.CalculateTimestamp(_AutoTimestampBaseSystemTimestamp, frame.SystemTimestamp, OutputFormat.ClockRate);
             }
 
             var outputRateTimer = LazyGetOutputRateTimer();

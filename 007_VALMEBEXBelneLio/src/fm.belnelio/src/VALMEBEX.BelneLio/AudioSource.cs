@@ -197,6 +197,10 @@ namespace VALMEBEX.BelneLio
         {
             if (!DisableAutoTimestamp)
             {
+                if (frame.Timestamp == -1 && frame.SystemTimestamp == -1)
+                {
+                    frame.SystemTimestamp = ManagedStopwatch.GetTimestamp(); // raised without timestamps: captured now
+                }
                 TrySetSystemTimestamp(frame); // set a timestamp on the frame, if possible, should not be interfered with by chunking
                 TrySetTimestamp(frame);
             }
