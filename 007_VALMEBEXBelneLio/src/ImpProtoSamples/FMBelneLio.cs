@@ -559,6 +559,9 @@ namespace VALMEBEX.BelneLio.Dtls {
 		Action1<System.Exception> OnError {
 			set;
 		}
+		Action0 OnRemoteClose {
+			set;
+		}
 		Error Open();
 		void Send(DataBuffer packet);
 		void Receive(DataBuffer packet);
@@ -576,6 +579,9 @@ namespace VALMEBEX.BelneLio.Dtls {
 			set;
 		}
 		Action1<System.Exception> OnError {
+			set;
+		}
+		Action0 OnRemoteClose {
 			set;
 		}
 		Error Open();

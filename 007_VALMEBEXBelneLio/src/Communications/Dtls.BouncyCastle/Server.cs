@@ -34,6 +34,7 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
         public string RemoteFingerprint { get; private set; }
         public Action1<DataBuffer> OnDataDecrypted { get; set; }
         public Action1<Exception> OnError { get; set; }
+        public Action0 OnRemoteClose { get; set; }
 
         private UdpTransport Transport;
         private ServerProtocol Protocol;
@@ -344,6 +345,7 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
                     message = "Remote DTLS client closed connection.";
                     _log.Debug(_logContext, message);
                     raiseError = false;
+                    OnRemoteClose?.Invoke();
                 }
                 else if (alertLevel == AlertLevel.warning)
                 {

@@ -30,6 +30,7 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
         public Action1<DataBuffer> OnDataDecrypted { get; set; }
         public Action1<DataBuffer> OnKeyingMaterialAvailable { get; set; }
         public Action1<Exception> OnError { get; set; }
+        public Action0 OnRemoteClose { get; set; }
         public Action1<byte[]> OnRemoteCertificate { get; private set; }
 
         public Client(LogContext logContext, DtlsCertificate certificate, DtlsCipherSuite[] cipherSuites, DtlsProtocolVersion version, DtlsFingerprint remoteFingerprint, int[] protectionProfiles, Action1<byte[]> onRemoteCertificate, Action1<DataBuffer> sendCallback)
@@ -343,6 +344,7 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
                     _log.Debug(_logContext, description);
 
                     reportErrorState = false;
+                    OnRemoteClose?.Invoke();
                 }
                 else
                 {

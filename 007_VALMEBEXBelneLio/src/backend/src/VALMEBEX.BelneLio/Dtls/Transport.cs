@@ -337,11 +337,9 @@ namespace VALMEBEX.BelneLio.Dtls
                             }
                         }
 
-                        _State = value;
-                        _LastStateChangeSystemTimestamp = ManagedStopwatch.GetTimestamp();
-
                         if (value == TransportState.Failed || value == TransportState.Closed)
                         {
+                            // closed before the state changes, while the close alert can still go out to the peer
                             _SendQueue.Clear();
                             if (_DtlsServer != null)
                             {
@@ -353,6 +351,13 @@ namespace VALMEBEX.BelneLio.Dtls
                                 _log.Debug(LogContext, "Closing DTLS client.");
                                 _DtlsClient.Close();
                             }
+                        }
+
+                        _State = value;
+                        _LastStateChangeSystemTimestamp = ManagedStopwatch.GetTimestamp();
+
+                        if (value == TransportState.Failed || value == TransportState.Closed)
+                        {
                             InnerTransport = null;
                             _RemoteParameters = null;
                         }
@@ -407,6 +412,7 @@ namespace VALMEBEX.BelneLio.Dtls
                         }, SendEncryptedData);
                     _DtlsServer.OnKeyingMaterialAvailable = ProcessKeyingMaterial;
                     _DtlsServer.OnError = ProcessCoreDtlsError;
+                    _DtlsServer.OnRemoteClose = ProcessRemoteClose;
                 }
                 else if (LocalParameters.Role == DtlsRole.Client)
                 {
@@ -417,6 +423,7 @@ namespace VALMEBEX.BelneLio.Dtls
                         }, SendEncryptedData);
                     _DtlsClient.OnKeyingMaterialAvailable = ProcessKeyingMaterial;
                     _DtlsClient.OnError = ProcessCoreDtlsError;
+                    _DtlsClient.OnRemoteClose = ProcessRemoteClose;
                 }
                 else
                 {
@@ -779,6 +786,21 @@ namespace VALMEBEX.BelneLio.Dtls
             {
                 onReceive(buffer);
             }
+        }
+
+        // the peer ended the DTLS session (close_notify): the transport closes, outside the receive call it came in
+        private void ProcessRemoteClose()
+        {
+            ManagedThread.Dispatch(() =>
+            {
+                lock (_Lock)
+                {
+                    if (State == TransportState.Connected)
+                    {
+                        State = TransportState.Closed;
+                    }
+                }
+            });
         }
 
         private void ProcessCoreDtlsError(Exception ex)
