@@ -34,6 +34,7 @@ namespace VALMEBEX.BelneLio {
 		private readonly object _TransportLock = new object();
 		private List<TIOutput> _Inputs = new List<TIOutput>();
 		private List<TIInput> _Outputs = new List<TIInput>();
+		private readonly Dictionary<TIOutput, TIInput> _InputSinks = new Dictionary<TIOutput, TIInput>();
 
 		private readonly MediaStreamMediaDescriptionManager<TFormat> _MediaDescriptionManager = new MediaStreamMediaDescriptionManager<TFormat>();
 		private readonly long _LocalSynchronizationSource;
@@ -262,21 +263,18 @@ namespace VALMEBEX.BelneLio {
 			UpdateLocalDirection(oldCapabilities);
 		}
 
-		// An element with no output that can take its frames is disabled, and the elements before it stop feeding it:
-		// the stream takes the input's frames from its OnRaiseFrame, so a null sink stands as the input's output.
-		private readonly Dictionary<TIOutput, TIInput> _InputSinks = new Dictionary<TIOutput, TIInput>();
-
+		// Sources and pipes raise frames only while one of their outputs is enabled, so an input whose frames go to
+		// the stream alone (through OnRaiseFrame) would discard them: the stream gives each input an enabled null sink
+		// of its output format, which keeps the pipeline before it (source, encoder, packetizer) running.
 		private void AddInputSink(TIOutput input) {
-			var format = input.OutputFormat;
-			if (format == null) {
-				return;
+			object format = input.OutputFormat;
+			object sink = null;
+			if (format is AudioFormat) {
+				sink = new NullAudioSink((AudioFormat)format);
+			} else if (format is VideoFormat) {
+				sink = new NullVideoSink((VideoFormat)format);
 			}
-			object sink;
-			if (Type == StreamType.Audio) {
-				sink = new NullAudioSink((AudioFormat)(object)format);
-			} else if (Type == StreamType.Video) {
-				sink = new NullVideoSink((VideoFormat)(object)format);
-			} else {
+			if (sink == null) {
 				return;
 			}
 			lock (_IOLock) {
@@ -585,14 +583,10 @@ namespace VALMEBEX.BelneLio {
 			}
 		}
 
-		// the base of the timestamps given to sent frames that come without any
-		private long _BaseSystemTimestamp = -1;
-
 		private void ProcessInputFrame(TFrame frame) {
 			if (frame == null) {
 				return;
 			}
-			StampFrame(frame);
 			var onProcessFrame = OnProcessFrame;
 			if (onProcessFrame != null) {
 				try {
@@ -615,27 +609,6 @@ namespace VALMEBEX.BelneLio {
 			if (result != MediaTransport<TFrame, TBuffer, TBufferCollection, TFormat, TFormatCollection>.SendFrameSuccess && Log.IsVerboseEnabled) {
 				_log.Verbose(LogContext, string.Format("Stream {0} could not send a frame (result {1}).", Id, result.ToString()));
 			}
-		}
-
-		// Sources that don't stamp their frames leave the timestamps unset, and the RTP sender discards such frames:
-		// a frame without a system timestamp is stamped now, and its media timestamp follows from the system one.
-		private void StampFrame(TFrame frame) {
-			if (frame.SystemTimestamp == -1) {
-				frame.SystemTimestamp = ManagedStopwatch.GetTimestamp();
-			}
-			if (frame.Timestamp != -1 || frame.RtpTimestamp != -1) {
-				return;
-			}
-			var buffer = frame.LastBuffer;
-			if (buffer == null || buffer.Format == null || buffer.Format.ClockRate <= 0) {
-				return;
-			}
-			lock (_IOLock) {
-				if (_BaseSystemTimestamp == -1) {
-					_BaseSystemTimestamp = frame.SystemTimestamp;
-				}
-			}
-			frame.Timestamp = MediaFrame<TBuffer, TBufferCollection, TFormat, TFrame>.CalculateTimestamp(_BaseSystemTimestamp, frame.SystemTimestamp, buffer.Format.ClockRate);
 		}
 
 		/// <summary>
@@ -1382,7 +1355,8 @@ namespace VALMEBEX.BelneLio {
 			if (coreTransport != null) {
 				var transportStats = coreTransport.GetStats();
 				var rtcpCoreTransport = CoreTransportRtcp;
-				transportStats.RtcpTransport = rtcpCoreTransport != null && rtcpCoreTransport != coreTransport ? rtcpCoreTransport.GetStats() : transportStats;
+				// RTCP multiplexed on the RTP transport has no transport of its own (the stats would hold themselves and never serialize)
+				transportStats.RtcpTransport = rtcpCoreTransport != null && rtcpCoreTransport != coreTransport ? rtcpCoreTransport.GetStats() : null;
 				stats.Transport = transportStats;
 			}
 
