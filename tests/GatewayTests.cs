@@ -13,6 +13,8 @@ namespace VALMEBEX.BelneLio.Tests
         private const int Timeout = 20000;
 
         private readonly GatewayStandIn _StandIn = new GatewayStandIn();
+        private readonly FakeAudioSource _AudioSource = new FakeAudioSource(Opus.Format.DefaultConfig);
+        private readonly FakeVideoSource _VideoSource = new FakeVideoSource(new VideoConfig(160, 120, 15));
 
         public GatewayTests()
         {
@@ -26,7 +28,28 @@ namespace VALMEBEX.BelneLio.Tests
 
         public void Dispose()
         {
+            if (_AudioSource.State == MediaSourceState.Started)
+            {
+                Wait(_AudioSource.Stop());
+            }
+            if (_VideoSource.State == MediaSourceState.Started)
+            {
+                Wait(_VideoSource.Stop());
+            }
             _StandIn.Stop();
+        }
+
+        // Opus audio and VP8 video from running fake sources, as the wrapper publishes them
+        private AudioStream CreateAudioStream()
+        {
+            Wait(_AudioSource.Start());
+            return new AudioStream(new AudioTrack(_AudioSource).Next(new Opus.Encoder()).Next(new Opus.Packetizer()));
+        }
+
+        private VideoStream CreateVideoStream()
+        {
+            Wait(_VideoSource.Start());
+            return new VideoStream(new VideoTrack(_VideoSource).Next(new Yuv.ImageConverter(VideoFormat.Bgr, VideoFormat.I420)).Next(new Vp8.Encoder()).Next(new Vp8.Packetizer()));
         }
 
         private static T Wait<T>(Future<T> future) where T : class
@@ -87,25 +110,11 @@ namespace VALMEBEX.BelneLio.Tests
             }
             Assert.Equal("alice: hello", received);
 
-            var audioSource = new FakeAudioSource(Opus.Format.DefaultConfig);
-            var videoSource = new FakeVideoSource(new VideoConfig(160, 120, 15));
-            var audioTrack = new AudioTrack(audioSource).Next(new Opus.Encoder()).Next(new Opus.Packetizer());
-            var videoTrack = new VideoTrack(videoSource).Next(new Yuv.ImageConverter(VideoFormat.Bgr, VideoFormat.I420)).Next(new Vp8.Encoder()).Next(new Vp8.Packetizer());
-            Wait(audioSource.Start());
-            Wait(videoSource.Start());
-            try
-            {
-                var upstream = channels[0].CreateSfuUpstreamConnection(new AudioStream(audioTrack), new VideoStream(videoTrack));
-                Wait(upstream.Open());
-                WaitFor(() => upstream.State == ConnectionState.Connected, "upstream connected");
-                var server = _StandIn.GetConnection(upstream.Id);
-                WaitFor(() => server.AudioFramesReceived > 0 && server.VideoFramesReceived > 0, "frames at the media server");
-            }
-            finally
-            {
-                Wait(audioSource.Stop());
-                Wait(videoSource.Stop());
-            }
+            var upstream = channels[0].CreateSfuUpstreamConnection(CreateAudioStream(), CreateVideoStream());
+            Wait(upstream.Open());
+            WaitFor(() => upstream.State == ConnectionState.Connected, "upstream connected");
+            var server = _StandIn.GetConnection(upstream.Id);
+            WaitFor(() => server.AudioFramesReceived > 0 && server.VideoFramesReceived > 0, "frames at the media server");
 
             Wait(bob.Leave("lobby"));
             Assert.Empty(bob.Channels);
@@ -125,29 +134,15 @@ namespace VALMEBEX.BelneLio.Tests
         {
             var client = NewClient("alice");
             var channel = Wait(client.Register(RegisterToken(client, "lobby", Secret)))[0];
-            var audioSource = new FakeAudioSource(Opus.Format.DefaultConfig);
-            var videoSource = new FakeVideoSource(new VideoConfig(160, 120, 15));
-            var audioTrack = new AudioTrack(audioSource).Next(new Opus.Encoder()).Next(new Opus.Packetizer());
-            var videoTrack = new VideoTrack(videoSource).Next(new Yuv.ImageConverter(VideoFormat.Bgr, VideoFormat.I420)).Next(new Vp8.Encoder()).Next(new Vp8.Packetizer());
-            Wait(audioSource.Start());
-            Wait(videoSource.Start());
-            try
-            {
-                var upstream = channel.CreateSfuUpstreamConnection(new AudioStream(audioTrack), new VideoStream(videoTrack), null, null, true);
-                upstream.WmsAddress = _StandIn.WebSocketMediaServer.Url;
-                upstream.WmsConnectionToken = _StandIn.WebSocketMediaServer.AccessToken;
-                Wait(upstream.Open());
-                WaitFor(() => upstream.State == ConnectionState.Connected, "upstream connected");
-                WaitFor(() => _StandIn.GetAudioFramesReceived(upstream.Id) > 0 && _StandIn.GetVideoFramesReceived(upstream.Id) > 0, "frames at the WebSocket media server");
-                Wait(upstream.Close());
-                WaitFor(() => _StandIn.WebSocketMediaServer.GetConnection(upstream.Id).State == ConnectionState.Closed, "WebSocket media closed");
-            }
-            finally
-            {
-                Wait(audioSource.Stop());
-                Wait(videoSource.Stop());
-                Wait(client.Unregister());
-            }
+            var upstream = channel.CreateSfuUpstreamConnection(CreateAudioStream(), CreateVideoStream(), null, null, true);
+            upstream.WmsAddress = _StandIn.WebSocketMediaServer.Url;
+            upstream.WmsConnectionToken = _StandIn.WebSocketMediaServer.AccessToken;
+            Wait(upstream.Open());
+            WaitFor(() => upstream.State == ConnectionState.Connected, "upstream connected");
+            WaitFor(() => _StandIn.GetAudioFramesReceived(upstream.Id) > 0 && _StandIn.GetVideoFramesReceived(upstream.Id) > 0, "frames at the WebSocket media server");
+            Wait(upstream.Close());
+            WaitFor(() => _StandIn.WebSocketMediaServer.GetConnection(upstream.Id).State == ConnectionState.Closed, "WebSocket media closed");
+            Wait(client.Unregister());
         }
 
         [Fact]
