@@ -42,6 +42,7 @@ namespace VALMEBEX.BelneLio
 		private bool _Initialized;
 		private bool _TransportsStarted;
 		private bool _TornDown;
+		private bool _PeerClosed;
 		private bool _IsOfferer;
 		private long _IceTieBreaker;
 
@@ -1322,8 +1323,9 @@ namespace VALMEBEX.BelneLio
 		{
 			lock (ConnectionLock)
 			{
-				if (IsTerminatingOrTerminated || !_CoreTransports.Contains(coreTransport))
+				if (IsTerminatingOrTerminated || !_CoreTransports.Contains(coreTransport) || _PeerClosed)
 				{
+					// once the peer ended the session its transports go away: the connection closes, it does not fail
 					return;
 				}
 
@@ -1486,6 +1488,7 @@ namespace VALMEBEX.BelneLio
 				else if (state == Dtls.TransportState.Closed && _SecuredCoreTransports.Contains(coreTransport))
 				{
 					// the peer ended the DTLS session
+					_PeerClosed = true;
 					ManagedThread.Dispatch(() =>
 					{
 						Close();

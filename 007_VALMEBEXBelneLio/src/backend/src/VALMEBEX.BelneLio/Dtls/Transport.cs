@@ -789,8 +789,11 @@ namespace VALMEBEX.BelneLio.Dtls
         }
 
         // the peer ended the DTLS session (close_notify): the transport closes, outside the receive call it came in
+        private volatile bool _RemoteClosed;
+
         private void ProcessRemoteClose()
         {
+            _RemoteClosed = true;
             ManagedThread.Dispatch(() =>
             {
                 lock (_Lock)
@@ -805,6 +808,11 @@ namespace VALMEBEX.BelneLio.Dtls
 
         private void ProcessCoreDtlsError(Exception ex)
         {
+            if (_RemoteClosed)
+            {
+                // reading on after the peer's close_notify finds the session closed: the transport closes, it does not fail
+                return;
+            }
             lock (_Lock)
             {
                 Error = new Error(ErrorCode.DtlsInternalError, ex);
