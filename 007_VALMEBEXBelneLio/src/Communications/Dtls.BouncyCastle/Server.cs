@@ -34,6 +34,7 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
         public string RemoteFingerprint { get; private set; }
         public Action1<DataBuffer> OnDataDecrypted { get; set; }
         public Action1<Exception> OnError { get; set; }
+        public Action0 OnRemoteClose { get; set; }
 
         private UdpTransport Transport;
         private ServerProtocol Protocol;
@@ -180,7 +181,8 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
                     Int32 count = 0;
                     while (count != -1)
                     {
-                        count = connection.Receive(receiveBuffer, 0, receiveBuffer.Length, 1); // BouncyCastle 1.9 waits forever on 0
+                        // BouncyCastle 1.9 waits forever when asked to wait 0 ms: wait the least it can to drain what has arrived
+                        count = connection.Receive(receiveBuffer, 0, receiveBuffer.Length, 1);
                         if(count > 0)
                         {
                             OnDataDecrypted(DataBuffer.Wrap(receiveBuffer, 0, count));
@@ -343,6 +345,7 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
                     message = "Remote DTLS client closed connection.";
                     _log.Debug(_logContext, message);
                     raiseError = false;
+                    OnRemoteClose?.Invoke();
                 }
                 else if (alertLevel == AlertLevel.warning)
                 {

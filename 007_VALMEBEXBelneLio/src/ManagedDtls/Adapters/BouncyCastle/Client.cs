@@ -30,6 +30,7 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
         public Action1<DataBuffer> OnDataDecrypted { get; set; }
         public Action1<DataBuffer> OnKeyingMaterialAvailable { get; set; }
         public Action1<Exception> OnError { get; set; }
+        public Action0 OnRemoteClose { get; set; }
         public Action1<byte[]> OnRemoteCertificate { get; private set; }
 
         public Client(LogContext logContext, DtlsCertificate certificate, DtlsCipherSuite[] cipherSuites, DtlsProtocolVersion version, DtlsFingerprint remoteFingerprint, int[] protectionProfiles, Action1<byte[]> onRemoteCertificate, Action1<DataBuffer> sendCallback)
@@ -183,7 +184,8 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
                     var count = 0;
                     while (count != -1)
                     {
-                        count = connection.Receive(receiveBuffer, 0, receiveBuffer.Length, 1); // BouncyCastle 1.9 waits forever on 0
+                        // BouncyCastle 1.9 waits forever when asked to wait 0 ms: wait the least it can to drain what has arrived
+                        count = connection.Receive(receiveBuffer, 0, receiveBuffer.Length, 1);
                         if (count > 0)
                         {
                             OnDataDecrypted(DataBuffer.Wrap(receiveBuffer, 0, count));
@@ -342,6 +344,7 @@ namespace VALMEBEX.BelneLio.Dtls.BouncyCastle
                     _log.Debug(_logContext, description);
 
                     reportErrorState = false;
+                    OnRemoteClose?.Invoke();
                 }
                 else
                 {
