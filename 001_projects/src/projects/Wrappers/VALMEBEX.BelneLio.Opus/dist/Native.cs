@@ -285,7 +285,7 @@ namespace VALMEBEX.BelneLio.Opus
                     frameSize = (int)(_ClockRate * MaxFrameDuration / 1000);
                 }
 
-                var output = _DataBufferPool.Take(frameSize * _Channels * 2);
+                var output = _DataBufferPool.Take(frameSize * _Channels * 2, outputFormat.LittleEndian);
                 int samples;
                 fixed (byte* outputBytes = output.Data)
                 {

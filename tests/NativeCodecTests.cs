@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace VALMEBEX.BelneLio.Tests
+{
+    public class NativeCodecTests
+    {
+        [Fact]
+        public void VpxInitializePassesItsRoundTripCheck()
+        {
+            Assert.True(Vpx.Utility.Initialize());
+        }
+
+        // 20 ms of a 440 Hz stereo sine at 48 kHz, frame n of a continuous tone
+        static short[] Tone(int frame)
+        {
+            var samples = new short[960 * 2];
+            for (var i = 0; i < 960; i++)
+            {
+                var value = (short)(8000 * Math.Sin(2 * Math.PI * 440 * (frame * 960 + i) / 48000.0));
+                samples[2 * i] = value;
+                samples[2 * i + 1] = value;
+            }
+            return samples;
+        }
+
+        static AudioFrame PcmFrame(short[] samples, int frameNumber)
+        {
+            var bytes = new byte[samples.Length * 2];
+            Buffer.BlockCopy(samples, 0, bytes, 0, bytes.Length);
+            var buffer = new AudioBuffer(DataBuffer.Wrap(bytes, true), new Pcm.Format(Opus.Format.DefaultConfig));
+            return new AudioFrame(20, buffer) { Timestamp = frameNumber * 960L };
+        }
+
+        static short[] Samples(AudioBuffer buffer)
+        {
+            var data = buffer.DataBuffer;
+            var samples = new short[data.Length / 2];
+            Buffer.BlockCopy(data.Data, data.Index, samples, 0, data.Length);
+            return samples;
+        }
+
+        [Fact]
+        public void OpusFramesEncodeAndDecodeCloseToTheInputAndALostFrameIsConcealed()
+        {
+            var encoder = new Opus.Encoder();
+            var decoder = new Opus.Decoder();
+            var packets = new List<Tuple<long, byte[]>>();
+            encoder.OnRaiseFrame += (frame) => packets.Add(Tuple.Create(frame.Timestamp, frame.LastBuffer.DataBuffer.ToArray()));
+            var decoded = new List<Tuple<bool, short[]>>();
+            decoder.OnRaiseFrame += (frame) => decoded.Add(Tuple.Create(frame.LastBuffer.GeneratedByPlc || frame.LastBuffer.RecoveredByFec, Samples(frame.LastBuffer)));
+
+            const int frames = 10;
+            var input = new List<short>();
+            for (var n = 0; n < frames; n++)
+            {
+                var tone = Tone(n);
+                input.AddRange(tone);
+                encoder.ProcessFrame(PcmFrame(tone, n));
+            }
+            Assert.Equal(frames, packets.Count);
+            Assert.All(packets, p => Assert.InRange(p.Item2.Length, 10, 400));
+
+            const int lost = 6;
+            foreach (var packet in packets.Where((p, i) => i != lost))
+            {
+                var buffer = new AudioBuffer(DataBuffer.Wrap(packet.Item2), new Opus.Format());
+                decoder.ProcessFrame(new AudioFrame(20, buffer) { Timestamp = packet.Item1 });
+            }
+            encoder.Destroy();
+            decoder.Destroy();
+
+            Assert.Equal(frames, decoded.Count);
+            Assert.Equal(new[] { lost }, Enumerable.Range(0, frames).Where(i => decoded[i].Item1));
+            Assert.All(decoded, d => Assert.Equal(960 * 2, d.Item2.Length));
+            Assert.True(Rms(decoded[lost].Item2) > 1000, "the concealed frame carries on the tone");
+
+            // the frames before the loss match the input, allowing for the codec's delay
+            var output = decoded.Take(lost).SelectMany(d => d.Item2).ToArray();
+            Assert.True(BestCorrelation(input.ToArray(), output, 960) > 0.9);
+        }
+
+        // a mid-picture pixel's Y, U, V (or R, G, B)
+        static int[] Colour(VideoBuffer buffer)
+        {
+            var index = buffer.Width * (buffer.Height / 2) + buffer.Width / 2;
+            var chroma = (buffer.Width / 2) * (buffer.Height / 4) + buffer.Width / 4;
+            return buffer.Format.IsYuvType
+                ? new[] { buffer.GetYValue(index), buffer.GetUValue(chroma), buffer.GetVValue(chroma) }
+                : new[] { buffer.GetRValue(index), buffer.GetGValue(index), buffer.GetBValue(index) };
+        }
+
+        static void AssertColour(int[] expected, int[] actual, int tolerance)
+        {
+            for (var i = 0; i < 3; i++)
+            {
+                Assert.True(Math.Abs(expected[i] - actual[i]) <= tolerance, string.Format("expected {0}, got {1}", string.Join(",", expected), string.Join(",", actual)));
+            }
+        }
+
+        public static IEnumerable<object[]> VpxCodecs()
+        {
+            yield return new object[] { "VP8" };
+            yield return new object[] { "VP9" };
+        }
+
+        [Theory]
+        [MemberData(nameof(VpxCodecs))]
+        public void VpxFrameOfAKnownColourEncodesAndDecodesBackAndAForcedKeyFrameIsAKeyFrame(string codec)
+        {
+            Vpx.Encoder encoder = codec == "VP8" ? (Vpx.Encoder)new Vp8.Encoder() : new Vp9.Encoder();
+            Vpx.Decoder decoder = codec == "VP8" ? (Vpx.Decoder)new Vp8.Decoder() : new Vp9.Decoder();
+            Func<DataBuffer, bool> isKeyFrame = codec == "VP8" ? (Func<DataBuffer, bool>)Vp8.Utility.IsKeyFrame : Vp9.Utility.IsKeyFrame;
+            var input = VideoBuffer.CreateCustom(160, 120, 200, 40, 90, VideoFormat.I420Name);
+            try
+            {
+                var keyFrames = new List<bool>();
+                VideoBuffer decoded = null;
+                for (var n = 0; n < 4; n++)
+                {
+                    encoder.ForceKeyFrame = n == 3;
+                    var encoded = encoder.ProcessBuffer(input).WaitForResult();
+                    keyFrames.Add(isKeyFrame(encoded.DataBuffer));
+                    decoded = decoder.ProcessBuffer(encoded).WaitForResult();
+                }
+                Assert.Equal(new[] { true, false, false, true }, keyFrames);
+                Assert.Equal(160, decoded.Width);
+                Assert.Equal(120, decoded.Height);
+                AssertColour(Colour(input), Colour(decoded), 8);
+            }
+            finally
+            {
+                encoder.Destroy();
+                decoder.Destroy();
+            }
+        }
+
+        [Fact]
+        public void ImageConverterTurnsBgrIntoI420AndBackAndImageScalerScalesIt()
+        {
+            var bgr = VideoBuffer.CreateCustom(160, 120, 200, 40, 90, VideoFormat.BgrName);
+            var toI420 = new Yuv.ImageConverter(VideoFormat.Bgr, VideoFormat.I420);
+            var toBgr = new Yuv.ImageConverter(VideoFormat.I420, VideoFormat.Bgr);
+            var scaler = new Yuv.ImageScaler(0.5);
+            try
+            {
+                var i420 = toI420.ProcessBuffer(bgr).WaitForResult();
+                Assert.True(i420.IsI420);
+                // libyuv's BT.601 coefficients differ a little from the SDK's own
+                AssertColour(Colour(VideoBuffer.CreateCustom(160, 120, 200, 40, 90, VideoFormat.I420Name)), Colour(i420), 10);
+
+                var back = toBgr.ProcessBuffer(i420).WaitForResult();
+                Assert.True(back.IsBgr);
+                Assert.Equal(new[] { 160, 120 }, new[] { back.Width, back.Height });
+                AssertColour(Colour(bgr), Colour(back), 4);
+
+                var scaled = scaler.ProcessBuffer(i420).WaitForResult();
+                Assert.Equal(new[] { 80, 60 }, new[] { scaled.Width, scaled.Height });
+                AssertColour(Colour(i420), Colour(scaled), 2);
+            }
+            finally
+            {
+                toI420.Destroy();
+                toBgr.Destroy();
+                scaler.Destroy();
+            }
+        }
+
+        static double Rms(short[] samples)
+        {
+            return Math.Sqrt(samples.Select(s => (double)s * s).Average());
+        }
+
+        static double BestCorrelation(short[] input, short[] output, int maxDelay)
+        {
+            var best = 0.0;
+            var length = output.Length - 2 * maxDelay;
+            for (var delay = 0; delay <= maxDelay; delay += 2)
+            {
+                double sum = 0, inputEnergy = 0, outputEnergy = 0;
+                for (var i = 0; i < length; i++)
+                {
+                    double a = input[i], b = output[i + delay];
+                    sum += a * b; inputEnergy += a * a; outputEnergy += b * b;
+                }
+                best = Math.Max(best, sum / Math.Sqrt(inputEnergy * outputEnergy + 1));
+            }
+            return best;
+        }
+    }
+}
