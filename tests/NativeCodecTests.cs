@@ -168,6 +168,87 @@ namespace VALMEBEX.BelneLio.Tests
             }
         }
 
+        // sends a packetized frame through a depacketizer one RTP packet at a time, as the receiver does;
+        // returns what it raises (H.264 parameter sets come out ahead of the picture)
+        static byte[] Depacketize(VideoPipe depacketizer, VideoBuffer packetized, long timestamp, ref long sequenceNumber)
+        {
+            var result = new List<byte>();
+            Action1<VideoFrame> onFrame = (frame) => result.AddRange(frame.LastBuffer.DataBuffer.ToArray());
+            depacketizer.OnRaiseFrame += onFrame;
+            for (var i = 0; i < packetized.DataBuffers.Length; i++)
+            {
+                var header = packetized.RtpHeaders[i];
+                header.SequenceNumber = (int)sequenceNumber;
+                var packet = new PacketizedVideoBuffer(packetized.Width, packetized.Height, DataBuffer.Wrap(packetized.DataBuffers[i].ToArray()), depacketizer.InputFormat, header) { SequenceNumber = sequenceNumber++ };
+                depacketizer.ProcessFrame(new VideoFrame(packet) { Timestamp = timestamp });
+            }
+            depacketizer.OnRaiseFrame -= onFrame;
+            return result.ToArray();
+        }
+
+        static VideoBuffer Noise(int width, int height, int seed)
+        {
+            var random = new Random(seed);
+            var bytes = new byte[width * height * 3 / 2];
+            random.NextBytes(bytes);
+            return new VideoBuffer(width, height, DataBuffer.Wrap(bytes), VideoFormat.I420);
+        }
+
+        [Fact]
+        public void Vp8Vp9AndH264FramesPacketizeIntoRtpPacketsAndDepacketizeWhole()
+        {
+            var pipes = new List<VideoPipe>();
+            try
+            {
+                foreach (var codec in new[] { "VP8", "VP9" })
+                {
+                    Vpx.Encoder encoder = codec == "VP8" ? (Vpx.Encoder)new Vp8.Encoder() : new Vp9.Encoder();
+                    VideoPipe packetizer = codec == "VP8" ? (VideoPipe)new Vp8.Packetizer() : new Vp9.Packetizer();
+                    VideoPipe depacketizer = codec == "VP8" ? (VideoPipe)new Vp8.Depacketizer() : new Vp9.Depacketizer();
+                    pipes.AddRange(new VideoPipe[] { encoder, packetizer, depacketizer });
+                    long sequenceNumber = 100;
+                    for (var n = 0; n < 2; n++)
+                    {
+                        var encoded = encoder.ProcessBuffer(Noise(320, 240, n)).WaitForResult();
+                        var frame = encoded.DataBuffer.ToArray();
+                        var packetized = packetizer.ProcessBuffer(encoded).WaitForResult();
+                        Assert.True(n > 0 || packetized.DataBuffers.Length > 1, codec + " key frame spans several packets");
+                        Assert.All(packetized.DataBuffers, d => Assert.InRange(d.Length, 1, 1050 + 20));
+                        Assert.Equal(frame, Depacketize(depacketizer, packetized, 3000L * n, ref sequenceNumber));
+                    }
+                }
+
+                var h264Packetizer = new H264.Packetizer(H264.PacketizationMode.NonInterleaved);
+                var h264Depacketizer = new H264.Depacketizer(H264.PacketizationMode.NonInterleaved);
+                pipes.AddRange(new VideoPipe[] { h264Packetizer, h264Depacketizer });
+                var nals = new List<byte>();
+                var random = new Random(1);
+                foreach (var nal in new[] { new byte[] { 0x67, 0x42, 0xc0, 0x1f, 0x8c }, new byte[] { 0x68, 0xce, 0x3c, 0x80 }, new byte[3000] })
+                {
+                    if (nal.Length == 3000)
+                    {
+                        random.NextBytes(nal);
+                        nal[0] = 0x65; // IDR slice
+                    }
+                    nals.AddRange(new byte[] { 0, 0, 0, 1 });
+                    nals.AddRange(nal);
+                }
+                var h264 = new VideoBuffer(320, 240, DataBuffer.Wrap(nals.ToArray()), h264Packetizer.InputFormat);
+                var h264Packets = h264Packetizer.ProcessBuffer(h264).WaitForResult();
+                Assert.True(h264Packets.DataBuffers.Length >= 3);
+                Assert.All(h264Packets.DataBuffers, d => Assert.InRange(d.Length, 1, H264.Packet.MaxPacketSize));
+                long h264Sequence = 7;
+                Assert.Equal(nals.ToArray(), Depacketize(h264Depacketizer, h264Packets, 0, ref h264Sequence));
+            }
+            finally
+            {
+                foreach (var pipe in pipes)
+                {
+                    pipe.Destroy();
+                }
+            }
+        }
+
         static double Rms(short[] samples)
         {
             return Math.Sqrt(samples.Select(s => (double)s * s).Average());

@@ -6,12 +6,14 @@ namespace VALMEBEX.BelneLio.H264
     public static class Utility
     {
         private const int _IdrType = 5;
+        private const int _SpsType = 7;
         private const int _StapAType = 24;
         private const int _FuAType = 28;
         private const int _AudType = 9;
 
         /// <summary>
-        /// Determines whether H.264 data holds a key frame (an IDR slice). Accepts an Annex B byte stream
+        /// Determines whether H.264 data holds a key frame (an IDR slice, or the sequence parameter set that
+        /// starts one: depacketized parameter sets come ahead of their picture). Accepts an Annex B byte stream
         /// (start-code delimited NAL units) or a single NAL unit / RTP payload (STAP-A, FU-A).
         /// </summary>
         /// <param name="dataBuffer">The data.</param>
@@ -31,7 +33,7 @@ namespace VALMEBEX.BelneLio.H264
                     if (HasStartCode(dataBuffer, index) && index + 3 < length)
                     {
                         var headerIndex = index + (dataBuffer.Read8(index + 2) == 1 ? 3 : 4);
-                        if (headerIndex < length && (dataBuffer.Read8(headerIndex) & 0x1F) == _IdrType)
+                        if (headerIndex < length && IsKeyFrameType(dataBuffer.Read8(headerIndex) & 0x1F))
                         {
                             return true;
                         }
@@ -46,13 +48,13 @@ namespace VALMEBEX.BelneLio.H264
             }
 
             var type = dataBuffer.Read8(0) & 0x1F;
-            if (type == _IdrType)
+            if (IsKeyFrameType(type))
             {
                 return true;
             }
             if (type == _FuAType && dataBuffer.Length > 1)
             {
-                return (dataBuffer.Read8(1) & 0x1F) == _IdrType;
+                return IsKeyFrameType(dataBuffer.Read8(1) & 0x1F);
             }
             if (type == _StapAType)
             {
@@ -64,7 +66,7 @@ namespace VALMEBEX.BelneLio.H264
                     {
                         break;
                     }
-                    if ((dataBuffer.Read8(index + 2) & 0x1F) == _IdrType)
+                    if (IsKeyFrameType(dataBuffer.Read8(index + 2) & 0x1F))
                     {
                         return true;
                     }
@@ -72,6 +74,11 @@ namespace VALMEBEX.BelneLio.H264
                 }
             }
             return false;
+        }
+
+        private static bool IsKeyFrameType(int naluType)
+        {
+            return naluType == _IdrType || naluType == _SpsType;
         }
 
         /// <summary>
