@@ -138,6 +138,42 @@ namespace VALMEBEX.BelneLio.Tests
         }
 
         [Fact]
+        public void Vp8DecoderAsksForAKeyFrameBeforeItHasOneAndFollowsTheEncoderToANewSize()
+        {
+            var encoder = new Vp8.Encoder();
+            var decoder = new Vp8.Decoder();
+            var requests = new List<MediaControlFrame>();
+            decoder.OnRaiseControlFrames += (frames) => requests.AddRange(frames.Where(f => f is PliControlFrame || f is FirControlFrame));
+            var decoded = new List<VideoBuffer>();
+            decoder.OnRaiseFrame += (frame) => decoded.Add(frame.LastBuffer);
+            try
+            {
+                var key = encoder.ProcessBuffer(Noise(160, 120, 1)).WaitForResult().Clone();
+                var delta = encoder.ProcessBuffer(Noise(160, 120, 2)).WaitForResult();
+                Assert.False(Vp8.Utility.IsKeyFrame(delta.DataBuffer));
+
+                // joined mid-stream: a delta frame can't be decoded
+                decoder.ProcessFrame(new VideoFrame(delta));
+                Assert.Empty(decoded);
+                Assert.NotEmpty(requests);
+
+                decoder.ProcessFrame(new VideoFrame(key));
+                Assert.Equal(new[] { 160, 120 }, new[] { decoded.Last().Width, decoded.Last().Height });
+
+                // the camera changes size: the encoder starts again with a key frame
+                var larger = encoder.ProcessBuffer(Noise(320, 240, 3)).WaitForResult();
+                Assert.True(Vp8.Utility.IsKeyFrame(larger.DataBuffer));
+                decoder.ProcessFrame(new VideoFrame(larger));
+                Assert.Equal(new[] { 320, 240 }, new[] { decoded.Last().Width, decoded.Last().Height });
+            }
+            finally
+            {
+                encoder.Destroy();
+                decoder.Destroy();
+            }
+        }
+
+        [Fact]
         public void ImageConverterTurnsBgrIntoI420AndBackAndImageScalerScalesIt()
         {
             var bgr = VideoBuffer.CreateCustom(160, 120, 200, 40, 90, VideoFormat.BgrName);
@@ -245,6 +281,42 @@ namespace VALMEBEX.BelneLio.Tests
                 foreach (var pipe in pipes)
                 {
                     pipe.Destroy();
+                }
+            }
+        }
+
+        [Fact]
+        public void ImageUtilityTurnsABitmapIntoABgrBufferAndBack()
+        {
+            // 34 pixels: the bitmap pads its 102-byte rows to 104, the buffer does not
+            foreach (var pixelFormat in new[] { System.Drawing.Imaging.PixelFormat.Format24bppRgb, System.Drawing.Imaging.PixelFormat.Format32bppArgb })
+            {
+                using (var bitmap = new System.Drawing.Bitmap(34, 10, pixelFormat))
+                {
+                    for (var y = 0; y < 10; y++)
+                    {
+                        for (var x = 0; x < 34; x++)
+                        {
+                            bitmap.SetPixel(x, y, System.Drawing.Color.FromArgb(255, 200, 40 + x, 90 + y));
+                        }
+                    }
+
+                    var buffer = ImageUtility.BitmapToBuffer(bitmap);
+                    Assert.True(buffer.IsBgr);
+                    Assert.Equal(new[] { 200, 40 + 32, 90 + 9 }, new[] { buffer.GetRValue(9 * 34 + 32), buffer.GetGValue(9 * 34 + 32), buffer.GetBValue(9 * 34 + 32) });
+
+                    using (var back = ImageUtility.BufferToBitmap(buffer))
+                    {
+                        Assert.Equal(System.Drawing.Imaging.PixelFormat.Format24bppRgb, back.PixelFormat);
+                        for (var y = 0; y < 10; y++)
+                        {
+                            for (var x = 0; x < 34; x++)
+                            {
+                                Assert.Equal(bitmap.GetPixel(x, y).ToArgb(), back.GetPixel(x, y).ToArgb());
+                            }
+                        }
+                    }
+                    buffer.Free();
                 }
             }
         }
