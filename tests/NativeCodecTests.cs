@@ -174,6 +174,33 @@ namespace VALMEBEX.BelneLio.Tests
         }
 
         [Fact]
+        public void Vp8EncoderFollowsALowerTargetBitrate()
+        {
+            var encoder = new Vp8.Encoder();
+            try
+            {
+                Func<int, double> averageSize = (seed) =>
+                {
+                    var total = 0;
+                    for (var n = 0; n < 15; n++)
+                    {
+                        total += encoder.ProcessBuffer(Pattern(320, 240, seed + n)).WaitForResult().DataBuffer.Length;
+                        System.Threading.Thread.Sleep(33);
+                    }
+                    return total / 15.0;
+                };
+                var high = averageSize(0);
+                encoder.TargetBitrate = 100;
+                var low = averageSize(100);
+                Assert.True(low < high / 2,  string.Format("{0} bytes a frame at 768 kbps, {1} at 100 kbps", high, low));
+            }
+            finally
+            {
+                encoder.Destroy();
+            }
+        }
+
+        [Fact]
         public void ImageConverterTurnsBgrIntoI420AndBackAndImageScalerScalesIt()
         {
             var bgr = VideoBuffer.CreateCustom(160, 120, 200, 40, 90, VideoFormat.BgrName);
@@ -227,6 +254,24 @@ namespace VALMEBEX.BelneLio.Tests
             var random = new Random(seed);
             var bytes = new byte[width * height * 3 / 2];
             random.NextBytes(bytes);
+            return new VideoBuffer(width, height, DataBuffer.Wrap(bytes), VideoFormat.I420);
+        }
+
+        // a detailed picture moving a pixel a frame
+        static VideoBuffer Pattern(int width, int height, int frame)
+        {
+            var bytes = new byte[width * height * 3 / 2];
+            for (var y = 0; y < height; y++)
+            {
+                for (var x = 0; x < width; x++)
+                {
+                    bytes[y * width + x] = (byte)((((x + frame) / 3) ^ (y / 3)) * 7);
+                }
+            }
+            for (var i = width * height; i < bytes.Length; i++)
+            {
+                bytes[i] = 128;
+            }
             return new VideoBuffer(width, height, DataBuffer.Wrap(bytes), VideoFormat.I420);
         }
 
