@@ -330,6 +330,63 @@ namespace VALMEBEX.BelneLio.Tests
             }
         }
 
+        // a converted frame's buffers must go back to the pool exactly once
+        class PoolWarnings : LogProvider
+        {
+            public readonly List<string> Messages = new List<string>();
+
+            public PoolWarnings()
+            {
+                Level = LogLevel.Warn;
+            }
+
+            protected override void DoLog(LogEvent logEvent)
+            {
+                if (logEvent.Message != null && logEvent.Message.Contains("from Native freed more times than kept"))
+                {
+                    lock (Messages)
+                    {
+                        Messages.Add(logEvent.Message);
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void ABgrFrameOfAnUnalignedWidthGoesThroughTheConverterAndVp8()
+        {
+            // the app's BGR frames, converted (16-byte aligned I420 rows), encoded, decoded and shown
+            var bgr = VideoBuffer.CreateCustom(100, 60, 200, 40, 90, VideoFormat.BgrName);
+            var converter = new Yuv.ImageConverter(VideoFormat.Bgr, VideoFormat.I420);
+            var encoder = new Vp8.Encoder(converter);
+            var decoder = new Vp8.Decoder(encoder);
+            var toBgr = new Yuv.ImageConverter(decoder, VideoFormat.Bgr);
+            var sink = new NullVideoSink(VideoFormat.Bgr);
+            sink.AddInput(toBgr);
+            int[] result = null;
+            sink.OnProcessFrame += (frame) => result = new[] { frame.LastBuffer.Width, frame.LastBuffer.Height }.Concat(Colour(frame.LastBuffer)).ToArray();
+            var pool = new PoolWarnings();
+            Log.RegisterProvider(pool);
+            try
+            {
+                converter.ProcessFrame(new VideoFrame(bgr));
+                Assert.NotNull(result);
+                Assert.Equal(new[] { 100, 60 }, result.Take(2));
+                AssertColour(Colour(bgr), result.Skip(2).ToArray(), 8);
+                Log.Flush();
+                Assert.Empty(pool.Messages);
+            }
+            finally
+            {
+                Log.UnregisterProvider(pool);
+                foreach (var pipe in new VideoPipe[] { converter, encoder, decoder, toBgr })
+                {
+                    pipe.Destroy();
+                }
+                sink.Destroy();
+            }
+        }
+
         [Fact]
         public void ImageUtilityTurnsABitmapIntoABgrBufferAndBack()
         {

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace VALMEBEX.BelneLio.Yuv
 {
     /// <summary>
-    /// Image conversion, scaling and rotation over libyuv. Results are packed buffers from the data buffer pool.
+    /// Image conversion, scaling and rotation over libyuv. Results are buffers from the data buffer pool (I420 planar).
     /// </summary>
     /// <remarks>
     /// libyuv names RGB formats by little-endian word order, the SDK by byte order in memory:
@@ -95,7 +95,7 @@ namespace VALMEBEX.BelneLio.Yuv
         /// Scales a planar I420 buffer.
         /// </summary>
         /// <param name="filterMode">A <see cref="FilterMode"/> value.</param>
-        /// <returns>A packed I420 buffer of the given size.</returns>
+        /// <returns>A planar I420 buffer of the given size.</returns>
         public VideoBuffer Scale(VideoBuffer buffer, int width, int height, int filterMode)
         {
             CheckState();
@@ -103,16 +103,19 @@ namespace VALMEBEX.BelneLio.Yuv
             var output = AllocateI420(width, height, 1);
             var planes = source.DataBuffers;
             var strides = source.Strides;
-            var outputPlanes = output.ToPlanar();
+            var outputPlanes = output.DataBuffers;
+            var outputStrides = output.Strides;
 
             int result;
             fixed (byte* sy = planes[0].Data)
             fixed (byte* su = planes[1].Data)
             fixed (byte* sv = planes[2].Data)
-            fixed (byte* d = output.DataBuffer.Data)
+            fixed (byte* dy = outputPlanes[0].Data)
+            fixed (byte* du = outputPlanes[1].Data)
+            fixed (byte* dv = outputPlanes[2].Data)
             {
                 result = I420Scale(sy + planes[0].Index, strides[0], su + planes[1].Index, strides[1], sv + planes[2].Index, strides[2], source.Width, source.Height,
-                    d + outputPlanes.DataBuffers[0].Index, outputPlanes.Strides[0], d + outputPlanes.DataBuffers[1].Index, outputPlanes.Strides[1], d + outputPlanes.DataBuffers[2].Index, outputPlanes.Strides[2],
+                    dy + outputPlanes[0].Index, outputStrides[0], du + outputPlanes[1].Index, outputStrides[1], dv + outputPlanes[2].Index, outputStrides[2],
                     width, height, filterMode);
             }
             return Check(result, output, string.Format("scale {0}x{1} image to {2}x{3}", source.Width.ToString(), source.Height.ToString(), width.ToString(), height.ToString()));
@@ -121,7 +124,7 @@ namespace VALMEBEX.BelneLio.Yuv
         /// <summary>
         /// Rotates a planar I420 buffer clockwise by its <see cref="VideoBuffer.RotationRequired"/>.
         /// </summary>
-        /// <returns>A packed I420 buffer.</returns>
+        /// <returns>A planar I420 buffer.</returns>
         public VideoBuffer Rotate(VideoBuffer buffer)
         {
             CheckState();
@@ -134,7 +137,8 @@ namespace VALMEBEX.BelneLio.Yuv
             var width = swap ? source.Height : source.Width;
             var height = swap ? source.Width : source.Height;
             var output = AllocateI420(width, height, 1);
-            var outputPlanes = output.ToPlanar();
+            var outputPlanes = output.DataBuffers;
+            var outputStrides = output.Strides;
             var planes = source.DataBuffers;
             var strides = source.Strides;
 
@@ -142,10 +146,12 @@ namespace VALMEBEX.BelneLio.Yuv
             fixed (byte* sy = planes[0].Data)
             fixed (byte* su = planes[1].Data)
             fixed (byte* sv = planes[2].Data)
-            fixed (byte* d = output.DataBuffer.Data)
+            fixed (byte* dy = outputPlanes[0].Data)
+            fixed (byte* du = outputPlanes[1].Data)
+            fixed (byte* dv = outputPlanes[2].Data)
             {
                 result = I420Rotate(sy + planes[0].Index, strides[0], su + planes[1].Index, strides[1], sv + planes[2].Index, strides[2],
-                    d + outputPlanes.DataBuffers[0].Index, outputPlanes.Strides[0], d + outputPlanes.DataBuffers[1].Index, outputPlanes.Strides[1], d + outputPlanes.DataBuffers[2].Index, outputPlanes.Strides[2],
+                    dy + outputPlanes[0].Index, outputStrides[0], du + outputPlanes[1].Index, outputStrides[1], dv + outputPlanes[2].Index, outputStrides[2],
                     source.Width, source.Height, rotation);
             }
             return Check(result, output, string.Format("rotate image by {0} degrees", rotation.ToString()));
@@ -156,7 +162,7 @@ namespace VALMEBEX.BelneLio.Yuv
         /// and rotating it clockwise by <see cref="VideoBuffer.RotationRequired"/>.
         /// </summary>
         /// <param name="alignment">The byte alignment of the luma stride (chroma strides are half of it).</param>
-        /// <returns>A packed I420 buffer.</returns>
+        /// <returns>A planar I420 buffer.</returns>
         public VideoBuffer ConvertToI420(VideoBuffer buffer, int alignment)
         {
             CheckState();
@@ -165,16 +171,18 @@ namespace VALMEBEX.BelneLio.Yuv
             var width = buffer.Width;
             var height = buffer.Height;
             var output = AllocateI420(width, height, rotation == 0 ? alignment : 1);
-            var outputPlanes = output.ToPlanar();
-            var dstStrides = outputPlanes.Strides;
+            var outputPlanes = output.DataBuffers;
+            var dstStrides = output.Strides;
             var srcHeight = flip ? -height : height;
 
             int result;
-            fixed (byte* d = output.DataBuffer.Data)
+            fixed (byte* py = outputPlanes[0].Data)
+            fixed (byte* pu = outputPlanes[1].Data)
+            fixed (byte* pv = outputPlanes[2].Data)
             {
-                var dy = d + outputPlanes.DataBuffers[0].Index;
-                var du = d + outputPlanes.DataBuffers[1].Index;
-                var dv = d + outputPlanes.DataBuffers[2].Index;
+                var dy = py + outputPlanes[0].Index;
+                var du = pu + outputPlanes[1].Index;
+                var dv = pv + outputPlanes[2].Index;
 
                 if (buffer.IsRgbType || buffer.IsRgbaType)
                 {
@@ -240,7 +248,7 @@ namespace VALMEBEX.BelneLio.Yuv
             output = Check(result, output, string.Format("convert {0} image to I420", buffer.Format.Name));
             if (rotation != 0)
             {
-                var rotated = Rotate(output.ToPlanar(), rotation);
+                var rotated = Rotate(output, rotation);
                 output.Free();
                 output = rotated;
             }
@@ -328,7 +336,8 @@ namespace VALMEBEX.BelneLio.Yuv
             }
         }
 
-        // a packed I420 buffer whose luma stride is the width rounded up to the alignment
+        // a planar I420 buffer whose luma stride is the width rounded up to the alignment; each plane is its own
+        // pooled buffer, so callers' ToPlanar() returns it as is and Free() releases each plane once
         private static VideoBuffer AllocateI420(int width, int height, int alignment)
         {
             var stride = width;
@@ -337,8 +346,9 @@ namespace VALMEBEX.BelneLio.Yuv
                 stride = (width + alignment - 1) / alignment * alignment;
             }
             stride += stride % 2;
-            var length = stride * height + 2 * (stride / 2) * ((height + 1) / 2);
-            return new VideoBuffer(width, height, stride, _DataBufferPool.Take(length), VideoFormat.I420);
+            var chromaLength = (stride / 2) * ((height + 1) / 2);
+            var planes = new DataBuffer[] { _DataBufferPool.Take(stride * height), _DataBufferPool.Take(chromaLength), _DataBufferPool.Take(chromaLength) };
+            return new VideoBuffer(width, height, new int[] { stride, stride / 2, stride / 2 }, planes, VideoFormat.I420);
         }
 
         private static VideoBuffer Check(int result, VideoBuffer output, string action)
