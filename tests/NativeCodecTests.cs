@@ -353,14 +353,15 @@ namespace VALMEBEX.BelneLio.Tests
         }
 
         [Fact]
-        public void ABgrFrameOfAnUnalignedWidthGoesThroughTheConverterAndVp8()
+        public void ABgrFrameOfAnUnalignedWidthGoesThroughTheConverterVp8AndTheScaler()
         {
-            // the app's BGR frames, converted (16-byte aligned I420 rows), encoded, decoded and shown
+            // the app's BGR frames, converted (16-byte aligned I420 rows), encoded, decoded, scaled and shown
             var bgr = VideoBuffer.CreateCustom(100, 60, 200, 40, 90, VideoFormat.BgrName);
             var converter = new Yuv.ImageConverter(VideoFormat.Bgr, VideoFormat.I420);
             var encoder = new Vp8.Encoder(converter);
             var decoder = new Vp8.Decoder(encoder);
-            var toBgr = new Yuv.ImageConverter(decoder, VideoFormat.Bgr);
+            var scaler = new Yuv.ImageScaler(0.5, decoder);
+            var toBgr = new Yuv.ImageConverter(scaler, VideoFormat.Bgr);
             var sink = new NullVideoSink(VideoFormat.Bgr);
             sink.AddInput(toBgr);
             int[] result = null;
@@ -371,7 +372,7 @@ namespace VALMEBEX.BelneLio.Tests
             {
                 converter.ProcessFrame(new VideoFrame(bgr));
                 Assert.NotNull(result);
-                Assert.Equal(new[] { 100, 60 }, result.Take(2));
+                Assert.Equal(new[] { 50, 30 }, result.Take(2));
                 AssertColour(Colour(bgr), result.Skip(2).ToArray(), 8);
                 Log.Flush();
                 Assert.Empty(pool.Messages);
@@ -379,7 +380,7 @@ namespace VALMEBEX.BelneLio.Tests
             finally
             {
                 Log.UnregisterProvider(pool);
-                foreach (var pipe in new VideoPipe[] { converter, encoder, decoder, toBgr })
+                foreach (var pipe in new VideoPipe[] { converter, encoder, decoder, scaler, toBgr })
                 {
                     pipe.Destroy();
                 }

@@ -658,7 +658,9 @@ namespace VALMEBEX.BelneLio.Vpx
                 vStride = i->stride[2];
             }
 
-            var output = _DataBufferPool.Take(ySize + 2 * chromaSize);
+            // not pooled: pipes downstream (the scaler, converter) take ToPlanar() of it and Free() each plane,
+            // which a single pooled buffer would take as three frees
+            var output = DataBuffer.Allocate(ySize + 2 * chromaSize);
             var data = output.Data;
             var offset = output.Index;
             offset = CopyPlane(image.plane_y, yStride, width, height, data, offset);
