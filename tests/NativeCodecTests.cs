@@ -148,7 +148,7 @@ namespace VALMEBEX.BelneLio.Tests
             decoder.OnRaiseFrame += (frame) => decoded.Add(frame.LastBuffer);
             try
             {
-                var key = encoder.ProcessBuffer(Noise(160, 120, 1)).WaitForResult().Clone();
+                var key = encoder.ProcessBuffer(Noise(160, 120, 1)).WaitForResult();
                 var delta = encoder.ProcessBuffer(Noise(160, 120, 2)).WaitForResult();
                 Assert.False(Vp8.Utility.IsKeyFrame(delta.DataBuffer));
 
@@ -192,7 +192,7 @@ namespace VALMEBEX.BelneLio.Tests
                 var high = averageSize(0);
                 encoder.TargetBitrate = 100;
                 var low = averageSize(100);
-                Assert.True(low < high / 2,  string.Format("{0} bytes a frame at 768 kbps, {1} at 100 kbps", high, low));
+                Assert.True(low < high / 2, string.Format("{0} bytes a frame at 768 kbps, {1} at 100 kbps", high, low));
             }
             finally
             {
