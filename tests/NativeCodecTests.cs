@@ -179,20 +179,27 @@ namespace VALMEBEX.BelneLio.Tests
             var encoder = new Vp8.Encoder();
             try
             {
-                Func<int, double> averageSize = (seed) =>
+                // kbps over the last 10 of 20 frames at about 30 fps, once the rate control has settled
+                Func<int, double> kbps = (seed) =>
                 {
-                    var total = 0;
-                    for (var n = 0; n < 15; n++)
+                    var bytes = 0;
+                    var clock = new System.Diagnostics.Stopwatch();
+                    for (var n = 0; n < 20; n++)
                     {
-                        total += encoder.ProcessBuffer(Pattern(320, 240, seed + n)).WaitForResult().DataBuffer.Length;
+                        if (n == 10)
+                        {
+                            clock.Start();
+                        }
+                        var length = encoder.ProcessBuffer(Pattern(320, 240, seed + n)).WaitForResult().DataBuffer.Length;
                         System.Threading.Thread.Sleep(33);
+                        bytes += n >= 10 ? length : 0;
                     }
-                    return total / 15.0;
+                    return bytes * 8 / clock.Elapsed.TotalMilliseconds;
                 };
-                var high = averageSize(0);
+                var high = kbps(0);
                 encoder.TargetBitrate = 100;
-                var low = averageSize(100);
-                Assert.True(low < high / 2, string.Format("{0} bytes a frame at 768 kbps, {1} at 100 kbps", high, low));
+                var low = kbps(100);
+                Assert.True(low < high / 2, string.Format("{0:F0} kbps at a 768 kbps target, {1:F0} at 100", high, low));
             }
             finally
             {
