@@ -89,12 +89,14 @@ namespace VALMEBEX.BelneLio.Tests
             var b = new Peer();
             try
             {
+                // media runs before the peers connect, as in an app: the first video key frames are lost and the
+                // receivers must ask for new ones
+                Wait(a.AudioSource.Start()); Wait(a.VideoSource.Start());
+                Wait(b.AudioSource.Start()); Wait(b.VideoSource.Start());
                 Negotiate(a, b, answer => answer);
                 Assert.True(a.Connected.Wait(Timeout), "a: " + a.Connection.State + " " + a.Connection.Error);
                 Assert.True(b.Connected.Wait(Timeout), "b: " + b.Connection.State + " " + b.Connection.Error);
 
-                Wait(a.AudioSource.Start()); Wait(a.VideoSource.Start());
-                Wait(b.AudioSource.Start()); Wait(b.VideoSource.Start());
                 Wait(a.AudioSink.ProcessedFrames(5), "audio a"); Wait(b.AudioSink.ProcessedFrames(5), "audio b");
                 Wait(a.VideoSink.ProcessedFrames(3), "video a"); Wait(b.VideoSink.ProcessedFrames(3), "video b");
 

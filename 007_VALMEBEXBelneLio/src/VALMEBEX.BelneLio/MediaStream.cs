@@ -295,13 +295,12 @@ namespace VALMEBEX.BelneLio {
 		}
 
 		// The sources feeding this stream stamp their frames with the stream's SSRC (the one in the SDP), so that
-		// the RTP sender and the bitrate requests (TMMBR) addressed to it reach the whole send pipeline.
+		// the RTP sender and the feedback addressed to it (key frame requests, TMMBR) reach the whole send pipeline.
+		// Sources are created with an SSRC of their own, which the stream's replaces.
 		private void AssignSynchronizationSource(TIOutput input) {
 			var source = input as TSource;
 			if (source != null) {
-				if (source.OutputSynchronizationSource == -1) {
-					source.OutputSynchronizationSource = _LocalSynchronizationSource;
-				}
+				source.OutputSynchronizationSource = _LocalSynchronizationSource;
 				return;
 			}
 			var pipe = input as TPipe;
