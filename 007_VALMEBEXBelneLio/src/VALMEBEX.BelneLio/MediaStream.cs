@@ -662,7 +662,17 @@ namespace VALMEBEX.BelneLio {
 
 		// control frames from the outputs (e.g. a decoder asking for a key frame) go to the remote side
 		private void ProcessOutputControlFrames(MediaControlFrame[] controlFrames) {
-			SendControlFrames(controlFrames);
+			if (controlFrames == null) {
+				return;
+			}
+			// statistics frames (a decoder reporting a decoded frame) stay local: they are no RTCP
+			var remoteFrames = new List<MediaControlFrame>();
+			foreach (var controlFrame in controlFrames) {
+				if (!(controlFrame is StatControlFrame)) {
+					remoteFrames.Add(controlFrame);
+				}
+			}
+			SendControlFrames(remoteFrames.ToArray());
 		}
 
 		// control frame responses from the inputs (e.g. TMMBN) go to the remote side
