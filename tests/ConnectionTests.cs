@@ -107,8 +107,8 @@ namespace VALMEBEX.BelneLio.Tests
                 Assert.Equal(new byte[] { 1, 2, 3 }, b.ReceivedBytes);
 
                 var json = Wait(a.Connection.GetStats(), "stats").ToJson();
-                Assert.Contains("\"packetsSent\"", json);
-                Assert.Contains("\"packetsReceived\"", json);
+                Assert.Matches("\"packetsSent\":[1-9]", json);
+                Assert.Matches("\"packetsReceived\":[1-9]", json);
 
                 a.Connection.Close();
                 Assert.True(a.Ended.Wait(Timeout) && b.Ended.Wait(Timeout), "not closed");
