@@ -10,7 +10,6 @@ namespace VALMEBEX.BelneLio.Tests
     {
         private const int Timeout = 20000;
 
-
         private class Peer
         {
             public Connection Connection;
