@@ -10,7 +10,6 @@ namespace VALMEBEX.BelneLio.Tests
     {
         private const int Timeout = 20000;
 
-
         private class Peer
         {
             public Connection Connection;
@@ -89,12 +88,14 @@ namespace VALMEBEX.BelneLio.Tests
             var b = new Peer();
             try
             {
+                // media runs before the peers connect, as in an app: the first video key frames are lost and the
+                // receivers must ask for new ones
+                Wait(a.AudioSource.Start()); Wait(a.VideoSource.Start());
+                Wait(b.AudioSource.Start()); Wait(b.VideoSource.Start());
                 Negotiate(a, b, answer => answer);
                 Assert.True(a.Connected.Wait(Timeout), "a: " + a.Connection.State + " " + a.Connection.Error);
                 Assert.True(b.Connected.Wait(Timeout), "b: " + b.Connection.State + " " + b.Connection.Error);
 
-                Wait(a.AudioSource.Start()); Wait(a.VideoSource.Start());
-                Wait(b.AudioSource.Start()); Wait(b.VideoSource.Start());
                 Wait(a.AudioSink.ProcessedFrames(5), "audio a"); Wait(b.AudioSink.ProcessedFrames(5), "audio b");
                 Wait(a.VideoSink.ProcessedFrames(3), "video a"); Wait(b.VideoSink.ProcessedFrames(3), "video b");
 
@@ -105,8 +106,8 @@ namespace VALMEBEX.BelneLio.Tests
                 Assert.Equal(new byte[] { 1, 2, 3 }, b.ReceivedBytes);
 
                 var json = Wait(a.Connection.GetStats(), "stats").ToJson();
-                Assert.Contains("\"packetsSent\"", json);
-                Assert.Contains("\"packetsReceived\"", json);
+                Assert.Matches("\"packetsSent\":[1-9]", json);
+                Assert.Matches("\"packetsReceived\":[1-9]", json);
 
                 a.Connection.Close();
                 Assert.True(a.Ended.Wait(Timeout) && b.Ended.Wait(Timeout), "not closed");

@@ -295,9 +295,8 @@ namespace VALMEBEX.BelneLio {
 		}
 
 		// The sources feeding this stream stamp their frames with the stream's SSRC (the one in the SDP), so that
-		// the RTP sender and the bitrate requests (TMMBR) addressed to it reach the whole send pipeline.
-		// (A source starts with an SSRC of its own, which the stream's replaces: else key frame requests for the
-		// stream's SSRC never reach the encoder.)
+		// the RTP sender and the feedback addressed to it (key frame requests, TMMBR) reach the whole send pipeline.
+		// Sources are created with an SSRC of their own, which the stream's replaces.
 		private void AssignSynchronizationSource(TIOutput input) {
 			var source = input as TSource;
 			if (source != null) {
@@ -663,7 +662,17 @@ namespace VALMEBEX.BelneLio {
 
 		// control frames from the outputs (e.g. a decoder asking for a key frame) go to the remote side
 		private void ProcessOutputControlFrames(MediaControlFrame[] controlFrames) {
-			SendControlFrames(controlFrames);
+			if (controlFrames == null) {
+				return;
+			}
+			// statistics frames (a decoder reporting a decoded frame) stay local: they are no RTCP
+			var remoteFrames = new List<MediaControlFrame>();
+			foreach (var controlFrame in controlFrames) {
+				if (!(controlFrame is StatControlFrame)) {
+					remoteFrames.Add(controlFrame);
+				}
+			}
+			SendControlFrames(remoteFrames.ToArray());
 		}
 
 		// control frame responses from the inputs (e.g. TMMBN) go to the remote side
