@@ -164,6 +164,12 @@ namespace VALMEBEX.BelneLio.Yuv4Mpeg
 
 		private void RaiseFrame()
 		{
+			// frames raised before Start completes are dropped: wait for it
+			if (State == MediaSourceState.Starting)
+			{
+				return;
+			}
+
 			// specification: http://wiki.multimedia.cx/index.php?title=YUV4MPEG2
 
 			var expectedFrameHeader = new byte[] { 70, 82, 65, 77, 69 };
