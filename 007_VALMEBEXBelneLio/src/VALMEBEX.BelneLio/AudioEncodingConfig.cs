@@ -10,11 +10,6 @@ namespace VALMEBEX.BelneLio
 		/// </summary>
 		public int Bitrate { get; set; }
 
-		/// <summary>
-		/// Gets or sets whether the encoding is switched off.
-		/// </summary>
-		public bool Deactivated { get; set; }
-
 		public AudioEncodingConfig()
 		{
 			Bitrate = -1;
