@@ -158,15 +158,6 @@ namespace VALMEBEX.BelneLio {
 		}
 
 		/// <summary>
-		/// Adds audio tracks.
-		/// </summary>
-		public void AddAudioTracks(TAudioTrack[] audioTracks) {
-			foreach (var audioTrack in audioTracks) {
-				AddAudioTrack(audioTrack);
-			}
-		}
-
-		/// <summary>
 		/// Removes an audio track.
 		/// </summary>
 		public virtual bool RemoveAudioTrack(TAudioTrack audioTrack) {
@@ -199,15 +190,6 @@ namespace VALMEBEX.BelneLio {
 			videoTrack.OnSize += VideoTrackOnSize;
 			videoTrack.OnSizeChange += VideoTrackOnSizeChange;
 			videoTrack.OnDestroyed += RaiseVideoDestroyed;
-		}
-
-		/// <summary>
-		/// Adds video tracks.
-		/// </summary>
-		public void AddVideoTracks(TVideoTrack[] videoTracks) {
-			foreach (var videoTrack in videoTracks) {
-				AddVideoTrack(videoTrack);
-			}
 		}
 
 		/// <summary>

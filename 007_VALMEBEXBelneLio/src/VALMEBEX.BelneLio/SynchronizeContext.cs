@@ -19,33 +19,5 @@ namespace VALMEBEX.BelneLio
         {
             MasterSynchronizers = masterSynchronizers ?? new ISynchronizer[0];
         }
-
-        /// <summary>
-        /// Makes the master synchronizers masters of the given slaves and activates the slaves.
-        /// </summary>
-        /// <param name="slaves">The slave synchronizers.</param>
-        public void AddSlaves(ISynchronizer[] slaves)
-        {
-            if (slaves == null || slaves.Length == 0)
-            {
-                return;
-            }
-            foreach (var slave in slaves)
-            {
-                slave.Activate(false, null);
-            }
-            foreach (var master in MasterSynchronizers)
-            {
-                var all = new System.Collections.Generic.List<ISynchronizer>(master.Slaves ?? new ISynchronizer[0]);
-                foreach (var slave in slaves)
-                {
-                    if (!all.Contains(slave))
-                    {
-                        all.Add(slave);
-                    }
-                }
-                master.Activate(true, all.ToArray());
-            }
-        }
     }
 }
