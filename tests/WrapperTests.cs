@@ -111,15 +111,17 @@ namespace VALMEBEX.BelneLio.Tests
             _wrapper.InitClient("app", "user", "User", false, false, false);
             Register();
 
-            // the encoder applies its target bitrate, clamped to the cap, to libvpx at its next frame
             _wrapper.setPublishedVideoMaxBitRate(300); // before the stream: kept for it
             _wrapper.StartVideoStream(SampleRate, Channels, Width, Height, Fps);
             var encoder = (VideoEncoder)Field(Field(CLSClientWrapper.Instance, "_av"), "_videoEncoder");
-            Assert.Equal(300, encoder.TargetOutputBitrate);
+            Publish(false, () => encoder.Bitrate == 300, 10); // libvpx gets it with the next frame
+            Assert.Equal(300, encoder.Bitrate);
             _wrapper.setPublishedVideoMaxBitRate(200); // while it runs
-            Assert.Equal(200, encoder.TargetOutputBitrate);
-            _wrapper.setPublishedVideoMaxBitRate(0); // no cap
-            Assert.Equal(768, encoder.TargetOutputBitrate);
+            Publish(false, () => encoder.Bitrate == 200, 10);
+            Assert.Equal(200, encoder.Bitrate);
+            _wrapper.setPublishedVideoMaxBitRate(0); // no cap: the encoder's own target
+            Publish(false, () => encoder.Bitrate == 768, 10);
+            Assert.Equal(768, encoder.Bitrate);
             _wrapper.StopVideoStream();
         }
 
