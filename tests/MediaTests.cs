@@ -86,15 +86,18 @@ namespace VALMEBEX.BelneLio.Tests
             var sink = new NullAudioSink(new Pcm.Format(output));
             sink.AddInput(converter);
             var frames = new List<short[]>();
-            sink.OnProcessFrame += frame => frames.Add(Samples(frame.LastBuffer));
+            var timestamps = new List<long>();
+            sink.OnProcessFrame += frame => { frames.Add(Samples(frame.LastBuffer)); timestamps.Add(frame.Timestamp); };
 
             var tone = new ToneGenerator(input, 500, 10000);
             for (var i = 0; i < 10; i++)
             {
-                converter.ProcessFrame(new AudioFrame(20, new AudioBuffer(tone.CreateBuffer(20), new Pcm.Format(input))));
+                converter.ProcessFrame(new AudioFrame(20, new AudioBuffer(tone.CreateBuffer(20), new Pcm.Format(input))) { Timestamp = i * 960 });
             }
 
             Assert.Equal(10, frames.Count);
+            // timestamps move to the output clock rate once: 960 at 48 kHz is 320 at 16 kHz
+            Assert.Equal(Enumerable.Range(0, 10).Select(i => i * 320L), timestamps);
             Assert.All(frames, samples => Assert.Equal(320, samples.Length));
             // the last 100 ms still hold a 500 Hz tone of the same amplitude: 100 zero crossings
             var last = new List<short>();

@@ -85,6 +85,14 @@ namespace VALMEBEX.BelneLio.Tests
             Assert.Equal(wave.Length - 8, Le32(wave, 4));
             Assert.Equal(44 + 3200, wave.Length);
 
+            // a path whose folder is a plain file can't be opened: writes are refused and closing is harmless
+            File.WriteAllText(Path.Combine(_Directory, "plain"), "");
+            var unopened = new Wave.AudioRecorder(Path.Combine(_Directory, "plain", "a.wav"), pcm);
+            unopened.Open();
+            Assert.False(unopened.Opened);
+            Assert.False(unopened.Write(ToneFrames(pcm)[0], 0));
+            unopened.Close();
+
             var ogg = File.ReadAllBytes(Record(new Ogg.AudioRecorder(Path.Combine(_Directory, "a.ogg"), pcmu), pcmu));
             var pages = new List<Tuple<int, long, byte[]>>(); // header type, granule position, payload
             for (var index = 0; index < ogg.Length;)
@@ -193,7 +201,7 @@ namespace VALMEBEX.BelneLio.Tests
 
             var bytes = File.ReadAllBytes(path);
             var header = System.Text.Encoding.ASCII.GetString(bytes, 0, Array.IndexOf(bytes, (byte)'\n'));
-            Assert.Matches(@"^YUV4MPEG2 W0160 H0120 F[0-9][0-9]:1 Ip A1:1 C420$", header);
+            Assert.Matches(@"^YUV4MPEG2 W0160 H0120 F30:1 Ip A1:1 C420$", header);
             var frameLength = "FRAME\n".Length + 160 * 120 * 3 / 2;
             Assert.Equal(header.Length + 1 + 10 * frameLength, bytes.Length);
 

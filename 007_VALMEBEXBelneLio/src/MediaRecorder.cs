@@ -61,6 +61,7 @@ namespace VALMEBEX.BelneLio
 			{
 				Log.Error("Recorder cannot open file.", e);
 				WasOpened = false;
+				File = null;
 			}
 		}
 		public void Close()

@@ -1,6 +1,7 @@
 // Stand-in for a Windows host feature: the Windows Voice Capture DSP (the "CWMAudioAEC" DirectX Media Object),
-// which does echo cancellation in Windows itself. This stand-in has no binding to that DMO: it reports whether the
-// DMO is present on this host and passes the microphone frames through unchanged. Off Windows it is not supported.
+// which does echo cancellation in Windows itself. This stand-in has no binding to that DMO and passes the microphone
+// frames through unchanged, so it never claims the host feature: IsSupported() is false everywhere, and AecContext
+// uses the libspeexdsp canceller.
 using System;
 
 namespace VALMEBEX.BelneLio.Dmo
@@ -10,28 +11,12 @@ namespace VALMEBEX.BelneLio.Dmo
     /// </summary>
     public class AecProcessor : AecPipe
     {
-        private const string VoiceCaptureDspClsid = "{745057c7-f353-4f2d-a7ee-58434477730e}";
-
         /// <summary>
-        /// Whether the Windows voice capture DMO can run here: Windows, with the DMO registered.
+        /// Whether the Windows voice capture DMO can run here: never, since this stand-in cancels nothing.
         /// </summary>
         public static bool IsSupported()
         {
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
-            {
-                return false;
-            }
-            try
-            {
-                using (var key = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"CLSID\" + VoiceCaptureDspClsid))
-                {
-                    return key != null;
-                }
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            return false;
         }
 
         public override string Label

@@ -58,10 +58,6 @@ namespace VALMEBEX.BelneLio
             else
             {
                 outputDataBuffer = Resample(samples, outputConfig.ChannelCount, inputConfig.ClockRate, outputConfig.ClockRate);
-                if (frame.Timestamp != -1)
-                {
-                    frame.Timestamp = frame.Timestamp * outputConfig.ClockRate / inputConfig.ClockRate;
-                }
             }
 
             frame.AddBuffer(new AudioBuffer(outputDataBuffer, OutputFormat));

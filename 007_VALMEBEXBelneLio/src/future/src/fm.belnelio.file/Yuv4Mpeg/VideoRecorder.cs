@@ -166,7 +166,7 @@ namespace VALMEBEX.BelneLio.Yuv4Mpeg
                             double clockSeconds = (double)(lastPresentationTimestamp - firstPresentationTimestamp) / (double)(_InputFormat.ClockRate);
                             if (clockSeconds > 0)
                             {
-                                var frameRate = IntToPaddedString((int)MathAssistant.Round(frameCount / clockSeconds), 2);
+                                var frameRate = IntToPaddedString((int)MathAssistant.Round((frameCount - 1) / clockSeconds), 2);
 
                                 this.FileStream.Write8To(23, frameRate[0]);
                                 this.FileStream.Write8To(24, frameRate[1]);
