@@ -64,20 +64,23 @@ namespace VALMEBEX.BelneLio.Tests
             Assert.True(WaitFor(() => _standIn.Clients.Length == 0, 10));
         }
 
-        [Fact]
-        public void PublishesAudioAndVideoToTheMediaServer()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)] // forcedWebsocketFallback: to the WebSocket media server the gateway names
+        public void PublishesAudioAndVideoToTheMediaServer(bool webSockets)
         {
             _wrapper.Initialize();
-            _wrapper.InitClient("app", "user", "User", false, false, false);
+            _wrapper.InitClient("app", "user", "User", false, false, webSockets);
             Register();
 
             _wrapper.StartAudioStream(SampleRate, Channels, Width, Height, Fps);
             _wrapper.StartVideoStream(SampleRate, Channels, Width, Height, Fps);
+            Func<string[]> served = () => webSockets ? _standIn.WebSocketMediaServer.Connections.Select(c => c.Id).ToArray() : _standIn.Connections.Select(c => c.Id).ToArray();
+            Func<string, bool> framed = id => _standIn.GetAudioFramesReceived(id) > 0 && _standIn.GetVideoFramesReceived(id) > 0;
             Publish(false, () => _statuses.Contains(StreamClientEvent.StreamClientEvent_AV_UpStream_Failed)
-                || _statuses.Contains(StreamClientEvent.StreamClientEvent_AV_UpStream_Connected) && _standIn.Connections.Any(c => c.AudioFramesReceived > 0 && c.VideoFramesReceived > 0), 20);
+                || _statuses.Contains(StreamClientEvent.StreamClientEvent_AV_UpStream_Connected) && served().Any(framed), 20);
             Assert.Contains(StreamClientEvent.StreamClientEvent_AV_UpStream_Connected, _statuses);
-            var connection = Assert.Single(_standIn.Connections);
-            Assert.True(connection.AudioFramesReceived > 0 && connection.VideoFramesReceived > 0);
+            Assert.True(framed(Assert.Single(served())));
 
             _wrapper.StopAudioStream();
             _wrapper.StopVideoStream();

@@ -603,6 +603,10 @@ namespace VALMEBEX.BelneLio.StandIn
 				response.MediaServerId = MediaServerIdentifier;
 				return response;
 			}
+			if (type == MessageType.UseWebSocketService)
+			{
+				return Message.CreateResponseUseWebSocketServiceMessage(message, null, _WebSocketMediaServer.Url, _WebSocketMediaServer.AccessToken);
+			}
 			if (type == MessageType.IceServers)
 			{
 				var response = message.Clone();

@@ -2077,7 +2077,8 @@ namespace VALMEBEX.BelneLio
 		{
 			Error ewscError = null;
 
-			if(this.WmsConnectionToken == null || this.WmsAddress == null)
+			// neither set: the WebSocket media server is asked of the gateway; only one of the two set is refused
+			if((this.WmsConnectionToken == null) != (this.WmsAddress == null))
             {
 				ewscError = new Error(ErrorCode.WebSocketMediaConnectionsNotAllowed, "WebSocket Media Connections are not allowed or not supported for this application.");
 				Connection c = this.InternalConnection;
