@@ -116,6 +116,17 @@ namespace VALMEBEX.BelneLio.Tests
             var server = _StandIn.GetConnection(upstream.Id);
             WaitFor(() => server.AudioFramesReceived > 0 && server.VideoFramesReceived > 0, "frames at the media server");
 
+            // bob subscribes mid-stream: alice's audio and video reach his sinks decoded (video starts on a key frame he asks for)
+            WaitFor(() => bobLobby.RemoteUpstreamConnectionInfos.Length == 1, "alice's upstream at bob");
+            var bobAudio = new NullAudioSink();
+            var bobVideo = new NullVideoSink();
+            var downstream = bobLobby.CreateSfuDownstreamConnection(bobLobby.RemoteUpstreamConnectionInfos[0],
+                new AudioStream(null, new AudioTrack(new Opus.Depacketizer()).Next(new Opus.Decoder()).Next(bobAudio)),
+                new VideoStream(null, new VideoTrack(new Vp8.Depacketizer()).Next(new Vp8.Decoder()).Next(bobVideo)));
+            Wait(downstream.Open());
+            Wait(bobAudio.ProcessedFrames(5));
+            Wait(bobVideo.ProcessedFrames(3));
+
             Wait(bob.Leave("lobby"));
             Assert.Empty(bob.Channels);
             var aliceAtGateway = Array.Find(_StandIn.Clients, c => c.Id == alice.Id);

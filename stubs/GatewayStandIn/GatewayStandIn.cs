@@ -15,7 +15,8 @@ namespace VALMEBEX.BelneLio.StandIn
 	/// close, update, message...) and the disconnect with the unregister message. Tokens are checked with the
 	/// project's <see cref="Token"/> class and the shared secret. SFU and MCU offers are answered by a
 	/// <see cref="MediaServerConnection"/> (a project <see cref="Connection"/>), which logs its state and counts
-	/// the frames it receives; peer messages and text messages are relayed to the clients they are for.
+	/// the frames it receives; an SFU downstream forwards the upstream it names (key frame requests go back to the
+	/// publisher); peer messages and text messages are relayed to the clients they are for.
 	/// </summary>
 	public class GatewayStandIn
 	{
@@ -869,6 +870,21 @@ namespace VALMEBEX.BelneLio.StandIn
 				message.ConnectionType, connection.IsDownstream ? "downstream" : "upstream", connection.Id, client.Id, connection.ChannelId,
 				connection.HasAudio.ToString().ToLower(), connection.HasVideo.ToString().ToLower()));
 
+			// a downstream forwards the upstream it names, and its key frame requests go to that upstream's client
+			MediaServerConnection upstream = null;
+			lock (_Lock)
+			{
+				if (connection.IsDownstream && message.RemoteConnectionId != null)
+				{
+					_OpenConnections.TryGetValue(message.RemoteConnectionId, out upstream);
+				}
+			}
+			if (upstream != null && upstream.Type == ConnectionType.Sfu && !upstream.IsDownstream)
+			{
+				upstream.Forward(connection, true);
+				connection.OnKeyFrameRequest += ProcessKeyFrameRequest;
+			}
+
 			var response = message.Clone();
 			response.Type = MessageType.Answer;
 			response.MediaServerId = MediaServerIdentifier;
@@ -925,6 +941,34 @@ namespace VALMEBEX.BelneLio.StandIn
 			{
 				NotifyUpstream(connection, MessageType.NotifyUpstreamClose);
 			}
+			// forwarding ends with either side
+			if (connection.Upstream != null)
+			{
+				connection.Upstream.Forward(connection, false);
+			}
+			foreach (var downstream in Connections)
+			{
+				if (downstream.Upstream == connection)
+				{
+					connection.Forward(downstream, false);
+				}
+			}
+		}
+
+		/// <summary>A downstream's receiver asks for a key frame: the upstream's client gets the SDK's key frame request message.</summary>
+		private void ProcessKeyFrameRequest(MediaServerConnection downstream)
+		{
+			var upstream = downstream.Upstream;
+			if (upstream == null || upstream.VideoSynchronizationSource == -1)
+			{
+				return;
+			}
+			var request = Message.CreateKeyFrameRequestMessage(new long[] { upstream.VideoSynchronizationSource });
+			request.ChannelId = upstream.ChannelId;
+			request.ConnectionId = upstream.Id;
+			request.MediaServerId = MediaServerIdentifier;
+			upstream.Client.Push(request);
+			_Log.Debug(String.Format("Key frame request of downstream {0} sent to client {1} for upstream {2}.", downstream.Id, upstream.Client.Id, upstream.Id));
 		}
 
 		/// <summary>Tells the other clients of the channel about an SFU upstream connection (payload: its connection info).</summary>

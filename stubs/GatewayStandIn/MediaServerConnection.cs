@@ -8,7 +8,8 @@ namespace VALMEBEX.BelneLio.StandIn
 	/// The media server's end of a client's SFU or MCU connection: a project <see cref="Connection"/> that answers
 	/// the client's offer, with one stream per media section of the offer. Each stream receives into depacketizers
 	/// that end in frame-counting null sinks (so the frames the client sends are counted), and has packetizers as
-	/// inputs that never get frames (so a receive-only offer, an SFU downstream, is answered send-only).
+	/// inputs (so a receive-only offer, an SFU downstream, is answered send-only); a downstream's packetizers get
+	/// the frames of the upstream it forwards, codec by codec.
 	/// Local candidates are held until the answer has gone out, then trickled to the client.
 	/// </summary>
 	public class MediaServerConnection
@@ -20,6 +21,10 @@ namespace VALMEBEX.BelneLio.StandIn
 		private readonly Action1<Candidate> _SendCandidate;
 		private readonly List<NullAudioSink> _AudioSinks = new List<NullAudioSink>();
 		private readonly List<NullVideoSink> _VideoSinks = new List<NullVideoSink>();
+		private readonly List<AudioPipe> _AudioDepacketizers = new List<AudioPipe>();
+		private readonly List<VideoPipe> _VideoDepacketizers = new List<VideoPipe>();
+		private readonly List<AudioPipe> _AudioPacketizers = new List<AudioPipe>();
+		private readonly List<VideoPipe> _VideoPacketizers = new List<VideoPipe>();
 		private readonly List<Candidate> _HeldCandidates = new List<Candidate>();
 		private bool _AnswerSent;
 
@@ -43,6 +48,12 @@ namespace VALMEBEX.BelneLio.StandIn
 		public bool HasAudio { get; private set; }
 
 		public bool HasVideo { get; private set; }
+
+		/// <summary>The SSRC of the video the client sends, from its offer (-1 if none).</summary>
+		public long VideoSynchronizationSource { get; private set; }
+
+		/// <summary>The upstream whose media this downstream forwards (null if none).</summary>
+		public MediaServerConnection Upstream { get; private set; }
 
 		public ConnectionState State
 		{
@@ -80,6 +91,9 @@ namespace VALMEBEX.BelneLio.StandIn
 		/// <summary>Raised when the state of the connection changes.</summary>
 		public event Action1<MediaServerConnection> OnStateChange;
 
+		/// <summary>Raised when the client's receiver asks for a video key frame (PLI or FIR).</summary>
+		public event Action1<MediaServerConnection> OnKeyFrameRequest;
+
 		internal MediaServerConnection(StandInClient client, Message offerMessage, SessionDescription offer, Action1<Candidate> sendCandidate)
 		{
 			Id = offerMessage.ConnectionId;
@@ -90,6 +104,7 @@ namespace VALMEBEX.BelneLio.StandIn
 			Client = client;
 			IsDownstream = offerMessage.RemoteConnectionId != null || offerMessage.RemoteMediaId != null;
 			_SendCandidate = sendCandidate;
+			VideoSynchronizationSource = -1;
 
 			var streams = new List<Stream>();
 			foreach (var mediaDescription in offer.SdpMessage.MediaDescriptions)
@@ -103,6 +118,11 @@ namespace VALMEBEX.BelneLio.StandIn
 				{
 					streams.Add(CreateVideoStream());
 					HasVideo = true;
+					var ssrcs = mediaDescription.GetSsrcAttributes();
+					if (ssrcs.Length > 0)
+					{
+						VideoSynchronizationSource = ssrcs[0].SynchronizationSource;
+					}
 				}
 				else if (mediaDescription.IsApplication)
 				{
@@ -117,16 +137,71 @@ namespace VALMEBEX.BelneLio.StandIn
 
 		private AudioStream CreateAudioStream()
 		{
-			var inputs = new IAudioOutput[] { new Opus.Packetizer(), new Pcmu.Packetizer(), new Pcma.Packetizer() };
+			var inputs = new AudioPipe[] { new Opus.Packetizer(), new Pcmu.Packetizer(), new Pcma.Packetizer() };
+			_AudioPacketizers.AddRange(inputs);
 			var outputs = new IAudioInput[] { CountFrames(new Opus.Depacketizer()), CountFrames(new Pcmu.Depacketizer()), CountFrames(new Pcma.Depacketizer()) };
 			return new AudioStream(inputs, outputs);
 		}
 
 		private VideoStream CreateVideoStream()
 		{
-			var inputs = new IVideoOutput[] { new Vp8.Packetizer(), new Vp9.Packetizer(), new H264.Packetizer() };
+			var inputs = new VideoPipe[] { new Vp8.Packetizer(), new Vp9.Packetizer(), new H264.Packetizer() };
+			_VideoPacketizers.AddRange(inputs);
 			var outputs = new IVideoInput[] { CountFrames(new Vp8.Depacketizer()), CountFrames(new Vp9.Depacketizer()), CountFrames(new H264.Depacketizer()) };
-			return new VideoStream(inputs, outputs);
+			var stream = new VideoStream(inputs, outputs);
+			stream.OnProcessControlFrames += ProcessVideoControlFrames;
+			return stream;
+		}
+
+		// the client's receiver asks for a key frame: the gateway passes the request on to the publisher
+		private void ProcessVideoControlFrames(MediaControlFrame[] controlFrames)
+		{
+			foreach (var controlFrame in controlFrames)
+			{
+				if (controlFrame is PliControlFrame || controlFrame is FirControlFrame)
+				{
+					var onKeyFrameRequest = OnKeyFrameRequest;
+					if (onKeyFrameRequest != null)
+					{
+						onKeyFrameRequest(this);
+					}
+					return;
+				}
+			}
+		}
+
+		/// <summary>Hands the frames this upstream receives on to a downstream's packetizers of the same codec, or stops (link false).</summary>
+		internal void Forward(MediaServerConnection downstream, bool link)
+		{
+			foreach (var depacketizer in _AudioDepacketizers)
+			{
+				foreach (var packetizer in downstream._AudioPacketizers)
+				{
+					if (!link)
+					{
+						depacketizer.RemoveOutput(packetizer);
+					}
+					else if (depacketizer.OutputFormat.IsCompatible(packetizer.InputFormat))
+					{
+						depacketizer.AddOutput(packetizer);
+					}
+				}
+			}
+			foreach (var depacketizer in _VideoDepacketizers)
+			{
+				foreach (var packetizer in downstream._VideoPacketizers)
+				{
+					if (!link)
+					{
+						depacketizer.RemoveOutput(packetizer);
+					}
+					else if (depacketizer.OutputFormat.IsCompatible(packetizer.InputFormat))
+					{
+						depacketizer.AddOutput(packetizer);
+					}
+				}
+			}
+			downstream.Upstream = link ? this : null;
 		}
 
 		private IAudioInput CountFrames(AudioPipe depacketizer)
@@ -134,6 +209,7 @@ namespace VALMEBEX.BelneLio.StandIn
 			var sink = new NullAudioSink(depacketizer.OutputFormat);
 			depacketizer.AddOutput(sink);
 			_AudioSinks.Add(sink);
+			_AudioDepacketizers.Add(depacketizer);
 			return depacketizer;
 		}
 
@@ -142,6 +218,7 @@ namespace VALMEBEX.BelneLio.StandIn
 			var sink = new NullVideoSink(depacketizer.OutputFormat);
 			depacketizer.AddOutput(sink);
 			_VideoSinks.Add(sink);
+			_VideoDepacketizers.Add(depacketizer);
 			return depacketizer;
 		}
 
