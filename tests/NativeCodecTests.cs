@@ -321,7 +321,8 @@ namespace VALMEBEX.BelneLio.Tests
                     nals.AddRange(new byte[] { 0, 0, 0, 1 });
                     nals.AddRange(nal);
                 }
-                var h264 = new VideoBuffer(320, 240, DataBuffer.Wrap(nals.ToArray()), h264Packetizer.InputFormat);
+                // the access unit begins with a delimiter, which the packetizer leaves out
+                var h264 = new VideoBuffer(320, 240, DataBuffer.Wrap(new byte[] { 0, 0, 0, 1, 0x09, 0xf0 }.Concat(nals).ToArray()), h264Packetizer.InputFormat);
                 var h264Packets = h264Packetizer.ProcessBuffer(h264).WaitForResult();
                 Assert.True(h264Packets.DataBuffers.Length >= 3);
                 Assert.All(h264Packets.DataBuffers, d => Assert.InRange(d.Length, 1, H264.Packet.MaxPacketSize));

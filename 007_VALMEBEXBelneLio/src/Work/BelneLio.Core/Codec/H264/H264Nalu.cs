@@ -126,7 +126,7 @@ namespace VALMEBEX.BelneLio.H264 {
             if (nextNaluStart < 0) {
                 nextNaluStart = encodedData.Length;
             } else {
-                if (encodedData.Data[nextNaluStart - 4] == 0) {
+                if (encodedData.Read8(nextNaluStart - 4) == 0) {
                     nextStartCodeLength = 4;
                 } else {
                     nextStartCodeLength = 3;
