@@ -415,8 +415,12 @@ namespace VALMEBEX.BelneLio.Tests
                     var buffer = ImageUtility.BitmapToBuffer(bitmap);
                     Assert.True(buffer.IsBgr);
                     Assert.Equal(new[] { 200, 40 + 32, 90 + 9 }, new[] { buffer.GetRValue(9 * 34 + 32), buffer.GetGValue(9 * 34 + 32), buffer.GetBValue(9 * 34 + 32) });
+                    // and a buffer at a non-zero index whose stride is wider than the row
+                    var wide = new VideoBuffer(34, 10, 128, DataBuffer.Wrap(new byte[5 + 128 * 10], 5), VideoFormat.Bgr);
+                    ImageUtility.BitmapToBuffer(bitmap, wide);
 
-                    using (var back = ImageUtility.BufferToBitmap(buffer))
+                    foreach (var each in new[] { buffer, wide })
+                    using (var back = ImageUtility.BufferToBitmap(each))
                     {
                         Assert.Equal(System.Drawing.Imaging.PixelFormat.Format24bppRgb, back.PixelFormat);
                         for (var y = 0; y < 10; y++)

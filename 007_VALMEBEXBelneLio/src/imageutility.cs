@@ -91,11 +91,11 @@ namespace VALMEBEX.BelneLio
 				IntPtr ptr = bitmapData.Scan0;
 
 				int inOffset = 0;
-				int outOffset = 0;
+				int outOffset = dataBuffer.Index;
 
 				for (int y = 0; y < height; ++y)
 				{
-					System.Runtime.InteropServices.Marshal.Copy(new IntPtr((long)ptr + inOffset), dst, outOffset, outStride);
+					System.Runtime.InteropServices.Marshal.Copy(new IntPtr((long)ptr + inOffset), dst, outOffset, width * 3);
 					inOffset += inStride;
 					outOffset += outStride;
 				}
@@ -192,7 +192,7 @@ namespace VALMEBEX.BelneLio
 
 				for (int y = 0; y < height; ++y)
 				{
-					System.Runtime.InteropServices.Marshal.Copy(src, inOffset, new IntPtr((long)ptr + outOffset), inStride);
+					System.Runtime.InteropServices.Marshal.Copy(src, inOffset, new IntPtr((long)ptr + outOffset), width * (System.Drawing.Image.GetPixelFormatSize(bitmap.PixelFormat) / 8));
 					inOffset += inStride;
 					outOffset += outStride;
 				}
