@@ -108,6 +108,7 @@ namespace VALMEBEX.BelneLio.Tests
                 var json = Wait(a.Connection.GetStats(), "stats").ToJson();
                 Assert.Matches("\"packetsSent\":[1-9]", json);
                 Assert.Matches("\"packetsReceived\":[1-9]", json);
+                Assert.Matches("\"responsesReceived\":[1-9]", json);
 
                 a.Connection.Close();
                 Assert.True(a.Ended.Wait(Timeout) && b.Ended.Wait(Timeout), "not closed");

@@ -310,6 +310,7 @@ namespace VALMEBEX.BelneLio.Ice
 		}
 
         private void ProcessStunResponse(SendRequestSuccessArgs args) {
+            ResponsesReceived.Add(1);
             var arrivalTime = Scheduler.GetCurrentTime();
 
             var instRtt = TransactionManager.CalculateInstantaneousRtt(false, args, true, arrivalTime);
@@ -875,6 +876,7 @@ namespace VALMEBEX.BelneLio.Ice
 		private void ProcessKeepAliveResponse(SendRequestSuccessArgs args)
 		{
 			ReceivedSomething();
+			ResponsesReceived.Add(1);
 
 			var transactionId = Base64.EncodeBuffer(args.Response.TransactionId);
 			_TransactionManager.Remove(transactionId, _Id);
