@@ -55,6 +55,10 @@ namespace VALMEBEX.BelneLio.Opus
                 {
                     SetCodecConfig(config);
                 }
+                else
+                {
+                    _CodecConfig = config;
+                }
             }
         }
 
@@ -68,6 +72,10 @@ namespace VALMEBEX.BelneLio.Opus
                 if (_Encoder != null)
                 {
                     SetCodecConfig(config);
+                }
+                else
+                {
+                    _CodecConfig = config;
                 }
             }
         }
@@ -145,7 +153,7 @@ namespace VALMEBEX.BelneLio.Opus
                 _Encoder = new VALMEBEX.BelneLio.Opus.Native(true, Config.ClockRate, Config.ChannelCount, _PacketTime);
 
                 var config = CodecConfig;
-                config.ForwardErrorCorrection = enableFec;
+                config.ForwardErrorCorrection = enableFec && !DisableFec;
                 SetCodecConfig(config);
 
                 _Encoder.Bitrate = Bitrate;
