@@ -207,7 +207,10 @@ namespace VALMEBEX.BelneLio.Wpf
                 }
                 lock (_RenderCondition)
                 {
-                    _RenderCondition.Halt();
+                    if (!_RenderRequested && !_Destroying)
+                    {
+                        _RenderCondition.Halt();
+                    }
                 }
             }
         }

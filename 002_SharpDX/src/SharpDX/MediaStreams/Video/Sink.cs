@@ -226,7 +226,10 @@ namespace VALMEBEX.BelneLio.SharpDX
 				}
 				lock (_RenderCondition)
 				{
-					_RenderCondition.Halt();
+					if (!_RenderRequested && !_Destroying)
+					{
+						_RenderCondition.Halt();
+					}
 				}
 			}
 		}
