@@ -516,6 +516,9 @@ namespace VALMEBEX.BelneLio.Signalling
 
                     var response = this.CreateFailureResponse(connectArgs, exceptionMessage);
 
+                    this.DisconnectException = response.Exception;
+                    this.State = ClientState.Disconnected;
+
                     this.RaiseConnectFailure(
                         connectArgs,
                         response);
