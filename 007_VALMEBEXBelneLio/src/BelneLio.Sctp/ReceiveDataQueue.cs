@@ -184,7 +184,7 @@ namespace VALMEBEX.BelneLio.Sctp
                 if (cumulativePointMoved && _GapAckBlocks.Count > 0)
                 {
                     bool removeFirstBlock = false;
-                    if (_GapAckBlocks[0].AbsoluteGapAckBlockStart == _CumulativeACKPoint + 1)
+                    if (_GapAckBlocks[0].AbsoluteGapAckBlockStart == DataChunk.IncrementTSN(_CumulativeACKPoint))
                     {
                         if (_log.IsVerboseEnabled)
                         {
