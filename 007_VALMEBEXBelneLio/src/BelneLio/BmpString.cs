@@ -38,7 +38,7 @@ namespace VALMEBEX.BelneLio.Asn1
         /// </summary>
         public override byte[] GetContents()
         {
-            return Utf8.Encode(Value);
+            return System.Text.Encoding.BigEndianUnicode.GetBytes(Value);
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace VALMEBEX.BelneLio.Asn1
         /// </summary>
         public static BmpString ParseContents(byte[] contents)
         {
-            return new BmpString(Utf8.Decode(contents, 0, contents.Length));
+            return new BmpString(System.Text.Encoding.BigEndianUnicode.GetString(contents, 0, contents.Length));
         }
     }
 }
