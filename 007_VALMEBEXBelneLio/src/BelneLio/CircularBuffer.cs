@@ -33,7 +33,7 @@ namespace VALMEBEX.BelneLio {
 		/// </summary>
 		public int Available {
 			get {
-				return WriteOffset - ReadOffset;
+				return (WriteOffset - ReadOffset + Length) % Length;
 			}
 		}
 
