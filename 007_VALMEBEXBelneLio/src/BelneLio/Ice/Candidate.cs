@@ -332,7 +332,7 @@ namespace VALMEBEX.BelneLio.Ice
                 throw new Exception("ComponentId must be an integer from 1 to 256 inclusive.");
             }
 
-            int localPreference = (int)((priority - ((2 << 23) * typePreference - (256 - componentId))) / (1 << 8));
+            int localPreference = (int)((priority - ((2 << 23) * typePreference + (256 - componentId))) / (1 << 8));
             
             return localPreference >= 0 ? localPreference : 0;
         }
