@@ -2122,7 +2122,7 @@ namespace VALMEBEX.BelneLio
 			}
 
 			string[] mediaIntents = message.MediaIntents;
-			foreach (string intentString in mediaIntents)
+			foreach (string intentString in mediaIntents ?? new string[0])
 			{
 				MediaIntent mediaIntent = MediaIntent.Parse(intentString);
 				if (mediaIntent.IsVideo)
