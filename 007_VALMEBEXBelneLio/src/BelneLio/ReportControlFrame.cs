@@ -83,7 +83,6 @@ namespace VALMEBEX.BelneLio
                 ReportBlocks[i] = new ReportBlock(buffer.Subset(index, VALMEBEX.BelneLio.ReportBlock.FixedPayloadLength));
                 index += VALMEBEX.BelneLio.ReportBlock.FixedPayloadLength;
             }
-            PayloadLengthWithPadding = index - MediaControlFrame.FixedHeaderLength;
         }
 
         /// <summary>
