@@ -74,7 +74,7 @@ namespace VALMEBEX.BelneLio.Sctp
                             RelatedTransmissionControlBlock.PartialBytesAcked -
                             RelatedTransmissionControlBlock.CongestionWindow;
 
-                        RelatedTransmissionControlBlock.CongestionWindow += 5 * _MTU;
+                        RelatedTransmissionControlBlock.CongestionWindow += _MTU;
                     }
                 }
             }
