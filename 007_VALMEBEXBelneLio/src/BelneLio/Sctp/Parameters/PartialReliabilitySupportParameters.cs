@@ -2,7 +2,7 @@ namespace VALMEBEX.BelneLio.Sctp
 {
     class PartialReliabilitySupportParameters
     {
-        internal bool RemoteIndicatedLackOfPRSupport { get; set; }
+        internal bool RemoteIndicatedLackOfPRSupport { get { return _RemoteIndicatedLackOfPRSupport; } set { _RemoteIndicatedLackOfPRSupport = value; } }
 
         public bool PartialReliabilitySupportedByThisEndpoint { get; internal set; }
 
@@ -11,7 +11,7 @@ namespace VALMEBEX.BelneLio.Sctp
 
         public bool PartialReliabilityUsedInThisAssociation { 
             get { return _PartialReliabilityUsedInThisAssociation && !_RemoteIndicatedLackOfPRSupport; }
-            set { if(!_RemoteIndicatedLackOfPRSupport && _PartialReliabilityUsedInThisAssociation) { _PartialReliabilityUsedInThisAssociation = value; } else { _PartialReliabilityUsedInThisAssociation = false; } } }
+            set { if(!_RemoteIndicatedLackOfPRSupport) { _PartialReliabilityUsedInThisAssociation = value; } else { _PartialReliabilityUsedInThisAssociation = false; } } }
 
         public PartialReliabilitySupportParameters(bool partialReliabilitySupportedByThisEndpoint)
         {
