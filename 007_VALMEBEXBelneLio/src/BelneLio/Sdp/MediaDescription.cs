@@ -119,13 +119,13 @@ namespace VALMEBEX.BelneLio.Sdp
                 var orphaned = false;
 
                 // A payload type of -1 indicates that the feedback is generic, and applies to all payload types.
-                if (payloadType > -1)
+                if (payloadType >= -1)
                 {
                     foreach (var rtpMap in GetRtpMapAttributes())
                     {
-                        if (payloadType == rtpMap.PayloadType)
+                        if ((payloadType == -1 && rtcpFeedbackAttribute != null) || payloadType == rtpMap.PayloadType)
                         {
-                            orphaned = true;
+                            orphaned = payloadType > -1;
                             if (rtcpFeedbackAttribute != null)
                             {
                                 rtpMap.AddRelatedRtcpFeedbackAttribute(rtcpFeedbackAttribute);
@@ -163,6 +163,10 @@ namespace VALMEBEX.BelneLio.Sdp
                         {
                             rtpMap.AddRelatedRtcpFeedbackAttribute(rtcpFeedbackAttribute);
                             _OrphanedAttributes.Remove(orphanAttribute);
+                        }
+                        else if (rtcpFeedbackAttribute.PayloadType == -1)
+                        {
+                            rtpMap.AddRelatedRtcpFeedbackAttribute(rtcpFeedbackAttribute);
                         }
                     }
                     else if (orphanAttribute.AttributeType == AttributeType.FormatParametersAttribute)
@@ -1334,7 +1338,7 @@ namespace VALMEBEX.BelneLio.Sdp
                 int formatId;
                 if (ParseAssistant.TryParseIntegerValue(formatIdStr, out formatId))
                 {
-                    var rtpMap = GetRtpMapAttribute(formatId);
+                    var rtpMap = GetRtpMapAttribute(formatId) ?? BelneLio.Sdp.Rtp.MapAttribute.GetIanaMapAttribute(formatId);
                     if (rtpMap != null)
                     {
                         rtpMaps.Add(rtpMap);
