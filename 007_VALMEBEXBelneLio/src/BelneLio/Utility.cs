@@ -146,7 +146,7 @@ namespace VALMEBEX.BelneLio {
 			if (decimalPlaces < 0) {
 				decimalPlaces = 0;
 			}
-			string string_ = (value * 100.0).ToString();
+			string string_ = (value * 100.0).ToString(System.Globalization.CultureInfo.InvariantCulture);
 			string[] parts = string_.Split(new char[] { '.' });
 			if (parts.Length == 1) {
 				if (decimalPlaces > 0) {
