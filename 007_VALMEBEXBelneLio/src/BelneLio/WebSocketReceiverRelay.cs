@@ -22,7 +22,7 @@ namespace VALMEBEX.BelneLio {
 
 			lock (listenersToInvoke) {
 
-				foreach (var listener in listenersToInvoke) {
+				foreach (var listener in listenersToInvoke.ToArray()) {
 					try {
 						listener(args);
 					} catch (Exception e) {
