@@ -367,7 +367,10 @@ namespace VALMEBEX.BelneLio
                     throw new Exception(string.Format("Cannot find a local media description corresponding to stream with mid {0}.", local_stream.MediaStreamIdentification));
                 }
 
-                mediaDescriptionWithGlobalTransportInformation = localOfferDescription;
+                if (local_stream.MediaStreamIdentification == taggedMediaStreamIdentification)
+                {
+                    mediaDescriptionWithGlobalTransportInformation = localOfferDescription;
+                }
             }
 
             foreach (var description in localOffer.SdpMessage.MediaDescriptions)
@@ -493,7 +496,7 @@ namespace VALMEBEX.BelneLio
                     break; // proceed to additional checks
             }
 
-            foreach (BundleGroup bundleGroup in remoteGroups)
+            foreach (BundleGroup bundleGroup in remoteGroups ?? new BundleGroup[0])
             {
                 Stream[] bundleStreams = bundleGroup.Streams;
                 Stream taggedMStream = bundleGroup.TaggedMSection;
@@ -572,11 +575,11 @@ namespace VALMEBEX.BelneLio
                         }
                         else { i++; }
                     }
+                }
 
-                    if (!found)
-                    {
-                        throw new Exception(string.Format("Could not find a stream with mid {0}.", mid));
-                    }
+                if (bundleGroup.TaggedMSection == null)
+                {
+                    throw new Exception(string.Format("Could not find a stream with mid {0}.", taggedMid));
                 }
 
                 bundleGroups.Add(bundleGroup);
