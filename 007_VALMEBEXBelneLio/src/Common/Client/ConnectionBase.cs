@@ -511,11 +511,16 @@ namespace VALMEBEX.BelneLio
 
         internal void RaiseCachedCandidates()
         {
-            foreach (var remoteCandidatePromise in EarlyRemoteCandidatePromises)
+            RemoteCandidatePromise[] cachedRemoteCandidatePromises;
+            lock (EarlyRemoteCandidatePromises)
+            {
+                cachedRemoteCandidatePromises = EarlyRemoteCandidatePromises.ToArray();
+                EarlyRemoteCandidatePromises.Clear();
+            }
+            foreach (var remoteCandidatePromise in cachedRemoteCandidatePromises)
             {
                 AddRemoteCandidatePromise(remoteCandidatePromise);
             }
-            EarlyRemoteCandidatePromises.Clear();
 
             DoSendCachedLocalCandidates();
         }
@@ -1071,18 +1076,19 @@ namespace VALMEBEX.BelneLio
 
             if (State == ConnectionState.New || State == ConnectionState.Initializing)
             {
-                // we haven't called create offer/answer and set local offer/answer
-                EarlyRemoteCandidatePromises.Add(remoteCandidatePromise);
-
-                if (State != ConnectionState.New && State != ConnectionState.Initializing)
+                lock (EarlyRemoteCandidatePromises)
                 {
-                    // means, meanwhile others called create offer/answer and set local offer/answer
-                    // clear the list so as not to send stale data
-                    EarlyRemoteCandidatePromises.Clear();
-
-                    // add this remote candidates promise
-                    AddRemoteCandidatePromise(remoteCandidatePromise);
+                    if (State == ConnectionState.New || State == ConnectionState.Initializing)
+                    {
+                        // we haven't called create offer/answer and set local offer/answer
+                        EarlyRemoteCandidatePromises.Add(remoteCandidatePromise);
+                        return remoteCandidatePromise;
+                    }
                 }
+
+                // means, meanwhile others called create offer/answer and set local offer/answer
+                // add this remote candidates promise
+                AddRemoteCandidatePromise(remoteCandidatePromise);
             }
             else if (!IsTerminatingOrTerminated)
             {
