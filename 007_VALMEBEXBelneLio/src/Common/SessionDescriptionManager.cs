@@ -773,7 +773,7 @@ namespace VALMEBEX.BelneLio
             // get the PT mappings straight for remote offers only
             if (!description.IsOffer)
                 OriginalSignallingExchangeComplete = true;
-            else if (!local)
+            else if (!local && readyForMediaConnection)
             {
                 // Create empty payload maps and a new dynamic priority queue to fill for the remote offer
                 // We need this to be empty, and these need to start empty when we call SynchroniseRtpHeaderExtensions,
