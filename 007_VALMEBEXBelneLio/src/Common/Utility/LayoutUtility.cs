@@ -35,7 +35,7 @@ namespace VALMEBEX.BelneLio {
                 }
             }
 
-            if (videoLayout != null) {
+            if (layout != null && videoLayout != null) {
                 foreach (var userId in videoLayout.Frames.Keys) {
                     var frame = videoLayout.Frames[userId];
                     var bounds = videoLayout.Bounds[userId];
