@@ -67,12 +67,12 @@ namespace VALMEBEX.BelneLio
         {
             _internalConnection.OnSignallingStateChange -= ProcessSignallingStateChanged;
             _internalConnection.OnStateChange -= ProcessConnectionStateChanged;
-            _internalConnection = null;
-            CanRenegotiate = null;
             RenegotiateRequest request;
 
             lock (_lock)
             {
+                _internalConnection = null;
+                CanRenegotiate = null;
                 while(_cachedRequests.TryDequeue(out request))
                 {
                     request.FulfillmentPromise.Reject(null);
@@ -83,7 +83,7 @@ namespace VALMEBEX.BelneLio
 
         private void TryPoppingCachedRequest()
         {
-            if(CanRenegotiate() && false == _renegotiating)
+            if(CanRenegotiate != null && CanRenegotiate() && false == _renegotiating)
             {
                 if (_cachedRequests.TryDequeue(out RenegotiateRequest request))
                 {
