@@ -30,6 +30,7 @@ namespace VALMEBEX.BelneLio.Rtp
             {
                 var index = frame.Buffers.Length - 1;
                 DataBuffer[] dataBuffers = null;
+                TBuffer packetizedBuffer = null;
                 PacketPair packetPair = null;
                 for (; dataBuffers == null && index >= 0; index--)
                 {
@@ -37,6 +38,7 @@ namespace VALMEBEX.BelneLio.Rtp
                     if (buffer.Format.IsPacketized)
                     {
                         dataBuffers = buffer.DataBuffers;
+                        packetizedBuffer = buffer;
                     }
                 }
                 if (dataBuffers != null)
@@ -44,7 +46,7 @@ namespace VALMEBEX.BelneLio.Rtp
                     for (var i = 0; i < dataBuffers.Length; i++)
                     {
                         dataBuffers[i].Keep();
-                        packetPair = new PacketPair(frame.LastBuffer.RtpHeaders[i], dataBuffers[i]);
+                        packetPair = new PacketPair(packetizedBuffer.RtpHeaders[i], dataBuffers[i]);
                         var sequenceNumber = packetPair.Header.SequenceNumber;
                         var priorPacket = _RtpPacketCache[sequenceNumber % Length];
                         if (priorPacket != null)
