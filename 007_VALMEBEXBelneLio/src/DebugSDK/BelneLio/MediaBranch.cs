@@ -91,7 +91,7 @@ namespace VALMEBEX.BelneLio {
 		public bool Disabled {
 			get {
 				bool disabled = false;
-				TTrack[] activeTracks = ActiveTracks;
+				TTrack[] activeTracks = Tracks;
 				if (activeTracks != null && activeTracks.Length > 0) {
 					disabled = true;
 					foreach (TTrack activeTrack in activeTracks) {
