@@ -48,6 +48,9 @@ namespace VALMEBEX.BelneLio {
 		}
 
 		public DataBufferStream Write(DataBuffer buffer) {
+			if (this.Available < buffer.Length) {
+				this.Buffer.Resize((this.Buffer.Length - this.Available) + buffer.Length);
+			}
 			this._Buffer.Write(buffer, this._Position);
 			this._Position += buffer.Length;
 			return this;
