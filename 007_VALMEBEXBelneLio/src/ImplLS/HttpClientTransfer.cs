@@ -23,12 +23,12 @@ namespace VALMEBEX.BelneLio
 
         public override HttpResponseArgs SendBinary(HttpRequestArgs requestArgs)
         {
-            return DoSend(requestArgs).Result;
+            return Task.Run(() => DoSend(requestArgs)).Result;
         }
 
         public override HttpResponseArgs SendText(HttpRequestArgs requestArgs)
         {
-            return DoSend(requestArgs).Result;
+            return Task.Run(() => DoSend(requestArgs)).Result;
         }
 
         public override void SendBinaryAsync(HttpRequestArgs requestArgs, Action1<HttpResponseArgs> callback)
@@ -98,7 +98,7 @@ namespace VALMEBEX.BelneLio
                     // Be careful when setting the Content-Type header as other headers will NOT be accepted by the .NET HTTP client API.
                     if (key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
                     {
-                        httpRequestArgs.Content.Headers.ContentType = new MediaTypeHeaderValue(values.First());
+                        httpRequestArgs.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(values.First());
                     }
                     else
                     {
@@ -146,6 +146,7 @@ namespace VALMEBEX.BelneLio
                         Exception = ex
                     };
                 }
+                response.Dispose();
                 return new HttpResponseArgs(requestArgs)
                 {
                     StatusCode = (int)response.StatusCode,
@@ -179,6 +180,7 @@ namespace VALMEBEX.BelneLio
                 }
             }
 
+            response.Dispose();
             return responseArgs;
         }
 
