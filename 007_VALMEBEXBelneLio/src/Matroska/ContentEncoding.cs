@@ -83,6 +83,7 @@ namespace VALMEBEX.BelneLio.Matroska
         public ContentEncoding()
             : base()
         {
+            ContentEncodingScope = DefaultContentEncodingScope;
         }
 
         private static byte[] ContentEncodingOrderId = new byte[] { 0x50, 0x31 };
