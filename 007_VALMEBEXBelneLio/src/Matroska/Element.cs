@@ -285,7 +285,7 @@ namespace VALMEBEX.BelneLio.Matroska
             // Adapted from: libnestegg/halloc/src/hvint.c hvint_serialize_cb
 
             int length = (value != 0 ? 1 : 0);
-            long mask = 0xFFFFFF80L;
+            long mask = ~0x7FL;
             long maskVal = (value < 0 ? mask : 0);
             while (length < 8 && (mask & value) != maskVal)
             {
