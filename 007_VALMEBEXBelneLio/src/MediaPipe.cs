@@ -121,7 +121,10 @@ namespace VALMEBEX.BelneLio
 					_dispatchQueue = new DispatchQueue<TFrame>(frame => {
 						try
 						{
-							ProcessFrameSync(frame);
+							if (!ProcessFrameSync(frame) && _ProcessBufferPromises != null)
+							{
+								ProcessBufferPromise(frame, null, new Exception("Frame could not be processed."));
+							}
 						}
 						finally
 						{
@@ -573,7 +576,10 @@ namespace VALMEBEX.BelneLio
 
 				try
 				{
-					ProcessFrame(frame);
+					if (!ProcessFrame(frame))
+					{
+						ProcessBufferPromise(frame, null, new Exception("Frame could not be processed."));
+					}
 				}
 				catch (Exception ex)
 				{
@@ -1512,7 +1518,7 @@ namespace VALMEBEX.BelneLio
 				}
 				error = o.ProcessSdpMediaDescriptionFromInput(mediaDescription, isOffer, isLocalDescription);
 			}
-			return null;
+			return error;
 		}
 
 		public Error ProcessSdpMediaDescriptionFromOutput(Sdp.MediaDescription mediaDescription, bool isOffer, bool isLocalDescription)
@@ -1527,7 +1533,7 @@ namespace VALMEBEX.BelneLio
 				}
 				error = i.ProcessSdpMediaDescriptionFromOutput(mediaDescription, isOffer, isLocalDescription);
 			}
-			return null;
+			return error;
 		}
 
 		protected virtual Error DoProcessSdpMediaDescription(Sdp.MediaDescription mediaDescription, bool isOffer, bool isLocalDescription)
