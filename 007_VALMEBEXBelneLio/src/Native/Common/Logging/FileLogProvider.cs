@@ -54,8 +54,9 @@ namespace VALMEBEX.BelneLio
                     {
                         if (_File == null)
                         {
-                            _File = new FileStream(FilePath);
-                            _File.Open(FileStreamAccess.Write);
+                            var file = new FileStream(FilePath);
+                            file.Open(FileStreamAccess.Write);
+                            _File = file;
                         }
                     }
                 }
