@@ -226,8 +226,8 @@ namespace VALMEBEX.BelneLio.Sdp
             }
 
             // do a deep copy of all the group attributes - only include the bundle ones
-            BundleGroup[] bundleGroups = new BundleGroup[groupAttributes.Length];
-            for (int i = 0; i < bundleGroups.Length; i++)
+            List<BundleGroup> bundleGroups = new List<BundleGroup>();
+            for (int i = 0; i < groupAttributes.Length; i++)
             {
                 GroupAttribute ga = groupAttributes[i];
                 if (bundleGroupType == ga.Semantics)
@@ -242,11 +242,11 @@ namespace VALMEBEX.BelneLio.Sdp
                         }
                     }
 
-                    bundleGroups[i] = bundleGroup;
+                    bundleGroups.Add(bundleGroup);
                 }
             }
 
-            return bundleGroups;
+            return bundleGroups.Count == 0 ? null : bundleGroups.ToArray();
         }
 
         /// <summary>

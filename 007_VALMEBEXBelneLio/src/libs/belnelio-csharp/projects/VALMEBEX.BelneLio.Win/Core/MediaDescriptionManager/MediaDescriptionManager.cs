@@ -657,7 +657,7 @@ namespace VALMEBEX.BelneLio
 
             Bundled = sdpMediaDescription.BundleOnly && requirements.BundlePolicy != BundlePolicy.Disabled;
             var foundPrimary = false;
-            if (!Bundled)
+            if (!Bundled && sdpMessage.BundleGroups != null)
             {
                 for (int i = 0; i < sdpMessage.BundleGroups.Length && !Bundled && !foundPrimary; i++)
                 {
