@@ -125,7 +125,7 @@ namespace VALMEBEX.BelneLio.Rtcp
             while (index < buffer.Length)
             {
                 var length = NextLength(buffer, index);
-                if (length > buffer.Length - index)
+                if (length < 0 || length > buffer.Length - index)
                 {
                     Log.Error("Malformed RTCP packet detected. Length indicates " + length + " but the buffer is only " + (buffer.Length - index));
 
@@ -151,7 +151,7 @@ namespace VALMEBEX.BelneLio.Rtcp
             buffer.Write2(1, 0, 0);
             buffer.Write5(2, 0, 3);
             buffer.Write8(202, 1);
-            buffer.Write16(3, 2);
+            buffer.Write16(2, 2);
             buffer.Write32(4294967295, 4);
 
             var packet = new Packet(buffer);
