@@ -301,9 +301,10 @@ namespace VALMEBEX.BelneLio.Srtp
                 header.WriteTo(encryptedBuffer, 0);
 
                 long roc = 0;
+                var encryptionPacketIndex = GetRtpEncryptionPacketIndex(header.SequenceNumber, out roc);
                 if (_RtpEncryptionCounter != null)
                 {
-                    var encrypted = _RtpEncryptionCounter.Encrypt(payload, header.SynchronizationSource, GetRtpEncryptionPacketIndex(header.SequenceNumber, out roc), true);
+                    var encrypted = _RtpEncryptionCounter.Encrypt(payload, header.SynchronizationSource, encryptionPacketIndex, true);
                     try
                     {
                         encryptedBuffer.Write(encrypted, headerLength);
@@ -450,6 +451,8 @@ namespace VALMEBEX.BelneLio.Srtp
                 {
                     sourceTag.Write(encryptedBuffer.Subset(hmacStart), 0);
 
+                    long savedRoc = _RtpDecryptionRoc;
+                    int savedHighest = _RtpDecryptionHighestSequenceNumber;
                     long decryptionRoc = 0;
                     var packetIndex = GetRtpDecryptionPacketIndex(header.SequenceNumber, out decryptionRoc);
 
@@ -471,7 +474,7 @@ namespace VALMEBEX.BelneLio.Srtp
                             if (RtpDecryptionTagCheck(sourceTag, hmacInput, decryptionRoc - 1, hmacLength, hmacStart))
                             {
                                 // authenticated correctly
-                                var payloadBuffer = _RtpDecryptionCounter.Decrypt(payloadSubset, header.SynchronizationSource, packetIndex, true);
+                                var payloadBuffer = _RtpDecryptionCounter.Decrypt(payloadSubset, header.SynchronizationSource, packetIndex - 65536L, true);
                                 _log.Debug(LogContext, string.Format("Recovered RTP packet after failed decryption. Original auth check failed for sequence number {0}. Packet Header: {1}; Payload Type: {2}; Tag: {3}", header.SequenceNumber.ToString(), encryptedBuffer.Subset(0,12).ToHexString(),
                                     header.PayloadType.ToString(), sourceTag.Read32(0).ToString()));                                    
                                 return new PacketPair(header, payloadBuffer);
@@ -480,6 +483,8 @@ namespace VALMEBEX.BelneLio.Srtp
                             {
                                 _log.Error(LogContext, string.Format("Could not decrypt RTP. Auth check failed for sequence number {0}. Packet Header: {1}; Payload Type: {2}; Tag: {3}; Packet: {4}", header.SequenceNumber.ToString(), encryptedBuffer.Subset(0, 12).ToHexString(),
                                     header.PayloadType.ToString(), sourceTag.Read32(0).ToString(), encryptedBuffer.ToHexString()));
+                                _RtpDecryptionRoc = savedRoc;
+                                _RtpDecryptionHighestSequenceNumber = savedHighest;
                                 return null;
                             }
                         }
@@ -512,6 +517,8 @@ namespace VALMEBEX.BelneLio.Srtp
                                 // fail hard
                                 _log.Error(LogContext, string.Format("Could not decrypt RTP. Auth check failed for sequence number {0}. Packet Header: {1}; Payload Type: {2}; Tag: {3}; Packet: {4}", header.SequenceNumber.ToString(), encryptedBuffer.Subset(0, 12).ToHexString(),
                                     header.PayloadType.ToString(), sourceTag.Read32(0).ToString(), encryptedBuffer.ToHexString()));
+                                _RtpDecryptionRoc = savedRoc;
+                                _RtpDecryptionHighestSequenceNumber = savedHighest;
                                 return null;
                             }
                         }
