@@ -43,7 +43,7 @@ namespace VALMEBEX.BelneLio.Rtp
             var ticks = deltaSystemTimestamp - deltaTimestamp;
             if (timestamp < _LastTimestamp)
             {
-                return -ticks;
+                return 0;
             }
 
             _LastTimestamp = timestamp;
