@@ -152,6 +152,7 @@ namespace VALMEBEX.BelneLio.Rtp
                     {
                         _Log.Verbose(string.Format("Discarding inbound RTP packet with payload type {0} in {1} stream due to slow inbound media processing.", rtp.Header.PayloadType.ToString(), StreamType.ToString()));
                     }
+                    rtp.Buffer.Free();
                 }
             }
             else
@@ -183,6 +184,10 @@ namespace VALMEBEX.BelneLio.Rtp
                         {
                             _Log.Verbose(string.Format("Discarding inbound RTCP packet with payload type {0} in {1} stream due to slow inbound media processing.", frame.PayloadType.ToString(), StreamType.ToString()));
                         }
+                    }
+                    foreach (var frame in rtcp.Frames)
+                    {
+                        frame.DataBuffer.Free();
                     }
                 }
             }
