@@ -179,7 +179,7 @@ namespace VALMEBEX.BelneLio.Rtp
                         }
                         else
                         {
-                            var divisor = percentLostAverage * percentLostWindow / 0.5;
+                            var divisor = percentLostAverage;
                             divisor = MathAssistant.Round(divisor * 100000000.0) / 100000000.0;
                             UpdateBandwidthEstimate(bandwidthEstimate * (1 - divisor * 0.5));
                         }
