@@ -31,6 +31,10 @@ namespace VALMEBEX.BelneLio
 		/// <returns>The track, or null if no track has the id.</returns>
 		public MediaTrackStats GetTrack(string trackId)
 		{
+			if (Tracks == null)
+			{
+				return null;
+			}
 			foreach (var t in Tracks)
 			{
 				if (t.Id == trackId)
