@@ -140,7 +140,7 @@ namespace VALMEBEX.BelneLio.Asn1
             byte[] contents = BitAssistant.SubArray(bytes, offset, length);
             offset += length;
 
-            byteCount = identifierLength + lengthLength + length;
+            byteCount = identifierLength + lengthLength + length + (isIndefinite ? 2 : 0);
 
             if (klass == Class.Universal)
             {
@@ -501,6 +501,10 @@ namespace VALMEBEX.BelneLio.Asn1
                     encoded |= 0x80;
                 }
                 result[cur] = encoded;
+            }
+            if (result.Length == 0)
+            {
+                return new byte[] { 0x00 };
             }
             while ((result[0] & 0xff) == '\x80')
             {
