@@ -171,6 +171,7 @@ namespace VALMEBEX.BelneLio
         public ByeControlFrame() : base(DataBuffer.Allocate(FixedHeaderLength + FixedPayloadHeaderLength))
 		{
 			PayloadLengthWithPadding = FixedPayloadHeaderLength;
+			PayloadType = RegisteredPayloadType;
 		}
 
 		/// <summary>
