@@ -475,6 +475,7 @@ namespace VALMEBEX.BelneLio.Rtp {
 					skippedSequenceNumber++;
 				}
 				_NextNackBufferSequenceNumber = frame.Buffer.SequenceNumber;
+				_NextNackBufferRtpSequenceNumber = frame.Buffer.RtpSequenceNumber;
 			}
 
 			var result = LegacyNackBuffer.Write(frame);
