@@ -32,6 +32,8 @@ namespace VALMEBEX.BelneLio {
 
 		public int HandshakeTimeout { get; set; }
 
+		public int StreamTimeout { get; set; }
+
 		public object Sender { get; set; }
 
 		public Action1<HttpRequestCreatedArgs> OnRequestCreated { get; set; }

@@ -988,8 +988,8 @@ namespace VALMEBEX.BelneLio.Signalling {
 		}
 
 		public int StreamTimeout {
-			get { return this.WebSocketTransfer.HandshakeTimeout; }
-			set { this.WebSocketTransfer.HandshakeTimeout = value; }
+			get { return this.WebSocketTransfer.StreamTimeout; }
+			set { this.WebSocketTransfer.StreamTimeout = value; }
 		}
 
 		public Object Sender {
