@@ -33,7 +33,7 @@ namespace VALMEBEX.BelneLio
 			var promise = new Promise<T>();
 			task.ContinueWith(t =>
 				{
-					if (t.Exception == null)
+					if (t.Exception == null && !t.IsCanceled)
 					{
 						// success
 						promise.Resolve(t.Result);
@@ -41,7 +41,7 @@ namespace VALMEBEX.BelneLio
 					else
 					{
 						// failure
-						promise.Reject(t.Exception);
+						promise.Reject(t.Exception ?? new AggregateException(new TaskCanceledException(t)));
 					}
 				});
 			return promise;
@@ -53,7 +53,7 @@ namespace VALMEBEX.BelneLio
 			var promise = new Promise<Unit<T>>();
 			task.ContinueWith(t =>
 			{
-				if (t.Exception == null)
+				if (t.Exception == null && !t.IsCanceled)
 				{
 					// success
 					promise.Resolve(new Unit<T>(t.Result));
@@ -61,7 +61,7 @@ namespace VALMEBEX.BelneLio
 				else
 				{
 					// failure
-					promise.Reject(t.Exception);
+					promise.Reject(t.Exception ?? new AggregateException(new TaskCanceledException(t)));
 				}
 			});
 			return promise;
