@@ -94,7 +94,7 @@ namespace VALMEBEX.BelneLio
             var disabled = true;
             if (!OutputDeactivated)
             {
-                if (OutputFormat.IsInjected)
+                if (OutputFormat != null && OutputFormat.IsInjected)
                 {
                     disabled = false;
                 }
