@@ -7,6 +7,7 @@ namespace VALMEBEX.BelneLio
         private RingBuffer<LongHolder> _ringBuffer;
         private long _currentJitter = 0;
         private long _lastTimestamp = -1;
+        private long? _lastInterval = null;
 
         public WssFrameStats(int frameTotal)
         {
@@ -27,7 +28,11 @@ namespace VALMEBEX.BelneLio
                 var timestampDiff = timestamp - _lastTimestamp;
                 _lastTimestamp = timestamp;
 
-                _currentJitter = CalculateJitter(timestampDiff);
+                if (_lastInterval.HasValue)
+                {
+                    _currentJitter = CalculateJitter(timestampDiff - _lastInterval.Value);
+                }
+                _lastInterval = timestampDiff;
             }
         }
 
