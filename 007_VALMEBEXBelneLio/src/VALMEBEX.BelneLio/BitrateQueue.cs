@@ -117,7 +117,8 @@ namespace VALMEBEX.BelneLio
 				{
 					// bytes allowed for the elapsed time, capped to avoid long bursts after idle time
 					var bytesPerSecond = bitrate * 1000.0 / 8.0;
-					_Credit = Math.Min(_Credit + bytesPerSecond * elapsedSeconds, Math.Max(bytesPerSecond * 0.1, 1500));
+					var headLength = _Items.Count > 0 ? _Items.Peek().Buffer.Length : 0;
+					_Credit = Math.Min(_Credit + bytesPerSecond * elapsedSeconds, Math.Max(Math.Max(bytesPerSecond * 0.1, 1500), headLength));
 					while (_Items.Count > 0 && _Items.Peek().Buffer.Length <= _Credit)
 					{
 						var item = _Items.Dequeue();
