@@ -210,6 +210,11 @@ namespace VALMEBEX.BelneLio
 
             if (mid != null)
             {
+                string removedListenerId = null;
+                if (_ListenerIdByMid.TryGetValue(mid, out removedListenerId))
+                {
+                    RemoveListenerId(removedListenerId);
+                }
                 _ListenerIdByMid.Remove(mid);
             }
             if (_Listeners.Count == 0)
@@ -220,6 +225,40 @@ namespace VALMEBEX.BelneLio
             if (_Stopped)
             {
                 Stop();
+            }
+        }
+
+        private void RemoveListenerId(string listenerId)
+        {
+            _Listeners.Remove(listenerId);
+            foreach (long ssrc in new List<long>(_ListenerIdBySsrc.Keys))
+            {
+                if (_ListenerIdBySsrc[ssrc] == listenerId)
+                {
+                    _ListenerIdBySsrc.Remove(ssrc);
+                }
+            }
+            lock (_Lock)
+            {
+                foreach (long ssrc in new List<long>(_ListenerIdByRemoteSsrcViaPt.Keys))
+                {
+                    if (_ListenerIdByRemoteSsrcViaPt[ssrc] == listenerId)
+                    {
+                        _ListenerIdByRemoteSsrcViaPt.Remove(ssrc);
+                    }
+                }
+                foreach (List<string> listenerIds in _ListenerIdsByPt.Values)
+                {
+                    listenerIds.Remove(listenerId);
+                }
+            }
+            if (_LastListener != null && _LastListener.Id == listenerId)
+            {
+                _LastListener = null;
+                foreach (Rtp.Listener remaining in _Listeners.Values)
+                {
+                    _LastListener = remaining;
+                }
             }
         }
 
@@ -381,7 +420,7 @@ namespace VALMEBEX.BelneLio
                     List<string> listenerIds = null;
                     if (_ListenerIdsByPt.TryGetValue(pt, out listenerIds))
                     {
-                        if (listenerIds != null && listenerIds.Count > 0 && _Listeners.TryGetValue(listenerIds[0], out listener) && listenerIds.Count < 2)
+                        if (listenerIds != null && listenerIds.Count > 0 && listenerIds.Count < 2 && _Listeners.TryGetValue(listenerIds[0], out listener))
                         {
                             _log.Debug(Id, LogContext, string.Format("Associated SSRC {0} with stream having payload type {1}.", ssrc.ToString(), pt.ToString()));
                             _RemoteSsrcByPt[pt] = new LongHolder(ssrc);
