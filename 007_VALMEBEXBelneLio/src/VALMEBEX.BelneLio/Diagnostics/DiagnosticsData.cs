@@ -32,7 +32,7 @@ namespace VALMEBEX.BelneLio.Diagnostics
                         {
                             foreach (var key in Data.Keys)
                             {
-                                var valueString = Data.ContainsKey(key) ? Data[key].ToString() : null;
+                                var valueString = Data.ContainsKey(key) ? Data[key]?.ToString() : null;
                                 jsonDict[key] = JsonSerializer.SerializeString(valueString);
                             }
                         }
