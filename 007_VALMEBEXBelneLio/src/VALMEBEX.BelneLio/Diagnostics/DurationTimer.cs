@@ -99,7 +99,7 @@ namespace VALMEBEX.BelneLio.Diagnostics
                         _max = _max == -1 ? sampleMs : MathAssistant.Max(_max, sampleMs);
                         _cum += sampleMs;
                         instAvg = instAvg + ((sampleMs - instAvg) / (i + 1));
-                        _avg = _avg + ((instAvg - _avg) / ++_averageCount);
+                        _avg = _avg + ((sampleMs - _avg) / ++_averageCount);
                     }
                 }
             }
