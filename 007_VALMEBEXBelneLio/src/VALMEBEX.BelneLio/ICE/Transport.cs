@@ -514,6 +514,10 @@ namespace VALMEBEX.BelneLio.Ice
                             {
                                 if (scheduler != null)
                                 {
+                                    if (_TransitionToFailedStateSI != null)
+                                    {
+                                        scheduler.Remove(_TransitionToFailedStateSI);
+                                    }
                                     var deadStreamTimeout = Options == null ? 0 : (Options.DeadStreamTimeout < 0 ? 0 : Options.DeadStreamTimeout);
                                     _TransitionToFailedStateSI = new ScheduledItem(TransitionToFailedStateOnDeadStreamTimeout, deadStreamTimeout, deadStreamTimeout, ScheduledItem.Unset, 1);
                                     scheduler.Add(_TransitionToFailedStateSI);
@@ -641,6 +645,19 @@ namespace VALMEBEX.BelneLio.Ice
                     _log.Error(LogContext, "Components do not match.");
                     return false;
                 }
+
+                if (_CandidatePairCheckSI == null)
+                {
+                    _CandidatePairCheckSI = new ScheduledItem(CheckCandidatePair, 0, 20, ScheduledItem.Unset, ScheduledItem.Unset)
+                    {
+                        Suspended = UseIce
+                    };
+                }
+                if (_State == TransportState.Closed)
+                {
+                    _State = TransportState.New;
+                }
+                _closing = false;
 
                 _Scheduler.Add(_CandidatePairCheckSI);
 
