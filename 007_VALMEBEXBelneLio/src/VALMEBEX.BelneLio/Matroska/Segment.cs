@@ -187,6 +187,10 @@ namespace VALMEBEX.BelneLio.Matroska
                 if (Clusters == null)
                 {
                     Clusters = segment.Clusters;
+                    if (Clusters != null && trackNumberMap2 != null)
+                    {
+                        UpdateClusters(Clusters, trackNumberMap2);
+                    }
                 }
                 else
                 {
@@ -216,6 +220,10 @@ namespace VALMEBEX.BelneLio.Matroska
                             clusterIndex++;
                         }
                         Clusters = clustersList.ToArray();
+                    }
+                    else if (trackNumberMap1 != null)
+                    {
+                        UpdateClusters(Clusters, trackNumberMap1);
                     }
                 }
             }
