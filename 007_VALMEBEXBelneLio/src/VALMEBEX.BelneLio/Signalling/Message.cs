@@ -175,7 +175,7 @@ namespace VALMEBEX.BelneLio.Signalling
 
         public bool IsConnectionStatsReport
         {
-            get { return DataJson.Contains(EventType.ConnectionStats); }
+            get { return DataJson != null && DataJson.Contains(EventType.ConnectionStats); }
         }
 
         #endregion
