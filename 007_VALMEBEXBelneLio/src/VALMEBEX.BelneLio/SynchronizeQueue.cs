@@ -23,6 +23,7 @@ namespace VALMEBEX.BelneLio
         }
 
         private readonly object _Lock = new object();
+        private readonly object _RaiseLock = new object();
         private readonly LinkedList<Entry> _Entries = new LinkedList<Entry>();
         private readonly Action1<TFrame> _RaiseFrame;
         private ManagedTimer _Timer;
@@ -199,40 +200,43 @@ namespace VALMEBEX.BelneLio
 
         private void Release(bool all)
         {
-            var ready = new List<TFrame>();
-            lock (_Lock)
+            lock (_RaiseLock)
             {
-                var now = ManagedStopwatch.GetTimestamp();
-                var maxDelayTicks = (long)MaxDelay * Constants.TicksPerMillisecond;
-                var master = MasterSystemTimestamp;
-                while (_Entries.Count > 0)
+                var ready = new List<TFrame>();
+                lock (_Lock)
                 {
-                    var entry = _Entries.First.Value;
-                    var due = all
-                        || (master != -1 && entry.PlaySystemTimestamp <= master)
-                        || (MaxDelay >= 0 && now - entry.QueuedSystemTimestamp >= maxDelayTicks)
-                        || (MaxData >= 0 && _QueuedData > MaxData);
-                    if (!due)
+                    var now = ManagedStopwatch.GetTimestamp();
+                    var maxDelayTicks = (long)MaxDelay * Constants.TicksPerMillisecond;
+                    var master = MasterSystemTimestamp;
+                    while (_Entries.Count > 0)
                     {
-                        break;
-                    }
-                    _Entries.RemoveFirst();
-                    _QueuedData -= entry.Footprint;
-                    ready.Add(entry.Frame);
-                }
-            }
-            foreach (var frame in ready)
-            {
-                try
-                {
-                    if (!_Destroyed)
-                    {
-                        _RaiseFrame(frame);
+                        var entry = _Entries.First.Value;
+                        var due = all
+                            || (master != -1 && entry.PlaySystemTimestamp <= master)
+                            || (MaxDelay >= 0 && now - entry.QueuedSystemTimestamp >= maxDelayTicks)
+                            || (MaxData >= 0 && _QueuedData > MaxData);
+                        if (!due)
+                        {
+                            break;
+                        }
+                        _Entries.RemoveFirst();
+                        _QueuedData -= entry.Footprint;
+                        ready.Add(entry.Frame);
                     }
                 }
-                finally
+                foreach (var frame in ready)
                 {
-                    frame.Free();
+                    try
+                    {
+                        if (!_Destroyed)
+                        {
+                            _RaiseFrame(frame);
+                        }
+                    }
+                    finally
+                    {
+                        frame.Free();
+                    }
                 }
             }
         }
