@@ -281,11 +281,11 @@ namespace VALMEBEX.BelneLio
 			_RemoteHostname = hostname;
 			_RemoteIPAddress = ipAddress;
 			_RemotePort = port;
+			var completed = 0;
+			Timer timer = null;
 			try
 			{
 				var socket = _Socket;
-				var completed = 0;
-				Timer timer = null;
 				if (timeout > 0)
 				{
 					timer = new Timer(_ =>
@@ -337,7 +337,14 @@ namespace VALMEBEX.BelneLio
 			}
 			catch (Exception ex)
 			{
-				RaiseConnectFailure(onFailure, ex, false);
+				if (timer != null)
+				{
+					timer.Dispose();
+				}
+				if (Interlocked.Exchange(ref completed, 1) == 0)
+				{
+					RaiseConnectFailure(onFailure, ex, false);
+				}
 			}
 		}
 
