@@ -922,6 +922,9 @@ namespace VALMEBEX.BelneLio.Rtp
                 {
                     return false;
                 }
+                var senders = new List<Sender<TFrame, TBuffer, TBufferCollection, TFormat, TFormatCollection>>(_Senders);
+                senders.Remove(sender);
+                _Senders = senders.ToArray();
                 DestroySender(sender);
                 return true;
             }
@@ -974,6 +977,9 @@ namespace VALMEBEX.BelneLio.Rtp
                 {
                     return false;
                 }
+                var receivers = new List<Receiver<TFrame, TBuffer, TBufferCollection, TFormat, TFormatCollection>>(_Receivers);
+                receivers.Remove(receiver);
+                _Receivers = receivers.ToArray();
                 DestroyReceiver(receiver);
                 return true;
             }
@@ -1740,12 +1746,6 @@ namespace VALMEBEX.BelneLio.Rtp
             if (sender == null)
             {
                 return SendFrameErrorUnknownSynchronizationSource;
-            }
-
-            var onSendControlFrames = OnSendControlFrames;
-            if (onSendControlFrames != null)
-            {
-                onSendControlFrames(rtcp.Frames);
             }
 
             int result = sender.SendControlFrames(rtcp.Frames);
