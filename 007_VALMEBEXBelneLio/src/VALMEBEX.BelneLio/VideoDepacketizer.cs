@@ -147,6 +147,7 @@ namespace VALMEBEX.BelneLio
                     LastCorruptTimestamp = frame.Timestamp;
                     _FramesCorrupted.Increment();
                 }
+                fragment.Free();
                 return;
             }
             else if (PendingFragments.Count > 0 && fragment.First)
