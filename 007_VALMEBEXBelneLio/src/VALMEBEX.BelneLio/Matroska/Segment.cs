@@ -234,6 +234,10 @@ namespace VALMEBEX.BelneLio.Matroska
             foreach (var track in tracks)
             {
                 var trackEntries = track.TrackEntries;
+                if (trackEntries == null)
+                {
+                    continue;
+                }
                 foreach (var trackEntry in trackEntries)
                 {
                     trackNumberMap[trackEntry.TrackNumber.ToString()] = trackNumberIndex;

@@ -56,8 +56,8 @@ namespace VALMEBEX.BelneLio.Matroska
             if (track != null)
             {
                 var trackEntriesList = new List<TrackEntry>();
-                trackEntriesList.AddRange(TrackEntries);
-                trackEntriesList.AddRange(track.TrackEntries);
+                trackEntriesList.AddRange(TrackEntries ?? new TrackEntry[0]);
+                trackEntriesList.AddRange(track.TrackEntries ?? new TrackEntry[0]);
                 TrackEntries = trackEntriesList.ToArray();
             }
         }
