@@ -14,6 +14,11 @@ namespace VALMEBEX.BelneLio.X509
         {
             var values = new List<Any>();
             values.Add(new ObjectIdentifier(FieldType));
+            var parameters = Parameters as Any;
+            if (parameters != null)
+            {
+                values.Add(parameters);
+            }
             return new Sequence(values.ToArray());
         }
 
@@ -34,6 +39,7 @@ namespace VALMEBEX.BelneLio.X509
 
             var i = 0;
             result.FieldType = ((ObjectIdentifier)s.Values[i++]).Values;
+            result.Parameters = s.Values[i++];
 
             return result;
         }
