@@ -19,7 +19,7 @@ namespace VALMEBEX.BelneLio.Rtp
             else
             {
                 buffer.Write8(Id, offset);
-                buffer.Write8(_Length - 1, offset + 1);
+                buffer.Write8(_Length, offset + 1);
             }
             buffer.Append(Payload);
             bytesWritten = Length;
