@@ -233,7 +233,7 @@ namespace VALMEBEX.BelneLio {
             Sdp.Attribute[] rtpExtMapAttributesArray = sdpMediaDescription.GetRtpExtMapAttributes();
             if (rtpExtMapAttributesArray != null) {
                 foreach (Sdp.Rtp.ExtMapAttribute rtpExtMapAttribute in rtpExtMapAttributesArray) {
-                    rtpExtMapAttributesByUri.Add(rtpExtMapAttribute.Uri, rtpExtMapAttribute);
+                    rtpExtMapAttributesByUri[rtpExtMapAttribute.Uri] = rtpExtMapAttribute;
                 }
             }
 
