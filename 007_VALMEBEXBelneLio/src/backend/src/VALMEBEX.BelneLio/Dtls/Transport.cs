@@ -376,7 +376,7 @@ namespace VALMEBEX.BelneLio.Dtls
         {
             lock (_Lock)
             {
-                if (!(_State == TransportState.New || _State == TransportState.Closed || _State == TransportState.Failed))
+                if (!(_State == TransportState.New))
                 {
                     return false;
                 }
@@ -753,9 +753,10 @@ namespace VALMEBEX.BelneLio.Dtls
                 foreach (var message in messages)
                 {
                     var lastDtlsFinishedFlight = LastDtlsFinishedFlight;
-                    if (message.ContentType == ContentType.ChangeCipherSpec && lastDtlsFinishedFlight != null)
+                    var innerTransport = InnerTransport;
+                    if (message.ContentType == ContentType.ChangeCipherSpec && lastDtlsFinishedFlight != null && innerTransport != null)
                     {
-                        InnerTransport.Send(lastDtlsFinishedFlight);
+                        innerTransport.Send(lastDtlsFinishedFlight);
                     }
                 }
                 _DtlsServer.Receive(buffer);
