@@ -346,13 +346,13 @@ namespace VALMEBEX.BelneLio {
             containerFormat.IsPacketized = true;
             foreach (IAudioOutput input in Inputs) {
                 var inputFormat = input.OutputFormat;
-                if (inputFormat.IsEquivalent(containerFormat)) {
+                if (inputFormat != null && inputFormat.IsEquivalent(containerFormat)) {
                     containerFormat.IsInjected = inputFormat.IsInjected;
                 }
             }
             foreach (IAudioInput output in Outputs) {
                 var outputFormat = output.InputFormat;
-                if (outputFormat.IsEquivalent(containerFormat)) {
+                if (outputFormat != null && outputFormat.IsEquivalent(containerFormat)) {
                     containerFormat.IsInjected = outputFormat.IsInjected;
                 }
             }
