@@ -201,7 +201,7 @@ namespace VALMEBEX.BelneLio {
 				if (bitrate > 0)
 					ridRestrictions.Add(new VALMEBEX.BelneLio.Sdp.Rtp.RidRestriction(VALMEBEX.BelneLio.Sdp.Rtp.RidRestriction.MaxBitrateKey, (bitrate*1000).ToString()));
 				if (frameRate > 0)
-					ridRestrictions.Add(new VALMEBEX.BelneLio.Sdp.Rtp.RidRestriction(VALMEBEX.BelneLio.Sdp.Rtp.RidRestriction.MaxFramesPerSecondKey, frameRate.ToString()));
+					ridRestrictions.Add(new VALMEBEX.BelneLio.Sdp.Rtp.RidRestriction(VALMEBEX.BelneLio.Sdp.Rtp.RidRestriction.MaxFramesPerSecondKey, frameRate.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 				if (width > 0)
 				{
 					if (scale > 0)
