@@ -783,6 +783,10 @@ namespace VALMEBEX.BelneLio.Ice
 		internal void DoSendKeepAlive()
 		{
 			var cpArgs = PrepareBindingRequestContext(Local, _LocalParameters, Remote, _RemoteParameters, _Component, _LocalRole, _TieBreaker, Id, OnKeepAliveResponseReceived, ProcessKeepAliveExecutionFailure, LogContext);
+			if (cpArgs.Message == null)
+			{
+				return;
+			}
 
 			if (_LastKeepAliveTransactionId != null && _TransactionManager != null)
 			{
