@@ -52,7 +52,7 @@ namespace VALMEBEX.BelneLio.Rtp {
 				maxInterdepartureTime = MathAssistant.Max(_InterdepartureTimes[i], maxInterdepartureTime);
 			}
 
-			double varianceWeight = MathAssistant.Pow(1d - _Chi, 30L / (1000L * maxInterdepartureTime));
+			double varianceWeight = MathAssistant.Pow(1d - _Chi, 30d / (1000d * maxInterdepartureTime));
 
 			// Outliers are capped at three standard deviations.
 			double limitedResidual = residual;
