@@ -289,8 +289,10 @@ namespace VALMEBEX.BelneLio.Rtp {
 					var exists = _IntRegistry.TryGetValue(id, out thisElement);
 
 					if (!exists) {
-						// This doesn't exist by ID in this so we'll add it.
-						Register(element.Type, element.Direction, element.Uri, element.Id);
+						// This doesn't exist by ID in this so we'll add it, unless its type is already registered.
+						if (!_TypeRegistry.ContainsKey(element.Type)) {
+							Register(element.Type, element.Direction, element.Uri, element.Id);
+						}
 					} else if (element.Type != thisElement.Type) {
 						// We have a conflict between the element id's in both.
 						// We will keep what we already have.
