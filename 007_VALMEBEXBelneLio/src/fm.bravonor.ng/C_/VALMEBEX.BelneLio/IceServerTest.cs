@@ -56,7 +56,8 @@ namespace VALMEBEX.BelneLio {
 				try {
 					lock (RunningLock) {
 						if (Running) {
-							throw new Exception("Test is already running.");
+							promise.Reject(new Exception("Test is already running."));
+							return;
 						}
 						Running = true;
 					}
@@ -81,12 +82,15 @@ namespace VALMEBEX.BelneLio {
 			IceGatherer.OnStateChange += g => {
 				if (g.State == IceGatheringState.Failed) {
 					_Scheduler.Stop();
+					Running = false;
 					promise.Reject(new Exception(string.Format("ICE gatherer failed.{0}", g.Error == null ? string.Empty : " " + g.Error.Exception.Message)));
 				}
 				else if (g.State == IceGatheringState.Complete) {
-					promise.Resolve(new IceServerTestResult(candidates.ToArray()));
+					var result = new IceServerTestResult(candidates.ToArray());
 					g.Stop();
 					_Scheduler.Stop();
+					Running = false;
+					promise.Resolve(result);
 				}
 			};
 			IceGatherer.OnLocalCandidate += (g, iceCandidate) => {
