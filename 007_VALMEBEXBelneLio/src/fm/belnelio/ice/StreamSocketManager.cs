@@ -777,6 +777,8 @@ namespace VALMEBEX.BelneLio.Ice
 							new System.Exception("Invalid TURN server assigned or server not resolved."));
 						_Log.Error(LogContext, string.Format("Could not allocate on TURN server: {0}",
 							Error.GetDescription()));
+						State = IceGatheringState.Failed;
+						start = false;
 					}
 				}
 				catch (System.Exception exception)
@@ -797,7 +799,7 @@ namespace VALMEBEX.BelneLio.Ice
 				if (State != IceGatheringState.Failed)
 				{
 					DoReceive();
-					ServerAllocate(Server.Username, Server.Password, Server.IPAddress, Server.Port,
+					ServerAllocate(Server.Username, Server.Password, ServerIPAddress, Server.Port,
 						false /* removeServerResources */,
 						null, null, 
 						SendAllocateMessage,
