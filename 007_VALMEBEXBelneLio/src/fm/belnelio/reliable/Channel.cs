@@ -94,7 +94,7 @@ namespace VALMEBEX.BelneLio.Reliable
                         foreach (var message in _OutgoingBuffer)
                         {
                             message.StreamId = this.InnerTransportStreamId;
-                            error = transport.SendData(message);
+                            error = transport.SendData(message) ?? error;
                         }
                         _OutgoingBuffer.Clear();
                         if (error != null)
@@ -157,6 +157,7 @@ namespace VALMEBEX.BelneLio.Reliable
                         {
                             this.Error = error;
                             this.State = ChannelState.Failed;
+                            return false;
                         }
                         foreach (var message in _OutgoingBuffer)
                         {
