@@ -5,7 +5,7 @@ namespace VALMEBEX.BelneLio.Signalling {
 	internal abstract class ClientBase : HttpWebRequestSender {
 		private string _RequestUrl;
 		private string _DomainName;
-		private static NameValueCollection Headers;
+		private NameValueCollection Headers;
 
 		public string RequestUrl {
 			get {
