@@ -21,10 +21,10 @@ namespace VALMEBEX.BelneLio.Vp9
 				if (buffer.Length >= 10)
 				{
 					var bufferIndex = 0;
-					var scalingIndex = (buffer.Read8(offset) >> 6) & 3;
+					var scalingIndex = (buffer.Read8(bufferIndex + offset + 1) >> 6) & 3;
 
-					var dimensionLower = buffer.Read8(offset) & 63;
-					var dimensionHigher = buffer.Read8(bufferIndex + offset + 1) & 255;
+					var dimensionLower = buffer.Read8(offset) & 255;
+					var dimensionHigher = buffer.Read8(bufferIndex + offset + 1) & 63;
 					dimension = dimensionHigher * 256 + dimensionLower;
 					if (scalingIndex == 0)
 					{
