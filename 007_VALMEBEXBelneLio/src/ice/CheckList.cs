@@ -171,6 +171,11 @@ namespace VALMEBEX.BelneLio.Ice {
         public bool ConnectivityChecksCompletedAndNoneSucceeded {
             get {
                 lock (_Lock) {
+                    foreach (var candidatePair in _WaitingForPermissionRequestResponseHash.Values) {
+                        if (candidatePair.State != CandidatePairState.Failed && candidatePair.State != CandidatePairState.Closed) {
+                            return false;
+                        }
+                    }
                     foreach (var candidatePair in _OrdinaryCheckList.Values) {
                         if (candidatePair.State == CandidatePairState.InProgress) {
                             return false;
