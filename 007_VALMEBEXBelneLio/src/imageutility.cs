@@ -178,7 +178,7 @@ namespace VALMEBEX.BelneLio
 			int width = buffer.Width;
 			int height = buffer.Height;
 			var dataBuffer = buffer.DataBuffer;
-			int inStride = buffer.Stride > 0 ? buffer.Stride : width * 3;
+			int inStride = buffer.Stride > 0 ? buffer.Stride : width * (System.Drawing.Image.GetPixelFormatSize(bitmap.PixelFormat) / 8);
 
 			byte[] src = dataBuffer.Data;
 			var bitmapData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, width, height), ImageLockMode.ReadWrite, bitmap.PixelFormat);
