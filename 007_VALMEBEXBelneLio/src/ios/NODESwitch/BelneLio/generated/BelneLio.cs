@@ -828,7 +828,7 @@ public bool IsEquivalent(MediaTrackStats instance) {
 		return instance.Stopped == Stopped &&
 			instance.Detached == Detached &&
 			instance.Muted == Muted &&
-			instance.SynchronizationSources == SynchronizationSources &&
+			(instance.SynchronizationSources == SynchronizationSources || (instance.SynchronizationSources != null && SynchronizationSources != null && instance.SynchronizationSources.SequenceEqual(SynchronizationSources))) &&
 			instance.MinBitrate == MinBitrate &&
 			instance.MaxBitrate == MaxBitrate &&
 			instance.Bitrate == Bitrate &&
