@@ -27,10 +27,10 @@ namespace VALMEBEX.BelneLio.X509 {
 			var index = 0;
 			signature.R = ((Asn1.Integer)sequence.Values[index++]).Value;
 			signature.S = ((Asn1.Integer)sequence.Values[index++]).Value;
-			if ((signature.R.Length % 2) == 1) {
+			if ((signature.R.Length % 2) == 1 && signature.R[0] == 0) {
 				signature.R = BitAssistant.SubArray(signature.R, 1);
 			}
-			if ((signature.S.Length % 2) == 1) {
+			if ((signature.S.Length % 2) == 1 && signature.S[0] == 0) {
 				signature.S = BitAssistant.SubArray(signature.S, 1);
 			}
 			return signature;
