@@ -79,6 +79,8 @@ namespace VALMEBEX.BelneLio {
 
 				if (extension.ExtensionElementCount == 0) {
 					HeaderExtension = null;
+				} else {
+					HeaderExtension = extension.GetData();
 				}
 			}
 		}
@@ -385,7 +387,7 @@ namespace VALMEBEX.BelneLio {
 		public DataBuffer HeaderExtension {
 			get {
 				if(_HeaderExtension == null) {
-					_HeaderExtension = Extension ? Buffer.Subset(HeaderExtensionOffset, HeaderExtensionLength) : null;
+					_HeaderExtension = Extension ? Buffer.Subset(HeaderExtensionOffset, 4 + HeaderExtensionLength) : null;
 				}
 				return _HeaderExtension;
 			}
@@ -394,7 +396,7 @@ namespace VALMEBEX.BelneLio {
 					if (value == null) {
 						ResizeForHeaderExtension(false, 0, HeaderExtensionOffset);
 					} else {
-						ResizeForHeaderExtension(true, value.Length, HeaderExtensionOffset);
+						ResizeForHeaderExtension(true, value.Length - 4, HeaderExtensionOffset);
 						Buffer.Write(value, HeaderExtensionOffset);
 					}
 					_HeaderExtension = value;
@@ -453,27 +455,30 @@ namespace VALMEBEX.BelneLio {
 		public DataBuffer Payload {
 			get {
 				if (_Payload == null || _Payload.Length != PayloadLength) {
-					_Payload = Buffer.Subset(PayloadOffset);
+					_Payload = Buffer.Subset(PayloadOffset, PayloadLength);
 				}
 				return _Payload;
 			}
 			set {
 				if (value.Length > Buffer.Length) {
+					var header = Header;
 					Buffer = value.Clone();
-					Buffer.Prepend(Header);
+					Buffer.Prepend(header);
 
 				} else if (Buffer.Length == HeaderLength) {
-					Buffer.Append(Payload);
+					Buffer.Append(value);
 
 				} else {
 					// resize the buffer if we need to
-					if (HeaderLength + value.Length > Buffer.Length) {
-						Buffer.Resize(HeaderLength + value.Length);
+					if (HeaderLength + value.Length != Buffer.Length) {
+						Buffer.Resize(HeaderLength + value.Length, HeaderLength);
 					}
 
 					// write new payload contents
 					Buffer.Write(value, HeaderLength);
 				}
+				Padding = false;
+				_PaddingLength = 0;
 				_Payload = value;
 			}
 		}
@@ -502,7 +507,7 @@ namespace VALMEBEX.BelneLio {
 			int oldContributingSourceLength = oldContributingSourceCount * 4;
 
 			// resize the underlying data buffer
-			Buffer.Resize(Buffer.Length + newContributingSourceLength - oldContributingSourceLength);
+			Buffer.Resize(Buffer.Length + newContributingSourceLength - oldContributingSourceLength, ContributingSourcesOffset);
 
 			// update the count
 			ContributingSourceCount = newContributingSourceCount;
@@ -512,8 +517,8 @@ namespace VALMEBEX.BelneLio {
 			bool oldExtension = Extension;
 			int oldHeaderExtensionLength = HeaderExtensionLength;
 
-			int newHeaderExtensionBufferLength = newExtension ? newHeaderExtensionLength : 0;
-			int oldHeaderExtensionBufferLength = oldExtension ? oldHeaderExtensionLength : 0;
+			int newHeaderExtensionBufferLength = newExtension ? 4 + newHeaderExtensionLength : 0;
+			int oldHeaderExtensionBufferLength = oldExtension ? 4 + oldHeaderExtensionLength : 0;
 
 			// resize the underlying data buffer
 			Buffer.Resize(Buffer.Length + newHeaderExtensionBufferLength - oldHeaderExtensionBufferLength, offset);
@@ -565,7 +570,7 @@ namespace VALMEBEX.BelneLio {
             if (rtp.PayloadType >= 72 && rtp.PayloadType <= 85) {
                 return null;
             }
-			if (rtp.ContributingSourcesLength > buffer.Length) {
+			if (FixedHeaderLength + rtp.ContributingSourcesLength + (rtp.Extension ? 4 : 0) > buffer.Length) {
 				return null;
 			}
 			if (rtp.HeaderExtensionLength > buffer.Length) {
