@@ -713,7 +713,7 @@ namespace VALMEBEX.BelneLio
                     byte[] key = BitAssistant.GetHexBytes(Utility.GenerateId());
                     byte[] salt = BitAssistant.SubArray(BitAssistant.GetHexBytes(Utility.GenerateId()), 0, 14);
                     string cryptoSuite = CryptoSuite.GetCryptoSuite(encryptionMode);
-                    cryptoAttributes.Add(new CryptoAttribute(1, cryptoSuite).SetKeySalt(key, salt));
+                    cryptoAttributes.Add(new CryptoAttribute(cryptoAttributes.Count + 1, cryptoSuite).SetKeySalt(key, salt));
                 }
             }
             return cryptoAttributes.ToArray();
