@@ -481,12 +481,12 @@ namespace VALMEBEX.BelneLio.Stun {
             }
 
             if (messageIntegrity != null) {
-                messageIntegrity.MessageBuffer = buffer.Subset(startOffset, offset);
+                messageIntegrity.MessageBuffer = buffer.Subset(startOffset, offset - startOffset);
                 messageIntegrity.WriteTo(buffer, offset, out offset);
             }
 
             if (fingerprint != null) {
-                fingerprint.MessageBuffer = buffer.Subset(startOffset, offset);
+                fingerprint.MessageBuffer = buffer.Subset(startOffset, offset - startOffset);
                 fingerprint.WriteTo(buffer, offset, out offset);
             }
         }
@@ -506,7 +506,7 @@ namespace VALMEBEX.BelneLio.Stun {
         }
 
         public static Message ReadFrom(DataBuffer buffer, int offset, out int length) {
-            if (buffer == null || buffer.Length < HeaderSize || buffer.Read8(offset) > 1) {
+            if (buffer == null || buffer.Length < offset + HeaderSize || buffer.Read8(offset) > 1) {
                 length = 0;
                 return null;
             }
@@ -542,7 +542,7 @@ namespace VALMEBEX.BelneLio.Stun {
             length = messageLength + HeaderSize;
 
             // the buffer must be at least the message length
-            if (length > buffer.Length) {
+            if (initialOffset + length > buffer.Length) {
                 return null;
             }
 
@@ -568,7 +568,7 @@ namespace VALMEBEX.BelneLio.Stun {
                     break;
                 }
 
-                var attribute = Attribute.ReadFrom(buffer, offset, out offset, transactionId, buffer.Subset(initialOffset, offset));
+                var attribute = Attribute.ReadFrom(buffer, offset, out offset, transactionId, buffer.Subset(initialOffset, offset - initialOffset));
                 if (attribute != null) {
                     message.SetAttribute(attribute);
                 }
