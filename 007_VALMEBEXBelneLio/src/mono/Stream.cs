@@ -644,7 +644,7 @@ namespace VALMEBEX.BelneLio {
 							LocalDirection = StreamDirection.SendOnly;
 						} else
 						{
-							LocalDirection = StreamDirection.ReceiveOnly;
+							LocalDirection = StreamDirection.Inactive;
 						}
 					}
 					else
@@ -698,7 +698,7 @@ namespace VALMEBEX.BelneLio {
 						}
 						else
 						{
-							LocalDirection = StreamDirection.SendOnly;
+							LocalDirection = StreamDirection.Inactive;
 						}
 					}
 					else
