@@ -1052,8 +1052,8 @@ namespace VALMEBEX.BelneLio {
 
         private void ProcessUpdateMessage(Message message) {
             var newClientConfig = ClientConfig.FromJson(message.Payload);
-            var oldInfo = new ClientInfo(UserId, UserAlias, DeviceId, DeviceAlias, Id, Tag, Roles, null);
-            var newInfo = new ClientInfo(UserId, newClientConfig.UserAlias != null ? newClientConfig.UserAlias : UserAlias, DeviceId, newClientConfig.DeviceAlias != null ? newClientConfig.DeviceAlias : DeviceAlias, Id, newClientConfig.Tag != null ? newClientConfig.Tag : Tag, newClientConfig.Roles != null ? newClientConfig.Roles : Roles, null);
+            var oldInfo = new ClientInfo(UserId, UserAlias, DeviceId, DeviceAlias, Id, Tag, Roles, null) { Region = Region };
+            var newInfo = new ClientInfo(UserId, newClientConfig.UserAlias != null ? newClientConfig.UserAlias : UserAlias, DeviceId, newClientConfig.DeviceAlias != null ? newClientConfig.DeviceAlias : DeviceAlias, Id, newClientConfig.Tag != null ? newClientConfig.Tag : Tag, newClientConfig.Roles != null ? newClientConfig.Roles : Roles, null) { Region = Region };
             _UserAlias = newInfo.UserAlias;
             _DeviceAlias = newInfo.DeviceAlias;
             _Tag = newInfo.Tag;
