@@ -83,7 +83,10 @@ namespace VALMEBEX.BelneLio.Reliable.Rtc
                 var label = buffer.ReadUtf8String(12, labelLength);
                 var subprotocol = buffer.ReadUtf8String(12 + labelLength, protocolLength);
 
-                return new DcepDataChannelOpen(type, label, subprotocol);
+                var message = new DcepDataChannelOpen(type, label, subprotocol);
+                message.ChannelPriority = buffer.Read16(2);
+                message.ReliabilityParameter = buffer.Read32(4);
+                return message;
             }
             catch (Exception)
             {
