@@ -8,7 +8,7 @@ namespace VALMEBEX.BelneLio.Sctp {
         private int _length = 4;
 
         public PadChunkParameter(int length) {
-            if (_length > 3 && _length < 65536 && _length % 4 == 0) {
+            if (length > 3 && length < 65536) {
                 _length = length;
             }
             else
@@ -38,7 +38,7 @@ namespace VALMEBEX.BelneLio.Sctp {
         public static PadChunkParameter ParseBytes(byte[] bytes, out int offsetPlus) {
             try {
                 int length = Binary.FromBytes16(bytes, 2, false);
-                offsetPlus = length;
+                offsetPlus = length + Chunk.CalculatePaddingBytes(length);
                 return new PadChunkParameter(length);
 
             }
