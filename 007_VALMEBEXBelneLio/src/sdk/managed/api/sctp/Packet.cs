@@ -72,7 +72,7 @@ namespace VALMEBEX.BelneLio.Sctp
                 int index = 0;
                 int index2 = 0;
 
-                byte[] usedBytes = new byte[length - startIndex];
+                byte[] usedBytes = new byte[length];
                 BitAssistant.Copy(value, startIndex, usedBytes, 0, length);
 
                 CommonHeader header = CommonHeader.ParseBytes(usedBytes, out index2);
