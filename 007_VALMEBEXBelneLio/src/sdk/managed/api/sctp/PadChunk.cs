@@ -17,7 +17,7 @@ namespace VALMEBEX.BelneLio.Sctp
         /// <param name="length">Total length of the Pad chunk</param>
         public PadChunk(int length)
         {
-            if (_length > 3 && _length < 65536 && _length % 4 == 0)
+            if (length > 3 && length < 65536)
             {
                 _length = length;
             }
@@ -70,7 +70,7 @@ namespace VALMEBEX.BelneLio.Sctp
             try
             {
                 int length = Binary.FromBytes16(bytes, 2, false);
-                offsetPlus = length;
+                offsetPlus = length + Chunk.CalculatePaddingBytes(length);
 
                 PadChunk chunk = new PadChunk(length);
 
