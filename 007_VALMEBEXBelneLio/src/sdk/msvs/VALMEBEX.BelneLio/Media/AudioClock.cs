@@ -76,7 +76,7 @@ namespace VALMEBEX.BelneLio {
       ManagedStopwatch timestamp = new ManagedStopwatch();
       long elapsedMilliseconds = 0;
       timestamp.Start();
-      while (Running) {
+      while (Running && _thread == thread) {
         var ellapsed = (int)(timestamp.ElapsedMilliseconds - elapsedMilliseconds);
         if (ellapsed > 10000) {
           elapsedMilliseconds = 0;
