@@ -104,7 +104,7 @@ namespace VALMEBEX.BelneLio
                     if (maximumSentAudioBitrate > 0)
                     {
                         maxAudioBitrate = maximumSentAudioBitrate * 1000;
-                        audioStream.MaxSendBitrate = maxAudioBitrate;
+                        audioStream.MaxSendBitrate = maximumSentAudioBitrate;
                     }
                 }
 
@@ -115,7 +115,7 @@ namespace VALMEBEX.BelneLio
                     if (maximumSentVideoBitrate > 0)
                     {
                         maxVideoBitrate = maximumSentVideoBitrate * 1000;
-                        videoStream.MaxSendBitrate = maxVideoBitrate;
+                        videoStream.MaxSendBitrate = maximumSentVideoBitrate;
                     }
                 }
 
