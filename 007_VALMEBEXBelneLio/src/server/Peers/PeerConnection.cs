@@ -228,8 +228,8 @@ namespace VALMEBEX.BelneLio {
 			var remoteAudioDirectionString = StreamDirectionHelper.DirectionToString(remoteAudioDirection);
 
 			var remoteVideoDirection = StreamDirection.SendReceive;
-			remoteVideoDirection = StreamDirectionHelper.SetSendDisabled(remoteVideoDirection, RemoteAudioDisabled);
-			remoteVideoDirection = StreamDirectionHelper.SetReceiveDisabled(remoteVideoDirection, LocalAudioDisabled);
+			remoteVideoDirection = StreamDirectionHelper.SetSendDisabled(remoteVideoDirection, RemoteVideoDisabled);
+			remoteVideoDirection = StreamDirectionHelper.SetReceiveDisabled(remoteVideoDirection, LocalVideoDisabled);
 			var remoteVideoDirectionString = StreamDirectionHelper.DirectionToString(remoteVideoDirection);
 
 			var remoteDataDirection = StreamDirection.SendReceive;
