@@ -402,6 +402,7 @@ namespace VALMEBEX.BelneLio
                     BitAssistant.Copy(Data, Index, tempData, 0, offset);
                     BitAssistant.Copy(Data, Index + offset, tempData, offset + lengthDiff, Length - offset);
                     InnerData = tempData;
+                    Index = 0;
                 }
                 else if (Index + newLength > Data.Length)
                 {
@@ -561,7 +562,9 @@ namespace VALMEBEX.BelneLio
         /// <param name="littleEndian">Whether to interpret the data as little or big-endian.</param>
         public DataBuffer Clone(bool littleEndian)
         {
-            return Subset(0);
+            DataBuffer clone = Subset(0);
+            clone.LittleEndian = littleEndian;
+            return clone;
         }
 
         /// <summary>
