@@ -98,6 +98,7 @@ namespace VALMEBEX.BelneLio {
 
 			// Update statistics
 			UpdateStatistics();
+			LastValue = sample.Value;
 		}
 
 		private void UpdateMinMax() {
@@ -188,7 +189,10 @@ namespace VALMEBEX.BelneLio {
 					Sample sample = null;
 
 					if (_PushStack.TryPop(out sample)) {
+						int position = _CurrentPosition;
+						_CurrentPosition = sample.Position;
 						Push(_PopStack, sample.Value);
+						_CurrentPosition = position;
 					}
 				}
 			}
