@@ -155,7 +155,10 @@ namespace VALMEBEX.BelneLio.Turn
                 onClose(this);
             }
 
-            _ReceiveBuffer.Free();
+            lock (_Lock)
+            {
+                _ReceiveBuffer.Free();
+            }
 
             return true;
         }
