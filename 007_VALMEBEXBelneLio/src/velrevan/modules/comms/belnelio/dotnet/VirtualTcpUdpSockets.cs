@@ -181,7 +181,7 @@ namespace VALMEBEX.BelneLio.Virtual
             {
                 try
                 {
-                    Connect(hostname, ipAddress, port, timeout);
+                    if (!Connect(hostname, ipAddress, port, timeout)) throw new Exception("Connect failed.");
                     RaiseConnectSuccess(onSuccess);
                 }
                 catch (Exception ex)
@@ -229,7 +229,7 @@ namespace VALMEBEX.BelneLio.Virtual
             {
                 try
                 {
-                    Send(buffer);
+                    if (!Send(buffer, timeout)) throw new Exception("Send failed.");
                     RaiseSendSuccess(onSuccess);
                 }
                 catch (Exception ex)
@@ -302,7 +302,7 @@ namespace VALMEBEX.BelneLio.Virtual
 
         public override void Close()
         {
-            VirtualAdapter.Unbind(ProtocolType.Tcp, _LocalPort);
+            if (_AcceptSocket == null) VirtualAdapter.Unbind(ProtocolType.Tcp, _LocalPort);
             _IsClosed = true;
         }
 
