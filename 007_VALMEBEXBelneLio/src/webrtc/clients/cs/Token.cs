@@ -817,12 +817,11 @@ namespace VALMEBEX.BelneLio {
 			if (signature.Length != computedSignatureBuffer.Length) {
 				return false;
 			}
+			var diff = 0;
 			for (var a = 0; a < signature.Length; ++a) {
-				if (signature[a] != computedSignatureBuffer.Read8(a)) {
-					return false;
-				}
+				diff |= signature[a] ^ computedSignatureBuffer.Read8(a);
 			}
-			return true;
+			return diff == 0;
 		}
 
 		private string HeaderToBase64() {
