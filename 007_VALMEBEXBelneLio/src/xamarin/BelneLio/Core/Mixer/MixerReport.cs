@@ -33,6 +33,7 @@ namespace VALMEBEX.BelneLio {
 		}
 
 		protected override void DeserializeProperties(string key, string valueJson) {
+			base.DeserializeProperties(key, valueJson);
 			switch (key) {
 				case "disabled":
 					Disabled = JsonSerializer.DeserializeBoolean(valueJson);
