@@ -61,6 +61,9 @@ namespace VALMEBEX.BelneLio.Tests
             Assert.NotNull(message.VideoDescription);
             Assert.NotNull(message.ApplicationDescription);
             Assert.Equal(Offer, message.ToString());
+            // a feedback for all payload types (*) added to a description is kept
+            message.VideoDescription.AddMediaAttribute(new Sdp.Rtcp.FeedbackAttribute(Sdp.Rtcp.FeedbackAttribute.WildcardPayloadType, "ccm", "fir"));
+            Assert.Contains("a=rtcp-fb:* ccm fir\r\n", message.VideoDescription.ToString());
         }
 
         [Fact]
