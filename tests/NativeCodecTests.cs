@@ -229,6 +229,10 @@ namespace VALMEBEX.BelneLio.Tests
                 var scaled = scaler.ProcessBuffer(i420).WaitForResult();
                 Assert.Equal(new[] { 80, 60 }, new[] { scaled.Width, scaled.Height });
                 AssertColour(Colour(i420), Colour(scaled), 2);
+
+                // a deactivated pipe refuses the buffer instead of leaving its future pending for good
+                scaler.Deactivated = true;
+                Assert.Equal(FutureState.Rejected, scaler.ProcessBuffer(i420).State);
             }
             finally
             {
