@@ -118,8 +118,9 @@ namespace VALMEBEX.BelneLio.Tests
             Assert.True(server.Start(null, new[] { new ServerAddress("127.0.0.1", port) }));
             try
             {
-                var result = Run(new IceServerTest(new IceServer("turn:127.0.0.1:" + port + "?transport=tcp", "user", "secret"), null, new[] { AddressType.IPv4 }));
-                Assert.NotEmpty(result.RelayedCandidates);
+                var test = new IceServerTest(new IceServer("turn:127.0.0.1:" + port + "?transport=tcp", "user", "secret"), null, new[] { AddressType.IPv4 });
+                Assert.NotEmpty(Run(test).RelayedCandidates);
+                Assert.NotEmpty(Run(test).RelayedCandidates); // a finished test runs again
             }
             finally
             {
