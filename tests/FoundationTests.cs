@@ -19,6 +19,10 @@ namespace VALMEBEX.BelneLio.Tests
             Assert.Equal(new byte[] { 4, 3, 2, 1 }, little.Subset(0, 4).ToArray());
             Assert.Equal(0x01020304, little.Read32(0));
             Assert.False(little.Write32(1, 6));
+
+            var subset = DataBuffer.Wrap(new byte[] { 1, 2, 3, 4 }, 2, 2);
+            subset.Append(DataBuffer.Wrap(new byte[] { 5, 6, 7 }));
+            Assert.Equal(new byte[] { 3, 4, 5, 6, 7 }, subset.ToArray());
         }
     }
 }
