@@ -52,6 +52,12 @@ namespace VALMEBEX.BelneLio.Tests
             var decoded = new List<Tuple<bool, short[]>>();
             decoder.OnRaiseFrame += (frame) => decoded.Add(Tuple.Create(frame.LastBuffer.GeneratedByPlc || frame.LastBuffer.RecoveredByFec, Samples(frame.LastBuffer)));
 
+            // settings made before the first frame, when there is no native encoder yet, still hold after it is encoded; DisableFec keeps FEC off though the remote asks for it
+            encoder.Quality = 0.5;
+            encoder.PercentLossToTriggerFEC = 5;
+            encoder.DisableFec = true;
+            encoder.ProcessSdpMediaDescriptionFromInput(Sdp.MediaDescription.Parse("m=audio 9 UDP/TLS/RTP/SAVPF 111\r\na=rtpmap:111 opus/48000/2\r\na=fmtp:111 useinbandfec=1\r\n"), false, false);
+
             const int frames = 10;
             var input = new List<short>();
             for (var n = 0; n < frames; n++)
@@ -62,6 +68,8 @@ namespace VALMEBEX.BelneLio.Tests
             }
             Assert.Equal(frames, packets.Count);
             Assert.All(packets, p => Assert.InRange(p.Item2.Length, 10, 400));
+            Assert.Equal(new[] { 5, 5 }, new[] { encoder.CodecConfig.Complexity, encoder.PercentLossToTriggerFEC });
+            Assert.False(encoder.CodecConfig.ForwardErrorCorrection);
 
             const int lost = 6;
             foreach (var packet in packets.Where((p, i) => i != lost))
