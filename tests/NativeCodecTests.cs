@@ -446,6 +446,18 @@ namespace VALMEBEX.BelneLio.Tests
                     buffer.Free();
                 }
             }
+
+            // a BGRA buffer without a stride has rows of four bytes a pixel: its blue row over a red row comes back so
+            var bytes = new byte[4 * 2 * 4];
+            for (var i = 0; i < 8; i++)
+            {
+                bytes[4 * i + (i < 4 ? 0 : 2)] = 255;
+                bytes[4 * i + 3] = 255;
+            }
+            using (var bgra = ImageUtility.BufferToBitmap(new VideoBuffer(4, 2, 0, DataBuffer.Wrap(bytes), VideoFormat.Bgra)))
+            {
+                Assert.Equal(new[] { System.Drawing.Color.Blue.ToArgb(), System.Drawing.Color.Red.ToArgb() }, new[] { bgra.GetPixel(3, 0).ToArgb(), bgra.GetPixel(0, 1).ToArgb() });
+            }
         }
 
         static double Rms(short[] samples)
