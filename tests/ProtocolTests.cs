@@ -242,6 +242,12 @@ namespace VALMEBEX.BelneLio.Tests
             var packet = Packet.ParseBytes(packetBytes);
             Assert.Equal(3, packet.Chunks.Length);
             Assert.Equal("hello", System.Text.Encoding.UTF8.GetString(((DataChunk)packet.Chunks[1]).UserData));
+
+            // a DATA_CHANNEL_OPEN keeps its priority and reliability parameter (RFC 8832 5.1): high priority, 3 retransmits
+            var open = new byte[] { 3, 1, 2, 0, 0, 0, 0, 3, 0, 4, 0, 0, (byte)'c', (byte)'h', (byte)'a', (byte)'t' };
+            var parsedOpen = (Reliable.Rtc.DcepDataChannelOpen)Reliable.Rtc.DcepMessage.ParseBytes(DataBuffer.Wrap(open));
+            Assert.Equal(new long[] { 512, 3 }, new[] { parsedOpen.ChannelPriority, parsedOpen.ReliabilityParameter });
+            Assert.Equal(open, parsedOpen.GetBytes());
         }
     }
 }
