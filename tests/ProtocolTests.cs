@@ -141,6 +141,11 @@ namespace VALMEBEX.BelneLio.Tests
             Assert.Contains("belnelio-test", x509.Subject);
             var bouncy = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(bytes);
             bouncy.Verify(bouncy.GetPublicKey());
+
+            // a BMPString (tag 30) holds two-byte big-endian UCS-2 characters, both written and read
+            var bmp = new byte[] { 30, 4, 0x00, 0x41, 0x00, 0xE9 };
+            Assert.Equal(bmp, new Asn1.BmpString("A\u00E9").GetBytes());
+            Assert.Equal("A\u00E9", ((Asn1.BmpString)Asn1.Any.ParseBytes(bmp)).Value);
         }
 
         static Srtp.Context[] SrtpPeers()
