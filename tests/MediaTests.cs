@@ -205,6 +205,8 @@ namespace VALMEBEX.BelneLio.Tests
                 new LrrControlFrame(new LrrEntry(9, 1, 2)),
                 new SliControlFrame(FeedbackBuffer(206, 2, 0x00, 0x40, 0x10, 0x05)),
                 new RembControlFrame(500000, new long[] { 2222 }),
+                // a BYE made with the parameterless constructor is read back as a BYE (payload type 203)
+                new ByeControlFrame(),
             };
             var length = frames.Sum(frame => frame.DataBuffer.Length);
             var compound = DataBuffer.Allocate(length);
