@@ -84,6 +84,11 @@ namespace VALMEBEX.BelneLio.Tests
         [Fact]
         public void PeersConnectAndExchangeMediaAndData()
         {
+            // the local preference the checks recover from a candidate priority is the one it was made from (RFC 8445 5.1.2.1)
+            Assert.Equal(65535, Ice.Candidate.CalculateLocalPreference(CandidateType.Host, 2130706431, Ice.Component.Rtp, ProtocolType.Udp));
+            var relayPriority = Ice.Candidate.CalculatePriority(CandidateType.Relayed, 100, Ice.Component.Rtcp, ProtocolType.Udp);
+            Assert.Equal(100, Ice.Candidate.CalculateLocalPreference(CandidateType.Relayed, relayPriority, Ice.Component.Rtcp, ProtocolType.Udp));
+
             var a = new Peer();
             var b = new Peer();
             try
