@@ -45,7 +45,7 @@ namespace VALMEBEX.BelneLio.Opus
 
         public double Quality
         {
-            get { return (double)_CodecConfig.Complexity / 10.0; }
+            get { return _CodecConfig.Complexity / 10.0; }
             set
             {
                 var config = CodecConfig;

@@ -84,13 +84,13 @@ namespace VALMEBEX.BelneLio {
         } else if (ellapsed > 0) {
           if (hasStrictDuration && ellapsed >= StrictDuration) {
             var ticks = ellapsed / StrictDuration;
-            var bufferLength = (int)(((ClockRate * ChannelCount * BytesPerSample * StrictDuration / 1000) + BlockAlign - 1) / BlockAlign) * BlockAlign;
+            var bufferLength = ((ClockRate * ChannelCount * BytesPerSample * StrictDuration / 1000) + BlockAlign - 1) / BlockAlign * BlockAlign;
             for (int i = 0; i < ticks; i++) {
               _raiseCallback(bufferLength, StrictDuration);
               elapsedMilliseconds += StrictDuration;
             }
           } else {
-            var bufferLength = (int)(((ClockRate * ChannelCount * BytesPerSample * ellapsed / 1000) + BlockAlign - 1) / BlockAlign) * BlockAlign;
+            var bufferLength = ((ClockRate * ChannelCount * BytesPerSample * ellapsed / 1000) + BlockAlign - 1) / BlockAlign * BlockAlign;
             _raiseCallback(bufferLength, ellapsed);
             elapsedMilliseconds += ellapsed;
           }

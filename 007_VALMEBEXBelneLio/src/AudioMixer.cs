@@ -211,7 +211,7 @@ namespace VALMEBEX.BelneLio
             get
             {
                 // the higher the latency the more frames in the queue we need to hold on to.
-                return (int)MathAssistant.Ceil((double)Latency/(double)FrameDuration);
+                return (int)MathAssistant.Ceil(Latency/(double)FrameDuration);
             }
         }
 

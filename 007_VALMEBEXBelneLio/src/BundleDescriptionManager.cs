@@ -65,7 +65,7 @@ namespace VALMEBEX.BelneLio
                             found = true;
                             bundleStreams.Add(stream);
 
-                            leftoverStreams.Remove(((Stream)stream));
+                            leftoverStreams.Remove(stream);
                         }
                         else
                         {
@@ -561,11 +561,11 @@ namespace VALMEBEX.BelneLio
                         mid = mids[i];
                         if (stream.MediaStreamIdentification == mid)
                         {
-                            found = true; bundleGroup.Add((Stream)stream);
+                            found = true; bundleGroup.Add(stream);
 
                             if (mid == taggedMid)
                             {
-                                bundleGroup.TaggedMSection = (Stream)stream;
+                                bundleGroup.TaggedMSection = stream;
                             }
 
                             if (group.BundleOnly)

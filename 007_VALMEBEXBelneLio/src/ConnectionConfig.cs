@@ -62,10 +62,10 @@ namespace VALMEBEX.BelneLio {
 		public static string ToJson(ConnectionConfig connectionConfig) {
 			return JsonSerializer.SerializeObject<ConnectionConfig>(connectionConfig, delegate (ConnectionConfig config, Dictionary<string, string>  dict) {
 				if (config.LocalAudioMuted == true) {
-					dict["localAudioMuted"] = JsonSerializer.SerializeBoolean((bool?)config.LocalAudioMuted);
+					dict["localAudioMuted"] = JsonSerializer.SerializeBoolean(config.LocalAudioMuted);
 				}
 				if (config.LocalVideoMuted == true) {
-					dict["localVideoMuted"] = JsonSerializer.SerializeBoolean((bool?)config.LocalVideoMuted);
+					dict["localVideoMuted"] = JsonSerializer.SerializeBoolean(config.LocalVideoMuted);
 				}
 				if (config.AudioDirection != null) {
 					dict["audioDirection"] = JsonSerializer.SerializeString(config.AudioDirection);

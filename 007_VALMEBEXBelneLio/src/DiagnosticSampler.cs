@@ -49,7 +49,7 @@ namespace VALMEBEX.BelneLio
 
         public double Average {
             get {
-                var length = MathAssistant.Min((long)_samples.Length, Count);
+                var length = MathAssistant.Min(_samples.Length, Count);
                 var sum = 0.0;
                 for (var i = 0; i < length; i++) {
                     sum += _samples[i];

@@ -21,13 +21,13 @@ namespace VALMEBEX.BelneLio
         {
             bool first = (lastStats == null);
             RoundTripTime = Report.ProcessInteger(stats.RoundTripTime, first ? 0 : lastStats.RoundTripTime);
-            BytesReceived = Report.ProcessLong(stats.BytesReceived, first ? (long)0 : lastStats.BytesReceived);
-            PacketsReceived = Report.ProcessLong(stats.PacketsReceived, first ? (long)0 : lastStats.PacketsReceived);
-            PacketsDiscarded = Report.ProcessLong(stats.PacketsDiscarded, first ? (long)0 : lastStats.PacketsDiscarded);
-            PacketsDuplicated = Report.ProcessLong(stats.PacketsDuplicated, first ? (long)0 : lastStats.PacketsDuplicated);
-            PacketsRepaired = Report.ProcessLong(stats.PacketsRepaired, first ? (long)0 : lastStats.PacketsRepaired);
-            PacketsLost = Report.ProcessLong(stats.PacketsLost, first ? (long)0 : lastStats.PacketsLost);
-            Jitter = Report.ProcessLong(stats.Jitter, first ? (long)0 : lastStats.Jitter);
+            BytesReceived = Report.ProcessLong(stats.BytesReceived, first ? 0 : lastStats.BytesReceived);
+            PacketsReceived = Report.ProcessLong(stats.PacketsReceived, first ? 0 : lastStats.PacketsReceived);
+            PacketsDiscarded = Report.ProcessLong(stats.PacketsDiscarded, first ? 0 : lastStats.PacketsDiscarded);
+            PacketsDuplicated = Report.ProcessLong(stats.PacketsDuplicated, first ? 0 : lastStats.PacketsDuplicated);
+            PacketsRepaired = Report.ProcessLong(stats.PacketsRepaired, first ? 0 : lastStats.PacketsRepaired);
+            PacketsLost = Report.ProcessLong(stats.PacketsLost, first ? 0 : lastStats.PacketsLost);
+            Jitter = Report.ProcessLong(stats.Jitter, first ? 0 : lastStats.Jitter);
         }
 
         /// <summary>

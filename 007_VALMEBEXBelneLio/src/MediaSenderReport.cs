@@ -15,8 +15,8 @@ namespace VALMEBEX.BelneLio
             : base(stats, lastStats)
         {
             bool first = (lastStats == null);
-            BytesSent = Report.ProcessLong(stats.BytesSent, first ? (long)0 : lastStats.BytesSent);
-            PacketsSent = Report.ProcessLong(stats.PacketsSent, first ? (long)0 : lastStats.PacketsSent);
+            BytesSent = Report.ProcessLong(stats.BytesSent, first ? 0 : lastStats.BytesSent);
+            PacketsSent = Report.ProcessLong(stats.PacketsSent, first ? 0 : lastStats.PacketsSent);
             RoundTripTime = Report.ProcessInteger(stats.RoundTripTime, first ? 0 : lastStats.RoundTripTime);
         }
 

@@ -64,7 +64,7 @@ namespace VALMEBEX.BelneLio
         {
             get
             {
-                return ((double)FractionLost / 255.0d);
+                return (FractionLost / 255.0d);
             }
         }
 

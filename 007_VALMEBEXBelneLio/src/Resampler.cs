@@ -34,7 +34,7 @@ namespace VALMEBEX.BelneLio
 
         public static int DefaultLowPassOrder { get; set; }
 
-        public Resampler(int sourceClockRate, int targetClockRate) : this((double)targetClockRate / (double)sourceClockRate) {}
+        public Resampler(int sourceClockRate, int targetClockRate) : this(targetClockRate / (double)sourceClockRate) {}
 
         public Resampler(double factor)
         {
@@ -332,7 +332,7 @@ namespace VALMEBEX.BelneLio
 
         private static float FloatFromShort(short value)
         {
-            var result = ((float)value) / 32768.0f;
+            var result = value / 32768.0f;
             if (result > 1.0f)
             {
                 result = 1.0f;
@@ -382,14 +382,14 @@ namespace VALMEBEX.BelneLio
             coefficients[0] = 2.0 * frequency;
             for (n = 1; n < coefficientCount; n++)
             {
-                var k = MathAssistant.Pi * (double)(n) / order;
+                var k = MathAssistant.Pi * n / order;
                 coefficients[n] = MathAssistant.Sin(2.0 * k * frequency) / k;
             }
             temporaryBizero = 1.0 / Zero(beta);
             var temporarySlt = 1.0 / (coefficientCount - 1);
             for (n = 1; n < coefficientCount; n++)
             {
-                temporarySlx = (float)(n) * temporarySlt;
+                temporarySlx = n * temporarySlt;
                 temporarySlx = 1.0 - (temporarySlx * temporarySlx);
                 if (temporarySlx < 0.0)
                     temporarySlx = 0.0;

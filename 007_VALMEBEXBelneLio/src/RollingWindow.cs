@@ -80,7 +80,7 @@ namespace VALMEBEX.BelneLio {
 			SumOfSquares += sample.Square;
 			SumXy += sample.Xy;
 			SumX += sample.Position;
-			SumXx += ((long)sample.Position * (long)sample.Position);
+			SumXx += (sample.Position * (long)sample.Position);
 
 			// Remove old elements if exceeding lookback size
 			while ((_PushStack.Count + _PopStack.Count) > _WindowSize) {
@@ -90,7 +90,7 @@ namespace VALMEBEX.BelneLio {
 				SumOfSquares -= old.Square;
 				SumXy -= old.Xy;
 				SumX -= old.Position;
-				SumXx -= ((long)old.Position * (long)old.Position);
+				SumXx -= (old.Position * (long)old.Position);
 			}
 
 			// Update minimum and maximum
@@ -130,7 +130,7 @@ namespace VALMEBEX.BelneLio {
 
 		private void UpdateStatistics() {
 			Average = (int)(Sum / Count);
-			StandardDeviation = (int)(MathAssistant.Sqrt((SumOfSquares / Count) - ((long)Average * (long)Average)));
+			StandardDeviation = (int)(MathAssistant.Sqrt((SumOfSquares / Count) - (Average * (long)Average)));
 			Range = Maximum - Minimum;
 
 			// Update LastValue
@@ -145,9 +145,9 @@ namespace VALMEBEX.BelneLio {
 			}
 
 			// Calculate trend slope
-			float denominator = (float)((Count * SumXx) - (SumX * SumX));
+			float denominator = (Count * SumXx) - (SumX * SumX);
 			if ((Count > 1) && (denominator != 0)) {
-				TrendSlope = (float)((Count * SumXy) - (SumX * Sum)) / (denominator);
+				TrendSlope = ((Count * SumXy) - (SumX * Sum)) / (denominator);
 			}
 		}
 
@@ -209,7 +209,7 @@ namespace VALMEBEX.BelneLio {
 
 		private Sample Push(ManagedConcurrentStack<Sample> stack, int value) {
 			Sample sample = null;
-			long square = ((long)value * (long)value);
+			long square = (value * (long)value);
 
 			// Stack is empty, operate like a regular Push
 			if (stack.Count == 0) {

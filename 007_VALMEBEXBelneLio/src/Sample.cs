@@ -13,7 +13,7 @@ namespace VALMEBEX.BelneLio {
 			Maximum = maximum;
 			Square = square;
 			Position = position;
-			Xy = (long)position * (long)value;
+			Xy = position * (long)value;
 		}
     }
 }

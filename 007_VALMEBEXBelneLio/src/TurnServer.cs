@@ -6,7 +6,7 @@ namespace VALMEBEX.BelneLio {
 
 		private static IDataBufferPool _DataBufferPool = DataBufferPool.GetTracer(typeof(TurnServer));
 
-		private byte RequestBitmask = (Byte)0xC0;
+		private byte RequestBitmask = 0xC0;
 		private int _AllocationPortMin = 49152;
 		private int _AllocationPortMax = 65535;
 		private Dictionary<int, Turn.Allocation> AllocationsByLocalPort = new Dictionary<int, Turn.Allocation>();
@@ -225,7 +225,7 @@ namespace VALMEBEX.BelneLio {
 			if (buffer.Length > 0) {
 				var type = buffer.Read8(0) & RequestBitmask;
 
-				if (type == (Byte)0x40 && buffer.Length >= sizeof(UInt16) * 2) { // first two bits match the magic cookie
+				if (type == 0x40 && buffer.Length >= sizeof(UInt16) * 2) { // first two bits match the magic cookie
 					var channelNumber = buffer.Read16(0);
 					var channelDataLength = buffer.Read16(sizeof(UInt16));
 					var totalLength = channelDataLength + (sizeof(UInt16) * 2);
@@ -240,7 +240,7 @@ namespace VALMEBEX.BelneLio {
 						}
 						return true;
 					}
-				} else if (type == (Byte)0x00 /* first two bits are zero */) {
+				} else if (type == 0x00 /* first two bits are zero */) {
 					return base.ProcessBuffer(buffer, udpServerSocket, tcpServerSocket, localAddress, remoteAddress, out readLength);
 				}
 			}

@@ -185,7 +185,7 @@ namespace VALMEBEX.BelneLio {
 				_LocalIPAddress = "0.0.0.0";
 			}
 			_LocalPort = 0;
-			Socket = new Socket((System.Net.Sockets.AddressFamily)(IPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork), SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
+			Socket = new Socket(IPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork, SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
 			MaxQueuedPackets = -1;
 			try {
 				Socket.Blocking = false;

@@ -911,9 +911,9 @@ namespace VALMEBEX.BelneLio
 			}
 			else if (isYuvType)
 			{
-				int y = (int)(0.299 * (double)red + 0.587 * (double)green + 0.110004 * (double)blue);
-				int u = (int)(-0.168736 * (double)red -  0.331264 * (double)green + 0.5 * (double)blue) + 128;
-				int v = (int)(0.5 * (double)red - 0.418688 * (double)green - 0.081312 * (double)blue) + 128;
+				int y = (int)(0.299 * red + 0.587 * green + 0.110004 * blue);
+				int u = (int)(-0.168736 * red -  0.331264 * green + 0.5 * blue) + 128;
+				int v = (int)(0.5 * red - 0.418688 * green - 0.081312 * blue) + 128;
 
 				int yOffset = pixels;
 				

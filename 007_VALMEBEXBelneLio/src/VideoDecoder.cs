@@ -135,7 +135,7 @@ namespace VALMEBEX.BelneLio
                 if (timespan >= Constants.TicksPerSecond)
                 {
                     var entryFramesDecoded = FramesDecoded;
-                    FrameRate = ((double)((entryFramesDecoded - _LastFrameRateCount) * Constants.TicksPerSecond)) / (double)timespan;
+                    FrameRate = (entryFramesDecoded - _LastFrameRateCount) * Constants.TicksPerSecond / (double)timespan;
                     _LastFrameRateCount = entryFramesDecoded;
                     _LastFrameRateUpdateTimestamp = timestamp;
                 }

@@ -202,7 +202,7 @@ namespace VALMEBEX.BelneLio
                 if (timespan >= Constants.TicksPerSecond)
                 {
                     var entryFramesEncoded = FramesEncoded;
-                    FrameRate = ((double)((entryFramesEncoded - _LastFrameRateCount) * Constants.TicksPerSecond)) / (double)timespan;
+                    FrameRate = (entryFramesEncoded - _LastFrameRateCount) * Constants.TicksPerSecond / (double)timespan;
                     _LastFrameRateCount = entryFramesEncoded;
                     _LastFrameRateUpdateTimestamp = timestamp;
                 }

@@ -53,7 +53,7 @@ namespace VALMEBEX.BelneLio {
 		private long _lastVideoTs = 0;
 
 		private void OnVideoFrame(VideoFrame videoFrame) {
-			long timestampTicks = (long)(videoFrame.SystemTimestamp % 4294967296);
+			long timestampTicks = videoFrame.SystemTimestamp % 4294967296;
 
 			if (timestampTicks < _lastVideoTs) {
 				_log.Debug($"Video timestamp has reset. Last value was {_lastVideoTs}, next value will be {timestampTicks}");
@@ -68,7 +68,7 @@ namespace VALMEBEX.BelneLio {
 		private long _lastAudioTs = 0;
 
 		private void OnAudioFrame(AudioFrame audioFrame) {
-			long timestampTicks = (long)(audioFrame.SystemTimestamp % 4294967296);
+			long timestampTicks = audioFrame.SystemTimestamp % 4294967296;
 
 			if (timestampTicks < _lastAudioTs) {
 				_log.Debug($"Audio timestamp has reset. Last value was {_lastAudioTs}, next value will be {timestampTicks}");

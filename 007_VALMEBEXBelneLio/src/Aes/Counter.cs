@@ -69,7 +69,7 @@ namespace VALMEBEX.BelneLio.Aes
             var counter = new byte[128 / 8];
 
             for (var i = 0; i < counter.Length; i++) {
-                counter [i] = (byte)((int)Offset [i] ^ (int)trailer [i]);
+                counter [i] = (byte)(Offset [i] ^ trailer [i]);
             }
 
             var bufferLength = length / 16 * 16;

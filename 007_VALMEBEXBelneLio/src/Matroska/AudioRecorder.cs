@@ -93,7 +93,7 @@ namespace VALMEBEX.BelneLio.Matroska
             {
                 if (dataBuffer.Length > 0)
                 {
-                    int tocFirstByte = (int)dataBuffer.Read8(0);
+                    int tocFirstByte = dataBuffer.Read8(0);
                     int tocConfiguration = (tocFirstByte & 0xF8) >> 3; // 1111 1000b
                     int tocFrameCountCode = tocFirstByte & 0x03; // 0000 0011b
                     double frameSize = OpusFrameSizes[tocConfiguration]; // milliseconds
@@ -114,7 +114,7 @@ namespace VALMEBEX.BelneLio.Matroska
                     {
                         if (dataBuffer.Length > 1)
                         {
-                            int tocSecondByte = (int)dataBuffer.Read8(1);
+                            int tocSecondByte = dataBuffer.Read8(1);
                             frameCount = tocSecondByte & 0x3F; // 0011 1111b
                         }
                     }
@@ -190,31 +190,31 @@ namespace VALMEBEX.BelneLio.Matroska
                 // Channel Count
                 codecPrivate.Write8(_InputFormat.ChannelCount); // 9
                 // Pre-skip
-                codecPrivate.Write16((int)0); // 10-11
+                codecPrivate.Write16(0); // 10-11
                 // Input Sample Rate
-                codecPrivate.Write32((int)_InputFormat.ClockRate); // 12-15
+                codecPrivate.Write32(_InputFormat.ClockRate); // 12-15
                 // Output Gain
                 codecPrivate.Write16(0); // 16-17
                 // Channel Mapping Family
-                codecPrivate.Write8((int)0); // 18
+                codecPrivate.Write8(0); // 18
             }
             else if (_IsAac)
             {
                 codecId = TrackEntry.AacCodecId;
                 codecPrivate = new DataBufferStream(5, false);
-                codecPrivate.Buffer.Write5((int)2, (int)0, 0);
+                codecPrivate.Buffer.Write5(2, 0, 0);
                 codecPrivate.Buffer.Write4(AacSampleRateIndices.ContainsKey(_InputFormat.ClockRate) ? AacSampleRateIndices[_InputFormat.ClockRate] : AacSampleRateIndices[48000], 0, 5);
-                codecPrivate.Buffer.Write4((int)(_InputFormat.ChannelCount - (_InputFormat.ChannelCount == 8 ? 1 : 0)), 0, 9);
+                codecPrivate.Buffer.Write4(_InputFormat.ChannelCount - (_InputFormat.ChannelCount == 8 ? 1 : 0), 0, 9);
                 // Our ISO variant sets "Frame Length Flag" (bit 14), "Depends on
                 // Core Coder" (bit 15), and "Extention Flag" (bit 16) to false
                 codecPrivate.Buffer.Write1(false, 0, 13);
                 codecPrivate.Buffer.Write1(false, 0, 14);
                 codecPrivate.Buffer.Write1(false, 0, 15);
                 // Write the AAC ELD GA Specific in a "Spanned" form also
-                codecPrivate.Buffer.Write11((int)0x2b7, 2, 0);
-                codecPrivate.Buffer.Write5((int)5, 2, 11);
+                codecPrivate.Buffer.Write11(0x2b7, 2, 0);
+                codecPrivate.Buffer.Write5(5, 2, 11);
                 codecPrivate.Buffer.Write1(false, 4, 0);
-                codecPrivate.Buffer.Write7((int)0, 4, 1);
+                codecPrivate.Buffer.Write7(0, 4, 1);
             }
             else if (_IsPcmu || _IsPcma || _IsG722 || _IsL16)
             {
@@ -279,7 +279,7 @@ namespace VALMEBEX.BelneLio.Matroska
                 }
 
                 // Extra Size
-                codecPrivate.Write16((int)0); // 16-17
+                codecPrivate.Write16(0); // 16-17
             }
             var trackEntry = new TrackEntry
             {

@@ -12,7 +12,7 @@ namespace VALMEBEX.BelneLio.Matroska
         {
             get
             {
-                return new byte[] { 0x6D, (byte)0x80 };
+                return new byte[] { 0x6D, 0x80 };
             }
         }
 

@@ -12,7 +12,7 @@ namespace VALMEBEX.BelneLio.Matroska
         {
             get
             {
-                return new byte[] { (byte)0xBF };
+                return new byte[] { 0xBF };
             }
         }
 

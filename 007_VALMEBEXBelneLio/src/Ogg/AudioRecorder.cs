@@ -151,12 +151,12 @@ namespace VALMEBEX.BelneLio.Ogg
         {
             var outBuf = new DataBufferStream(19, true);
             outBuf.WriteBytes(System.Text.Encoding.UTF8.GetBytes("OpusHead"));
-            outBuf.Write8((byte)(1)); // Version (always 1)
+            outBuf.Write8(1); // Version (always 1)
             outBuf.Write8((byte)(_InputFormat.ChannelCount)); // Channel count
             outBuf.Write16(0); // Pre-skip
             outBuf.Write32(_InputFormat.ClockRate); // Sample rate
             outBuf.Write16(0); // Output gain
-            outBuf.Write8((byte)(0)); // Channel mapping family
+            outBuf.Write8(0); // Channel mapping family
             WritePage(new Page
             {
                 AbsoluteGranulePosition = 0,
@@ -200,13 +200,13 @@ namespace VALMEBEX.BelneLio.Ogg
         {
             var outBuf = new DataBufferStream(28, false);
             outBuf.WriteBytes(System.Text.Encoding.UTF8.GetBytes("PCM     "));
-            outBuf.Write16((short)(0));
-            outBuf.Write16((short)(0));
+            outBuf.Write16(0);
+            outBuf.Write16(0);
             outBuf.Write32(pcmFormat); // pcm type
             outBuf.Write32((uint)(_InputFormat.ClockRate));
-            outBuf.Write8((byte)(0));
+            outBuf.Write8(0);
             outBuf.Write8((byte)(_InputFormat.ChannelCount));
-            outBuf.Write16((ushort)(0));
+            outBuf.Write16(0);
             outBuf.Write32(0); // opt chunk size
 
             WritePage(new Page

@@ -66,15 +66,15 @@ namespace VALMEBEX.BelneLio.Ogg
             var headerType = 0;
             if (ContinuedPacket)
             {
-                headerType = headerType | (int)PageHeaderType.IsContinued;
+                headerType = headerType | PageHeaderType.IsContinued;
             }
             if (BeginningOfStream)
             {
-                headerType = headerType | (int)PageHeaderType.FirstPage;
+                headerType = headerType | PageHeaderType.FirstPage;
             }
             if (EndOfStream)
             {
-                headerType = headerType | (int)PageHeaderType.LastPage;
+                headerType = headerType | PageHeaderType.LastPage;
             }
 
             var segmentCount = 0;

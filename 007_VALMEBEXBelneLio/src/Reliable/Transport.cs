@@ -192,7 +192,7 @@ namespace VALMEBEX.BelneLio.Reliable
                                 isNew = true;
                                 if (_LegacyMatching)
                                 {
-                                    RegisterChannelLegacy((int)msg.StreamId, streamId, channel);
+                                    RegisterChannelLegacy(msg.StreamId, streamId, channel);
                                 }
                                 else
                                 {

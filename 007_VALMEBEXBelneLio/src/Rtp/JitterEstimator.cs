@@ -122,7 +122,7 @@ namespace VALMEBEX.BelneLio.Rtp
             else if (_FrameSizeCount == FrameSizeAccuStartupSamples)
             {
                 // Have gotten enough frames for a mean
-                _AvgFrameSize = (double)_FrameSizeSum / (double)_FrameSizeCount;
+                _AvgFrameSize = _FrameSizeSum / (double)_FrameSizeCount;
                 _FrameSizeCount++;
             }
 
@@ -279,7 +279,7 @@ namespace VALMEBEX.BelneLio.Rtp
                 return false;
             }
 
-            var alpha = (_AlphaCount - 1.0) / (double)_AlphaCount;
+            var alpha = (_AlphaCount - 1.0) / _AlphaCount;
             _AlphaCount++;
             if (_AlphaCount > _AlphaCountMax)
                 _AlphaCount = _AlphaCountMax;

@@ -404,7 +404,7 @@ namespace VALMEBEX.BelneLio.Rtp {
 					}
 
 					if (!format.IsInjected) {
-						_CurrentPayloadType = (int)header.PayloadType;
+						_CurrentPayloadType = header.PayloadType;
 						_CurrentClockRate = format.ClockRate;
 					}
 					frame.NetworkSystemTimestamp = rtp.NetworkSystemTimestamp;
@@ -584,7 +584,7 @@ namespace VALMEBEX.BelneLio.Rtp {
 			switch (Type) {
 				case StreamType.Audio:
 					_JitterEstimator.UpdateEstimate(
-						(long)_InterFrameDelay.CalculateDelayMillis(frame.Timestamp, frame.TransportSystemTimestamp),
+						_InterFrameDelay.CalculateDelayMillis(frame.Timestamp, frame.TransportSystemTimestamp),
 						frame.Buffer.DataBuffer.Length
 					);
 					jitterBuffer.JitterEstimateMillis = _JitterEstimator.JitterEstimate;
@@ -593,7 +593,7 @@ namespace VALMEBEX.BelneLio.Rtp {
 					if (frame.Buffer.RtpHeader.Marker) {
 						// only update jitter estimate with a full assembled frame
 						_JitterEstimator.UpdateEstimate(
-							(long)_InterFrameDelay.CalculateDelayMillis(frame.Timestamp, frame.TransportSystemTimestamp),
+							_InterFrameDelay.CalculateDelayMillis(frame.Timestamp, frame.TransportSystemTimestamp),
 							500);
 						jitterBuffer.JitterEstimateMillis = _JitterEstimator.JitterEstimate;
 					}

@@ -92,7 +92,7 @@ namespace VALMEBEX.BelneLio.Rtp {
 
 			double unusedBeta = 0.0;
 			if (_FiltFactCount > 1) {
-				unusedBeta = (double)(_FiltFactCount - 1) / (double)_FiltFactCount;
+				unusedBeta = (_FiltFactCount - 1) / (double)_FiltFactCount;
 			}
 			_FiltFactCount++;
 			if (_FiltFactCount > _FiltFactMax) {
@@ -106,9 +106,9 @@ namespace VALMEBEX.BelneLio.Rtp {
 
 			// Kalman filter
 			// E(r_bar(t)) = a*E(r_bar(t-1)) + (1 - a)*r(t)
-			_AvgRoundTripTime = unusedBeta * _AvgRoundTripTime + (1.0 - unusedBeta) * (double)roundTripTime;
+			_AvgRoundTripTime = unusedBeta * _AvgRoundTripTime + (1.0 - unusedBeta) * roundTripTime;
 			// Var(r_bar(t)) = a*Var(r_bar(t-1)) + (1 - a)*(r(t) - r_bar(t))^2
-			_VarRoundTripTime = unusedBeta * _VarRoundTripTime + (1.0 - unusedBeta) * ((double)roundTripTime - _AvgRoundTripTime) * ((double)roundTripTime - _AvgRoundTripTime);
+			_VarRoundTripTime = unusedBeta * _VarRoundTripTime + (1.0 - unusedBeta) * (roundTripTime - _AvgRoundTripTime) * (roundTripTime - _AvgRoundTripTime);
 
 			// use max of average RTT and last received RTT -- necessary to prevent underestimates (sudden increase in RTT) from expiring our earliest frames
 			_MaxRoundTripTime = MathAssistant.Max(roundTripTime, _MaxRoundTripTime);
@@ -127,7 +127,7 @@ namespace VALMEBEX.BelneLio.Rtp {
 		}
 
 		private bool JumpDetection(int roundTripTime) {
-			double abcx = _AvgRoundTripTime - (double)roundTripTime;
+			double abcx = _AvgRoundTripTime - roundTripTime;
 			if (MathAssistant.Abs(abcx) > _JumpStdDevs * MathAssistant.Sqrt(_VarRoundTripTime)) {
 				int s1 = (abcx >= 0.0) ? 1 : -1; // sign bit
 				int s2 = (_JumpCount >= 0) ? 1 : -1; // sign bit
@@ -195,7 +195,7 @@ namespace VALMEBEX.BelneLio.Rtp {
 				}
 				_AvgRoundTripTime += buffer[i];
 			}
-			_AvgRoundTripTime /= (double)length;
+			_AvgRoundTripTime /= length;
 		}
 
 		private static ILog _log = Log.GetLogger(typeof(RoundTripTimeFilter));

@@ -7,7 +7,7 @@ namespace VALMEBEX.BelneLio.Sctp
 {
     internal class SendDataQueue : DataQueue
     {
-        private static ILog _log = Log.GetLogger((Type) typeof (SendDataQueue));
+        private static ILog _log = Log.GetLogger(typeof (SendDataQueue));
         private SackChunk _OldSackChunk;
         private long _GreatestTsnAdded;
 
@@ -101,7 +101,7 @@ namespace VALMEBEX.BelneLio.Sctp
             lock (this._Lock)
             {
                 if (SendDataQueue._log.IsVerboseEnabled)
-                    SendDataQueue._log.Verbose(string.Format("SCTP SendDataQueue: purging data chunks with TSN prior to and including {0}", (object)tsn.ToString()));
+                    SendDataQueue._log.Verbose(string.Format("SCTP SendDataQueue: purging data chunks with TSN prior to and including {0}", tsn.ToString()));
                 base.Purge(tsn);
             }
         }
@@ -111,7 +111,7 @@ namespace VALMEBEX.BelneLio.Sctp
             lock (this._Lock)
             {
                 if (SendDataQueue._log.IsVerboseEnabled)
-                    SendDataQueue._log.Verbose(string.Format("SCTP SendDataQueue: adding data chunk with TSN {0}.", (object)dataChunk.Tsn.ToString()));
+                    SendDataQueue._log.Verbose(string.Format("SCTP SendDataQueue: adding data chunk with TSN {0}.", dataChunk.Tsn.ToString()));
                 this._GreatestTsnAdded = DataChunk.MaxTsns(this._GreatestTsnAdded, dataChunk.Tsn);
                 base.Add(dataChunk);
             }
@@ -123,7 +123,7 @@ namespace VALMEBEX.BelneLio.Sctp
             lock (this._Lock)
             {
                 if (SendDataQueue._log.IsVerboseEnabled)
-                    SendDataQueue._log.Verbose(string.Format("SCTP SendDataQueue: removing data chunk with TSN {0}.", (object)tsn.ToString()));
+                    SendDataQueue._log.Verbose(string.Format("SCTP SendDataQueue: removing data chunk with TSN {0}.", tsn.ToString()));
                 flag = base.Remove(tsn);
             }
             return flag;
@@ -148,10 +148,10 @@ namespace VALMEBEX.BelneLio.Sctp
             if (SendDataQueue._log.IsVerboseEnabled)
             {
                 if (this._OldSackChunk != null)
-                    SendDataQueue._log.Verbose(string.Format("SCTP SendDataQueue: current SACK state {0}", (object)this._OldSackChunk.ToString()));
+                    SendDataQueue._log.Verbose(string.Format("SCTP SendDataQueue: current SACK state {0}", this._OldSackChunk.ToString()));
                 else
                     SendDataQueue._log.Verbose("SCTP SendDataQueue: current SACK state: nothing has been acknowledged yet.");
-                SendDataQueue._log.Verbose(string.Format("SCTP SendDataQueue: received {0}.", (object)sack.ToString()));
+                SendDataQueue._log.Verbose(string.Format("SCTP SendDataQueue: received {0}.", sack.ToString()));
             }
             lock (this._Lock)
             {
@@ -162,7 +162,7 @@ namespace VALMEBEX.BelneLio.Sctp
                     if (DataChunk.CompareTsns(this.EarliestTSN, sackCumulativeTsnAck) != 1)
                     {
                         this.LastAckedBytes += this.CountUnackedBytes(this.EarliestTSN, sackCumulativeTsnAck);
-                        chunkList.AddRange((IEnumerable<DataChunk>)this.ProcessFullyAckedMessages(this.EarliestTSN, sackCumulativeTsnAck, false));
+                        chunkList.AddRange(this.ProcessFullyAckedMessages(this.EarliestTSN, sackCumulativeTsnAck, false));
                     }
                     DataChunk nextChunk = this.GetNextChunk(sackCumulativeTsnAck);
                     int index = 0;
@@ -181,7 +181,7 @@ namespace VALMEBEX.BelneLio.Sctp
                         }
                         else
                         {
-                            chunkList.AddRange((IEnumerable<DataChunk>)this.ProcessFullyAckedMessages(sackGapAckBlocks[index].AbsoluteGapAckBlockStart, sackGapAckBlocks[index].AbsoluteGapAckBlockEnd, true));
+                            chunkList.AddRange(this.ProcessFullyAckedMessages(sackGapAckBlocks[index].AbsoluteGapAckBlockStart, sackGapAckBlocks[index].AbsoluteGapAckBlockEnd, true));
                             ++index;
                         }
                     }
@@ -195,7 +195,7 @@ namespace VALMEBEX.BelneLio.Sctp
                         long startTsn = DataChunk.IncrementTSN(cumTsnAck);
                         this.LastAckedBytes += this.CountUnackedBytes(startTsn, sackCumulativeTsnAck);
                         sackTsn = this.MarkAs(startTsn, sackCumulativeTsnAck);
-                        chunkList.AddRange((IEnumerable<DataChunk>)this.ProcessFullyAckedMessages(startTsn, sackCumulativeTsnAck, false));
+                        chunkList.AddRange(this.ProcessFullyAckedMessages(startTsn, sackCumulativeTsnAck, false));
                     }
                     else if (DataChunk.CompareTsns(cumTsnAck, sackCumulativeTsnAck) == 1)
                         return chunkList.ToArray();
@@ -207,7 +207,7 @@ namespace VALMEBEX.BelneLio.Sctp
                         long num = this.MarkAs(absoluteGapAckBlockStart, gapAckBlockEnd);
                         if (DataChunk.CompareTsns(sackTsn, num) == 2)
                             sackTsn = num;
-                        chunkList.AddRange((IEnumerable<DataChunk>)this.ProcessFullyAckedMessages(absoluteGapAckBlockStart, gapAckBlockEnd, true));
+                        chunkList.AddRange(this.ProcessFullyAckedMessages(absoluteGapAckBlockStart, gapAckBlockEnd, true));
                     }
                     long num1 = sackTsn;
                     long startTsn1 = DataChunk.IncrementTSN(sack.CumulativeTsnAck);
@@ -231,7 +231,7 @@ namespace VALMEBEX.BelneLio.Sctp
             if (this._TsnDataDictionary.Count == 0)
                 return 0;
             int num = 0;
-            LinkedListNode<DataChunk> linkedListNode = (LinkedListNode<DataChunk>)null;
+            LinkedListNode<DataChunk> linkedListNode = null;
             long tsn;
             for (tsn = startTsn; linkedListNode == null && DataChunk.CompareTsns(tsn, endTsn) != 1; tsn = DataChunk.IncrementTSN(tsn))
                 linkedListNode = this.GetChunkNode(tsn);
@@ -248,12 +248,12 @@ namespace VALMEBEX.BelneLio.Sctp
                         tsn = linkedListNode.Value.Tsn;
                 }
             }
-            return (long)num;
+            return num;
         }
 
         private void MarkChunksMissed(long startTsn, long endTsn)
         {
-            LinkedListNode<DataChunk> linkedListNode = (LinkedListNode<DataChunk>)null;
+            LinkedListNode<DataChunk> linkedListNode = null;
             long tsn;
             for (tsn = startTsn; linkedListNode == null && DataChunk.CompareTsns(tsn, endTsn) != 1; tsn = DataChunk.IncrementTSN(tsn))
                 linkedListNode = this.GetChunkNode(tsn);
@@ -321,7 +321,7 @@ namespace VALMEBEX.BelneLio.Sctp
             {
                 bool flag1 = false;
                 bool flag2 = false;
-                DataChunk dataChunk1 = (DataChunk)null;
+                DataChunk dataChunk1 = null;
                 chunk.Acked = true;
                 if (chunk.Unordered || !onlyUnordered)
                 {
@@ -381,7 +381,7 @@ namespace VALMEBEX.BelneLio.Sctp
                     {
                         flag2 = false;
                         bool flag3 = false;
-                        DataChunk chunk1 = (DataChunk)null;
+                        DataChunk chunk1 = null;
                         chunk = dataChunk1;
                         if (dataChunk1.Ending)
                         {
@@ -405,7 +405,7 @@ namespace VALMEBEX.BelneLio.Sctp
                             if (nextChunk == null || DataChunk.CompareTsns(num, endValue) == 1)
                             {
                                 flag2 = true;
-                                chunk = (DataChunk)null;
+                                chunk = null;
                             }
                             else
                             {

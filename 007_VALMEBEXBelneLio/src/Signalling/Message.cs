@@ -295,12 +295,12 @@ namespace VALMEBEX.BelneLio.Signalling
 
         public bool IsSubscribingTo(string channel)
         {
-            return Type == MessageType.Subscribe && Channels != null && ((IEnumerable<string>)Channels).Contains<string>(channel);
+            return Type == MessageType.Subscribe && Channels != null && Channels.Contains<string>(channel);
         }
 
         public bool IsUnsubscribingFrom(string channel)
         {
-            return Type == MessageType.Unsubscribe && Channels != null && ((IEnumerable<string>)Channels).Contains<string>(channel);
+            return Type == MessageType.Unsubscribe && Channels != null && Channels.Contains<string>(channel);
         }
 
         public bool IsConnect()
@@ -778,7 +778,7 @@ namespace VALMEBEX.BelneLio.Signalling
 
         private static byte[] IntToBytes(int i)
         {
-            return Binary.ToBytes32((long)i, false);
+            return Binary.ToBytes32(i, false);
         }
 
         private static int BytesToInt(byte[] bytes, int index)

@@ -538,7 +538,7 @@ namespace VALMEBEX.BelneLio.Stun {
             }
 
             // read the message length
-            var messageLength = (int)buffer.Read16(offset, out offset);
+            var messageLength = buffer.Read16(offset, out offset);
             length = messageLength + HeaderSize;
 
             // the buffer must be at least the message length

@@ -46,7 +46,7 @@ namespace VALMEBEX.BelneLio.Vp9
 		{
 			var packets = new System.Collections.Generic.List<Packet>();
 			int maxFragmentationPayloadSize = MaxPacketSize - 1;
-			int fragmentCount = (int)MathAssistant.Ceil((double)encodedBuffer.Length / (double)maxFragmentationPayloadSize);
+			int fragmentCount = (int)MathAssistant.Ceil(encodedBuffer.Length / (double)maxFragmentationPayloadSize);
 			if (fragmentCount == 0)
 			{
 				fragmentCount = 1;

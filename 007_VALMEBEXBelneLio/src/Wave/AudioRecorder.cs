@@ -13,7 +13,7 @@ namespace VALMEBEX.BelneLio.Wave
 
 		private long _DataSize;
 
-		private long _HeaderSize = (long)44;
+		private long _HeaderSize = 44;
 
 		public AudioRecorder(string path, AudioFormat inputFormat)
 			: base(path)
@@ -59,7 +59,7 @@ namespace VALMEBEX.BelneLio.Wave
 			stream.Write8((byte)'I');
 			stream.Write8((byte)'F');
 			stream.Write8((byte)'F');
-			stream.Write32(_HeaderSize - (long)8);
+			stream.Write32(_HeaderSize - 8);
 			stream.Write8((byte)'W');
 			stream.Write8((byte)'A');
 			stream.Write8((byte)'V');
@@ -67,27 +67,27 @@ namespace VALMEBEX.BelneLio.Wave
 			stream.Write8((byte)'f');
 			stream.Write8((byte)'m');
 			stream.Write8((byte)'t');
-			stream.Write8((byte)0x20);
-			stream.Write32((long)16);
+			stream.Write8(0x20);
+			stream.Write32(16);
 			var bitsPerSample = 0;
 			if (_IsPcm)
 			{
-				stream.Write16((short)1);
+				stream.Write16(1);
 				bitsPerSample = 16;
 			}
 			else if (_IsPcmu)
 			{
-				stream.Write16((short)7);
+				stream.Write16(7);
 				bitsPerSample = 8;
 			}
 			else if (_IsPcma)
 			{
-				stream.Write16((short)6);
+				stream.Write16(6);
 				bitsPerSample = 8;
 			}
 			stream.Write16((short)_InputFormat.ChannelCount);
-			stream.Write32((long)_InputFormat.ClockRate);
-			stream.Write32((long)(_InputFormat.ClockRate * _InputFormat.ChannelCount * (bitsPerSample / 8)));
+			stream.Write32(_InputFormat.ClockRate);
+			stream.Write32(_InputFormat.ClockRate * _InputFormat.ChannelCount * (bitsPerSample / 8));
 			stream.Write16((short)(_InputFormat.ChannelCount * (bitsPerSample / 8)));
 			if(_IsPcm)
 			{
@@ -101,7 +101,7 @@ namespace VALMEBEX.BelneLio.Wave
 			stream.Write8((byte)'a');
 			stream.Write8((byte)'t');
 			stream.Write8((byte)'a');
-			stream.Write32((long)0);
+			stream.Write32(0);
 
 			if(File != null)
 			{
@@ -113,7 +113,7 @@ namespace VALMEBEX.BelneLio.Wave
 		{
 			if (File != null)
 			{
-				this.FileStream.Write32To(4, _HeaderSize - (long)8 + _DataSize);
+				this.FileStream.Write32To(4, _HeaderSize - 8 + _DataSize);
 				this.FileStream.Write32To(40, _DataSize);
 			}
 		}

@@ -163,7 +163,7 @@ namespace VALMEBEX.BelneLio.Yuv4Mpeg
                         var frameCount = _FrameCount;
                         if (frameCount != 0)
                         {
-                            double clockSeconds = (double)(lastPresentationTimestamp - firstPresentationTimestamp) / (double)(_InputFormat.ClockRate);
+                            double clockSeconds = (lastPresentationTimestamp - firstPresentationTimestamp) / (double)(_InputFormat.ClockRate);
                             if (clockSeconds > 0)
                             {
                                 var frameRate = IntToPaddedString((int)MathAssistant.Round((frameCount - 1) / clockSeconds), 2);

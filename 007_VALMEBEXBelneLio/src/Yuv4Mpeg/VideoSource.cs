@@ -103,7 +103,7 @@ namespace VALMEBEX.BelneLio.Yuv4Mpeg
 						{
 							throw new Exception("Invalid file header frame rate.");
 						}
-						_HeaderFrameRate = (double)x / (double)y;
+						_HeaderFrameRate = x / (double)y;
 					}
 					else if (b == 'I')
 					{
@@ -123,7 +123,7 @@ namespace VALMEBEX.BelneLio.Yuv4Mpeg
 						{
 							throw new Exception("Invalid file header pixel aspect ratio.");
 						}
-						_HeaderPixelAspectRatio = (double)x / (double)y;
+						_HeaderPixelAspectRatio = x / (double)y;
 					}
 					else if (b == 'C')
 					{
@@ -229,7 +229,7 @@ namespace VALMEBEX.BelneLio.Yuv4Mpeg
 			{
 				throw new Exception("Invalid frame dimensions.");
 			}
-			long frameSize = ((long)width * (long)height * 3) / 2;
+			long frameSize = (width * (long)height * 3) / 2;
 			if (frameSize > int.MaxValue || frameSize > _File.Length - _File.Position)
 			{
 				throw new Exception("Invalid frame dimensions.");
