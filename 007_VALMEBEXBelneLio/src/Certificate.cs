@@ -615,8 +615,7 @@ namespace VALMEBEX.BelneLio {
 				return null;
 			}
 
-			var value = commonName.AttributeValueAsString();
-			return value;
+			return commonName.AttributeValueAsString();
 		}
 
 		internal static TC GenerateCertificateFromOldCertificate<TC, TF>(TC oldCertificate, TC certificate) where TC : Certificate<TC, TF> where TF : Fingerprint {

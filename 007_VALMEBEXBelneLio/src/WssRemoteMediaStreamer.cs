@@ -142,15 +142,13 @@ namespace VALMEBEX.BelneLio
         private static VideoFrame CreateVideoFrame(WssMediaPacket wssMediaPacket, int ssrc, string streamId)
         {
             var buffer = new VideoBuffer(-1, -1, wssMediaPacket.Payload, Vp8Format());
-            var result = new VideoFrame(buffer) { SynchronizationSource = ssrc, RtpStreamId = streamId };
-            return result;
+            return new VideoFrame(buffer) { SynchronizationSource = ssrc, RtpStreamId = streamId };
         }
 
         private static AudioFrame CreateAudioFrame(WssMediaPacket wssMediaPacket, int ssrc, string streamId)
         {
             var buffer = new AudioBuffer(wssMediaPacket.Payload, OpusFormat());
-            var result = new AudioFrame(-1, buffer) { SynchronizationSource = ssrc, RtpStreamId = streamId };
-            return result;
+            return new AudioFrame(-1, buffer) { SynchronizationSource = ssrc, RtpStreamId = streamId };
         }
 
         private static VideoFormat Vp8Format()

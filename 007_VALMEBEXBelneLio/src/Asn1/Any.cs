@@ -564,8 +564,7 @@ namespace VALMEBEX.BelneLio.Asn1
         private static double IntToDouble(int value)
         {
 #pragma warning disable 219
-            long lvalue = value;
-            return lvalue;
+            return value;
 #pragma warning restore 219
         }
 

@@ -132,8 +132,7 @@ namespace VALMEBEX.BelneLio.Matroska
                 WriteUnsignedInteger((long)BitDepth, BitDepthId, stream);
             }
 
-            byte[] innerBytes = stream.ToArray();
-            return innerBytes;
+            return stream.ToArray();
         }
     }
 }

@@ -86,8 +86,7 @@ namespace VALMEBEX.BelneLio.Matroska
                 stream.WriteBuffer(Data);
             }
 
-            var bytes = stream.ToArray();
-            return bytes;
+            return stream.ToArray();
         }
     }
 

@@ -127,8 +127,7 @@ namespace VALMEBEX.BelneLio.Matroska
                 WriteSignedInteger((long)DiscardPadding, DiscardPaddingId, stream);
             }
 
-            var innerBytes = stream.ToArray();
-            return innerBytes;
+            return stream.ToArray();
         }
     }
 }

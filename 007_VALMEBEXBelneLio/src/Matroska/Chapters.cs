@@ -24,8 +24,7 @@ namespace VALMEBEX.BelneLio.Matroska
         protected override byte[] GetInnerBytes()
         {
             // not currently supported
-            byte[] innerBytes = new byte[Length];
-            return innerBytes;
+            return new byte[Length];
         }
     }
 }

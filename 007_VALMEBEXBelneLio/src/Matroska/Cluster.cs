@@ -151,8 +151,7 @@ namespace VALMEBEX.BelneLio.Matroska
                 }
             }
 
-            byte[] innerBytes = stream.ToArray();
-            return innerBytes;
+            return stream.ToArray();
         }
 
         public void Merge(Cluster cluster)

@@ -85,8 +85,7 @@ namespace VALMEBEX.BelneLio.Matroska
                 Write(ContentCompSettings, ContentCompSettingsId, stream);
             }
 
-            byte[] innerBytes = stream.ToArray();
-            return innerBytes;
+            return stream.ToArray();
         }
     }
 }

@@ -377,8 +377,7 @@ namespace VALMEBEX.BelneLio.Matroska
             }
             else if (value.Length == 8)
             {
-                var val = Binary.FromBytes64(value, 0, false);
-                return val;
+                return Binary.FromBytes64(value, 0, false);
             }
 
             return 0;

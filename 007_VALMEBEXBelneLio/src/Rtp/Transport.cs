@@ -1748,8 +1748,7 @@ namespace VALMEBEX.BelneLio.Rtp
                 return SendFrameErrorUnknownSynchronizationSource;
             }
 
-            int result = sender.SendControlFrames(rtcp.Frames);
-            return result;
+            return sender.SendControlFrames(rtcp.Frames);
         }
 
         /// <summary>
@@ -1787,8 +1786,7 @@ namespace VALMEBEX.BelneLio.Rtp
             {
                 return false;
             }
-            bool result = _LastRembSentSystemTimestamp == -1 || !(systemTimestamp - _LastRembSentSystemTimestamp < RembIntervalTicks);
-            return result;
+            return _LastRembSentSystemTimestamp == -1 || !(systemTimestamp - _LastRembSentSystemTimestamp < RembIntervalTicks);
         }
 
         bool HasUnreportedLoss()
@@ -1891,8 +1889,7 @@ namespace VALMEBEX.BelneLio.Rtp
             {
                 chunks.Add(GetDefaultSdesChunk());
             }
-            SdesControlFrame result = new SdesControlFrame(chunks.ToArray());
-            return result;
+            return new SdesControlFrame(chunks.ToArray());
         }
 
         SdesChunk GetDefaultSdesChunk()

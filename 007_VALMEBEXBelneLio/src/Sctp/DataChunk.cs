@@ -113,8 +113,7 @@ namespace VALMEBEX.BelneLio.Sctp
 
                 offsetPlus = length + CalculatePaddingBytes(length);
 
-                var temp = new DataChunk(unordered, beginning, ending, tsn, streamId, ssn, ppi, userData, sackImmediately);
-                return temp;
+                return new DataChunk(unordered, beginning, ending, tsn, streamId, ssn, ppi, userData, sackImmediately);
             }
             catch (System.Exception)
             {

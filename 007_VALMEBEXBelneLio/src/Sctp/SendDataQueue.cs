@@ -41,8 +41,7 @@ namespace VALMEBEX.BelneLio.Sctp
                         }
                     }
                 }
-                bool flag2 = flag1;
-                return flag2;
+                return flag1;
             }
         }
 

@@ -876,8 +876,7 @@ namespace VALMEBEX.BelneLio.Sdp
             {
                 return rtpExtMapAttributes;
             }
-            var attributes = new Rtp.ExtMapAttribute[0];
-            return attributes;
+            return new Rtp.ExtMapAttribute[0];
         }
 
         public BelneLio.Sdp.Rtp.MapAttribute[] GetRtpMapAttributes(string formatName, int clockRate, string formatParameters)

@@ -214,8 +214,7 @@ namespace VALMEBEX.BelneLio.Srtp
             }
 
             roc = currentRoc;
-            long index = (65536L * currentRoc) + sequenceNumber;
-            return index;
+            return (65536L * currentRoc) + sequenceNumber;
         }
 
         public long GetRtpDecryptionPacketIndex(int sequenceNumber)
@@ -260,8 +259,7 @@ namespace VALMEBEX.BelneLio.Srtp
             }
             
             roc = currentRoc;
-            long index = (65536L * currentRoc) + sequenceNumber;
-            return index;
+            return (65536L * currentRoc) + sequenceNumber;
         }
 
         public DataBuffer EncryptRtp(RtpPacketHeader header, DataBuffer payload)

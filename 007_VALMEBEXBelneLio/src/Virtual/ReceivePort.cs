@@ -21,8 +21,7 @@ namespace VALMEBEX.BelneLio.Virtual
         public Packet Receive(int timeout, PacketType packetType)
         {
             var list = _Lists[packetType];
-            var packet = list.Receive(timeout);
-            return packet;
+            return list.Receive(timeout);
         }
     }
 }
