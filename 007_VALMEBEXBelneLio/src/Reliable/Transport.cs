@@ -130,22 +130,22 @@ namespace VALMEBEX.BelneLio.Reliable
             {
                 if (state == ChannelState.Open)
                 {
-                    bool flag = true;
-                    bool flag2 = false;
+                    bool allOpen = true;
+                    bool anyFailed = false;
                     foreach (Channel current in this._ChannelsByInnerStreamId.Values)
                     {
-                        flag &= (current.State == ChannelState.Open);
+                        allOpen &= (current.State == ChannelState.Open);
                         if (current.State == ChannelState.Failed)
                         {
                             this.Error = current.Error;
-                            flag2 = true;
+                            anyFailed = true;
                         }
                     }
-                    if (flag2)
+                    if (anyFailed)
                     {
                         this.State = TransportState.Failed;
                     }
-                    else if (flag)
+                    else if (allOpen)
                     {
                         this.State = TransportState.Connected;
                     }

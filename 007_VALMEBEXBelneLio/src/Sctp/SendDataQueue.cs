@@ -15,12 +15,12 @@ namespace VALMEBEX.BelneLio.Sctp
         {
             get
             {
-                bool flag1 = false;
+                bool available = false;
                 lock (this._Lock)
                 {
                     if (this._OldSackChunk == null)
                     {
-                        flag1 = this._TsnDataLinkedList.Count != 0;
+                        available = this._TsnDataLinkedList.Count != 0;
                     }
                     else
                     {
@@ -28,11 +28,11 @@ namespace VALMEBEX.BelneLio.Sctp
                         if (this._OldSackChunk.GapAckBlocks.Length != 0)
                             tsn = this._OldSackChunk.GapAckBlocks[this._OldSackChunk.GapAckBlocks.Length - 1].AbsoluteGapAckBlockEnd;
                         DataChunk nextChunk = this.GetNextChunk(tsn);
-                        while (nextChunk != null && !flag1)
+                        while (nextChunk != null && !available)
                         {
                             if (nextChunk.TransmissionTime <= 0L)
                             {
-                                flag1 = true;
+                                available = true;
                             }
                             else
                             {
@@ -41,7 +41,7 @@ namespace VALMEBEX.BelneLio.Sctp
                         }
                     }
                 }
-                return flag1;
+                return available;
             }
         }
 
@@ -118,14 +118,14 @@ namespace VALMEBEX.BelneLio.Sctp
 
         public override bool Remove(long tsn)
         {
-            bool flag = false;
+            bool removed = false;
             lock (this._Lock)
             {
                 if (SendDataQueue._log.IsVerboseEnabled)
                     SendDataQueue._log.Verbose(string.Format("SCTP SendDataQueue: removing data chunk with TSN {0}.", tsn.ToString()));
-                flag = base.Remove(tsn);
+                removed = base.Remove(tsn);
             }
-            return flag;
+            return removed;
         }
 
         public void MarkChunkTransmitted(DataChunk chunk)
@@ -203,20 +203,19 @@ namespace VALMEBEX.BelneLio.Sctp
                         long absoluteGapAckBlockStart = sackGapAckBlocks[index].AbsoluteGapAckBlockStart;
                         long gapAckBlockEnd = sackGapAckBlocks[index].AbsoluteGapAckBlockEnd;
                         this.LastAckedBytes += this.CountUnackedBytes(absoluteGapAckBlockStart, gapAckBlockEnd);
-                        long num = this.MarkAs(absoluteGapAckBlockStart, gapAckBlockEnd);
-                        if (DataChunk.CompareTsns(sackTsn, num) == 2)
-                            sackTsn = num;
+                        long markedTsn = this.MarkAs(absoluteGapAckBlockStart, gapAckBlockEnd);
+                        if (DataChunk.CompareTsns(sackTsn, markedTsn) == 2)
+                            sackTsn = markedTsn;
                         chunkList.AddRange(this.ProcessFullyAckedMessages(absoluteGapAckBlockStart, gapAckBlockEnd, true));
                     }
-                    long num1 = sackTsn;
-                    long startTsn1 = DataChunk.IncrementTSN(sack.CumulativeTsnAck);
+                    long missedStartTsn = DataChunk.IncrementTSN(sack.CumulativeTsnAck);
                     for (int index = 0; index < sack.GapAckBlocks.Length; ++index)
                     {
-                        if (DataChunk.CompareTsns(num1, startTsn1) == 1)
+                        if (DataChunk.CompareTsns(sackTsn, missedStartTsn) == 1)
                         {
                             long endTsn = DataChunk.DecrementTSN(sack.GapAckBlocks[index].AbsoluteGapAckBlockStart);
-                            this.MarkChunksMissed(startTsn1, endTsn);
-                            startTsn1 = DataChunk.IncrementTSN(sack.GapAckBlocks[index].AbsoluteGapAckBlockEnd);
+                            this.MarkChunksMissed(missedStartTsn, endTsn);
+                            missedStartTsn = DataChunk.IncrementTSN(sack.GapAckBlocks[index].AbsoluteGapAckBlockEnd);
                         }
                     }
                 }
@@ -229,7 +228,7 @@ namespace VALMEBEX.BelneLio.Sctp
         {
             if (this._TsnDataDictionary.Count == 0)
                 return 0;
-            int num = 0;
+            int unackedBytes = 0;
             LinkedListNode<DataChunk> linkedListNode = null;
             long tsn;
             for (tsn = startTsn; linkedListNode == null && DataChunk.CompareTsns(tsn, endTsn) != 1; tsn = DataChunk.IncrementTSN(tsn))
@@ -241,13 +240,13 @@ namespace VALMEBEX.BelneLio.Sctp
                 {
                     DataChunk dataChunk = linkedListNode.Value;
                     if (dataChunk != null && !dataChunk.Acked)
-                        num += dataChunk.GetBytes().Length;
+                        unackedBytes += dataChunk.GetBytes().Length;
                     linkedListNode = linkedListNode.Next;
                     if (linkedListNode != null)
                         tsn = linkedListNode.Value.Tsn;
                 }
             }
-            return num;
+            return unackedBytes;
         }
 
         private void MarkChunksMissed(long startTsn, long endTsn)
@@ -301,109 +300,109 @@ namespace VALMEBEX.BelneLio.Sctp
         internal DataChunk[] ProcessFullyAckedMessages(long startValue, long endValue, bool onlyUnordered)
         {
             List<DataChunk> list = new List<DataChunk>();
-            long num = startValue;
+            long tsn = startValue;
             DataChunk chunk = this.GetChunk(startValue);
             if (chunk == null)
             {
-                num = DataChunk.IncrementTSN(num);
-                while (chunk == null && DataChunk.CompareTsns(num, endValue) != 1 && this.Tsns.Length != 0)
+                tsn = DataChunk.IncrementTSN(tsn);
+                while (chunk == null && DataChunk.CompareTsns(tsn, endValue) != 1 && this.Tsns.Length != 0)
                 {
-                    chunk = this.GetChunk(num);
-                    num = DataChunk.IncrementTSN(num);
+                    chunk = this.GetChunk(tsn);
+                    tsn = DataChunk.IncrementTSN(tsn);
                 }
                 if (chunk != null)
-                    num = chunk.Tsn;
+                    tsn = chunk.Tsn;
             }
             if (chunk == null)
                 return new DataChunk[0];
             while (chunk != null && DataChunk.CompareTsns(chunk.Tsn, endValue) != 1)
             {
-                bool flag1 = false;
-                bool flag2 = false;
-                DataChunk dataChunk1 = null;
+                bool beginningFound = false;
+                bool searchStopped = false;
+                DataChunk beginningChunk = null;
                 chunk.Acked = true;
                 if (chunk.Unordered || !onlyUnordered)
                 {
-                    flag2 = false;
-                    flag1 = chunk.Beginning;
-                    if (flag1)
+                    searchStopped = false;
+                    beginningFound = chunk.Beginning;
+                    if (beginningFound)
                     {
-                        dataChunk1 = chunk;
+                        beginningChunk = chunk;
                     }
                     else
                     {
-                        while (!flag1 && !flag2)
+                        while (!beginningFound && !searchStopped)
                         {
-                            DataChunk previousChunk = this.GetPreviousChunk(num);
+                            DataChunk previousChunk = this.GetPreviousChunk(tsn);
                             if (previousChunk != null && previousChunk.Acked)
                             {
                                 if (previousChunk.Beginning)
                                 {
-                                    flag1 = true;
-                                    dataChunk1 = previousChunk;
+                                    beginningFound = true;
+                                    beginningChunk = previousChunk;
                                 }
-                                num = previousChunk.Tsn;
+                                tsn = previousChunk.Tsn;
                             }
                             else
-                                flag2 = true;
+                                searchStopped = true;
                         }
                     }
-                    if (!flag1)
+                    if (!beginningFound)
                     {
-                        bool flag3 = true;
-                        while (flag3)
+                        bool searchingForward = true;
+                        while (searchingForward)
                         {
                             chunk = this.GetNextChunk(chunk.Tsn);
                             if (chunk == null)
                             {
-                                flag3 = false;
+                                searchingForward = false;
                             }
                             else
                             {
-                                num = chunk.Tsn;
-                                if (DataChunk.CompareTsns(num, endValue) != 1)
+                                tsn = chunk.Tsn;
+                                if (DataChunk.CompareTsns(tsn, endValue) != 1)
                                 {
                                     chunk.Acked = true;
                                     if (chunk.Beginning)
                                     {
-                                        flag1 = true;
-                                        flag3 = false;
-                                        dataChunk1 = chunk;
+                                        beginningFound = true;
+                                        searchingForward = false;
+                                        beginningChunk = chunk;
                                     }
                                 }
                                 else
-                                    flag3 = false;
+                                    searchingForward = false;
                             }
                         }
                     }
-                    if (flag1)
+                    if (beginningFound)
                     {
-                        flag2 = false;
-                        bool flag3 = false;
-                        DataChunk chunk1 = null;
-                        chunk = dataChunk1;
-                        if (dataChunk1.Ending)
+                        searchStopped = false;
+                        bool endingFound = false;
+                        DataChunk endingChunk = null;
+                        chunk = beginningChunk;
+                        if (beginningChunk.Ending)
                         {
-                            flag3 = true;
-                            chunk1 = dataChunk1;
-                            num = chunk1.Tsn;
-                            if (chunk1.Unordered || !onlyUnordered)
+                            endingFound = true;
+                            endingChunk = beginningChunk;
+                            tsn = endingChunk.Tsn;
+                            if (endingChunk.Unordered || !onlyUnordered)
                             {
-                                list.Add(chunk1);
-                                this.Remove(num);
+                                list.Add(endingChunk);
+                                this.Remove(tsn);
                             }
                             chunk = this.GetNextChunk(chunk.Tsn);
                             if (chunk != null)
-                                num = chunk.Tsn;
+                                tsn = chunk.Tsn;
                         }
-                        while (!flag3 && !flag2)
+                        while (!endingFound && !searchStopped)
                         {
                             DataChunk nextChunk = this.GetNextChunk(chunk.Tsn);
                             if (nextChunk != null)
-                                num = nextChunk.Tsn;
-                            if (nextChunk == null || DataChunk.CompareTsns(num, endValue) == 1)
+                                tsn = nextChunk.Tsn;
+                            if (nextChunk == null || DataChunk.CompareTsns(tsn, endValue) == 1)
                             {
-                                flag2 = true;
+                                searchStopped = true;
                                 chunk = null;
                             }
                             else
@@ -411,22 +410,22 @@ namespace VALMEBEX.BelneLio.Sctp
                                 nextChunk.Acked = true;
                                 if (nextChunk.Ending)
                                 {
-                                    flag3 = true;
-                                    chunk1 = nextChunk;
-                                    if (chunk1.Unordered || !onlyUnordered)
+                                    endingFound = true;
+                                    endingChunk = nextChunk;
+                                    if (endingChunk.Unordered || !onlyUnordered)
                                     {
-                                        list.Add(chunk1);
-                                        this.RemoveFromQueue(dataChunk1.Tsn, chunk1.Tsn);
+                                        list.Add(endingChunk);
+                                        this.RemoveFromQueue(beginningChunk.Tsn, endingChunk.Tsn);
                                     }
-                                    chunk = this.GetNextChunk(chunk1.Tsn);
+                                    chunk = this.GetNextChunk(endingChunk.Tsn);
                                     if (chunk != null)
-                                        num = chunk.Tsn;
+                                        tsn = chunk.Tsn;
                                 }
                                 else
                                 {
                                     chunk = nextChunk;
                                     if (chunk != null)
-                                        num = chunk.Tsn;
+                                        tsn = chunk.Tsn;
                                 }
                             }
                         }
@@ -436,7 +435,7 @@ namespace VALMEBEX.BelneLio.Sctp
                 {
                     chunk = this.GetNextChunk(chunk.Tsn);
                     if (chunk != null)
-                        num = chunk.Tsn;
+                        tsn = chunk.Tsn;
                 }
             }
             return list.ToArray();
