@@ -42,6 +42,8 @@ namespace VALMEBEX.BelneLio.Tests
                 {
                     Thread.Sleep(50);
                 }
+                // Mono replays queued window moves afterwards, so let them settle before the last look
+                Thread.Sleep(200);
                 Assert.True(Invoke(condition), "condition not met in time");
             }
 
