@@ -248,6 +248,11 @@ namespace VALMEBEX.BelneLio.Tests
             Assert.Equal("DKIFVP80", System.Text.Encoding.ASCII.GetString(bytes, 0, 4) + System.Text.Encoding.ASCII.GetString(bytes, 8, 4));
             Assert.Equal(new[] { 32, 160, 120, 10 }, new[] { Le16(bytes, 6), Le16(bytes, 12), Le16(bytes, 14), Le32(bytes, 24) });
             Assert.Equal(32 + encoded.Sum(buffer => 12 + buffer.DataBuffer.Length), bytes.Length);
+            // scale codes 1 and 3 upscale a key frame's width by 5/4 and its height by 2 (RFC 6386 9.1)
+            var scaled = encoded[0].DataBuffer.ToArray();
+            scaled[7] |= 0x40;
+            scaled[9] |= 0xC0;
+            Assert.Equal(new[] { 200, 240 }, new[] { Vp8.Utility.DeriveWidth(DataBuffer.Wrap(scaled)), Vp8.Utility.DeriveHeight(DataBuffer.Wrap(scaled)) });
 
             var mkv = new Matroska.VideoRecorder(Path.Combine(_Directory, "v.mkv"), encoded[0].Format);
             mkv.Open();

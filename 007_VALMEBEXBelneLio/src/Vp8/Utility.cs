@@ -37,15 +37,15 @@ namespace VALMEBEX.BelneLio.Vp8
                 }
                 else if (scale == 1)
                 {
-                    large = large * 2 / 1;
+                    large = large * 5 / 4;
                 }
                 else if (scale == 2)
                 {
-                    large = large * 5 / 4;
+                    large = large * 5 / 3;
                 }
                 else if (scale == 3)
                 {
-                    large = large * 5 / 3;
+                    large = large * 2 / 1;
                 }
                 return large;
             }
