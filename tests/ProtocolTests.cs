@@ -106,6 +106,11 @@ namespace VALMEBEX.BelneLio.Tests
             Assert.Equal(new HMACSHA1(key).ComputeHash(before), bytes.Skip(bytes.Length - 28).Take(20).ToArray());
             // the fingerprint is the CRC-32 of the message before it, XORed with "STUN" (RFC 5389 15.5)
             Assert.Equal(Crc32(bytes, bytes.Length - 8) ^ 0x5354554eu, (uint)read.GetFingerprint().Value);
+
+            // a TURN connection attempt indication carries its own method, 0x000C (RFC 6062 6.2), and reads back as itself
+            var attempt = Encode(new Stun.Turn.ConnectionAttemptIndication());
+            Assert.Equal(new byte[] { 0x00, 0x1C }, attempt.Take(2).ToArray());
+            Assert.IsType<Stun.Turn.ConnectionAttemptIndication>(Stun.Message.ReadFrom(DataBuffer.Wrap(attempt)));
         }
 
         static uint Crc32(byte[] data, int length, uint polynomial = 0xEDB88320u)

@@ -3,7 +3,7 @@ namespace VALMEBEX.BelneLio.Stun.Turn
 	/// <summary>
 	/// A TURN Connection indication.
 	/// </summary>
-	public class ConnectionAttemptIndication : DataMessage
+	public class ConnectionAttemptIndication : ConnectionAttemptMessage
 	{
 		/// <summary>
 		/// Constructs the object as is.
