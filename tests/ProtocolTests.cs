@@ -146,6 +146,8 @@ namespace VALMEBEX.BelneLio.Tests
             Assert.Contains("belnelio-test", x509.Subject);
             var bouncy = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(bytes);
             bouncy.Verify(bouncy.GetPublicKey());
+            // the platform certificate carries the RSA private key
+            if (keyType == AsymmetricKeyType.Rsa) Assert.True(certificate.ToX509Certificate2().HasPrivateKey);
 
             // a BMPString (tag 30) holds two-byte big-endian UCS-2 characters, both written and read
             var bmp = new byte[] { 30, 4, 0x00, 0x41, 0x00, 0xE9 };

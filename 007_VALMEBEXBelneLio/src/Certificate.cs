@@ -677,18 +677,18 @@ namespace VALMEBEX.BelneLio {
 			if (key != null && key.HasPrivate()) {
 				if (key.Type == AsymmetricKeyType.Rsa) {
 					var rsa = (RsaKey)key;
-					using (var rsaCryptoServiceProvider = new System.Security.Cryptography.RSACryptoServiceProvider()) {
-						rsaCryptoServiceProvider.ImportParameters(new System.Security.Cryptography.RSAParameters {
-							Modulus = rsa.Modulus,
-							Exponent = rsa.PublicExponent,
-							D = rsa.PrivateExponent,
-							P = rsa.Prime1,
-							Q = rsa.Prime2,
-							DP = rsa.Exponent1,
-							DQ = rsa.Exponent2,
-							InverseQ = rsa.Coefficient
-						});
-					}
+					var rsaCryptoServiceProvider = new System.Security.Cryptography.RSACryptoServiceProvider();
+					rsaCryptoServiceProvider.ImportParameters(new System.Security.Cryptography.RSAParameters {
+						Modulus = rsa.Modulus,
+						Exponent = rsa.PublicExponent,
+						D = rsa.PrivateExponent,
+						P = rsa.Prime1,
+						Q = rsa.Prime2,
+						DP = rsa.Exponent1,
+						DQ = rsa.Exponent2,
+						InverseQ = rsa.Coefficient
+					});
+					x509Certificate = x509Certificate.CopyWithPrivateKey(rsaCryptoServiceProvider);
 				} else if (key.Type == AsymmetricKeyType.Ecdsa) {
 					var ec = (EcdsaKey)key;
 					throw new Exception("ECDSA is not supported.");
