@@ -16,13 +16,13 @@ namespace VALMEBEX.BelneLio.Rtp {
 
 		private int _PacketGroupSize;
 
-		private long _E11;
+		private double _E11;
 
-		private long _E12;
+		private double _E12;
 
-		private long _E21;
+		private double _E21;
 
-		private long _E22;
+		private double _E22;
 
 		private long[] _InterdepartureTimes;
 
@@ -63,9 +63,16 @@ namespace VALMEBEX.BelneLio.Rtp {
 
 			double bitrateNumerator = (_E11 + _Q11) * sizeDelta + _E12 + _Q12;
 			double offsetNumerator = (_E21 + _Q21) * sizeDelta + _E22 + _Q22;
-			double denominator = (sizeDelta * (_E11 + _Q11) + _E21 + _Q21) * sizeDelta + sizeDelta * (_E12 + _Q12) + _E22 + _Q22;
+			double denominator = _Variance + (sizeDelta * (_E11 + _Q11) + _E21 + _Q21) * sizeDelta + sizeDelta * (_E12 + _Q12) + _E22 + _Q22;
 			double bitrateGain = bitrateNumerator / denominator;
 			double offsetGain = offsetNumerator / denominator;
+
+			// E = (I - K * h^T) * (E + Q), with h = [sizeDelta, 1]
+			double p11 = _E11 + _Q11, p12 = _E12 + _Q12, p21 = _E21 + _Q21, p22 = _E22 + _Q22;
+			_E11 = (1d - bitrateGain * sizeDelta) * p11 - bitrateGain * p21;
+			_E12 = (1d - bitrateGain * sizeDelta) * p12 - bitrateGain * p22;
+			_E21 = (1d - offsetGain) * p21 - offsetGain * sizeDelta * p11;
+			_E22 = (1d - offsetGain) * p22 - offsetGain * sizeDelta * p12;
 
 			double bitrateCorrection = residual * bitrateGain;
 			if (bitrateCorrection == 0d) {
